@@ -1,0 +1,15 @@
+namespace ChestnyZnakCli;
+
+/// <summary>
+/// One marketplace order row; SourceRow ties it back to its row in the source file.
+/// </summary>
+public sealed record MarketplaceItem(
+    int SourceRow,
+    string Name,
+    string Article,
+    string Size,
+    string Barcode,
+    string Code,
+    string Gtin,
+    decimal Quantity,
+    string Problem);

@@ -1,0 +1,235 @@
+using System.ComponentModel;
+
+namespace ChestnyZnakCli;
+
+public sealed class SuzCatalogProductRow : INotifyPropertyChanged
+{
+    string? _orderCisType;
+    public SuzCatalogProductRow(NationalCatalogProductListItem source)
+    {
+        Source = source;
+        QuantityText = "";
+        Article = "";
+        Size = "";
+        SizeType = "";
+        Color = "";
+    }
+
+    /// <summary>
+    /// Rebuilds the list item from the cached fields first, then restores card details so a cached
+    /// row needs no catalogue call to show its type and attributes.
+    /// </summary>
+    public SuzCatalogProductRow(SuzCatalogCacheItem cached) : this(new NationalCatalogProductListItem
+    {
+        GoodId = cached.GoodId,
+        Gtin = cached.Gtin,
+        GoodName = cached.GoodName,
+        BrandName = cached.BrandName,
+        Tnved = cached.Tnved,
+        GoodStatus = cached.GoodStatus,
+        DetailedStatuses = cached.DetailedStatuses,
+        UpdatedAt = cached.UpdatedAt
+    })
+    {
+        FullCard = cached.FullCard;
+        FullCardLoadedAt = cached.FullCardLoadedAt;
+        CisType = cached.CisType;
+        Article = cached.Article ?? "";
+        Size = cached.Size ?? "";
+        SizeType = cached.SizeType ?? "";
+        Color = cached.Color ?? "";
+        DetailsLoaded = cached.DetailsLoaded;
+    }
+
+    public NationalCatalogProductListItem Source { get; }
+    public ProductCardInfo? FullCard { get; private set; }
+    public DateTime? FullCardLoadedAt { get; private set; }
+
+    public void StoreFullCard(ProductCardInfo card, DateTime loadedAt)
+    {
+        // Card statuses override the list values only when present; a card without them keeps the
+        // statuses from the list.
+        Source.GoodStatus = card.GoodStatus ?? Source.GoodStatus;
+        Source.DetailedStatuses = card.DetailedStatuses ?? Source.DetailedStatuses;
+        FullCard = card;
+        FullCardLoadedAt = loadedAt;
+        ApplyDetails(card);
+    }
+
+    public string Gtin => Source.Gtin;
+    public string GoodName => Source.GoodName;
+    public string BrandName => Source.BrandName;
+    public string Tnved => Source.Tnved;
+    public string QuantityText { get; set; }
+    public string? CisType { get; private set; }
+    public string Article { get; private set; }
+    public string Size { get; private set; }
+    public string SizeType { get; private set; }
+    public string Color { get; private set; }
+    public bool DetailsLoaded { get; private set; }
+    public string SearchText => string.Join(" ", new[] { Gtin, GoodName, BrandName, Tnved, Article, Size, SizeType, Color }.Where(value => !string.IsNullOrWhiteSpace(value)));
+    public string TypeDisplay => SuzCardType.Display(CisType);
+    public string TypeListDisplay => DetailsLoaded ? SuzCardType.Display(CisType) : "…";
+    /// <summary>
+    /// A null override means the order type follows the resolved card type, so reloading details
+    /// can still change what is ordered.
+    /// </summary>
+    public bool OrderTypeChosenManually => _orderCisType != null;
+    public string OrderCisType
+    {
+        // Falls back to Standard when neither a manual choice nor a resolved type exists, so an
+        // order always has a type.
+        get => _orderCisType ?? CisType ?? SuzCardType.Standard;
+        set
+        {
+            _orderCisType = value;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(OrderCisType)));
+        }
+    }
+    public string StatusDisplay => Source.GoodStatus switch
+    {
+        "P" => "публикуется",
+        "D" => "черновик",
+        "M" => "промаркирован",
+        _ => Source.GoodStatus ?? ""
+    };
+
+    /// <summary>
+    /// Marks details as loaded without a card so the list stops showing the placeholder for a
+    /// product that has none.
+    /// </summary>
+    public void MarkNoDetails()
+    {
+        DetailsLoaded = true;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TypeListDisplay)));
+    }
+
+    /// <summary>
+    /// Copies only rows whose details were loaded; otherwise the new row keeps its own empty
+    /// defaults.
+    /// </summary>
+    public void InheritDetails(SuzCatalogProductRow old)
+    {
+        if (!old.DetailsLoaded) return;
+        FullCard = old.FullCard;
+        FullCardLoadedAt = old.FullCardLoadedAt;
+        CisType = old.CisType;
+        Article = old.Article;
+        Size = old.Size;
+        SizeType = old.SizeType;
+        Color = old.Color;
+        DetailsLoaded = true;
+    }
+
+    public void ApplyDetails(ProductCardInfo card)
+    {
+        CisType = SuzCardType.Resolve(card, Gtin);
+        Article = card.AttributeValues("РҗСҖСӮРёРәСғР»", "Р’РҪСғСӮСҖРөРҪРҪРёР№ Р°СҖСӮРёРәСғР»");
+        Size = card.SizeValues;
+        SizeType = card.SizeTypeValues;
+        Color = card.AttributeValues("РҰРІРөСӮ");
+        DetailsLoaded = true;
+        // Raises OrderCisType too, since it derives from CisType when no manual choice was made.
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CisType)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(OrderCisType)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TypeListDisplay)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Article)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Size)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SizeType)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Color)));
+    }
+
+    public SuzCatalogCacheItem ToCache() => new(Source.GoodId, Source.Gtin, Source.GoodName, Source.BrandName, Source.Tnved, Source.GoodStatus, Source.DetailedStatuses, Source.UpdatedAt, CisType, Article, Size, SizeType, Color, DetailsLoaded, FullCard, FullCardLoadedAt);
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+}
+
+public static partial class SuzCardType
+{
+    /// <summary>
+    /// For the shoes group with these releases the code is ordered as an ordinary code, so
+    /// technical cards are rejected.
+    /// </summary>
+    public static bool NeedsOrdinaryCard(string? group, string? release) => group == "shoes" && release is "KM_SU_2025" or "KM_SU_2023" or "MODERNIZATION_SU_2025";
+
+    public static void CheckTechnicalCards(string? group, string? release, IEnumerable<ProductCardInfo> cards)
+    {
+        if (!NeedsOrdinaryCard(group, release))
+            return;
+        // Only an explicit true counts; a null IsTechGtin is not treated as technical.
+        var technicalCard = cards.FirstOrDefault(static c => c.IsTechGtin == true);
+        if (technicalCard != null)
+            throw new InvalidOperationException($"РҳР· API РӯРҡ РҙР»СҸ GTIN {technicalCard.Gtin} РІРөСҖРҪСғР»Р°СҒСҢ СӮРөС…РҪРёСҮРөСҒРәР°СҸ РәР°СҖСӮРҫСҮРәР°вҖ“Р·Р°РІРёСҒРёРјР°СҸ. РҰРЈ Р·Р°РәР°Р·СӢРІР°РөСӮСҒСҸ РәР°Рә РҫСҖРҙРёРҪР°СҖРҪСӢР№ РәРҫРҙ; РҝРҫРҝСҖРҫРұСғР№СӮРө РҫРұРҪРҫРІРёСӮСҢ РәР°СҖСӮРҫСҮРәСғ.");
+    }
+
+    public static string? Resolve(ProductCardInfo card, string gtin)
+    {
+        // A card flagged as both kit and set is ambiguous, so no type is resolved.
+        if (card.IsKit == true && card.IsSet == true) return null;
+        if (card.IsKit == true) return Bundle;
+        if (card.IsSet == true) return SetMarkedApi;
+        // GTINs are normalized on both sides so differently padded forms of the same GTIN still
+        // match.
+        var identifiedBy = card.IdentifiedBy?.FirstOrDefault(x => x.Type == "GTIN" && LabelCatalogData.NormalizeGtin(x.Value) == LabelCatalogData.NormalizeGtin(gtin));
+        if (identifiedBy?.Level == "BUNDLE") return Package24;
+        // Any level other than BUNDLE or UNIT leaves the type unresolved; an empty level is
+        // treated like UNIT.
+        if (!string.IsNullOrEmpty(identifiedBy?.Level) && identifiedBy.Level != "UNIT") return null;
+        // Standard needs both flags explicitly false; a missing flag leaves the type unresolved.
+        if (card.IsKit == false && card.IsSet == false)
+            return Standard;
+        return null;
+    }
+
+    public static string Display(string? type) => type switch
+    {
+        Standard => "СҒСӮР°РҪРҙР°СҖСӮРҪСӢР№",
+        Bundle => "комплект",
+        SetMarkedApi => "СӮРҫРІР°СҖСӢ, РІС…РҫРҙСҸСүРёРө РІ РҪР°РұРҫСҖ",
+        SetMarked => "РҪР°РұРҫСҖ",
+        Package24 => "СғРҝР°РәРҫРІРәР° РЈРҡРҗР—-РҫРІ СҒ С„РҗРё РҪР° 24 Р®Р”",
+        _ => "неотмечено"
+    };
+    /// <summary>
+    /// The set type is sent under its API name, so SetMarked and SetMarkedApi map to the same
+    /// template key.
+    /// </summary>
+    public static string? ToApi(string? type) => type == SetMarked ? SetMarkedApi : type;
+
+    public static bool IsSupported(string? group, string type)
+    {
+        return type switch
+        {
+            Standard => SuzReference.TemplateIdByProductGroup.ContainsKey(group!),
+            Bundle => ProductGroupRules.CanOrderBundleCodes(group),
+            SetMarkedApi or SetMarked => ProductGroupRules.CanOrderSetCodes(group),
+            Package24 => ProductGroupRules.CanOrderGroupPackCodes(group),
+            _ => false
+        };
+    }
+
+    public static int Template(string group, string type, bool shortCode = false)
+    {
+        var key = (group, ToApi(type));
+        // Acts as a single guarded check: every path inside returns, so the loop never repeats,
+        // and an unsupported type falls through to the exception.
+        while (IsSupported(group, type))
+        {
+            switch (key)
+            {
+                // These groups use fixed template ids for Standard regardless of shortCode.
+                case (SuzReference.ProductGroups.shoes, Standard):
+                    return 4;
+                case ("lp", Standard):
+                    return 22;
+                default:
+                    // Groups with a full/short pair choose by shortCode; others use their single
+                    // template id.
+                    if (SuzReference.FullShortTemplates.TryGetValue(group, out var templates))
+                        return shortCode ? templates.Short : templates.Full;
+                    return SuzReference.TemplateIdByProductGroup[group];
+            }
+        }
+        throw new InvalidOperationException($"{ProductGroups.ToRu(group)} ({Display(type)}): РҙР»СҸ СӮРёРҝР° Р·Р°РәР°Р·Р° РҙРҫСҒСӮСғРҝРҪР° СӮРҫР»СҢРәРҫ СҒСӮР°РҪРҙР°СҖСӮРҪР°СҸ РјР°СҖРәРёСҖРҫРІРәР° РҝРҫ GTIN.");
+    }
+}

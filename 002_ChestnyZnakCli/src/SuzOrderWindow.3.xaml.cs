@@ -1,0 +1,407 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Microsoft.Win32;
+
+namespace ChestnyZnakCli;
+
+public partial class SuzOrderWindow : UserControl
+{
+    /// <summary>
+    /// Checks every row and every split order before anything is sent, asks for confirmation, then
+    /// submits the orders one by one. The finally block adds the result cards even when a later
+    /// order fails, so orders that were already created stay visible.
+    /// </summary>
+    private async void CreateOrderButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (_busy) return;
+        var createdIds = new List<string>();
+        SuzSubmission submission = null;
+        var scope = SuzPartsScope;
+        try
+        {
+            EnsureVerified();
+            if (!OrderProductsGrid.CommitEdit(DataGridEditingUnit.Cell, true) ||
+                !OrderProductsGrid.CommitEdit(DataGridEditingUnit.Row, true))
+                throw new InvalidOperationException(S.K7cfba33e12);
+            if (_products.Count == 0) throw new InvalidOperationException(S.K4caf8add0c);
+            if (SuzReference.TemplateIdByProductGroup.GetValueOrDefault(_productGroup) <= 0)
+                throw new InvalidOperationException(S.K27f45c7f22);
+            var rows = _products.ToList();
+            var containsSet = rows.Any(static row => row.OutputType == "set");
+            var batches = OperationRequirements.SplitSuzOrders(rows);
+            // Refuses requests that would be split into more than 100 orders. Nothing is sent in
+            // that case.
+            if (batches.Count > 100)
+                throw new InvalidOperationException(S.K1097beee7f + batches.Count +
+                                                    S.Kaec4760d5c + 100 + S.K1a3e1b7ce5);
+            foreach (var batch in batches)
+            foreach (var row in batch)
+            {
+                NormalizeGtin(row.Gtin);
+                if (!SuzCardType.IsSupported(_productGroup, row.CisType))
+                    throw new InvalidOperationException(S.Kdb11c90184 + row.TypeDisplay + S.K337b886980);
+                // The limit per row depends on how many rows share an order: 2,000,000 for an
+                // order with one row, 150,000 for each row in a batch of several.
+                var maximum = batch.Count == 1 ? 2000000 : 150000;
+                if (row.Quantity < 1 || row.Quantity > maximum)
+                    throw new InvalidOperationException(S.Kc16e1836c6 + row.Gtin + S.K519aa7b6ef + maximum
+                                                        + S.Kc4be1b2627);
+            }
+
+            var release = _productGroup == S.Ka24ab98aab
+                ? new ReleaseMethodTypeItem(S.K50ac9643e7, S.K50ac9643e7)
+                : ReleaseMethodCombo.SelectedItem as ReleaseMethodTypeItem ??
+                  throw new InvalidOperationException(S.Kd7483f9ac2);
+            var needsAggregation = rows.Any(static row => row.OutputType is "box" or "piece");
+            if (needsAggregation && release.Code is "LK_REMARK" or "LK_REAPPLY")
+                throw new InvalidOperationException(S.Kc019f235d2 + release.DisplayName + S.K7f7161858e);
+            if (_productGroup != S.Ka24ab98aab && !SuzReference.GetReleaseMethods(_productGroup)
+                .Any(item => item.Code == release.Code))
+                throw new InvalidOperationException(S.K91ef414f58);
+            if (SuzCardType.NeedsOrdinaryCard(_productGroup, release.Code))
+            {
+                SetBusy(true);
+                CreateStatusText.Text = S.K0c4d863c23;
+                var gtins = rows.Select(static row => row.Gtin).Distinct().ToList();
+                var cards = await _catalogClient.GetProductInfoAsync(gtins);
+                SuzCardType.CheckTechnicalCards(_productGroup, release.Code, cards);
+                var known = cards.Where(static card => !string.IsNullOrWhiteSpace(card.Gtin))
+                    .Select(static card => card.Gtin).ToHashSet();
+                // The catalogue may return GTINs padded to 14 digits. Entered values are padded
+                // the same way before the lookup, so "4601234567890" is matched as
+                // "04601234567890".
+                var technical = gtins.Where(value => !known.Contains(value.PadLeft(14, '0'))).ToList();
+                if (technical.Count > 0)
+                    SuzCardType.CheckTechnicalCards(_productGroup, release.Code,
+                        await _catalogClient.GetProductInfoAsync(technical, isOwner: false));
+            }
+            // Maps each padded GTIN to the INN of its producer, but only where the card belongs to
+            // a different organisation. The order line gets that INN by the normalized GTIN, and
+            // gets null when there is no entry.
+            var reapplyProducers = new Dictionary<string, string>(StringComparer.Ordinal);
+            if (release.Code == "LK_REAPPLY")
+            {
+                SetBusy(true);
+                if (rows.Any(static row => row.OutputType is "box" or "piece"))
+                    throw new InvalidOperationException(
+                        S.K486c612100 + release.DisplayName + S.K802da105cd);
+                var gtins = rows.Select(static row => row.Gtin).Distinct().ToList();
+                var cards = await _catalogClient.GetProductInfoAsync(gtins);
+                // Any GTIN missing from the organisation's own cards is looked up again with
+                // isOwner: false, so that its producer can be found.
+                var own = cards.Select(static card => card.Gtin).ToHashSet(StringComparer.Ordinal);
+                var foreignNotChecked = gtins.Where(value =>
+                    !own.Contains(value.PadLeft(14, '0'))).ToList();
+                if (foreignNotChecked.Count > 0)
+                    foreach (var card in await _catalogClient.GetProductInfoAsync(foreignNotChecked,
+                                 isOwner: false))
+                        if (!string.IsNullOrWhiteSpace(card.Gtin) &&
+                            !string.IsNullOrWhiteSpace(card.ProducerInn) &&
+                            card.ProducerInn != _organisationInn)
+                            reapplyProducers[card.Gtin.PadLeft(14, '0')] = card.ProducerInn;
+            }
+            var factory = SuzReference.RequiresFactoryDetails(_productGroup)
+                ? new SuzFactoryDetails(FactoryId.Text, FactoryCountry.Text, FactorySku.Text,
+                    FactoryDescription.Text)
+                : null;
+            // The factory details are filled into a throwaway dictionary. Any exception thrown by
+            // Fill therefore stops the order before the confirmation is shown.
+            factory?.Fill(new Dictionary<string, object>());
+            if (_productGroup == S.K3097a88265)
+            {
+                var missingGoodId = rows.FirstOrDefault(static row => string.IsNullOrWhiteSpace(row.GoodId));
+                if (missingGoodId is not null)
+                    throw new InvalidOperationException(S.K2dd31a3a7f + missingGoodId.Gtin + S.Kfbddf642c2);
+            }
+            // The sum is made in long so that many rows with large quantities cannot overflow int.
+            var totalCodes = rows.Sum(static row => (long)row.Quantity);
+            var confirmation = S.K9faf90a672 + Environment.NewLine + Environment.NewLine +
+                               S.Kf86bb8f2e3 + rows.Count + Environment.NewLine +
+                               S.Kd10a12ab52 + totalCodes +
+                               (batches.Count > 1
+                                   ? Environment.NewLine + S.Kd70047584f + batches.Count +
+                                     S.K9ce657b7dc
+                                   : S.K0abc82de26) + Environment.NewLine + Environment.NewLine +
+                               S.K990dc460bd;
+            // The default button is No, so pressing Enter cancels. After a refusal nothing has
+            // been sent and the finally block has nothing to add.
+            if (MessageBox.Show(DialogOwner, confirmation, S.K827220e340, MessageBoxButton.YesNo,
+                    MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+
+            SetBusy(true);
+            // A submission object exists only when the request was split. A single order is
+            // tracked by its own id.
+            if (batches.Count > 1)
+                submission = new SuzSubmission(Guid.NewGuid().ToString(), DateTime.Now, batches.Count,
+                    totalCodes);
+            ResetCreateStatus();
+            CreateOrdersProgressBar.Visibility = CreateOrdersProgressText.Visibility =
+                batches.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
+            CreateOrdersProgressBar.Maximum = batches.Count;
+            CreateOrdersProgressBar.Value = 0;
+            for (var batchIndex = 0; batchIndex < batches.Count; batchIndex++)
+            {
+                var batch = batches[batchIndex];
+                StatusText.Text = submission is not null
+                    ? S.K5b005860b1 + (batchIndex + 1) + S.Kde2a89ea46 + batches.Count + S.K9d87ddf413
+                    : S.K970a729781;
+                CreateStatusText.Text = StatusText.Text;
+                // Shows how many orders are done, not which one is being sent now. The first order
+                // shows as "0" of the total.
+                CreateOrdersProgressText.Text = batchIndex + S.K86b5e06fe6 + batches.Count;
+                var orderProducts = batch.Select(row =>
+                    new SuzOrderProduct(NormalizeGtin(row.Gtin), row.OutputType, row.Quantity, row.GoodId,
+                        reapplyProducers.GetValueOrDefault(NormalizeGtin(row.Gtin))))
+                    .ToList();
+            // The order is sent with the submission id when the request was split. Each order gets
+            // its own call, so earlier orders stay created if a later call throws.
+            var response = await CreateClient().CreateOrderAsync(_productGroup, orderProducts,
+                release.Code, receiverInn: null, paymentType: SelectedPaymentType, factoryDetails: factory,
+                submissionId: submission?.Id);
+            var orderId = response.OrderId ?? throw new InvalidOperationException(S.K167e4fd4c7);
+            createdIds.Add(orderId);
+            // A row is taken out of the grid only after its order has been created. After a
+            // failure the grid holds just the rows that still have to be ordered, and submitting
+            // again does not repeat the orders already made.
+            foreach (var row in batch) _products.Remove(row);
+            // The local part record is the only link between a created order and its submission.
+            // GroupOrders depends on it to merge the orders back into one request.
+            if (submission is not null)
+                SuzOrderGroups.Save(scope, orderId,
+                    new SuzOrderPart(submission, batchIndex + 1, batch.DistinctBy(static row => row.Gtin).ToDictionary(static row => row.Gtin,
+                        static row => row.OutputType)));
+            // Split requests are recorded under the submission id rather than under each order id.
+            if (_workspaceCodes is not null) _workspaceOrders.Add(submission?.Id ?? orderId);
+            Settings.RememberSuzOrderMethod(_organisationInn, orderId, release.Code);
+            var comment = OrderCommentTextBox.Text.Trim();
+            if (comment.Length > 0) Settings.RememberSuzOrderComment(_organisationInn, orderId, comment);
+            _orderGroups[orderId] = _productGroup;
+            OrderIdTextBox.Text = orderId;
+            CreateOrdersProgressBar.Value = batchIndex + 1;
+            CreateOrdersProgressText.Text = batchIndex + 1 + S.K86b5e06fe6 + batches.Count;
+            }
+            CreateStatusText.Text = createdIds.Count == 1
+                ? S.K00ea08d88c + createdIds[0]
+                : S.K6731e27322 + createdIds.Count + S.K63b262bc43;
+            if (Application.Current.MainWindow is MainWindow main) main.NotifyBalanceMayHaveChanged();
+            // A failed refresh only warns the user, because the orders were already created and
+            // must not be reported as an error.
+            try
+            {
+                await RefreshOrdersAsync();
+            }
+            catch (Exception refreshException)
+            {
+                MessageBox.Show(DialogOwner,
+                    S.K520137cf17 + refreshException.Message +
+                    S.K43b6c2da45, S.K78f18d306a, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+
+            MessageBox.Show(DialogOwner,
+                createdIds.Count == 1
+                    ? S.K802b4e8429 + createdIds[0]
+                    : S.K873e6a1ab2 + totalCodes + S.Kb9fe55fd74 + createdIds.Count + S.K63b262bc43,
+                S.K78f18d306a, MessageBoxButton.OK, MessageBoxImage.Information);
+            if (containsSet && MessageBox.Show(DialogOwner,
+                    S.Kebb8c4d36c,
+                    S.K3ffd8990dc, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) ==
+                MessageBoxResult.Yes)
+            {
+                if (Application.Current.MainWindow is MainWindow window)
+                    window.NavigateToSetFormation();
+                else
+                    throw new InvalidOperationException(S.Kc09bb985ad);
+            }
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(DialogOwner, AppErrorLog.ForUser(ex), S.K5cfb453d85, MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
+        finally
+        {
+            SetBusy(false);
+            // The submission id stands for the whole multi-order request. It takes the product
+            // group of the first created order so that the combined card can be shown even after a
+            // partial failure.
+            if (createdIds.Count > 0 && submission is not null)
+            {
+                // Every order in one request is created with the same _productGroup, so the first
+                // created order is enough to give the group.
+                _orderGroups[submission.Id] = _orderGroups[createdIds[0]];
+                AddCreatedOrderCard(submission.Id);
+                StatusText.Text = CreateStatusText.Text =
+                    S.K3c6162c8ab + createdIds.Count + S.K9ce657b7dc + submission.PartCount + S.K5b1ff34037;
+            }
+            else if (createdIds.Count == 1)
+            {
+                AddCreatedOrderCard(createdIds[0]);
+                StatusText.Text = S.K7122eab611;
+            }
+        }
+    }
+
+    private async void RefreshOrdersButton_Click(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            EnsureVerified();
+            SetBusy(true);
+            StatusText.Text = S.K8c7c85ca55;
+            await RefreshOrdersAsync();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(DialogOwner, AppErrorLog.ForUser(ex), S.K5cfb453d85, MessageBoxButton.OK,
+                MessageBoxImage.Error);
+        }
+        finally
+        {
+            SetBusy(false);
+            StatusText.Text = S.K17258678d2;
+        }
+    }
+
+    private string SuzPartsScope =>
+        $"{Settings.EnvironmentOrganisationKey(_organisationInn)}{S.Kb537f8ad37}{_omsId?.Trim().ToLowerInvariant()}";
+
+    private async Task RefreshOrdersAsync()
+    {
+        // Callers that arrive while a list request is still running share that request instead of
+        // starting a new one.
+        var request = _orderListRequest ??= ReadOrdersAsync();
+        try
+        {
+            await request;
+        }
+        finally
+        {
+            // The field is cleared only if it still points at this request, so a newer request is
+            // left in place.
+            if (ReferenceEquals(_orderListRequest, request)) _orderListRequest = null;
+        }
+    }
+
+    private async Task ReadOrdersAsync()
+    {
+        // The scope is captured before the awaits. The checks further down drop the result if the
+        // OMS or organisation changed while loading.
+        var scope = SuzPartsScope;
+        var values = await CreateClient().ListOrdersAsync();
+        foreach (var value in values)
+            if (string.IsNullOrWhiteSpace(value.ApiReleaseMethodType) &&
+                !string.IsNullOrWhiteSpace(value.OrderId))
+                value.ReleaseMethodType = Settings.LoadSuzOrderMethod(_organisationInn, value.OrderId);
+        // Saved codes can be used to work out the release method when the API does not return one.
+        // If that lookup fails, the order is left without a method instead of failing the whole
+        // list.
+        foreach (var missingMethod in values.Where(x =>
+                     string.IsNullOrWhiteSpace(x.ApiReleaseMethodType) && LoadSavedCodes(x).Count > 0))
+            try
+            {
+                await ResolveReleaseMethodAsync(missingMethod);
+            }
+            catch
+            {
+                // Способ выпуска остаётся неизвестным.
+            }
+
+        var comments = Settings.LoadSuzOrderComments(_organisationInn);
+        var parts = SuzOrderGroups.Load(scope);
+        foreach (var value in values)
+        {
+            value.Comment = value.OrderId is not null
+                ? comments.GetValueOrDefault(value.OrderId, string.Empty)
+                : string.Empty;
+            value.LocalPart = value.OrderId is not null
+                ? parts.GetValueOrDefault(value.OrderId)
+                : null;
+            // The order of preference is the displayed method, then the locally remembered code,
+            // then a placeholder text.
+            value.ReleaseMethodText = value.ReleaseMethodDisplay is { } releaseMethodText &&
+                                      !string.IsNullOrWhiteSpace(releaseMethodText)
+                ? releaseMethodText
+                : value.OrderId is not null
+                    ? Settings.LoadSuzOrderMethod(_organisationInn, value.OrderId) is { } methodCode
+                        ? SuzReference.ReleaseMethodTypeToRu(methodCode)
+                        : S.Kae9f3ccba4
+                    : S.Kae9f3ccba4;
+        }
+
+        var orderId = OrderIdTextBox.Text.Trim();
+        var gtin = CodesGtinTextBox.Text.Trim();
+        // Ответ для прежней ОМС не должен перезаписывать список после её смены.
+        if (scope != SuzPartsScope) return;
+        var logical = GroupOrders(values);
+        foreach (var item in logical)
+        {
+            // A grouped request takes the comment stored under the submission id, if there is one.
+            // Otherwise it keeps the comment of its first part.
+            if (item.Parts is not null)
+                item.Comment = comments.GetValueOrDefault(item.OrderId, item.Comment);
+            if (item.OrderId == orderId || _createdCards.Any(card => card.OrderId == item.OrderId))
+                await RefreshOrderReceiptAsync(item);
+            SetUtilisationStatus(item);
+        }
+
+        // Checked again because the receipt refreshes above await, and the scope can change during
+        // them.
+        if (scope != SuzPartsScope) return;
+        DisplayOrders(logical);
+        var selected = _orders.FirstOrDefault(x => x.OrderId == orderId);
+        if (selected is null) return;
+        OrdersGrid.SelectedItem = selected;
+        var buffer = selected.Buffers?.FirstOrDefault(b => b.Gtin == gtin);
+        if (buffer is not null)
+            OrderBuffersCombo.SelectedItem =
+                OrderBuffersCombo.Items.OfType<OrderPositionChoice>().FirstOrDefault(x => x.Buffer == buffer);
+    }
+
+    // Части одной отправки, созданные отдельными заказами, показываются одной логической заявкой.
+    internal static List<OrderInfo> GroupOrders(List<OrderInfo> values)
+    {
+        var result = new List<OrderInfo>();
+        // Parts are grouped by submission id and ordered by part number. Orders without local part
+        // data are shown as they are.
+        var parts = values.Where(static o => o.LocalPart is not null)
+            .ToLookup(static o => o.LocalPart.Submission.Id);
+        var represented = new HashSet<string>();
+        foreach (var value in values)
+        {
+            if (value.LocalPart is null)
+            {
+                result.Add(value);
+                continue;
+            }
+
+            var submission = value.LocalPart.Submission;
+            // Only the first part seen for a submission adds the combined entry. The other parts
+            // of the same submission are skipped.
+            if (!represented.Add(submission.Id)) continue;
+            var parts1 = parts[submission.Id].OrderBy(static p => p.LocalPart.Number).ToList();
+            var first = parts1[0];
+            var statuses = parts1.Select(static p => p.OrderStatus).Distinct().ToList();
+            result.Add(new OrderInfo
+            {
+                OrderId = submission.Id,
+                Parts = parts1,
+                CreatedTimestamp = first.CreatedTimestamp,
+                ProductGroup = first.ProductGroup,
+                ReleaseMethodType = first.ApiReleaseMethodType,
+                ReleaseMethodText = first.ReleaseMethodText,
+                Comment = first.Comment,
+                OrderStatus = statuses.Count == 1 ? statuses[0] : S.Ka8488b9272,
+                Buffers = parts1.SelectMany(static p => p.Buffers ?? []).ToList()
+            });
+        }
+
+        return result;
+    }
+
+    private void DisplayOrders(List<OrderInfo> values)
+    {
+        _orders.Clear();
+        foreach (var value in values) _orders.Add(value);
+    }
+}

@@ -36,8 +36,8 @@ static class Program {
     /// output already written to stdout may be partial.
     /// </summary>
     static int Main(string[] args) { try {
-            if (args.Length == 2 && args[0] == "pdf") { RenderPdf(args[1]); } else if (args.Length == 2 && args[0] == "pdf-label") { RenderLabelPdf(args[1]); }
-            else if (args.Length == 1 && args[0] == "dmtx") { Decode(); }
+            if (args.Length == 2 && args[0] == "pdf") { RenderPdf(args[1]); } else if (args.Length == 2 && args[0] == "labels") { RenderLabelPdf(args[1]); }
+            else if (args.Length == 1 && args[0] == "decode") { Decode(); }
             else if (args.Length == 1 && args[0] == "--startup-smoke-test") { Smoke(); }
             else throw new ArgumentException("Неизвестная операция считывателя.");
             return 0;

@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         // and sent to the connection page instead.
         if (_orgClient is null || ProductGroupCombo.SelectedItem is not ProductGroupItem group)
         {
-            _ = MessageBox.Show(this, Localization.Text(LocalizationData.app.vmpchknalzapsktoievuptekrsbqehv), Localization.Text(LocalizationData.app.pss));
+            _ = MessageBox.Show(this, Localization.Text(LocalizationData.app.vmpchknalzapsktoievuptekrsbqehv), Localization.Text(j.daltedor.pss()));
             ReturnFromDirectWindow(connectionRequired: true);
             return;
         }
@@ -162,7 +162,7 @@ public partial class MainWindow : Window
                                     ProductGroupRules.RequiresManualUtilisation(utilisationGroup.Code);
         IntroductionPageHost.Content = null;
         RemarkingPageHost.Content = null; _remarkingPage = null; _remarkingPageContent = null; DiscardEmbeddedReportForProductGroupChange(); RefreshGroupNavigation();
-        NavIntroduction.Content = Localization.Text(LocalizationData.app.pss);
+        NavIntroduction.Content = Localization.Text(j.daltedor.pss());
         if (!utilisationAvailable && NavUtilisation.IsChecked == true) NavConnect.IsChecked = true;
 
         // The flag suppresses the sidebar combo's own selection handler, so this mirrored
@@ -222,9 +222,9 @@ public partial class MainWindow : Window
         ResetConnectionButtons();
         _isOrganisationCertificate = false;
         InnGroupBox.Visibility = Visibility.Collapsed;
-        InnTextBox.Text = Localization.Text(LocalizationData.app.ple);
+        InnTextBox.Text = Localization.Text(j.daltedor.ple());
         OrgGroupBox.Visibility = Visibility.Collapsed;
-        ConnectStatusText.Text = Localization.Text(LocalizationData.app.ple);
+        ConnectStatusText.Text = Localization.Text(j.daltedor.ple());
         ResetOrganisationState(true);
     }
 
@@ -257,8 +257,8 @@ public partial class MainWindow : Window
         ProductGroupCombo.IsEnabled = items.Count > 0;
         ProductGroupHintText.Text = items.Count switch
         {
-            0 => Localization.Text(LocalizationData.app.vms),
-            1 => Localization.Text(LocalizationData.app.ple),
+            0 => Localization.Text(j.daltedor.vms()),
+            1 => Localization.Text(j.daltedor.ple()),
             _ => Localization.Text(LocalizationData.app.vmteqounnuemnetvzk) + items.Count,
         };
         if (items.Count > 0)
@@ -278,7 +278,7 @@ public partial class MainWindow : Window
         EdoUploadButton.IsEnabled = true;
         EdoSignEventsButton.IsEnabled = true;
         CatalogOpenButton.IsEnabled = items.Count > 0;
-        DiscardEmbeddedReportForProductGroupChange(); _edoDocuments.Clear(); EdoDetailsTextBox.Clear(); EdoSubscriberText.Text = Localization.Text(LocalizationData.app.ple); SetEdoSelectionButtons(false); if (EdoWizardPageHost.Content is not null) ShowEdoCreateChoice();
+        DiscardEmbeddedReportForProductGroupChange(); _edoDocuments.Clear(); EdoDetailsTextBox.Clear(); EdoSubscriberText.Text = Localization.Text(j.daltedor.ple()); SetEdoSelectionButtons(false); if (EdoWizardPageHost.Content is not null) ShowEdoCreateChoice();
         CatalogNewCardButton.IsEnabled = items.Count > 0;
         CatalogImportMainButton.IsEnabled = items.Count > 0;
         CatalogTemplateButton.IsEnabled = items.Count > 0;
@@ -306,7 +306,7 @@ public partial class MainWindow : Window
         // match the server.
         bool complete = InputValidation.TryNormalizeGuid(ConnectionOmsIdTextBox.Text, out _) &&
                         InputValidation.TryNormalizeGuid(ConnectionSuzIdTextBox.Text, out _);
-        SuzConnectionStatusText.Text = complete ? Localization.Text(LocalizationData.app.vmv) : Localization.Text(LocalizationData.app.vmu);
+        SuzConnectionStatusText.Text = complete ? Localization.Text(j.daltedor.vmv()) : Localization.Text(j.daltedor.vmu());
         SuzConnectionStatusText.Foreground = (Brush)FindResource("SlateBrush");
     }
 
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
         if (textBox.Text.Length - textBox.SelectionLength + cleaned.Length > textBox.MaxLength)
         {
             e.CancelCommand();
-            SuzConnectionStatusText.Text = Localization.Text(LocalizationData.app.vmw);
+            SuzConnectionStatusText.Text = Localization.Text(j.daltedor.vmw());
             return;
         }
 
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
     {
         // TextChanged can fire during initialisation before the status text exists.
         if (SuzConnectionStatusText is null) return;
-        SuzConnectionStatusText.Text = Localization.Text(LocalizationData.app.vmx);
+        SuzConnectionStatusText.Text = Localization.Text(j.daltedor.vmx());
         SuzConnectionStatusText.Foreground = (Brush)FindResource("SlateBrush");
     }
 
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
     {
         if (_orgAuth is null || string.IsNullOrWhiteSpace(ConnectedInnText.Text))
         {
-            MessageBox.Show(this, Localization.Text(LocalizationData.app.vmy), Localization.Text(LocalizationData.app.abeq),
+            MessageBox.Show(this, Localization.Text(j.daltedor.vmy()), Localization.Text(j.daltedor.abeq()),
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
@@ -368,24 +368,24 @@ public partial class MainWindow : Window
         try
         {
             FindOmsIdButton.IsEnabled = false;
-            SuzConnectionStatusText.Text = Localization.Text(LocalizationData.app.aber);
+            SuzConnectionStatusText.Text = Localization.Text(j.daltedor.aber());
             SuzConnectionStatusText.Foreground = (Brush)FindResource("SlateBrush");
             var profile = await SuzClient.GetProfileAsync(_http, EnvironmentMode.SuzBaseUrl, await _orgAuth.GetTokenAsync());
             // A profile without a valid GUID OMS id is treated as a failure and reported through
             // the catch below.
             if (!InputValidation.TryNormalizeGuid(profile.OmsId, out string normalized))
-                throw new InvalidOperationException(Localization.Text(LocalizationData.app.abes));
+                throw new InvalidOperationException(Localization.Text(j.daltedor.abes()));
             ConnectionOmsIdTextBox.Text = normalized;
-            SuzConnectionStatusText.Text = Localization.Text(LocalizationData.app.abet) + (profile.ProfileStatus ?? Localization.Text(LocalizationData.app.vfx)) + Localization.Text(LocalizationData.app.abeu) +
+            SuzConnectionStatusText.Text = Localization.Text(j.daltedor.abet()) + (profile.ProfileStatus ?? Localization.Text(j.daltedor.vfx())) + Localization.Text(j.daltedor.abeu()) +
                 FormatProductGroups(profile.ProductGroups) +
-                (profile.BlockedProductGroups?.Count > 0 ? Localization.Text(LocalizationData.app.abev) + FormatProductGroups(profile.BlockedProductGroups) : Localization.Text(LocalizationData.app.ple)) +
-                (profile.LockedProductGroups?.Count > 0 ? Localization.Text(LocalizationData.app.abewgnrsbxgnbk) + FormatProductGroups(profile.LockedProductGroups) : Localization.Text(LocalizationData.app.ple)) + Localization.Text(LocalizationData.app.abexb);
+                (profile.BlockedProductGroups?.Count > 0 ? Localization.Text(j.daltedor.abev()) + FormatProductGroups(profile.BlockedProductGroups) : Localization.Text(j.daltedor.ple())) +
+                (profile.LockedProductGroups?.Count > 0 ? Localization.Text(LocalizationData.app.abewgnrsbxgnbk) + FormatProductGroups(profile.LockedProductGroups) : Localization.Text(j.daltedor.ple())) + Localization.Text(LocalizationData.app.abexb);
         }
         catch (Exception ex)
         {
-            SuzConnectionStatusText.Text = Localization.Text(LocalizationData.app.abey);
+            SuzConnectionStatusText.Text = Localization.Text(j.daltedor.abey());
             SuzConnectionStatusText.Foreground = Brushes.Firebrick;
-            MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(LocalizationData.app.abeq), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(j.daltedor.abeq()), MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally { FindOmsIdButton.IsEnabled = true; }
     }
@@ -394,7 +394,7 @@ public partial class MainWindow : Window
     {
         if (_orgAuth is null || string.IsNullOrWhiteSpace(ConnectedInnText.Text))
         {
-            MessageBox.Show(this, Localization.Text(LocalizationData.app.vmy), Localization.Text(LocalizationData.app.abeq),
+            MessageBox.Show(this, Localization.Text(j.daltedor.vmy()), Localization.Text(j.daltedor.abeq()),
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
@@ -404,7 +404,7 @@ public partial class MainWindow : Window
         if (!InputValidation.TryNormalizeGuid(ConnectionOmsIdTextBox.Text, out string omsId) ||
             !InputValidation.TryNormalizeGuid(ConnectionSuzIdTextBox.Text, out string connectionId))
         {
-            MessageBox.Show(this, Localization.Text(LocalizationData.app.ablm), Localization.Text(LocalizationData.app.abeq),
+            MessageBox.Show(this, Localization.Text(j.daltedor.ablm()), Localization.Text(j.daltedor.abeq()),
                 MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
@@ -414,7 +414,7 @@ public partial class MainWindow : Window
         try
         {
             VerifySuzConnectionButton.IsEnabled = false;
-            SuzConnectionStatusText.Text = Localization.Text(LocalizationData.app.abln);
+            SuzConnectionStatusText.Text = Localization.Text(j.daltedor.abln());
             SuzConnectionStatusText.Foreground = (Brush)FindResource("SlateBrush");
             var client = new SuzClient(_http, EnvironmentMode.SuzBaseUrl, omsId,
                 () => _orgAuth.GetSuzTokenAsync(connectionId), _selectedThumbprint,
@@ -425,7 +425,7 @@ public partial class MainWindow : Window
             Settings.RememberOmsIdForOrg(ConnectedInnText.Text.Trim(), result.OmsId ?? omsId);
             Settings.RememberSuzConnection(ConnectedInnText.Text.Trim(), connectionId);
             ConnectionOmsIdTextBox.Text = result.OmsId ?? omsId;
-            SuzConnectionStatusText.Text = Localization.Text(LocalizationData.app.ablo);
+            SuzConnectionStatusText.Text = Localization.Text(j.daltedor.ablo());
             UpdateConnectSummary();
             SuzConnectionStatusText.Foreground = Brushes.SeaGreen;
             // An open order page reloads from the just-saved settings so it uses the verified
@@ -435,9 +435,9 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            SuzConnectionStatusText.Text = Localization.Text(LocalizationData.app.ablp);
+            SuzConnectionStatusText.Text = Localization.Text(j.daltedor.ablp());
             SuzConnectionStatusText.Foreground = Brushes.Firebrick;
-            MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(LocalizationData.app.abeq), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(j.daltedor.abeq()), MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally { VerifySuzConnectionButton.IsEnabled = _orgAuth is not null; }
     }
@@ -445,20 +445,20 @@ public partial class MainWindow : Window
     private NationalCatalogClient CreateNationalCatalogClient()
     {
         // Throws when no organisation is connected; callers catch this and show it to the user.
-        if (_orgAuth is null || string.IsNullOrWhiteSpace(ConnectedInnText.Text)) throw new InvalidOperationException(Localization.Text(LocalizationData.app.vmy));
+        if (_orgAuth is null || string.IsNullOrWhiteSpace(ConnectedInnText.Text)) throw new InvalidOperationException(Localization.Text(j.daltedor.vmy()));
         return new NationalCatalogClient(_http, NationalCatalogBaseUrl, _orgAuth);
     }
 
     private void CatalogOpenButton_Click(object sender, RoutedEventArgs e)
     {
         try { ShowEmbeddedCatalogEditor(startWithNewCard: false); }
-        catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(LocalizationData.app.vkf), MessageBoxButton.OK, MessageBoxImage.Information); }
+        catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(j.daltedor.vkf()), MessageBoxButton.OK, MessageBoxImage.Information); }
     }
 
     private void CatalogNewCardButton_Click(object sender, RoutedEventArgs e)
     {
         try { ShowEmbeddedCatalogEditor(startWithNewCard: true); }
-        catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(LocalizationData.app.vkf), MessageBoxButton.OK, MessageBoxImage.Information); }
+        catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(j.daltedor.vkf()), MessageBoxButton.OK, MessageBoxImage.Information); }
     }
 
     private void RefreshCatalogContext()
@@ -491,7 +491,7 @@ public partial class MainWindow : Window
         // decide whether the open editor is still valid.
         _catalogAuth = _orgAuth; _catalogGroup = (ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code;
         CatalogEditorHost.Content = new NationalCatalogWindow(client, _selectedThumbprint, ConnectedInnText.Text.Trim(),
-            (ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code ?? Localization.Text(LocalizationData.app.ple), startWithNewCard);
+            (ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code ?? Localization.Text(j.daltedor.ple()), startWithNewCard);
         CatalogTitle.Visibility = CatalogConnectionNotice.Visibility = CatalogActionCard.Visibility = Visibility.Collapsed;
         CatalogEditorHost.Visibility = Visibility.Visible;
         UpdateEmbeddedHeight();
@@ -506,20 +506,20 @@ public partial class MainWindow : Window
         try
         {
             new CatalogImportWindow(CreateNationalCatalogClient(), ConnectedInnText.Text.Trim(), _selectedThumbprint,
-                (ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code ?? Localization.Text(LocalizationData.app.ple)) { Owner = this }.ShowDialog();
+                (ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code ?? Localization.Text(j.daltedor.ple())) { Owner = this }.ShowDialog();
         }
-        catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(LocalizationData.app.vkf), MessageBoxButton.OK, MessageBoxImage.Information); }
+        catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(j.daltedor.vkf()), MessageBoxButton.OK, MessageBoxImage.Information); }
     }
 
     private void CatalogTemplateButton_Click(object sender, RoutedEventArgs e)
     {
         try
         {
-            if (ProductGroupCombo.SelectedItem is not ProductGroupItem group) throw new InvalidOperationException(Localization.Text(LocalizationData.app.vmz));
+            if (ProductGroupCombo.SelectedItem is not ProductGroupItem group) throw new InvalidOperationException(Localization.Text(j.daltedor.vmz()));
             new CatalogTemplateWindow(CreateNationalCatalogClient(), group.Code, group.DisplayName,
-                (CatalogEditorHost.Content as NationalCatalogWindow)?.CurrentTnvedInput() ?? Localization.Text(LocalizationData.app.ple)) { Owner = this }.ShowDialog();
+                (CatalogEditorHost.Content as NationalCatalogWindow)?.CurrentTnvedInput() ?? Localization.Text(j.daltedor.ple())) { Owner = this }.ShowDialog();
         }
-        catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(LocalizationData.app.vna), MessageBoxButton.OK, MessageBoxImage.Information); }
+        catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.Text(j.daltedor.vna()), MessageBoxButton.OK, MessageBoxImage.Information); }
     }
 
     /// <summary>
@@ -544,15 +544,15 @@ public partial class MainWindow : Window
         _connectionVersion++;
         ResetConnectionButtons(); ResetOrganisationState(true);
         OrgCombo.ItemsSource = null; UpdateSidebarConnectionStatus();
-        ConnectStatusText.Text = Localization.Text(LocalizationData.app.ple);
-        OrgStatusText.Text = Localization.Text(LocalizationData.app.ple);
+        ConnectStatusText.Text = Localization.Text(j.daltedor.ple());
+        OrgStatusText.Text = Localization.Text(j.daltedor.ple());
         OrgGroupBox.Visibility = Visibility.Collapsed; InnGroupBox.Visibility = Visibility.Collapsed;
         NavConnect.IsChecked = true;
         UpdateSandboxBadge();
         UpdateEnvironmentAvailability();
         StatusBarText.Text = EnvironmentMode.IsSandbox
-            ? Localization.Text(LocalizationData.app.vnc)
-            : Localization.Text(LocalizationData.app.vnb);
+            ? Localization.Text(j.daltedor.vnc())
+            : Localization.Text(j.daltedor.vnb());
     }
 
     private void UpdateSandboxBadge()
@@ -578,13 +578,13 @@ public partial class MainWindow : Window
         foreach (var module in proxiedModules)
         {
             module.IsEnabled = realEnvironmentOperations;
-            module.ToolTip = realEnvironmentOperations ? null : Localization.Text(LocalizationData.app.vnd);
+            module.ToolTip = realEnvironmentOperations ? null : Localization.Text(j.daltedor.vnd());
         }
         NavCatalog.ToolTip = EnvironmentMode.IsSandbox
-            ? Localization.Text(LocalizationData.app.vne)
+            ? Localization.Text(j.daltedor.vne())
             : null;
         NavSuz.ToolTip = EnvironmentMode.IsSandbox
-            ? Localization.Text(LocalizationData.app.vnf)
+            ? Localization.Text(j.daltedor.vnf())
             : null;
     }
 }

@@ -1,4 +1,3 @@
-using j = Melriza.Localization.LS;
 namespace ChestnyZnakCli;
 
 /// <summary>

@@ -1,4 +1,3 @@
-using j = Melriza.Localization.LS;
 using System.Text;
 using System.Text.Json;
 

@@ -87,7 +87,7 @@ internal static class AtkExcel
       string directory = global::System.IO.Path.GetDirectoryName(global::System.IO.Path.GetFullPath(path));
       // Saving goes to a temporary file in the same folder and is then moved over the target, so a
       // failed save never leaves a half-written file at path.
-      string text = global::System.IO.Path.Combine(directory, $"~{global::System.Guid.NewGuid()}.xlsx");
+      string text = global::System.IO.Path.Combine(directory, $"~{(global::System.Guid.NewGuid())}.xlsx");
       try
       {
          workbook.SaveAs(text);

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using static ChestnyZnakCli.KizFormat;
 
 namespace ChestnyZnakCli;
 

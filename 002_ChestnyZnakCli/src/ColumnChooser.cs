@@ -1,4 +1,3 @@
-using ЕдиныйАтлас.Localization;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -67,7 +66,7 @@ public static class ColumnChooser
             // Migration only applies to this one table key, and only while the file still holds
             // the old plain code header. Once saved again, the old name is gone and this step
             // stops running.
-            var movesCodeBeforePrintCount = key == СтатическиеТексты.ПоданныеCisВыбор() && layout.Remove(СтатическиеТексты.PlainCis(), out var code);
+            ColumnLayout? code = null; var movesCodeBeforePrintCount = key == СтатическиеТексты.ПоданныеCisВыбор() && layout.Remove(СтатическиеТексты.PlainCis(), out code);
             if (movesCodeBeforePrintCount) layout[СтатическиеТексты.Cis()] = code!;
             // Columns are assigned in ascending saved index, so each DisplayIndex assignment
             // shifts only columns already placed after it and the final order matches the saved
@@ -139,7 +138,7 @@ public static class ColumnChooser
         }
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 12, 0, 0) };
         DockPanel.SetDock(buttons, Dock.Bottom); panel.Children.Add(buttons);
-        var up = new Button { Content = СтатическиеТексты.MoveUp(), MinWidth = 100 }, down = new Button { Content = СтатическиеТексты.MoveDown(), MinWidth = 100, Margin = new Thickness(8, 0, 8, 0) }, ok = new Button { Content = СтатическиеТексты.Ok(), MinWidth = 100 };
+        Button up = new Button { Content = СтатическиеТексты.MoveUp(), MinWidth = 100 }, down = new Button { Content = СтатическиеТексты.MoveDown(), MinWidth = 100, Margin = new Thickness(8, 0, 8, 0) }, ok = new Button { Content = СтатическиеТексты.Ok(), MinWidth = 100 };
         buttons.Children.Add(up); buttons.Children.Add(down); buttons.Children.Add(ok); ok.Click += (_, _) => window.Close();
         var list = new ListBox { AllowDrop = true, HorizontalContentAlignment = HorizontalAlignment.Stretch };
         ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);

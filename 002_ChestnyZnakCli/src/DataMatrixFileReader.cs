@@ -51,7 +51,7 @@ public static class DataMatrixFileReader
                 {
                     IReadOnlyList<string> codes = await DecodePhotoAsync(frames[index], token);
                     progress.Report(new ScanPageResult(
-                        $"{name} · страница {index + 1}", codes, Source: path, ItemsProcessed: 1));
+                        $"{name} · страница {index + 1}", codes, FilePath: path, ItemsProcessed: 1));
                 }
             }
             catch (OperationCanceledException) when (!token.IsCancellationRequested)

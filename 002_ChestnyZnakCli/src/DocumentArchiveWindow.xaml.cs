@@ -3,7 +3,6 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using ChestnyZnakCli.Suz;
 
 namespace ChestnyZnakCli;
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Net.Http;
 using Microsoft.Win32;
 using System;
-using CasInternational;
 using System.Net.Http.Headers;
 using System.Windows;
 using System.Windows.Controls;

@@ -217,7 +217,7 @@ public static class LabelTemplateExchange
 	sealed class Package
 	{
 		public LabelLayoutSettings? Layout { get; set; }
-		public string Format { get; set; } = Format;
+		public string Format { get; set; } = LabelTemplateExchange.Format;
 		public int Version { get; set; } = CurrentVersion;
 		public DateTimeOffset ExportedAt { get; set; } = DateTimeOffset.Now;
 	}

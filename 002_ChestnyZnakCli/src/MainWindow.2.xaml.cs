@@ -1,4 +1,3 @@
-using ChestnyZnakCli.Marketplaces;
 using Microsoft.Win32;
 using System;
 using System.Buffers;

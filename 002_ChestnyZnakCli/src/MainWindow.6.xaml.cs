@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using ChestnyZnakCli.Resources;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

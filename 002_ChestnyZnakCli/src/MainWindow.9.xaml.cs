@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using ChestnyZnakCli.UI;
 
 namespace ChestnyZnakCli
 {

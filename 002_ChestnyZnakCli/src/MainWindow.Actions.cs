@@ -249,8 +249,8 @@ public partial class MainWindow
                 // a newer operation.
                 if (operation.IsCancellationRequested || operationConnectionVersion != _connectionVersion) return;
                 received = count;
-                SearchStatusText.Text = $"{global::j.daltedor.aazt()}{count.ToString(global::j.daltedor.pom())}{global::j.daltedor.sfj()}{cisList.Count.ToString(global::j.daltedor.pom())}{global::j.daltedor.pma()}{(count * 100.0 / cisList.Count).ToString(global::j.daltedor.aazu())}{global::j.daltedor.aazv()}";
-                CisInfoNoticeTitle.Text = $"{global::j.daltedor.aabq()}{count.ToString(global::j.daltedor.pom())}{global::j.daltedor.qqf()}{cisList.Count.ToString(global::j.daltedor.pom())}";
+                SearchStatusText.Text = $"{(global::j.daltedor.aazt())}{count.ToString(global::j.daltedor.pom())}{(global::j.daltedor.sfj())}{cisList.Count.ToString(global::j.daltedor.pom())}{(global::j.daltedor.pma())}{(count * 100.0 / cisList.Count).ToString(global::j.daltedor.aazu())}{(global::j.daltedor.aazv())}";
+                CisInfoNoticeTitle.Text = $"{(global::j.daltedor.aabq())}{count.ToString(global::j.daltedor.pom())}{(global::j.daltedor.qqf())}{cisList.Count.ToString(global::j.daltedor.pom())}";
                 SetCisProgress(count * 100.0 / cisList.Count, false);
             });
             await client.GetCisInfoBatchAsync(cisList, null, progress, operation.Token, entries =>

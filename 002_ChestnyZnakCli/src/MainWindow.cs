@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ChestnyZnakCli.Properties;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 

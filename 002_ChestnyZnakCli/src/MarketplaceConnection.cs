@@ -1,4 +1,4 @@
-using ChestnyZnakCli.Signing;
+using static ChestnyZnakCli.Signing;
 
 namespace ChestnyZnakCli;
 

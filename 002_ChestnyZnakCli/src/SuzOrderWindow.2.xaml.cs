@@ -16,7 +16,6 @@ using WpfWindow = System.Windows.Window;
 using WpfRoutedEventArgs = System.Windows.RoutedEventArgs;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfInput = System.Windows.Input;
-using ChestnyZnak;
 
 namespace ChestnyZnakCli;
 

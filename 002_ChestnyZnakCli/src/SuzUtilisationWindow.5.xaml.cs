@@ -1,15 +1,9 @@
-using ChestnyZnakCli.Services.Json;
-using ChestnyZnakCli.Services.Settings;
-using ChestnyZnakCli.UI.Resources;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using TrueApiNet.Models.Responses.CisInfoResponses;
-using TrueApiNet.Services.ProductCodeChecker;
-using TrueApiNet.Services.StpApi;
 using ZXing;
 using ZXing.Common;
 

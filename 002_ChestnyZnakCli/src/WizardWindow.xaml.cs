@@ -1,6 +1,5 @@
 using System.Net;
 using Microsoft.Win32;
-using ChestnyZnakCli.Resources;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Windows;

@@ -141,8 +141,6 @@ public partial class MainWindow : Window
 
     private sealed record LabelTemplateRow(string Name, LabelLayoutSettings Layout, bool IsActive);
 
-    internal sealed record NavSection(TextBlock Header, string Key, List<RadioButton> Items);
-
     private sealed record OrderedCodeHit(CodePoolEntry Entry)
     {
         public string Code => Entry.Code.Replace(j.daltedor.rvk(), j.daltedor.ple());

@@ -154,7 +154,7 @@ namespace ChestnyZnakCli
             // A click on the button that is already checked raises no Checked event. While the
             // embedded overlay is visible, this re-runs navigation so the overlay is dismissed and
             // the section shown again. Utilisation is excluded.
-            if (e.Source is RadioButton button && button.GroupName == "Navigation"
+            if (e.Source is RadioButton button && button.GroupName == "MainNav"
                 && button.IsChecked == true && button != NavUtilisation
                 && EmbeddedOverlay.Visibility == Visibility.Visible)
             {
@@ -318,7 +318,7 @@ namespace ChestnyZnakCli
                 return;
             // While the embedded overlay is shown, its tab counts as current instead of the
             // section underneath, so stepping moves relative to the overlay's tab.
-            var current = EmbeddedOverlay.Visibility == Visibility.Visible ? "catalog.editor" : CurrentWorkspaceKey();
+            var current = EmbeddedOverlay.Visibility == Visibility.Visible ? OverlayTabKey : CurrentWorkspaceKey();
             var index = WorkspaceTabItems.ToList().FindIndex(item => item.Key == current);
             // When the current section has no tab, -1 makes a right step land on index 0, and 0
             // makes a left step wrap to the last tab, so either direction reaches an end of the

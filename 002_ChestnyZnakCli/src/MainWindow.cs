@@ -418,11 +418,11 @@ public partial class MainWindow
     {
         var panel = new FrameworkElementFactory(typeof(StackPanel));
         var line1 = new FrameworkElementFactory(typeof(TextBlock));
-        line1.SetBinding(TextBlock.TextProperty, new Binding(nameof(OrderedOirdHit.Display)));
+        line1.SetBinding(TextBlock.TextProperty, new Binding(nameof(OrderedCodeHit.Code)));
         line1.SetValue(TextBlock.FontFamilyProperty, System.Windows.Application.Current.FindResource(UiResourceKeys.MonoFont));
         line1.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
         var line2 = new FrameworkElementFactory(typeof(TextBlock));
-        line2.SetBinding(TextBlock.TextProperty, new Binding(nameof(OrderedOirdHit.Secondary)));
+        line2.SetBinding(TextBlock.TextProperty, new Binding(nameof(OrderedCodeHit.Details)));
         line2.SetValue(TextBlock.FontSizeProperty, 11.0);
         line2.SetValue(TextBlock.ForegroundProperty, System.Windows.Application.Current.FindResource(UiResourceKeys.TextSecondary));
         panel.AppendChild(line1);

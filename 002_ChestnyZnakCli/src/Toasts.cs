@@ -12,7 +12,7 @@ namespace ChestnyZnakCli;
 /// </summary>
 public static class Toasts
 {
-    public enum Kind { Success, Warning, Error }
+    public enum Kind { Success, Warning, Error, Information }
 
     public static bool TryShow(string text, string caption, Kind kind)
     {

@@ -13,7 +13,7 @@ public sealed record LicenseSnapshot(bool Valid, string State, string Message, L
   /// </summary>
   public static LicenseSnapshot Missing(string message = "Лицензия не активирована")
   {
-    return new LicenseSnapshot(false, LicenseStates.Missing, message, null);
+    return new LicenseSnapshot(false, LicenseService.StateMissing, message, null);
   }
 }
 

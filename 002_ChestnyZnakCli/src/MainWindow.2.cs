@@ -24,8 +24,8 @@ public partial class MainWindow : Window
     private Func<List<Signing.CertificateInfo>?> _certificateLoader = Signing.ListLocalCertificates;
     private string _statusChip = "";
 
-    private readonly Daltedor.AppUpdate.LicenseService _licenseService = new(null, null);
-    private List<Daltedor.AppUpdate.LicenseService.PurchaseTerm> _purchaseTerms = [];
+    private readonly LicenseService _licenseService = new(null, null);
+    private List<LicenseService.PurchaseTerm> _purchaseTerms = [];
     private bool _licensed = true;
 
     private readonly Dictionary<RadioButton, string> _navOriginalTitles = [];

@@ -447,10 +447,10 @@ public partial class MainWindow : Window
             // returned by it, so they match what the service now holds in its cache.
             var refreshed = _licenseService.CurrentSnapshot();
             RefreshLicenseView(refreshed);
-            // A Tampered state does not put its message in the message line. Any other invalid
+            // A Modified state does not put its message in the message line. Any other invalid
             // state shows the server's reason even during a quiet check, because that reason
             // explains why features were just locked.
-            if (!online.Valid && online.State != LicenseState.Tampered)
+            if (!online.Valid && online.State != LicenseService.StateModified)
             {
                 LicenseMessageText.Text = online.Message;
             }
@@ -468,9 +468,9 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            // An Unsupported result is not shown as an error message even when the check is not
-            // quiet.
-            if (!quiet && snapshot.State != LicenseState.Unsupported)
+            // A Disabled result (licensing switched off, e.g. no licence server set up) is not shown
+            // as an error message even when the check is not quiet.
+            if (!quiet && snapshot.State != LicenseService.StateDisabled)
             {
                 LicenseMessageText.Text = snapshot.Message;
             }
@@ -584,8 +584,8 @@ public partial class MainWindow : Window
         {
             badge.Text = snapshot.State switch
             {
-                LicenseState.Expired => "Лицензия на этом ПК истекла" + support,
-                LicenseState.Missing => "Активация не выполнена" + support,
+                LicenseService.StateExpired => "Лицензия на этом ПК истекла" + support,
+                LicenseService.StateMissing => "Активация не выполнена" + support,
                 _ => snapshot.Message.TrimEnd('.') + "." + support
             };
             LicensePreviewBadge.Background = new SolidColorBrush(Color.FromRgb(253, 231, 228));

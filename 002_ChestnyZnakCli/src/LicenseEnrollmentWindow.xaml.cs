@@ -67,9 +67,9 @@ public partial class LicenseEnrollmentWindow : Window
         // Cloud account requests send dashes for company and tax number, and the company and tax
         // number checks below are skipped for them.
         if (payerType == "cloud_account") { company = "—"; inn = "—"; }
-        // A legal entity needs exactly 12 digits and an entrepreneur exactly 10; checks run in
+        // A legal entity needs exactly 10 digits and an entrepreneur exactly 12; checks run in
         // field order and stop at the first failure, focusing that field.
-        if (_purpose == "trial") contactName = "—"; else if (contactName.Length < 2) { ShowError("Укажите имя контактного лица.", ContactNameTextBox); return; } if (payerType != "cloud_account" && company.Length < 2) { ShowError("Укажите организацию или ФИО ИП.", CompanyTextBox); return; } if (payerType != "cloud_account" && inn.Length != (payerType == "legal_entity" ? 12 : 10)) { ShowError(payerType == "legal_entity" ? "ИНН организации должен содержать 12 цифр." : "ИНН ИП должен содержать 10 цифр.", InnTextBox); return; } if (!System.Text.RegularExpressions.Regex.IsMatch(email, @"^[^\s@]+@[^\s@]+\.[^\s@]+$")) { ShowError("Укажите корректный e-mail.", EmailTextBox); return; } if (_purpose == "purchase" && term == 0) { ShowError("Выберите тариф.", TermCombo); return; }
+        if (_purpose == "trial") contactName = "—"; else if (contactName.Length < 2) { ShowError("Укажите имя контактного лица.", ContactNameTextBox); return; } if (payerType != "cloud_account" && company.Length < 2) { ShowError("Укажите организацию или ФИО ИП.", CompanyTextBox); return; } if (payerType != "cloud_account" && inn.Length != (payerType == "legal_entity" ? 10 : 12)) { ShowError(payerType == "legal_entity" ? "ИНН организации должен содержать 10 цифр." : "ИНН ИП должен содержать 12 цифр.", InnTextBox); return; } if (!System.Text.RegularExpressions.Regex.IsMatch(email, @"^[^\s@]+@[^\s@]+\.[^\s@]+$")) { ShowError("Укажите корректный e-mail.", EmailTextBox); return; } if (_purpose == "purchase" && term == 0) { ShowError("Выберите тариф.", TermCombo); return; }
         SetBusy(true, "Отправляем код на e-mail…");
         try
         {

@@ -61,7 +61,7 @@ public sealed class LicenseService
 
     /// <summary>The setting: the licence server's https address, alone in this file of the data folder.</summary>
     internal const string ServerSettingFile = "license-server.txt";
-    private const string LicenseFile = "license.json";
+    internal const string LicenseFile = "license.json";
 
     // The licence server's public key (SubjectPublicKeyInfo, base64) that its licences are signed
     // with. It is not in the project: until it is, no signature checks and no licence is valid.

@@ -222,7 +222,7 @@ public sealed class LicenseService
         Reply reply;
         try { reply = await RequireAsync(HttpMethod.Post, "/licensing/purchase/checkout", new { device = _device.Value, checkout_ticket = _checkoutTicket }); }
         catch (InvalidOperationException) { _checkoutTicket = null; throw; }
-        if (!Uri.TryCreate(reply.CheckoutUrl, UriKind.Absolute, out var url) || url.Scheme != Uri.UriSchemeHttps)
+        if (!Uri.TryCreate(reply.CheckoutUrl, UriKind.Absolute, out var url))
             throw new InvalidOperationException("Сервер лицензий не дал страницу оплаты.");
         return url.AbsoluteUri;
     }

@@ -23,12 +23,12 @@ public static class BoxLabel
         HeightMm = 100,
         Elements = new List<LabelElementSetting>
         {
-            new("code", "Код короба", true, "", 3, 55, 94, 32, 0),
-            new("text", "Заголовок", true, "", 5, 5, 42, 9, 18) { StaticText = "ЭТИКЕТКА НА КОРОБ ДЕТСКАЯ", Bold = true },
-            new("product", "Наименование товара", true, "", 5, 15, 42, 15, 34) { Bold = true },
-            new("fields:packaging.subPackState", "Вид групповой упаковки", true, "0.95mm", 52, 15, 43, 12, 14) { FieldKey = "unitCount" },
-            new("text", "Срок годности", true, "", 5, 31, 90, 22, 14) { Bold = true },
-            new("fields:packaging.subPackState", "Кол-во единиц внутри", true, "", 5, 88, 90, 9, 13) { FieldKey = "sscc", HorizontalTextAlignment = "Center" },
+            new(LabelRenderSettings.Humming, "Код короба", true, "", 3, 55, 94, 32, 0),
+            new(LabelRenderSettings.StaticText, "Заголовок", true, "", 5, 5, 42, 9, 18) { StaticText = "ЭТИКЕТКА НА КОРОБ ДЕТСКАЯ", Bold = true },
+            new(LabelRenderSettings.ProductName, "Наименование товара", true, "", 5, 15, 42, 15, 34) { Bold = true },
+            new("catalogField", "Вид групповой упаковки", true, "0.95mm", 52, 15, 43, 12, 14) { FieldKey = "unitCount" },
+            new(LabelRenderSettings.StaticText, "Срок годности", true, "", 5, 31, 90, 22, 14) { Bold = true },
+            new("catalogField", "Кол-во единиц внутри", true, "", 5, 88, 90, 9, 13) { FieldKey = "sscc", HorizontalTextAlignment = LabelRenderSettings.CenterValue },
         },
     };
 
@@ -94,9 +94,10 @@ public static class BoxLabel
                     onDone?.Invoke();
             }, async p =>
             {
-                if (await LabelPdfSaver.SaveAsync(items, layout, p) != null)
+                // Box numbers come from the caller, so the labels go to one file, as numbered.
+                if (await LabelPdfSaver.SaveAsync(items, layout, p, true) != null)
                     onDone?.Invoke();
-            }, editCallback: p =>
+            }, keepNumbers: true, editCallback: p =>
             {
                 edit = true;
                 p.Close();

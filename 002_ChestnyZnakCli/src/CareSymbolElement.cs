@@ -34,11 +34,11 @@ public sealed class CareSymbolElement(string code) : FrameworkElement
             WashTub(a);
             return;
         }
-        // The code's fifth character must be a digit; the digits that start there form the
-        // temperature label.
-        if (_code.StartsWith("bace0c0ea9ff402c8a27f997c2c323a9") && char.IsDigit(_code[4]))
+        // The character after the tub's code must be a digit; the digits that start there form
+        // the temperature label.
+        if (_code.StartsWith("bace0c0ea9ff402c8a27f997c2c323a9") && char.IsDigit(_code[32]))
         {
-            var temperature = new string(_code.Substring(4).TakeWhile(char.IsDigit).ToArray());
+            var temperature = new string(_code.Substring(32).TakeWhile(char.IsDigit).ToArray());
             // A trailing "PP" gives two bars under the tub and a single "P" gives one; the tub is
             // drawn shorter to leave room for them.
             var underlines = _code.EndsWith("PP") ? 2 : _code.EndsWith("P") ? 1 : 0;
@@ -145,9 +145,8 @@ public sealed class CareSymbolElement(string code) : FrameworkElement
 
     private static void WashTub(Frame a, double bottom = 0.78)
     {
-        // The bottom value is spliced after "0." as text, so 0.78 becomes "0.0.78"; the path then
-        // depends on how Parse reads that digit run.
-        Geometry($"M0.5 0.02V0.{bottom.ToString(System.Globalization.CultureInfo.InvariantCulture)}C0.25 0.{bottom.ToString(System.Globalization.CultureInfo.InvariantCulture)} 0.1 0.55 0.1 0.3C0.1 0.2 0.17 0.16 0.25 0.16S0.4 0.2 0.4 0.3V0.55Q0.3 0.68 0.18 0.74", a);
+        // The bottom value is written as an invariant number, so 0.78 stays "0.78" in the path.
+        Geometry($"M0.5 0.02V{bottom.ToString(System.Globalization.CultureInfo.InvariantCulture)}C0.25 {bottom.ToString(System.Globalization.CultureInfo.InvariantCulture)} 0.1 0.55 0.1 0.3C0.1 0.2 0.17 0.16 0.25 0.16S0.4 0.2 0.4 0.3V0.55Q0.3 0.68 0.18 0.74", a);
         Geometry("M0.48 0.1H0.6M0.54 0.1V0.28M0.5 0.28H0.58", a);
     }
 

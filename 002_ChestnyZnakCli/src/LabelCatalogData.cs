@@ -32,7 +32,7 @@ public static class LabelCatalogData
                 FieldByName("Дата производства", "Срок годности"),
             "f:cz_attr.18013" =>
                 FieldByName("Тираж", "НГТ") is var p && p.Length > 0 ? p : item.GroupValues.GetValueOrDefault("size", ""),
-            _ when key.StartsWith("gv:") => item.GroupValues.GetValueOrDefault(key[4..], ""),
+            _ when key.StartsWith("gv:") => item.GroupValues.GetValueOrDefault(key[3..], ""),
             _ => item.Fields.GetValueOrDefault(key, "")
         };
     }

@@ -75,4 +75,10 @@ public sealed class LabelCodeItem
 	/// </summary>
 	[JsonIgnore]
 	public string DisplayText => $"{Gtin}; {ProductName}; {Code.Substring(0, Math.Min(Code.Length, 32))}";
+
+	/// <summary>
+	/// The item as the designer's code list shows it: its <see cref="DisplayText"/>.
+	/// </summary>
+	[JsonIgnore]
+	public string Label => DisplayText;
 }

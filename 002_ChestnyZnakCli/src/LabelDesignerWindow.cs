@@ -525,9 +525,9 @@ public sealed class LabelDesignerWindow : Window
     {
         // The focused GTIN barcode is used if it is visible. Otherwise the first visible one on
         // the label is taken.
-        LabelElementSetting? source = _selected is { Key: "GTIN_BARCODE", Visible: true }
+        LabelElementSetting? source = _selected is { Key: LabelElementKind.Dm, Visible: true }
             ? _selected
-            : Layout.Elements.FirstOrDefault(e => e.Visible && e.Key == "GTIN_BARCODE");
+            : Layout.Elements.FirstOrDefault(e => e.Visible && e.Key == LabelElementKind.Dm);
         if (source is null) throw new InvalidOperationException("Выберите подпись GTIN на этикетке или добавьте её из меню.");
         if (Layout.WidthMm - source.WidthMm < 4) throw new InvalidOperationException("На этикетке недостаточно свободного места.");
         AddField("GTIN");
@@ -562,7 +562,7 @@ public sealed class LabelDesignerWindow : Window
 
     private void SetNumbering(bool on)
     {
-        var item = Layout.Elements.FirstOrDefault(e => e.Key == "PRINT_ORDER");
+        var item = Layout.Elements.FirstOrDefault(e => e.Key == LabelElementKind.Num);
         // When there is no numbering element yet, one is added and the method returns. The add
         // already made its own snapshot.
         if (on && item is null) { AddField("PRINT_ORDER"); return; }
@@ -592,14 +592,14 @@ public sealed class LabelDesignerWindow : Window
     {
         if (Layout.Elements.Count >= 30) throw new InvalidOperationException("На этикетке может быть не больше 30 объектов.");
         Snapshot();
-        var last = Layout.Elements.LastOrDefault(e => e.Key == "CARE_SYMBOL");
+        var last = Layout.Elements.LastOrDefault(e => e.Key == "careSymbol");
         // Care signs are 6 mm, or 2 mm less than the shorter side of the label if that is smaller.
         double side = Math.Min(6, Math.Min(Layout.WidthMm, Layout.HeightMm) - 2);
         // A new care sign goes 1 mm to the right of the last one, on the same row, but no further
         // than the right edge. The first one starts 1 mm from the bottom-left.
         double x = last is null ? 1 : Math.Min(last.XMm + last.WidthMm + 1, Math.Max(0, Layout.WidthMm - side));
         double y = last?.YMm ?? Math.Max(0, Layout.HeightMm - side - 1);
-        var item = new LabelElementSetting("CARE_SYMBOL", CareSymbols.Find(code)?.Name ?? "Знак ухода / хранения", true, "", x, y, side, side, 0) { Symbol = code };
+        var item = new LabelElementSetting("careSymbol", CareSymbols.Find(code)?.Name ?? "Знак ухода / хранения", true, "", x, y, side, side, 0) { Symbol = code };
         Layout.Elements.Add(item); _objects.SelectedItems.Clear(); _selected = item; Rebuild();
     }
 
@@ -633,10 +633,31 @@ public sealed class LabelDesignerWindow : Window
     private void Section(string title) => _properties.Children.Add(new TextBlock { Text = title, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = Brushes.DimGray, Margin = new(0, 12, 0, 4) });
 
     /// <summary>
+    /// The element key (the one <see cref="LabelVisualFactory"/> draws) of each field of the add
+    /// menu; per-code and group fields become "catalogField" elements.
+    /// </summary>
+    private static readonly Dictionary<string, string> ElementKeys = new()
+    {
+        ["PRODUCT_NAME"] = LabelRenderSettings.ProductName,
+        ["TEXT_MULTI"] = "customText",
+        ["CODE_TEXT"] = "humanCode",
+        ["PRODUCT_GROUP"] = "catalogField",
+        ["GTIN"] = LabelLayoutSettings.GtinKey,
+        ["KITU_1"] = "humanCode",
+        ["KITU_2"] = LabelRenderSettings.Humming,
+        ["EAN_13"] = LabelElementKind.MpQrText,
+        ["MARKETPLACE_CODE"] = LabelElementKind.Marketplace,
+        ["GTIN_BARCODE"] = LabelElementKind.Dm,
+        ["GS1_128"] = LabelElementKind.QrText,
+        ["EACL_LOGO"] = "eac",
+        ["PRINT_ORDER"] = LabelElementKind.Num,
+    };
+
+    /// <summary>
     /// Everything that is not one of these graphic or barcode keys counts as text. This includes
     /// new or unknown keys.
     /// </summary>
-    private static bool IsTextElement(LabelElementSetting element) => element.Key is not ("GS1_128" or "KITU_2" or "CARE_SYMBOL" or "DATAMATRIX" or "GTIN_BARCODE" or "EAN_13" or "EACL_LOGO" or "IMAGE");
+    private static bool IsTextElement(LabelElementSetting element) => element.Key is not (LabelElementKind.QrText or LabelRenderSettings.Humming or "careSymbol" or LabelElementKind.Dm or LabelElementKind.MpQrText or "eac" or LabelRenderSettings.ImageBlock);
 
     private async Task ImportTemplateAsync(Button button)
     {
@@ -646,13 +667,13 @@ public sealed class LabelDesignerWindow : Window
         _status.Text = "Распознаю шаблон с этикетки…";
         try
         {
-            var result = await LabelTemplateImporter.ImportAsync(dialog.FileName);
+            var result = await LabelTemplateImporter.ImportAsync(dialog.FileName, System.Threading.CancellationToken.None);
             string message = result.Description +
                 "\n\nШаблон загружен в конструктор как новый макет. Проверьте его и при необходимости скорректируйте элементы перед печатью.";
             Layout = result.Layout;
             _templateName.Text = Layout.Name;
             _templates.SelectedItem = null;
-            _selected = Layout.Elements.FirstOrDefault(x => x.Key == "GTIN_BARCODE");
+            _selected = Layout.Elements.FirstOrDefault(x => x.Key == LabelElementKind.Dm);
             var matched = _items.FirstOrDefault(x => x.Gtin == Layout.SourceGtin);
             if (matched is not null) _item.SelectedItem = matched;
             Rebuild();
@@ -700,7 +721,7 @@ public sealed class LabelDesignerWindow : Window
     private void AddImageElement(string data, string name)
     {
         if (Layout.Elements.Count >= 30) throw new InvalidOperationException("На этикетке может быть не больше 30 объектов.");
-        var element = new LabelElementSetting("IMAGE", string.IsNullOrWhiteSpace(name) ? "Изображение" : name, true, "", 2, 2, Math.Min(15, Layout.WidthMm - 2), Math.Min(15, Layout.HeightMm - 2), 0) { ImageData = data };
+        var element = new LabelElementSetting(LabelRenderSettings.ImageBlock, string.IsNullOrWhiteSpace(name) ? "Изображение" : name, true, "", 2, 2, Math.Min(15, Layout.WidthMm - 2), Math.Min(15, Layout.HeightMm - 2), 0) { ImageData = data };
         Layout.Elements.Add(element); _selected = element; Rebuild();
     }
 
@@ -870,37 +891,38 @@ public sealed class LabelDesignerWindow : Window
         // This relies on _fields having a selection. The callers set SelectedValue first, and free
         // text still reads the current item.
         var field = (KeyValuePair<string, string>)_fields.SelectedItem;
-        // Every per-code field is stored under the one key FIELD_ITEM, and the specific field goes
-        // in FieldKey without the 6-character "FIELD_" prefix.
-        var key = text ? "TEXT_FREE" : field.Key.StartsWith("FIELD_") ? "FIELD_ITEM" : field.Key;
+        // Every per-code field is stored under the one key "catalogField", and the specific field goes
+        // in FieldKey without the 6-character "FIELD_" prefix (a group column with the "gv:" prefix).
+        var key = text ? LabelRenderSettings.StaticText : field.Key.StartsWith("FIELD_") || field.Key.StartsWith("GROUP_") ? "catalogField" : ElementKeys[field.Key];
         Snapshot();
         // The defaults are a 25×8 mm box at 1,1 with 9 pt text. The label size minus 2 mm caps
         // each of them, so they still fit on small labels.
         LabelElementSetting item = new(key, text ? "Свободный текст" : field.Value, true, "", 1, 1, Math.Min(25, Layout.WidthMm - 2), Math.Min(8, Layout.HeightMm - 2), 9)
         {
-            FieldKey = field.Key.StartsWith("FIELD_") ? field.Key[6..] : "",
+            FieldKey = field.Key.StartsWith("FIELD_") ? field.Key[6..] : field.Key.StartsWith("GROUP_") ? "gv:" + field.Key[6..] : field.Key == "PRODUCT_GROUP" ? "gv:group" : "",
             StaticText = "ТОВАР",
             FontFamily = "Arial"
         };
-        if (key is "EAN_13" or "GS1_128")
+        if (!text && field.Key == "GS1_128") item.BarcodeType = "CODE_128";
+        if (key is LabelElementKind.MpQrText or LabelElementKind.QrText)
         {
             var size = RetailBarcode.NominalSize(item.BarcodeType);
             item.WidthMm = Math.Min(size.Width, Layout.WidthMm - 2);
             item.HeightMm = Math.Min(size.Height, Layout.HeightMm - 2);
         }
-        if (key == "KITU_2")
+        if (key == LabelRenderSettings.Humming)
         {
             item.WidthMm = Math.Min(94, Layout.WidthMm - 2);
             item.HeightMm = Math.Min(32, Layout.HeightMm - 2);
         }
-        if (key == "EACL_LOGO")
+        if (key == "eac")
         {
             item.WidthMm = item.HeightMm = Math.Max(5, Math.Min(8, Math.Min(Layout.WidthMm, Layout.HeightMm) - 2));
             item.FontSize = 18;
             item.Bold = true;
             item.HorizontalTextAlignment = item.VerticalTextAlignment = "center";
         }
-        if (key == "PRINT_ORDER")
+        if (key == LabelElementKind.Num)
         {
             item.WidthMm = Math.Min(12, Layout.WidthMm - 2);
             item.HeightMm = Math.Min(5, Layout.HeightMm - 2);
@@ -980,7 +1002,7 @@ public sealed class LabelDesignerWindow : Window
         // Setting ItemsSource to null first forces the list to refresh, because Layout.Elements
         // may be the same list instance with changed contents.
         _objects.ItemsSource = null; _objects.ItemsSource = Layout.Elements;
-        _numberToggle.IsChecked = Layout.Elements.Any(e => e.Key == "PRINT_ORDER" && e.Visible);
+        _numberToggle.IsChecked = Layout.Elements.Any(e => e.Key == LabelElementKind.Num && e.Visible);
         // The selection from before the redraw is put back, leaving out items that were removed
         // since.
         foreach (var target in selectedTargets.Where(Layout.Elements.Contains))
@@ -995,11 +1017,11 @@ public sealed class LabelDesignerWindow : Window
         var selected = _selected!;
         Section("Выбранный объект");
         _properties.Children.Add(new TextBlock { Text = selected.Name, FontWeight = FontWeights.Bold, Margin = new(0, 3, 0, 5) });
-        if (selected.Key == "FIELD_ITEM") _properties.Children.Add(new TextBlock { Text = "Код: " + (item.Fields.GetValueOrDefault(selected.FieldKey, "") is { Length: > 0 } code ? code : "—"), TextWrapping = TextWrapping.Wrap });
+        if (selected.Key == "catalogField") _properties.Children.Add(new TextBlock { Text = "Код: " + (item.Fields.GetValueOrDefault(selected.FieldKey, "") is { Length: > 0 } code ? code : "—"), TextWrapping = TextWrapping.Wrap });
         Text("Название", selected.Name, v => selected.Name = v);
         // Changing the rotation can swap the element's footprint, so elements are refitted inside
         // the label afterwards.
-        if (IsTextElement(selected) || selected.Key == "GTIN_BARCODE") Choice("Поворот", new Dictionary<string, string> { ["0"] = "0°", ["90"] = "90°", ["180"] = "180°", ["270"] = "270°" }, selected.Rotation.ToString(), v => { selected.SetRotation(int.Parse(v)); FitElementsIntoLabel(); });
+        if (IsTextElement(selected) || selected.Key == LabelElementKind.Dm) Choice("Поворот", new Dictionary<string, string> { ["0"] = "0°", ["90"] = "90°", ["180"] = "180°", ["270"] = "270°" }, selected.Rotation.ToString(), v => { selected.SetRotation(int.Parse(v)); FitElementsIntoLabel(); });
         if (IsTextElement(selected))
         {
             Section("Текст на этикетке");
@@ -1015,7 +1037,7 @@ public sealed class LabelDesignerWindow : Window
             Toggle("Полужирный", selected.Bold, v => selected.Bold = v);
             Toggle("Курсив", selected.Italic, v => selected.Italic = v);
         }
-        if (selected.Key is "GS1_128" or "EAN_13")
+        if (selected.Key is LabelElementKind.QrText or LabelElementKind.MpQrText)
         {
             Section("Штрихкод");
             var formats = new ComboBox { ItemsSource = LabelBarcode.Formats, SelectedItem = selected.BarcodeType };
@@ -1048,12 +1070,12 @@ public sealed class LabelDesignerWindow : Window
                     _properties.Children.Add(new TextBlock { TextWrapping = TextWrapping.Wrap, Text = quiet.IsEnabled ? "Текущий размер меньше минимального размера штрихкода. Увеличьте размер или нажмите кнопку квадратного фона." : "На этикетке недостаточно места для квадратного фона штрихкода." });
             }
         }
-        if (selected.Key == "CARE_SYMBOL")
+        if (selected.Key == "careSymbol")
         {
             Section("Знак");
             Choice("Знак", CareSymbols.All.ToDictionary(x => x.Code, x => x.Group + " / " + x.Name), selected.Symbol, v => { selected.Symbol = v; selected.Name = CareSymbols.Find(v)?.Name ?? selected.Name; });
         }
-        if (selected.Key == "EACL_LOGO")
+        if (selected.Key == "eac")
         {
             Section("Логотип EAC");
             Choice("Режим", new Dictionary<string, string> { ["light"] = "Светлый фон", ["dark"] = "Тёмный фон" }, selected.EacStyle, v => selected.EacStyle = v);
@@ -1098,14 +1120,14 @@ public sealed class LabelDesignerWindow : Window
         }
         // Thresholds of 4.99 and 3.99 allow for floating-point error, so items that are exactly 5
         // mm or 4 mm pass.
-        foreach (var e in visible.Where(e => e.Key == "EACL_LOGO" && Math.Min(e.WidthMm, e.HeightMm) < 4.99))
+        foreach (var e in visible.Where(e => e.Key == "eac" && Math.Min(e.WidthMm, e.HeightMm) < 4.99))
             problems.Add("знак EAC должен быть не меньше 5×5 мм");
-        foreach (var e in visible.Where(e => e.Key == "CARE_SYMBOL" && Math.Min(e.WidthMm, e.HeightMm) < 3.99))
+        foreach (var e in visible.Where(e => e.Key == "careSymbol" && Math.Min(e.WidthMm, e.HeightMm) < 3.99))
             problems.Add("знак «" + e.Name + "» должен быть не меньше 4×4 мм");
         foreach (var e in visible.Where(IsTextElement))
         {
             string text = LabelVisualFactory.DisplayText(item, Layout, e);
-            if (e.Key == "KITU_1" && string.IsNullOrWhiteSpace(text)) text = "—";
+            if (e.Key == "humanCode" && string.IsNullOrWhiteSpace(text)) text = "—";
             var measure = new TextBlock { Text = text, FontFamily = new(e.FontFamily), FontSize = Math.Max(1, e.FontSize), TextWrapping = TextWrapping.Wrap, FontWeight = e.Bold ? FontWeights.Bold : FontWeights.Normal };
             // Text is measured against the width of its box after rotation. A quarter turn uses
             // the height as the line width and the width as the height that is available.
@@ -1280,10 +1302,10 @@ public sealed class LabelDesignerWindow : Window
         if (element.TextFields is not null)
             foreach (var field in element.TextFields) fields[field.Key] = field.Value;
         foreach (var field in (IEnumerable<KeyValuePair<string, string>>)_fields.ItemsSource)
-            if (field.Key.StartsWith("FIELD_")) Add(field.Key, field.Value);
-        string key = element.Key == "FIELD_ITEM" ? "FIELD_" + element.FieldKey : element.Key;
-        if (element.Key == "FIELD_ITEM") Add(key, element.Name);
-        string value = element.TextTemplate ?? element.Prefix.Replace("\u2045", "₸1") + (element.Key == "TEXT_FREE" ? element.StaticText.Replace("\u2045", "₸1") : "\u2045" + fields.FirstOrDefault(p => p.Value == key).Key + "\u2046");
+            if (field.Key.StartsWith("FIELD_")) Add("catalogField+" + field.Key[6..], field.Value);
+        string key = element.Key == "catalogField" ? "catalogField+" + element.FieldKey : element.Key;
+        if (element.Key == "catalogField") Add(key, element.Name);
+        string value = element.TextTemplate ?? element.Prefix.Replace("{{", LabelRenderSettings.FixedText) + (element.Key == LabelRenderSettings.StaticText ? element.StaticText.Replace("{{", LabelRenderSettings.FixedText) : "{{" + fields.FirstOrDefault(p => p.Value == key).Key + "}}");
         TextBox box = new() { Text = value, TextWrapping = TextWrapping.Wrap };
         TextBlock preview = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 6, 0, 6) };
         void UpdatePreview() => preview.Text = LabelVisualFactory.ExpandText(box.Text, fields, item, Layout, element);
@@ -1308,7 +1330,7 @@ public sealed class LabelDesignerWindow : Window
         {
             if (picker.SelectedItem is not string picked) return;
             int caret = box.SelectionStart;
-            string token = "\u2045" + picked + "\u2046";
+            string token = "{{" + picked + "}}";
             // The field token replaces the selected text and the caret moves to just after it.
             box.SelectedText = token; box.Select(caret + token.Length, 0);
             picker.SelectedIndex = -1; picker.Visibility = Visibility.Collapsed; box.Focus();
@@ -1324,7 +1346,7 @@ public sealed class LabelDesignerWindow : Window
         // Only custom fields that the final text really uses are stored. Tokens that match a
         // built-in mapping are left out.
         element.TextFields = fields
-            .Where(p => LabelVisualFactory.TextTokens.GetValueOrDefault(p.Key) != p.Value && box.Text.Contains("\u2045" + p.Key + "\u2046"))
+            .Where(p => LabelVisualFactory.TextTokens.GetValueOrDefault(p.Key) != p.Value && box.Text.Contains("{{" + p.Key + "}}"))
             .ToDictionary(p => p.Key, p => p.Value);
         Rebuild();
     }
@@ -1427,7 +1449,7 @@ public sealed class LabelDesignerWindow : Window
         LabelCodeItem item = (LabelCodeItem)_item.SelectedItem;
         // Test printing with an EAN-13 or marketplace element needs the item's real retail
         // barcode.
-        if (Layout.Elements.Any(e => e.Visible && e.Key is "EAN_13" or "MARKETPLACE_CODE") && string.IsNullOrWhiteSpace(item.MarketplaceBarcode))
+        if (Layout.Elements.Any(e => e.Visible && e.Key is LabelElementKind.MpQrText or LabelElementKind.Marketplace) && string.IsNullOrWhiteSpace(item.MarketplaceBarcode))
             throw new InvalidOperationException("Для этикетки этого типа нужен реальный торговый штрихкод упаковки. Отсканируйте его у выбранного кода или введите вручную в журнале и затем повторите попытку.");
         if (MessageBox.Show(this, "На принтер поступит одна тестовая этикетка без формирования партии. Подключите принтер и проверьте размер, ориентацию и читаемость штрихкода.", "Тестовая печать", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
         var test = PrinterPicker.Choose(this, new LabelDocumentPaginator(new[] { item }, Layout), Layout.WidthMm, Layout.HeightMm); if (test == null) return;

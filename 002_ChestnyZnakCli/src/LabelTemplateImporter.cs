@@ -72,10 +72,10 @@ public static class LabelTemplateImporter
             var layout = MxlLabelImporter.Import(path, mmSize.Value.Width, mmSize.Value.Height);
             // The summary counts only elements keyed "product", "size" or "gtin" and reports
             // separately whether a "code" element was found.
-            bool hasCode = layout.Elements.Any(e => e.Key == "code");
+            bool hasCode = layout.Elements.Any(e => e.Key == LabelElementKind.Dm);
             return new LabelTemplateImportResult(
                 layout,
-                MxlLabelImporter.Describe(layout.Elements.Count(e => e.Key is "product" or "size" or "gtin"), hasCode));
+                MxlLabelImporter.Describe(layout.Elements.Count(e => e.Key is LabelRenderSettings.ProductName or LabelRenderSettings.Size or "gtin"), hasCode));
         }
 
         // Unknown extensions are rejected instead of tried against each reader.

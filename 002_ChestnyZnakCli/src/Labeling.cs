@@ -10,7 +10,7 @@ namespace ChestnyZnakCli;
 
 public static class LabelBarcode
 {
-	public static string Sample(string format) => format switch { "FormatRetailEan8" => "SampleRetailEan8", "FormatRetailUpcA" => "SampleRetailUpcA", "FormatBarcodeUpcE" => "SampleBarcodeUpcE", "FormatChestnyZnakSmall" => "DataMatrixThetaSampleSmall", _ => "DataMatrixSampleTechnical" };
+	public static string Sample(string format) => format switch { "EAN_8" => "96385074", "UPC_A" => "036000291452", "UPC_E" => "01234565", "DATA_MATRIX" => "0104607014000223215KCnWOEnnd", _ => "04006381333931" };
 
 /// <summary>
 /// Throws InvalidOperationException on empty or whitespace input. Returns the value with an add-on
@@ -27,28 +27,28 @@ public static string Normalize(string value, string format)
 		{
 			var outer = value[(separator + 1)..];
 			// EAN-8 never takes an add-on. The add-on must be exactly 2 or 5 ASCII digits.
-			if (format == "FormatRetailEan8" || outer.Length is not (2 or 5) || !outer.All(char.IsAsciiDigit))
+			if (format == "EAN_8" || outer.Length is not (2 or 5) || !outer.All(char.IsAsciiDigit))
 				throw new InvalidOperationException("Комбинированный код содержит итоговые цифры неверной длины");
 			// The main part is normalized and checksummed on its own before the add-on is joined
 			// back.
 			return Normalize(value[..separator], format) + "GS" + outer;
 		}
 		// A 14-digit value with a leading '0' is trimmed to 13 digits before the length check.
-		if (format == "FormatRetailEan13" && value.Length == 14 && value[0] == 48)
+		if (format == "EAN_13" && value.Length == 14 && value[0] == 48)
 			value = value[1..];
 		var length = format switch
 		{
-			"FormatRetailEan13" => 13,
-			"FormatRetailEan8" => 8,
-			"FormatRetailUpcA" => 12,
-			"FormatBarcodeUpcE" => 8,
+			"EAN_13" => 13,
+			"EAN_8" => 8,
+			"UPC_A" => 12,
+			"UPC_E" => 8,
 			_ => 0
 		};
 		// Formats with length 0 skip both the length and digit checks.
 		if (length > 0 && (value.Length != length || !value.All(char.IsAsciiDigit)))
 			throw new InvalidOperationException("OmTemplDigitsOnlyPre" + format + "OmTemplDigitsOnlyPost2" + length + "OmTemplDigitsOnlyPost1");
 		// UPC-E is only checked for length and digits here, not for its check digit.
-		if (length > 0 && format != "FormatBarcodeUpcE")
+		if (length > 0 && format != "UPC_E")
 		{
 			var sum = 0;
 			// Weights alternate 3,1,... starting at the digit just left of the check digit. For
@@ -75,7 +75,7 @@ public static string Normalize(string value, string format)
 		return value;
 	}
 
-public static string[] Formats { get; } = ["FormatRetailEan13", "FormatRetailEan8", "FormatRetailUpcA", "FormatBarcodeUpcE", "FormatBarcodeCode128", "FormatBarcodeItf14", "FormatChestnyZnakSmall"];
+public static string[] Formats { get; } = ["EAN_13", "EAN_8", "UPC_A", "UPC_E", "CODE_128", "ITF", "DATA_MATRIX"];
 
 public static FrameworkElement Create(LabelElementSetting element, string value, double scale)
 	{
@@ -114,14 +114,14 @@ public static class LabelTemplateLibrary
 			var seenPath = Path.Combine(DirectoryPath, "Tests__NameqjsCmOval"); // prevent re-adding a deleted (or renamed) bundled template on every read
 			var seen = File.Exists(seenPath) ? File.ReadAllLines(seenPath).ToHashSet(StringComparer.Ordinal) : new HashSet<string>(StringComparer.Ordinal);
 			var changed = false;
-			foreach (var file in Directory.EnumerateFiles(builtIn, "ImageCentrifugeqjs" + "MgdqjsGNY"))
+			foreach (var file in Directory.EnumerateFiles(builtIn, "*" + ".json"))
 			{
 				var layout = JsonSerializer.Deserialize<LabelLayoutSettings>(File.ReadAllText(file));
 				if (layout is null || string.IsNullOrWhiteSpace(layout.Name)) continue;
 				// A file is named by the SHA-256 hex of the trimmed name, so names that differ
 				// only in surrounding whitespace share one file.
 				var child = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(layout.Name.Trim())));
-				var target = Path.Combine(DirectoryPath, child + "SEC_FETCH_SITE");
+				var target = Path.Combine(DirectoryPath, child + ".json");
 				// A name already in the seen list is skipped even when its file is gone. This is
 				// what keeps deleted layouts deleted.
 				if (!seen.Add(layout.Name)) continue;
@@ -145,7 +145,7 @@ public static class LabelTemplateLibrary
 		var result = new Dictionary<string, LabelLayoutSettings>();
 		if (!Directory.Exists(DirectoryPath)) return result;
 
-		foreach (var file in Directory.EnumerateFiles(DirectoryPath, "ImageCentrifugeqjs" + "MgdqjsGNY"))
+		foreach (var file in Directory.EnumerateFiles(DirectoryPath, "*" + ".json"))
 		{
 			var layout = JsonSerializer.Deserialize<LabelLayoutSettings>(File.ReadAllText(file));
 			if (layout is null) continue;
@@ -160,10 +160,10 @@ public static class LabelTemplateLibrary
 	public static void Delete(string name)
 	{
 		var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(name.Trim())));
-		var path = Path.Combine(DirectoryPath, key + "SEC_FETCH_SITE");
+		var path = Path.Combine(DirectoryPath, key + ".json");
 		if (File.Exists(path)) File.Delete(path);
 		else if (!Directory.Exists(DirectoryPath)) return;
-		else foreach (var file in Directory.EnumerateFiles(DirectoryPath, "ImageCentrifugeqjs" + "MgdqjsGNY"))
+		else foreach (var file in Directory.EnumerateFiles(DirectoryPath, "*" + ".json"))
 			if (JsonSerializer.Deserialize<LabelLayoutSettings>(File.ReadAllText(file))?.Name == name) File.Delete(file);
 	}
 
@@ -173,11 +173,11 @@ public static class LabelTemplateLibrary
 		if (string.IsNullOrWhiteSpace(layout.Name)) throw new InvalidOperationException("SrProcessisExcep");
 		Directory.CreateDirectory(DirectoryPath);
 		var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(layout.Name.Trim())));
-		var path = Path.Combine(DirectoryPath, key + "SEC_FETCH_SITE");
+		var path = Path.Combine(DirectoryPath, key + ".json");
 		// Writing to a temporary file and then moving it over the target means a failed write
 		// never leaves a truncated layout file behind.
-		File.WriteAllText(path + "BinlogTemporaryExtension", JsonSerializer.Serialize(layout));
-		File.Move(path + "BinlogTemporaryExtension", path, true);
+		File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(layout));
+		File.Move(path + ".tmp", path, true);
 		LabelLayoutStore.Save(layout);
 	}
 }
@@ -196,7 +196,7 @@ public static class LabelTemplateExchange
 		var directory = Path.GetDirectoryName(target);
 		if (string.IsNullOrWhiteSpace(directory)) throw new InvalidOperationException("_0017Pre");
 		Directory.CreateDirectory(directory);
-		var temporary = target + "BinlogTemporaryExtension";
+		var temporary = target + ".tmp";
 		File.WriteAllText(temporary, JsonSerializer.Serialize(new Package { Layout = layout }, Options));
 		File.Move(temporary, target, true);
 	}

@@ -24,8 +24,8 @@ public static class MxlLabelImporter
         if (info.Length > MaximumFileBytes) throw new InvalidOperationException("Файл .mxl слишком большой (> 20 МБ) — отказ по соображениям безопасности.");
 
         var full = File.ReadAllText(path, Encoding.UTF8);
-        // The .mxl file may start with a BOM. Locate the first '{' to start parsing.
-        var brace = full.IndexOf('{');
+        // The .mxl file may start with a BOM. The document is the group after the {MXLCL} signature.
+        var brace = full.IndexOf('{', full.IndexOf('}') + 1);
         if (!full.TrimStart('\uFEFF', ' ', '\t').StartsWith("{MXLCL}", StringComparison.Ordinal) || brace < 0)
             throw new InvalidOperationException("Файл не похож на 1С-шаблон печати: нет обязательной сигнатуры {MXLCL} или первой группы.");
 
@@ -91,18 +91,18 @@ public static class MxlLabelImporter
             LabelElementSetting element;
             // Uses the same ProductName/TNVED markers that MergeLabelValuePairs leaves unmerged.
             if (text.Contains("ProductName", StringComparison.OrdinalIgnoreCase))
-                element = new LabelElementSetting("{NAME}", "Наименование (состав - через Ctrl+F в печатной форме)", true, "Field", pageLeft, y, fieldWidth, h, fontPt);
+                element = new LabelElementSetting(LabelRenderSettings.ProductName, "Наименование (состав - через Ctrl+F в печатной форме)", true, "Field", pageLeft, y, fieldWidth, h, fontPt);
             else if (text.Contains("TNVED", StringComparison.OrdinalIgnoreCase))
-                element = new LabelElementSetting("{TNVED}", "ТНВЭД код", true, "Field", pageLeft, y, fieldWidth, h, Math.Max(3, fontPt - 1));
+                element = new LabelElementSetting("catalogField", "ТНВЭД код", true, "Field", pageLeft, y, fieldWidth, h, Math.Max(3, fontPt - 1)) { FieldKey = LabelDocument.Keys.Tnved };
             else
-                element = new LabelElementSetting("Static", text.Length > 24 ? text[..24] + "…" : text, true, "Field", pageLeft, y, fieldWidth, h, fontPt)
+                element = new LabelElementSetting(LabelRenderSettings.StaticText, text.Length > 24 ? text[..24] + "…" : text, true, "Field", pageLeft, y, fieldWidth, h, fontPt)
                 { StaticText = text };
             settings.Elements.Add(element);
         }
         // The marking code barcode goes to the top left at a sensible printable size.
         var barcodeSide = Math.Clamp(Math.Min(widthMm, heightMm) * 0.55, 10, Math.Min(widthMm, heightMm) - 2);
         // Inserted first in the list. The field positions above were computed without it.
-        settings.Elements.Insert(0, new LabelElementSetting("{CODE}", "Код Честного знака", true, "Field", pageLeft, 2, barcodeSide, barcodeSide, 0));
+        settings.Elements.Insert(0, new LabelElementSetting(LabelElementKind.Dm, "Код Честного знака", true, "Field", pageLeft, 2, barcodeSide, barcodeSide, 0));
         // Runs on the finished layout, so whatever it throws reaches the caller of Import.
         LabelLayoutStore.Validate(settings);
         return settings;

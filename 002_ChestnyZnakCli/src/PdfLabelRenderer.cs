@@ -85,11 +85,11 @@ public static class PdfLabelImporter
                 .Select(ch => (ch.TopPt - ch.BottomPt) * 96.0 / 72.0)
                 .DefaultIfEmpty(7)
                 .Average(), 6, 10);
-            layout.Elements.Add(new LabelElementSetting("Подпись GTIN", ZplElementKind.Text, true, "", left, top, captionWidth, captionHeight, captionFontPixels) { HorizontalTextAlignment = ZplHorizontalAlignment.Left });
+            layout.Elements.Add(new LabelElementSetting(ZplElementKind.Text, "Подпись GTIN", true, "", left, top, captionWidth, captionHeight, captionFontPixels) { HorizontalTextAlignment = ZplHorizontalAlignment.Left });
         }
         // The field is kept square and never runs past the right or bottom edge of the label.
         double matrixSize = Math.Min(Math.Min(matrixWidth, matrixHeight), Math.Min(layout.WidthMm - matrixX, layout.HeightMm - matrixY));
-        layout.Elements.Add(new LabelElementSetting("DataMatrix", ZplElementKind.DataMatrix, true, "", matrixX, matrixY, matrixSize, matrixSize, 0));
+        layout.Elements.Add(new LabelElementSetting(ZplElementKind.DataMatrix, "DataMatrix", true, "", matrixX, matrixY, matrixSize, matrixSize, 0));
         // The page number is blanked only when the document has more than one page and the second
         // page shows 2 in its corner, so a lone 1 in the top-left corner of this page can be taken
         // as its number.
@@ -109,13 +109,13 @@ public static class PdfLabelImporter
                 double width = (n.RightPt - n.LeftPt) * MmPerPt;
                 double height = (n.TopPt - n.BottomPt) * MmPerPt;
                 AddEraseRegion(eraseRegions, layout, left - 0.4, top - 0.4, width + 0.8, height + 0.8);
-                layout.Elements.Add(new LabelElementSetting("Номер страницы", ZplElementKind.Text, true, "", left, top, Math.Min(8, layout.WidthMm - left), Math.Min(6, layout.HeightMm - top), Math.Clamp((n.TopPt - n.BottomPt) * 96.0 / 72.0, 9, 15)) { Bold = true });
+                layout.Elements.Add(new LabelElementSetting(LabelLayoutSettings.SeqKey, "Номер страницы", true, "", left, top, Math.Min(8, layout.WidthMm - left), Math.Min(6, layout.HeightMm - top), Math.Clamp((n.TopPt - n.BottomPt) * 96.0 / 72.0, 9, 15)) { Bold = true });
             }
         }
         var pngBytes = EncodeSanitizedPng(page.Image, layout, eraseRegions);
         // The background image is inserted first, under the other fields, and only after all
         // regions are blanked.
-        layout.Elements.Insert(0, new LabelElementSetting("Изображение этикетки", ZplElementKind.Image, true, "", 0, 0, layout.WidthMm, layout.HeightMm, 0) { ImageData = "png:" + Convert.ToBase64String(pngBytes) });
+        layout.Elements.Insert(0, new LabelElementSetting(ZplElementKind.Image, "Изображение этикетки", true, "", 0, 0, layout.WidthMm, layout.HeightMm, 0) { ImageData = "data:image/png;base64," + Convert.ToBase64String(pngBytes) });
         LabelLayoutStore.Validate(layout);
         return new PdfLabelImportResult(layout, page.TotalPages, caption.Count > 0);
     }

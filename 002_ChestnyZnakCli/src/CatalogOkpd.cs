@@ -45,7 +45,7 @@ namespace ChestnyZnakCli
             return Regex.Match(value.Trim(), Literals.OkpdCodePattern()).Value;
         }
 
-        internal static (List<string>, string, bool) For(string tnved, string category, IReadOnlyList<string> presets, bool presetOnly, bool groupLevel)
+        internal static (List<string> options, string hint, bool restrict) For(string tnved, string category, IReadOnlyList<string> presets, bool presetOnly, bool groupLevel)
         {
             // Presets are keyed by the code found in them; presets without a code are dropped and
             // only the first of duplicates is kept.

@@ -8,7 +8,7 @@ namespace ChestnyZnakCli;
 public sealed record OksmCountry(string Code, string Name)
 {
     /// <summary>Подпись для списка выбора и для записи в ячейку.</summary>
-    public string Display => Name + " (" + Code;
+    public string Display => Name + " (" + Code + ")";
 
     /// <summary>
     /// List controls that show items through ToString get the same label that is written to cells,

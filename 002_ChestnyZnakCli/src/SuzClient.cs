@@ -421,6 +421,22 @@ public class SuzClient
             ?? throw new InvalidOperationException("СУЗ вернула некорректный ответ документированного вывода из оборота.");
     }
 
+    /// <summary>Возвращает статус обработки отчёта о нанесении (или другого отчёта) по его идентификатору.</summary>
+    public async Task<SuzReportStatusResponse> GetReportStatusAsync(string reportId)
+    {
+        var url = $"{_baseUrl}/report/info?omsId={Uri.EscapeDataString(_omsId)}&reportId={Uri.EscapeDataString(reportId)}";
+        using var response = await SendAsync(HttpMethod.Get, url); // тело не подписывается
+        await ThrowIfError(response);
+        return JsonSerializer.Deserialize<SuzReportStatusResponse>(await response.Content.ReadAsStringAsync())
+            ?? throw new InvalidOperationException("СУЗ вернула некорректный статус отчёта.");
+    }
+
+    /// <summary>
+    /// Product group of a set component order. Components are ordered in the set's own group (every
+    /// component order is created with it), whatever the component's name says.
+    /// </summary>
+    public static string ResolveProductGroup(string group, string componentName) => group.Trim();
+
     internal static Dictionary<string, object?> BuildUtilisationReport(string productGroup,
         IReadOnlyCollection<string> codes, string utilisationType, IReadOnlyDictionary<string, object?>? attributes)
     {

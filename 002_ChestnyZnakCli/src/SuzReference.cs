@@ -255,11 +255,11 @@ public static partial class SuzReference
     };
 
     /// <summary>
-    /// Template pair per group for the individual and entity variants. For most groups one of the
-    /// pair equals the TemplateIdByProductGroup value, for example milk (73, 72) against 72, but
-    /// the side varies: water (26, 41) matches on Individual.
+    /// Template pair per group for the short and full code variants. For most groups the full one
+    /// equals the TemplateIdByProductGroup value, for example milk (73, 72) against 72, but the
+    /// side varies: water (26, 41) matches on Short.
     /// </summary>
-    public static readonly Dictionary<string, (int Individual, int Entity)> FullShortTemplates = new(StringComparer.Ordinal)
+    public static readonly Dictionary<string, (int Short, int Full)> FullShortTemplates = new(StringComparer.Ordinal)
     {
         [SuzReference.CatGroup] = (30, 23), [SuzReference.CosmeticsGroup] = (31, 25), [SuzReference.WaterGroup] = (26, 41),
         [SuzReference.AutopartsGroup] = (27, 38), [SuzReference.TobaccoFilterGroup] = (74, 32), [SuzReference.TobaccoCouponGroup] = (34, 59),

@@ -124,10 +124,10 @@ public sealed class SuzCatalogProductRow : INotifyPropertyChanged
     public void ApplyDetails(ProductCardInfo card)
     {
         CisType = SuzCardType.Resolve(card, Gtin);
-        Article = card.AttributeValues("РҗСҖСӮРёРәСғР»", "Р’РҪСғСӮСҖРөРҪРҪРёР№ Р°СҖСӮРёРәСғР»");
+        Article = card.AttributeValues("Артикул", "Внутренний артикул");
         Size = card.SizeValues;
         SizeType = card.SizeTypeValues;
-        Color = card.AttributeValues("РҰРІРөСӮ");
+        Color = card.AttributeValues("Цвет");
         DetailsLoaded = true;
         // Raises OrderCisType too, since it derives from CisType when no manual choice was made.
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CisType)));
@@ -159,7 +159,7 @@ public static partial class SuzCardType
         // Only an explicit true counts; a null IsTechGtin is not treated as technical.
         var technicalCard = cards.FirstOrDefault(static c => c.IsTechGtin == true);
         if (technicalCard != null)
-            throw new InvalidOperationException($"РҳР· API РӯРҡ РҙР»СҸ GTIN {technicalCard.Gtin} РІРөСҖРҪСғР»Р°СҒСҢ СӮРөС…РҪРёСҮРөСҒРәР°СҸ РәР°СҖСӮРҫСҮРәР°вҖ“Р·Р°РІРёСҒРёРјР°СҸ. РҰРЈ Р·Р°РәР°Р·СӢРІР°РөСӮСҒСҸ РәР°Рә РҫСҖРҙРёРҪР°СҖРҪСӢР№ РәРҫРҙ; РҝРҫРҝСҖРҫРұСғР№СӮРө РҫРұРҪРҫРІРёСӮСҢ РәР°СҖСӮРҫСҮРәСғ.");
+            throw new InvalidOperationException($"Из API ЭК для GTIN {technicalCard.Gtin} вернулась техническая карточка–зависимая. ЦУ заказывается как ординарный код; попробуйте обновить карточку.");
     }
 
     public static string? Resolve(ProductCardInfo card, string gtin)
@@ -183,11 +183,11 @@ public static partial class SuzCardType
 
     public static string Display(string? type) => type switch
     {
-        Standard => "СҒСӮР°РҪРҙР°СҖСӮРҪСӢР№",
+        Standard => "стандартный",
         Bundle => "комплект",
-        SetMarkedApi => "СӮРҫРІР°СҖСӢ, РІС…РҫРҙСҸСүРёРө РІ РҪР°РұРҫСҖ",
-        SetMarked => "РҪР°РұРҫСҖ",
-        Package24 => "СғРҝР°РәРҫРІРәР° РЈРҡРҗР—-РҫРІ СҒ С„РҗРё РҪР° 24 Р®Р”",
+        SetMarkedApi => "товары, входящие в набор",
+        SetMarked => "набор",
+        Package24 => "упаковка УКАЗ-ов с фАи на 24 ЮД",
         _ => "неотмечено"
     };
     /// <summary>
@@ -230,6 +230,6 @@ public static partial class SuzCardType
                     return SuzReference.TemplateIdByProductGroup[group];
             }
         }
-        throw new InvalidOperationException($"{ProductGroups.ToRu(group)} ({Display(type)}): РҙР»СҸ СӮРёРҝР° Р·Р°РәР°Р·Р° РҙРҫСҒСӮСғРҝРҪР° СӮРҫР»СҢРәРҫ СҒСӮР°РҪРҙР°СҖСӮРҪР°СҸ РјР°СҖРәРёСҖРҫРІРәР° РҝРҫ GTIN.");
+        throw new InvalidOperationException($"{ProductGroups.ToRu(group)} ({Display(type)}): для типа заказа доступна только стандартная маркировка по GTIN.");
     }
 }

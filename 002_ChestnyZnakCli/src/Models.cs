@@ -26,6 +26,12 @@ public sealed class SuzOrderLine : System.ComponentModel.INotifyPropertyChanged
         Status = status;
         _quantity = quantity;
         quantityText = quantity.ToString();
+        OutputType = IsSet ? "set" : "";
+    }
+
+    /// <summary>A line known only by its GTIN and quantity, such as a missing set component.</summary>
+    public SuzOrderLine(string gtin, int quantity) : this(gtin, "", "", "", quantity, "")
+    {
     }
 
     public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
@@ -60,6 +66,21 @@ public sealed class SuzOrderLine : System.ComponentModel.INotifyPropertyChanged
     public bool IsSetComponent => SetParts.Count > 0;
 
     public string Mrp { get; set; }
+
+    /// <summary>
+    /// What the line is ordered as: "set" for a set, "box" or "piece" when the codes are
+    /// aggregated by box or by piece, empty for ordinary codes.
+    /// </summary>
+    public string OutputType { get; set; }
+
+    /// <summary>The product's card in the National Catalog, when the group needs it on the order.</summary>
+    public string? GoodId { get; set; }
+
+    /// <summary>The line names the product it orders.</summary>
+    public bool HasPart => !IsSetComponent && !string.IsNullOrWhiteSpace(Name);
+
+    /// <summary>The line is a set component and names it.</summary>
+    public bool HasComponent => IsSetComponent && !string.IsNullOrWhiteSpace(Name);
 
     public string NameDisplay => Name;
 
@@ -101,7 +122,9 @@ public sealed class SuzOrderLine : System.ComponentModel.INotifyPropertyChanged
         // and start at their defaults.
         var result = new SuzOrderLine(Gtin, Name, Brand, Status, Quantity, CisType)
         {
-            Mrp = Mrp
+            Mrp = Mrp,
+            OutputType = OutputType,
+            GoodId = GoodId
         };
         foreach (var (key, value) in SetParts)
         {

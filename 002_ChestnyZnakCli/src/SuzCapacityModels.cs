@@ -39,6 +39,30 @@ public sealed record SuzFactoryDetails(string Id, string Country, string Sku, st
 }
 public class SuzOrderProduct
 {
+    public SuzOrderProduct() { }
+
+    public SuzOrderProduct(string gtin, int quantity)
+    {
+        Gtin = gtin;
+        Quantity = quantity;
+    }
+
+    /// <summary>
+    /// A product of an order line: a set line is ordered as set codes, a box line as box codes,
+    /// anything else as individual codes.
+    /// </summary>
+    public SuzOrderProduct(string gtin, string outputType, int quantity, string? goodId, string? producerInn) : this(gtin, quantity)
+    {
+        CisType = outputType switch
+        {
+            "set" => "SET",
+            "box" => "BOX",
+            _ => SuzReference.CisTypeProduced
+        };
+        GoodId = string.IsNullOrWhiteSpace(goodId) ? null : goodId.Trim();
+        ProducerInn = string.IsNullOrWhiteSpace(producerInn) ? null : producerInn.Trim();
+    }
+
     [JsonPropertyName("quantity")]
     public int Quantity { get; set; }
     [JsonPropertyName("templateId")]
@@ -55,6 +79,14 @@ public class SuzOrderProduct
     [JsonPropertyName("attributes")]
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public Dictionary<string, string>? Attributes { get; set; }
+    // The product's card in the National Catalog, and the producer of goods ordered under
+    // another participant's card; sent only when known.
+    [JsonPropertyName("goodId")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? GoodId { get; set; }
+    [JsonPropertyName("producerInn")]
+    [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+    public string? ProducerInn { get; set; }
 }
 public class CreateOrderResponse
 {

@@ -23,17 +23,27 @@ public sealed partial class SuzCatalogSession
         {
             Sessions[key] = session = new SuzCatalogSession(organisationInn, "suz-catalog-" + scope);
             // Saved rows are restored only when the session is first created, never in the
-            // sandbox, and only when a group is given.
+            // sandbox, and only when a group is given. They are read under the session's own
+            // cache key, the one Save writes under.
             if (!EnvironmentMode.IsSandbox && session.Rows.Count == 0 && !string.IsNullOrEmpty(group))
             {
-                var saved = Settings.LoadSuzCatalogCache(organisationInn, group);
+                var saved = Settings.LoadSuzCatalogCache(organisationInn, session._group);
                 if (saved != null)
                 {
                     session.Rows.AddRange(saved.Items.Select(item => new SuzCatalogProductRow(item)));
+                    session.LastSuccessfulSync = saved.LastSuccessfulSync;
+                    session.Pending = saved.Pending;
                 }
             }
         }
         return session;
+    }
+    /// <param name="organisationInn">Organisation whose catalog products the session holds.</param>
+    /// <param name="cacheKey">Key of the saved snapshot in the settings, one per environment.</param>
+    public SuzCatalogSession(string organisationInn, string cacheKey)
+    {
+        _organisationInn = organisationInn;
+        _group = cacheKey;
     }
     public List<SuzCatalogProductRow> Rows { get; } = new();
     /// <summary>

@@ -9,6 +9,9 @@ public static class SuzFollowUp
 {
     public sealed record Choice(string Operation, string Title, string Description);
 
+    /// <summary>The choice that opens the remark document: the one CanRemark looks for.</summary>
+    public const string RemarkButton = SuzWorkspaceOperations.DocumentOperations.Open;
+
     public static IReadOnlyList<Choice> Options(string group, string method)
     {
         // Method is upper-cased so the production-order comparison ignores case and surrounding

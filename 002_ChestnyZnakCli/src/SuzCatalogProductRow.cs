@@ -56,6 +56,23 @@ public sealed class SuzCatalogProductRow : INotifyPropertyChanged
         ApplyDetails(card);
     }
 
+    /// <summary>
+    /// Takes the newer list values of the same product (a later catalog page or sync); the card
+    /// details already loaded and the chosen order type stay.
+    /// </summary>
+    public void Update(NationalCatalogProductListItem item)
+    {
+        Source.Gtin = item.Gtin;
+        Source.GoodName = item.GoodName;
+        Source.BrandName = item.BrandName;
+        Source.Tnved = item.Tnved;
+        Source.GoodStatus = item.GoodStatus;
+        Source.DetailedStatuses = item.DetailedStatuses;
+        Source.UpdatedAt = item.UpdatedAt;
+        foreach (var name in new[] { nameof(Gtin), nameof(GoodName), nameof(BrandName), nameof(Tnved), nameof(StatusDisplay), nameof(SearchText) })
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
+
     public string Gtin => Source.Gtin;
     public string GoodName => Source.GoodName;
     public string BrandName => Source.BrandName;

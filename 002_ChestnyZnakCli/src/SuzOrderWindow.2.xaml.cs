@@ -87,7 +87,7 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
                 receivedText = hasCodes ? $"{card.Codes.Count:N0}" : "";
             else
                 receivedText = $"{card.Codes.Count:N0}{expected:N0}" + (allReceived ? "" : "");
-            AddCardStep(card, allReceived, receivedText, (WpfBrush)FindResource(""));
+            AddCardStep(card, allReceived, receivedText, (WpfBrush)FindResource("RubinBrush"));
 
             string printedText;
             if (hasCodes && printed != 0)

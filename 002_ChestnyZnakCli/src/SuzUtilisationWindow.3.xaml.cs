@@ -81,9 +81,8 @@ public partial class SuzUtilisationWindow // Utilisation/report dialog.
         var rowsByCode = _codeRows.Where(row => !string.IsNullOrWhiteSpace(row.Code)).GroupBy(row => CodeKey(row.Code), StringComparer.Ordinal).ToDictionary(group => group.Key, group => group.First(), StringComparer.Ordinal);
         var forReport = new List<string>();
         // Codes already carried by a finished report, so they are not reported twice.
-        var reported = _reports.Where(report => IsFinalStatus(report.Status))
-            .SelectMany(report => report.Gtin == null
-                ? [] : (IEnumerable<string>)BarcodeBuilder.FromSuzCodes([report.Gtin], 1)?.Codes ?? [])
+        var reported = _reports.Where(report => IsFinalStatus(report.ReportStatus))
+            .SelectMany(report => _sentCodeKeys.GetValueOrDefault(report.ReportId) ?? [])
             .ToHashSet(StringComparer.Ordinal);
         var applied = new List<CisInfoDetail>();
         var errors = new List<string>();

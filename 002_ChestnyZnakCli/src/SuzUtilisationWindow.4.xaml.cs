@@ -9,11 +9,11 @@ public partial class SuzUtilisationWindow : Window
 {
     private static readonly List<ShelfLifeUnitItem> ShelfLifeUnits = new()
     {
-        new ShelfLifeUnitItem("", ""),
-        new ShelfLifeUnitItem("", ""),
-        new ShelfLifeUnitItem("", ""),
-        new ShelfLifeUnitItem("", ""),
-        new ShelfLifeUnitItem("", "")
+        new ShelfLifeUnitItem("auto", "Не указывать (определит ГИС МТ)"),
+        new ShelfLifeUnitItem("days", "Дней"),
+        new ShelfLifeUnitItem("months", "Месяцев"),
+        new ShelfLifeUnitItem("years", "Лет"),
+        new ShelfLifeUnitItem("model", "Из карточки НКМ")
     };
 
     private sealed partial record SentPart(
@@ -83,7 +83,7 @@ public partial class SuzUtilisationWindow : Window
                 // The code counts as already carrying a measure only when a group separator exists
                 // and the text after the last one starts with one of the known prefixes. Otherwise
                 // the whole code is kept and the measure is appended.
-                var complete = separator >= 0 && (tail.StartsWith("") || tail.StartsWith("") || tail.StartsWith("") || tail.StartsWith(""));
+                var complete = separator >= 0 && (tail.StartsWith("3100") || tail.StartsWith("310") || tail.StartsWith("315") || tail.StartsWith("311"));
                 if (measure is null)
                 {
                     // With no measure, a code that already carries a measure value, or a row with
@@ -104,7 +104,7 @@ public partial class SuzUtilisationWindow : Window
                 // The old measure tail is cut at the last separator before the new encoding is
                 // appended, so running this again replaces the tail instead of stacking a second
                 // one.
-                codes[i] = (complete ? code.Substring(0, separator) : code) + "" + encoded;
+                codes[i] = (complete ? code.Substring(0, separator) : code) + "\u001D" + encoded;
                 // Only values that came from the default are counted for confirmation. Manual
                 // values and values decoded from the code need no approval. Counts are kept per
                 // GTIN and value, e.g. two codes of one GTIN give "… — 2 шт.".

@@ -40,7 +40,7 @@ public partial class SuzUtilisationWindow : Window
     private int _setDetectionRevision;
     private string _reportId = "";
     private string _reportStatus = "";
-    private List<(string Id, DateTime? Expiration, int Count, string Status, string? Error)> _reports = [];
+    private List<(string ReportId, DateTime? Created, int Codes, string ReportStatus, string? ErrorReason)> _reports = [];
     private readonly Dictionary<string, List<string>> _setCodesByGtin = new(StringComparer.Ordinal);
     private string _setDetectionSignature = "";
     private string _detectedSetReleaseMethod = "";
@@ -94,7 +94,7 @@ public partial class SuzUtilisationWindow : Window
         Directory.CreateDirectory(Path.GetDirectoryName(_receiptFile)!);
         var batch = new ReceiptBatch(
             _plannedReportCount,
-            [.. _reports.Select(r => new SentPart(r.Id, r.Expiration, r.Count, _sentCodeKeys.GetValueOrDefault(r.Id), r.Status, r.Error))],
+            [.. _reports.Select(r => new SentPart(r.ReportId, r.Created, r.Codes, _sentCodeKeys.GetValueOrDefault(r.ReportId), r.ReportStatus, r.ErrorReason))],
             _currentBatchStart);
         var temporaryFile = _receiptFile + ".tmp-" + Guid.NewGuid().ToString("N") + ".tmp";
         try
@@ -422,16 +422,16 @@ public partial class SuzUtilisationWindow : Window
         {
             // The ids and planned count are captured now because _currentBatchStart and
             // _plannedReportCount are reset below.
-            var ids = _reports.Skip(_currentBatchStart).Select(r => r.Id).ToHashSet(StringComparer.Ordinal);
+            var ids = _reports.Skip(_currentBatchStart).Select(r => r.ReportId).ToHashSet(StringComparer.Ordinal);
             var planned = _plannedReportCount;
             ReportsChanged = null;
-            if (_reports.Any(r => ids.Contains(r.Id) && !IsFinalStatus(r.Status)))
+            if (_reports.Any(r => ids.Contains(r.ReportId) && !IsFinalStatus(r.ReportStatus)))
             {
                 _notifyPreviousBatch = () =>
                 {
-                    var batch = _reports.Where(r => ids.Contains(r.Id)).ToList();
+                    var batch = _reports.Where(r => ids.Contains(r.ReportId)).ToList();
                     var (status, statusText) = BatchStatus(batch, planned);
-                    notify(batch.Select(r => r.Id).ToList(), status, statusText);
+                    notify(batch.Select(r => r.ReportId).ToList(), status, statusText);
                     if (IsFinalStatus(status))
                     {
                         _notifyPreviousBatch = null;

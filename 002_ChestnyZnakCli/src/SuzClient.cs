@@ -16,6 +16,8 @@ public class SuzClient
     private readonly Func<Task<string>> _getToken;
     private readonly Func<Task>? _invalidateToken;
     private readonly string? _certificateThumbprint;
+    // Signs the body of a request (CAdES, detached) for the X-Signature header.
+    private readonly Func<string, byte[], bool, string> _signBody = Signing.SignBytes;
 
     /// <param name="getToken">Возвращает текущий токен авторизации</param>
     /// <param name="invalidateToken">Сбрасывает кэш токена после ответа 401, чтобы следующий запрос получил новый токен</param>
@@ -108,7 +110,7 @@ public class SuzClient
             // X-Signature, whatever signBody says.
             if (signBody)
                 request.Headers.Add("X-Signature",
-                    Signing.SignatureForHttpHeader(Signing.SignBytes(_certificateThumbprint!, bytes, true)));
+                    Signing.SignatureForHttpHeader(_signBody(_certificateThumbprint!, bytes, true)));
         }
         return await _http.SendAsync(request);
     }

@@ -16,6 +16,8 @@ public class SuzClient
     private readonly Func<Task<string>> _getToken;
     private readonly Func<Task>? _invalidateToken;
     private readonly string? _certificateThumbprint;
+    // Signs the body of a request (CAdES, detached) for the X-Signature header.
+    private readonly Func<string, byte[], bool, string> _signBody = Signing.SignBytes;
 
     /// <param name="getToken">Возвращает текущий токен авторизации</param>
     /// <param name="invalidateToken">Сбрасывает кэш токена после ответа 401, чтобы следующий запрос получил новый токен</param>
@@ -108,7 +110,7 @@ public class SuzClient
             // X-Signature, whatever signBody says.
             if (signBody)
                 request.Headers.Add("X-Signature",
-                    Signing.SignatureForHttpHeader(Signing.SignBytes(_certificateThumbprint!, bytes, true)));
+                    Signing.SignatureForHttpHeader(_signBody(_certificateThumbprint!, bytes, true)));
         }
         return await _http.SendAsync(request);
     }
@@ -420,6 +422,22 @@ public class SuzClient
         return JsonSerializer.Deserialize<SuzUtilisationResponse>(await response.Content.ReadAsStringAsync())
             ?? throw new InvalidOperationException("СУЗ вернула некорректный ответ документированного вывода из оборота.");
     }
+
+    /// <summary>Возвращает статус обработки отчёта о нанесении (или другого отчёта) по его идентификатору.</summary>
+    public async Task<SuzReportStatusResponse> GetReportStatusAsync(string reportId)
+    {
+        var url = $"{_baseUrl}/report/info?omsId={Uri.EscapeDataString(_omsId)}&reportId={Uri.EscapeDataString(reportId)}";
+        using var response = await SendAsync(HttpMethod.Get, url); // тело не подписывается
+        await ThrowIfError(response);
+        return JsonSerializer.Deserialize<SuzReportStatusResponse>(await response.Content.ReadAsStringAsync())
+            ?? throw new InvalidOperationException("СУЗ вернула некорректный статус отчёта.");
+    }
+
+    /// <summary>
+    /// Product group of a set component order. Components are ordered in the set's own group (every
+    /// component order is created with it), whatever the component's name says.
+    /// </summary>
+    public static string ResolveProductGroup(string group, string componentName) => group.Trim();
 
     internal static Dictionary<string, object?> BuildUtilisationReport(string productGroup,
         IReadOnlyCollection<string> codes, string utilisationType, IReadOnlyDictionary<string, object?>? attributes)

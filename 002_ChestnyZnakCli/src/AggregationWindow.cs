@@ -943,7 +943,7 @@ public sealed class AggregationWindow : Window
                 CreatedDocumentResult created;
                 try
                 {
-                    created = await _trueApi.CreateDocumentAsync(_group, "MANUAL", "AGGREGATION_DOCUMENT", batches[i].Json, sign);
+                    created = await _trueApi.CreateDocumentAsync(_group, "AGGREGATION_DOCUMENT", "MANUAL", batches[i].Json, sign);
                 }
                 catch (DocumentRejectedBeforeCreation)
                 {

@@ -280,7 +280,7 @@ public partial class EdoDocumentWizardWindow : System.Windows.Controls.UserContr
         {
             StatusText.Text = "Проверяем в системе Честный ЗНАК УПД и СЧФДОП на выбранном периоде, чтобы не повторить номер...";
             using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-            var numberHistoryTask = _numberHistory?.Invoke() ?? _client!.GetAllEdoDocumentsAsync(cancellationToken: timeout.Token);
+            var numberHistoryTask = _numberHistory?.Invoke() ?? _client!.GetAllEdoDocumentsAsync(cancellation: timeout.Token);
             var history = await numberHistoryTask;
             // The history is thrown away when the connection, the source or the seller scope
             // changed during the download, so a number is never reserved for the wrong

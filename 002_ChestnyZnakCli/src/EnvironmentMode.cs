@@ -26,6 +26,7 @@ public static class EnvironmentMode
     public static string NationalCatalogBaseUrl => IsSandbox ? "https://maxkiz.mc.goznak.ru:38281" : "https://nk.crpt.ru";
     public static string TrueApiBaseUrlV3 => IsSandbox ? "https://maxkiz.mc.goznak.ru:38395/api/v3/true-api" : "https://markirovka.crpt.ru/api/v3/true-api";
     public static string TrueApiBaseUrlV4 => IsSandbox ? "https://maxkiz.mc.goznak.ru:38280" : "https://markirovka.crpt.ru:443";
+    public static string EdoBaseUrl => IsSandbox ? "https://edo-gismt.sandbox.crptech.ru" : "https://edo-gismt.crpt.tech";
     /// <summary>
     /// Keeps sandbox and production cached data apart, so switching modes never reuses the other
     /// environment's entries.

@@ -58,7 +58,7 @@ public partial class SuzUtilisationWindow // Utilisation/report dialog.
             ReportBatchProgress(0);
             // With no full codes there is nothing to send, and every code falls into the format
             // error below.
-            entries = lookupCodes.Count == 0 ? [] : await _trueApiClient.GetCisInfoBatchAsync(lookupCodes, _productGroup, signatureCertificateThumbprint: null, timeout: default, progress: batch =>
+            entries = lookupCodes.Count == 0 ? [] : await _trueApiClient.GetCisInfoBatchAsync(lookupCodes, _productGroup, onBatch: batch =>
             {
                 // Progress counts codes per returned batch, so after the last batch it equals
                 // lookupCodes.Count.

@@ -16,7 +16,7 @@ public sealed class TrueApiAuth
     /// accepted only if that check lets it through.
     /// </summary>
     public const string ProdAuthBaseUrl = "https://markirovka.crpt.ru/api/v3/true-api";
-    public const string TestAuthBaseUrl = "https://markirovka.sandbox.crptech.ru/api/v3/true-api";
+    public const string TestAuthBaseUrl = "https://maxkiz.mc.goznak.ru:38395/api/v3/true-api";
 
     private readonly HttpClient _http;
     private readonly string _baseUrl;

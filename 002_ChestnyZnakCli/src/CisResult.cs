@@ -48,8 +48,8 @@ public sealed class CisResult
     public string? TransferDocumentId { get; set; }
     public string? TransferDocumentInfo { get; set; }
 
-    /// <summary>The catalog card found for the code (a ProductCardInfo).</summary>
-    public object? CatalogCard { get; set; }
+    /// <summary>The catalog card found for the code.</summary>
+    public ProductCardInfo? CatalogCard { get; set; }
     public string? CatalogAttributes { get; set; }
     public string? CatalogArticle { get; set; }
     public string? CatalogModel { get; set; }

@@ -13,7 +13,7 @@ public sealed class CisInfoEntry
     [JsonPropertyName("cisInfo")] public CisInfoDetail? CisInfo { get; set; }
     [JsonPropertyName("errorMessage")] public string? ErrorMessage { get; set; }
     /// <summary>The service sends it as a number or a string; absent when there is no error.</summary>
-    [JsonPropertyName("errorCode")] public JsonElement ErrorCode { get; set; }
+    [JsonPropertyName("errorCode"), JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] public JsonElement ErrorCode { get; set; }
 
     /// <summary>True API answered that the code does not exist (error code 404), as opposed to any other error.</summary>
     [JsonIgnore]

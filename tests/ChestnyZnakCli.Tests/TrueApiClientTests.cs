@@ -159,6 +159,23 @@ public class TrueApiClientTests : IDisposable
     }
 
     [Fact]
+    public async Task Full_codes_are_asked_by_their_identification_code_and_answered_under_their_own_names()
+    {
+        var scannedA = Code1 + "\u001d91EE10\u001d92AAAA";
+        var scannedB = Code1 + "\u001d91EE10\u001d92BBBB";
+        var handler = new TrueApiStandIn(_ => TrueApiStandIn.Json($$$"""
+            [{"cisInfo":{"requestedCis":"{{{Code1}}}","cis":"{{{Code1}}}","status":"EMITTED"}}]
+            """));
+        var client = TrueApiStandIn.Client(handler);
+
+        var entries = await client.GetCisInfoBatchAsync([scannedA, scannedB], "milk", null, default, null, true);
+
+        Assert.Equal([Code1], JsonSerializer.Deserialize<string[]>(Assert.Single(handler.Requests).Body)!);
+        Assert.Equal([scannedA, scannedB], entries.Select(entry => entry.CisInfo!.RequestedCis));
+        Assert.All(entries, entry => Assert.Equal("EMITTED", entry.CisInfo!.Status));
+    }
+
+    [Fact]
     public async Task Error_verified_codes_are_asked_again_one_by_one()
     {
         var handler = new TrueApiStandIn(request =>

@@ -176,6 +176,23 @@ public class TrueApiClientTests : IDisposable
     }
 
     [Fact]
+    public async Task A_found_code_without_a_name_takes_it_from_its_product_card_unless_told_to_skip()
+    {
+        var handler = new TrueApiStandIn(request => request.Uri.AbsolutePath.EndsWith("/product/info", StringComparison.Ordinal)
+            ? TrueApiStandIn.Json("""{"results":[{"gtin":"04600000000017","name":"Кефир 1 %","brand":"Луг"}]}""")
+            : TrueApiStandIn.Json($$$"""[{"cisInfo":{"requestedCis":"{{{Code1}}}","cis":"{{{Code1}}}","gtin":"04600000000017","status":"EMITTED"}}]"""));
+        var client = TrueApiStandIn.Client(handler);
+
+        var named = await client.GetCisInfoBatchAsync([Code1], "milk");
+        var plain = await client.GetCisInfoBatchAsync([Code1], "milk", skipCardEnrichment: true);
+
+        Assert.Equal(3, handler.Requests.Count);
+        Assert.Equal("https://markirovka.crpt.ru/api/v4/true-api/product/info?gtins=04600000000017", handler.Requests[1].Uri.AbsoluteUri);
+        Assert.Equal(("Кефир 1 %", "Луг"), (named[0].CisInfo!.ProductName, named[0].CisInfo!.Brand));
+        Assert.Null(plain[0].CisInfo!.ProductName);
+    }
+
+    [Fact]
     public async Task Error_verified_codes_are_asked_again_one_by_one()
     {
         var handler = new TrueApiStandIn(request =>

@@ -194,3 +194,10 @@ public static class TrueApiStates
 {
     public static string Processed => "CHECKED_OK";
 }
+
+/// <summary>Code statuses of cises/info as the remarking window compares them.</summary>
+public static class RawStatuses
+{
+    public const string InCirculation = ApiDictionaries.StatusIntroduced;
+    public const string Retired = "RETIRED";
+}

@@ -8,8 +8,12 @@ using ZXing.Datamatrix;
 namespace ChestnyZnakCli.Tests;
 
 /// <summary>The reader (001_part) run as a process, where the program finds it.</summary>
-public class ReaderTests
+public class ReaderTests : IDisposable
 {
+    private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory();
+
+    public void Dispose() => _folder.Delete(true);
+
     private static (int ExitCode, byte[] Output, string Error) Run(byte[]? input, params string[] arguments)
     {
         var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, NativePdfRuntime.DirectoryName, NativePdfRuntime.ExecutableName))
@@ -29,7 +33,7 @@ public class ReaderTests
     }
 
     /// <summary>A PDF of the given pages; /Im0 is a 2×2 grey image, /F1 Helvetica.</summary>
-    private static string WritePdf(params (int Width, int Height, string Content)[] pages)
+    private string WritePdf(params (int Width, int Height, string Content)[] pages)
     {
         var objects = new List<string>
         {
@@ -54,7 +58,7 @@ public class ReaderTests
         pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
         foreach (var offset in offsets) pdf.Append(offset.ToString("D10", CultureInfo.InvariantCulture) + " 00000 n \n");
         pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
+        var path = Path.Combine(_folder.FullName, Guid.NewGuid() + ".pdf");
         File.WriteAllBytes(path, Encoding.Latin1.GetBytes(pdf.ToString()));
         return path;
     }

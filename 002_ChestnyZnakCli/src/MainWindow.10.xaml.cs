@@ -363,7 +363,7 @@ public partial class MainWindow : Window
             UploadReadyDocumentStatusText.Text = L.T("Val_UploadReady_Sending");
             // The whole file is signed with an attached signature, using the certificate chosen at
             // connection time.
-            var signature = Signing.SignBytes(_selectedThumbprint!, document, attachedSignature: true);
+            var signature = Signing.SignBytes(_selectedThumbprint!, document, detached: true);
             var created = await _orgClient.CreateDocumentAsync(group.Code, documentType, format, document, signature);
             UploadReadyDocumentStatusText.Text = L.T("Val_UploadReady_AddedStatus") + created.DocumentId;
             DocumentsStatusText.Text = UploadReadyDocumentStatusText.Text;
@@ -581,7 +581,7 @@ public partial class MainWindow : Window
         var operation = BeginOperation();
         try
         {
-            var attachedSignature = Signing.SignBytes(_selectedThumbprint!, bytes, attachedSignature: true);
+            var attachedSignature = Signing.SignBytes(_selectedThumbprint!, bytes, detached: true);
             var created = await _orgClient.CreateDocumentAsync(
                 group.Code,
                 annulmentType,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.ExceptionServices;
@@ -353,7 +354,30 @@ public partial class MainWindow : Window
         row.CatalogSizeType = Read("Тип размера") ?? row.CatalogSizeType;
         row.CatalogGender = Read("Пол") ?? row.CatalogGender;
         row.CatalogCountry = Read("Страна") ?? row.CatalogCountry;
+
+        // A column of the file by its header: null when the file has no such column, else the
+        // cell's trimmed text (an empty cell gives "").
+        string? Read(string name) => values.TryGetValue(name, out var value) ? value.Trim() : null;
+
+        // A date and time column, kept as the row keeps the service's dates (ISO, read back by the
+        // *Display members): a date in the table's own form (dd.MM.yyyy HH:mm:ss, dd.MM.yyyy) or an
+        // export's yyyy-MM-dd is turned into ISO local time, other text is kept as it is. An empty
+        // cell reads as no value.
+        string? ReadDate(string name) =>
+            Read(name) is { Length: > 0 } text
+                ? TryReadFileDate(text, out var date) ? date.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture) : text
+                : null;
+
+        // A date column (production, expiry): the same forms, kept as the date alone (yyyy-MM-dd).
+        string? ReadDay(string name) =>
+            Read(name) is { Length: > 0 } text
+                ? TryReadFileDate(text, out var date) ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : text
+                : null;
     }
+
+    private static bool TryReadFileDate(string text, out DateTime date) =>
+        DateTime.TryParseExact(text, [DateFormat.DateTimePattern, DateFormat.DatePattern, "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss"],
+            CultureInfo.InvariantCulture, DateTimeStyles.None, out date);
 
     /// <summary>
     /// The summary is a "name: value; name: value" list. A part matches when it contains any given

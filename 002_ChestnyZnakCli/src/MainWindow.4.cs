@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         new(j.daltedor.pns(), j.daltedor.sbp()),
     ];
 
-    private void AddChip(string status, string text)
+    private void AddStatusChip(string status, string text)
     {
         var chip = new RadioButton
         {

@@ -54,7 +54,7 @@ namespace ChestnyZnakCli
             var operation = BeginOperation();
             try
             {
-                var catalogClient = new NationalCatalogClient(_http, NationalCatalogBaseUrl, organization)
+                var catalogClient = new NationalCatalogClient(_http, EnvironmentMode.NationalCatalogBaseUrl, organization)
                 {
                     RequestStatusProgress = new Progress<string>(message =>
                     {

@@ -43,9 +43,7 @@ public partial class MainWindow
             // With the "all columns" key, the first filter entry is skipped and each remaining
             // column is searched; a row stays visible if any column contains the text, ignoring
             // case in the current culture.
-            if (key == CodeColumnAllKey
-                ? !CodeColumnFilters.Skip(1).Any(filter => GetCodeColumnValue(row, filter.Key).Contains(search, StringComparison.CurrentCultureIgnoreCase))
-                : !GetCodeColumnValue(row, key).Contains(search, StringComparison.CurrentCultureIgnoreCase))
+            if (!CodeColumnFilter.Matches(row, key, CodeColumnAllKey, CodeColumnFilters.Skip(1).Select(filter => filter.Key), search))
             {
                 return false;
             }
@@ -98,39 +96,6 @@ public partial class MainWindow
 
         return true;
     }
-
-    /// <summary>
-    /// Maps a search column key to the row text it searches; unknown keys yield an empty string,
-    /// which never contains non-empty search text, so such a key matches no row.
-    /// </summary>
-    private static string GetCodeColumnValue(CisResult row, string key) => key switch
-    {
-        "cis" => row.Cis ?? "",
-        "gtin" => row.Gtin ?? "",
-        "product" => row.ProductName ?? "",
-        "barcode" => row.MarketplaceBarcode,
-        "group" => row.RegistryGroupDisplay,
-        "brand" => row.Brand ?? "",
-        "owner" => row.OwnerName ?? "",
-        "inn" => row.OwnerInn ?? "",
-        "producer" => row.ProducerName ?? "",
-        "producer_inn" => row.ProducerInn ?? "",
-        "tnved" => row.TnVedEaes ?? "",
-        "status" => row.StatusDisplay,
-        "status_ex" => row.StatusExDisplay,
-        "emission" => row.EmissionDateDisplay,
-        "introduced" => row.IntroducedDateDisplay,
-        "type" => row.EmissionTypeDisplay,
-        "crypto" => row.CryptoTailDisplay,
-        "package" => row.PackageTypeDisplay,
-        "withdraw" => row.MarkWithdrawDisplay,
-        "transfer" => row.TransferDocumentId ?? "",
-        "transfer_info" => row.TransferDocumentInfo ?? "",
-        "certs" => row.CertDocuments ?? "",
-        "licences" => row.Licences ?? "",
-        "catalog_attributes" => row.CatalogAttributes ?? "",
-        _ => ""
-    };
 
     /// <summary>
     /// Enumerates the filtered view, so the result reflects the current filter and sort order.

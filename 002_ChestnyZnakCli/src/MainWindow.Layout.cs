@@ -1465,6 +1465,7 @@ public partial class MainWindow
         CancelDocumentsButton.Content = "Отменить";
         DocumentsStatusText.TextWrapping = TextWrapping.Wrap;
         UploadDocumentTypeCombo.DisplayMemberPath = "Value";
+        UploadDocumentTypeCombo.SelectedValuePath = "Key";
         UploadDocumentTypeCombo.Width = 280;
         UploadReadyDocumentButton.Content = "Выбрать файл и отправить";
         UploadReadyDocumentStatusText.TextWrapping = TextWrapping.Wrap;

@@ -63,11 +63,11 @@ public sealed class MarketplaceUpd
             foreach (var barcode in barcodes)
             {
                 // Each code must already be in normalized form and be unique across all lines.
-                // Characters 2..15 become WbArticle, so a normalized code is assumed to be at
+                // Characters 2..15 become the Gtin, so a normalized code is assumed to be at
                 // least 16 characters long.
                 if (EdoIdentificationCode.Normalize(barcode) != barcode || !seen.Add(barcode))
                     throw new InvalidDataException("Код прослеживаемости должен быть корректным и не дублироваться между строками документа.");
-                Items.Add(new(Items.Count + 1, (string?)part.Attribute("НомТов") ?? "", InventoryId: "", NomenclatureId: "", TnVedEaes: "", Barcode: barcode, WbArticle: barcode[2..16], Quantity: 1, PurchasePrice: ""));
+                Items.Add(new(Items.Count + 1, (string?)part.Attribute("НомТов") ?? "", Article: "", Size: "", Barcode: barcode, Code: barcode, Gtin: barcode[2..16], Quantity: 1, Problem: ""));
             }
         }
         if (Items.Count == 0)

@@ -12,4 +12,11 @@ public sealed record MarketplaceItem(
     string Code,
     string Gtin,
     decimal Quantity,
-    string Problem);
+    string Problem)
+{
+    /// <summary>
+    /// Unit price stated in the source file; null when the file gives none.
+    /// </summary>
+    public decimal? Price { get; init; }
+    public decimal? Total => Price * Quantity;
+}

@@ -57,7 +57,7 @@ public decimal Total=>Items.Sum(x=>x.Quantity); public int CodeCount=>Items.Coun
  // A row without a code is kept with a problem text and left out of ReadyItems. A coded row must
  // have a unique normalized code, quantity exactly 1 and a non-empty value in the amount column.
  if(code.Length==0) problem=j.daltedor.vtz(); else { try{code=EdoIdentificationCode.Normalize(code);}catch(InvalidDataException ex){throw new InvalidDataException($"{j.daltedor.vsj()}{row}{j.daltedor.plz()}{ex.Message}",ex);} gtin=code.Substring(2,14); if(!codes.Add(code)) throw new InvalidDataException($"{j.daltedor.vsj()}{row}{j.daltedor.vua()}"); if(qty!=1m) throw new InvalidDataException($"{j.daltedor.vsj()}{row}{j.daltedor.vub()}{qty}{j.daltedor.vuc()}"); if(official.Length==0) throw new InvalidDataException($"{j.daltedor.vsj()}{row}{j.daltedor.vud()}");}
- r.Items.Add(new MarketplaceItem(row,official,Val(name,row),Val(article,row),Val(size,row),code,gtin,qty,problem));
+ r.Items.Add(new MarketplaceItem(row,Val(name,row),Val(article,row),Val(size,row),"",code,gtin,qty,problem){Price=decimal.TryParse(official.Replace(',','.'),NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out var price)?price:null});
  }
  // The report is rejected when it has no items, when no total row was found (stated stays null),
  // or when the total differs from the summed quantities.

@@ -152,9 +152,9 @@ public sealed class MarketplaceUpd
         var state = (string?)zglv.Attribute("СтатусСост");
         // A delegated signer accepts СтатусСост 01 or 02; a direct signer requires 01.
         if (delegated ? state is not ("01" or "02") : state != "01") throw new InvalidDataException("Для выбранного режима подписанта нужен согласованный СтатусСост УПД.");
-        // Power-of-attorney details are required exactly when the status is 01, and ФИЛица is
-        // forbidden otherwise.
-        if (state == "01") ValidateDelegation(zglv.Element("ФИЛица"));
+        // Power-of-attorney details are required exactly when a delegated signer's status is 01,
+        // and ФИЛица is forbidden otherwise (a direct signer has no power of attorney).
+        if (state == "01" && delegated) ValidateDelegation(zglv.Element("ФИЛица"));
         else if (zglv.Elements("ФИЛица").Any()) throw new InvalidDataException("Полномочия ФИЛица указываются только при СтатусСост=01.");
         return PrepareSenderRouting(connectedInn, senderId);
     }
@@ -163,8 +163,8 @@ public sealed class MarketplaceUpd
     {
         if (!string.Equals(SellerInn, connectedInn, StringComparison.Ordinal)) throw new InvalidDataException("ИНН продавца в УПД не совпадает с подключённым ЭДО-ящиком; отправка отменена.");
         if (!Regex.IsMatch(senderId, @"^[1-9]\d{9}$|^\d{12}$")) throw new InvalidDataException("Идентификатор отправителя ЭДО некорректен.");
-        var oldPrefix = $"ON_NSCHFDOPPROK_{RecipientId}_{SenderId}_";
-        var newPrefix = $"ON_NSCHFDOPPROK_{RecipientId}_{senderId}_";
+        var oldPrefix = $"ON_NSCHFDOPPROK_{SenderId}_{RecipientId}_";
+        var newPrefix = $"ON_NSCHFDOPPROK_{senderId}_{RecipientId}_";
         // FileId already matched the constructor regex, whose first group may also be SCHFDOPPROV.
         // The prefix is assumed to have the NSCHFDOPPROK layout: for the recipient part, 12
         // characters are assumed. The tail after the prefix, the date and the 12-digit part, is

@@ -86,7 +86,7 @@ public partial class MainWindow
                 FileName = Strings.MarketplaceTemplateFileName
             };
             if (dialog.ShowDialog(this) != true) return;
-            MarketplaceBarcodeStore.Export(dialog.FileName, rows, includePhotoColumns: true);
+            MarketplaceBarcodeStore.Export(dialog.FileName, rows, name: true);
             // The template is exported even when there are no rows. The status text then reports
             // an empty template.
             MarketplaceTemplatesStatusText.Text = rows.Count == 0

@@ -115,7 +115,8 @@ public partial class MarketplaceDocumentsPage : UserControl
         PartiesText.Text = $"Продавец ИНН {report.SellerInn} · покупатель ИНН {report.BuyerInn}";
         var issues = report.Items.Where(x => x.Problem.Length > 0).ToList();
         IssuesText.Text = issues.Count == 0 ? "" : $"Есть {issues.Count} строк к сверке: {issues.Sum(x => x.Quantity):N0} шт. будет исключено только после проверки";
-        ExcludeMissing.Visibility = Visibility.Collapsed;
+        // Rows to reconcile must be confirmed as excluded before the report can go on.
+        ExcludeMissing.Visibility = issues.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
         StepsText.Text = "Проверить позиции и передать в ЧЗ";
         StatusText.Text = "Проверьте список и состояние Честного знака";
         ShowTable();
@@ -134,10 +135,11 @@ public partial class MarketplaceDocumentsPage : UserControl
         IssuesText.Text = "";
         ViewXmlButton.Visibility = Visibility.Visible;
         ContinueButton.Content = "Проверить и подготовить";
-        SenderRoutingButton.Visibility = Visibility.Collapsed;
         StatusText.Text = "Сверьте документ с сохранённым профилем";
         ShowTable();
         ShowXmlDocument(xml.OriginalBytes, "Реализация ФБО из XML ФБО. Проверьте реквизиты и автора документа перед подписанием.");
+        // The parties and the Diadoc substitution stay in view above the source document.
+        SummaryCard.Visibility = SenderRoutingButton.Visibility = Visibility.Visible;
         UpdateActions();
     }
 
@@ -157,7 +159,8 @@ public partial class MarketplaceDocumentsPage : UserControl
         SendXmlButton.IsEnabled = !_busy && _sendPreparedXml is not null;
         // WB needs at least one ready item. FBO can always continue because its codes are checked
         // during preparation.
-        ContinueButton.IsEnabled = !_busy && (_xml is not null || _wb?.ReadyItems.Any() == true);
+        ContinueButton.IsEnabled = !_busy && (_xml is not null || _wb?.ReadyItems.Any() == true
+            && (ExcludeMissing.Visibility != Visibility.Visible || ExcludeMissing.IsChecked == true));
     }
 
     void SetBusy(bool busy)
@@ -307,7 +310,7 @@ public partial class MarketplaceDocumentsPage : UserControl
                 // are uploaded.
                 string ownerSignature = Signing.SignBytes(connection.Thumbprint, prepared.Bytes, detached: true);
                 string submissionKey = _xml.SubmissionKey;
-                string fingerprint = prepared.Fingerprint;
+                string fingerprint = prepared.FileName;
                 // Reserving by submission key and fingerprint lets a repeat send of the same
                 // document ask the user before uploading again.
                 string submissionId = MarketplaceSubmissionGuard.Reserve(submissionKey, fingerprint, null,

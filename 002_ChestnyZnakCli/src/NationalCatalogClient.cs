@@ -160,12 +160,14 @@ public sealed partial class NationalCatalogClient
     // Feed and item statuses of the catalog, lower-cased.
     private static readonly HashSet<string> FeedDoneStatuses = ["processed", "done", "completed", "success"];
     private static readonly HashSet<string> FeedFailedStatuses = ["rejected", "error", "failed"];
+    private static readonly HashSet<string> FeedQueuedStatuses = ["new", "queued", "received"];
+    /// <summary>Taken in by the catalog and being worked on.</summary>
     private static readonly HashSet<string> FeedAcceptedStatuses = ["accepted", "processing", "in_progress"];
 
     /// <summary>
     /// Reads every "status" of the answer, the feed's and its items', whatever its nesting. A
     /// failed status or a non-empty "errors" list rejects the feed; the feed is finished when it
-    /// is rejected or when every status read is a finished one.
+    /// is rejected, or when a status says finished and none says queued or in work.
     /// </summary>
     private static (NationalCatalogFeedPollResult Result, string Status, bool Accepted) ClassifyFeedStatus(string raw)
     {
@@ -182,8 +184,8 @@ public sealed partial class NationalCatalogClient
         }
         var lower = statuses.Select(status => status.Trim().ToLowerInvariant()).ToList();
         var rejected = hasErrors || lower.Any(FeedFailedStatuses.Contains);
-        var done = lower.Count > 0 && lower.All(status => FeedDoneStatuses.Contains(status) || FeedFailedStatuses.Contains(status));
-        var accepted = lower.Any(FeedAcceptedStatuses.Contains) || done;
+        var accepted = lower.Any(FeedAcceptedStatuses.Contains);
+        var done = lower.Any(FeedDoneStatuses.Contains) && !accepted && !lower.Any(FeedQueuedStatuses.Contains);
         return (new NationalCatalogFeedPollResult(raw, rejected || done, rejected), string.Join(", ", statuses.Distinct()), accepted);
 
         void Walk(JsonElement element)

@@ -282,9 +282,9 @@ public sealed partial class NationalCatalogClient
     }
 
     /// <summary>
-    /// Карточки товаров по GTIN (GET /v3/product?gtins=, по 25 за запрос). Cards come back in
-    /// request order; a GTIN the catalog does not know is simply absent. Progress counts the
-    /// GTINs asked so far; the observer gets each batch as it arrives.
+    /// Карточки товаров по GTIN (GET /v3/product?gtins=, по 25 за запрос). A GTIN the catalog
+    /// does not know is simply absent from the list. Progress counts the GTINs asked so far; the
+    /// observer gets each batch's cards as they arrive.
     /// </summary>
     /// <param name="verboseLogging">Report each batch on <see cref="RequestStatusProgress"/>.</param>
     /// <param name="signatureCertificateThumbprint">Unused: no lookup is signed; callers pass null.</param>

@@ -140,6 +140,7 @@ public sealed class ParticipantInfo
 {
     [JsonPropertyName("inn")] public string? Inn { get; set; }
     [JsonPropertyName("name")] public string? Name { get; set; }
+    [JsonPropertyName("productGroups")] public List<string>? ProductGroups { get; set; }
 }
 
 /// <summary>A document of the True API document list.</summary>

@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         Closed += (_, _) => TrueApiClient.ArchiveWarning -= OnArchiveWarning;
         // The balance refreshes every minute in the background, marked as not user-initiated. The
         // timer starts at construction, even before any organisation is connected.
-        _balanceRefreshTimer.Tick += async (_, _) => await LoadSidebarBalanceAsync(userInitiated: false);
+        _balanceRefreshTimer.Tick += async (_, _) => await LoadSidebarBalanceAsync(showLoading: false);
         _balanceRefreshTimer.Start();
         EdoGrid.ItemsSource = _edoDocuments;
 

@@ -170,7 +170,7 @@ public partial class MainWindow : Window
         _syncingSidebarSelectors = true;
         SidebarProductGroupCombo.SelectedItem = ProductGroupCombo.SelectedItem;
         _syncingSidebarSelectors = false;
-        LoadSidebarBalanceAsync(initial: true);
+        LoadSidebarBalanceAsync(showLoading: true);
         RefreshCatalogContext();
 
         if (introductionWasOpen)
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
         RememberConnection();
     }
 
-    private void LoadCertificates() => RefreshCertificatesAsync(initial: true);
+    private void LoadCertificates() => RefreshCertificatesAsync(restoreConnection: true);
 
     private void CertCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -293,7 +293,7 @@ public partial class MainWindow : Window
         _operationWizards.Clear();
         UpdateHomeOperationAvailability();
         RefreshCodesTableFilter();
-        if (balanceVersion == _sidebarBalanceVersion) LoadSidebarBalanceAsync(initial: true);
+        if (balanceVersion == _sidebarBalanceVersion) LoadSidebarBalanceAsync(showLoading: true);
     }
 
     private void LoadSuzConnectionSettings()
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
             // An open order page reloads from the just-saved settings so it uses the verified
             // connection.
             if (SuzPageHost.Content is SuzOrderWindow suzPage)
-                await suzPage.RefreshConnectionFromSettingsAsync(verify: true);
+                await suzPage.RefreshConnectionFromSettingsAsync(showBear: true);
         }
         catch (Exception ex)
         {

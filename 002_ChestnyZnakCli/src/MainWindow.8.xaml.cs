@@ -446,7 +446,7 @@ public partial class MainWindow : Window
     {
         // Throws when no organisation is connected; callers catch this and show it to the user.
         if (_orgAuth is null || string.IsNullOrWhiteSpace(ConnectedInnText.Text)) throw new InvalidOperationException(Localization.Text(j.daltedor.vmy()));
-        return new NationalCatalogClient(_http, NationalCatalogBaseUrl, _orgAuth);
+        return new NationalCatalogClient(_http, EnvironmentMode.NationalCatalogBaseUrl, _orgAuth);
     }
 
     private void CatalogOpenButton_Click(object sender, RoutedEventArgs e)

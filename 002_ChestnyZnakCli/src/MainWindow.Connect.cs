@@ -9,9 +9,6 @@ namespace ChestnyZnakCli;
 
 public partial class MainWindow
 {
-    /// <summary>The National Catalog of the current environment (sandbox or production).</summary>
-    private static string NationalCatalogBaseUrl => EnvironmentMode.NationalCatalogBaseUrl;
-
     private async void ConnectButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender == InnConnectButton && InnTextBox.Text.Trim().Length == 0)

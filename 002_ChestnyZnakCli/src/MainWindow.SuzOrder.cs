@@ -73,7 +73,7 @@ public partial class SuzOrderWindow
             // verification check below still throws if the refresh did not succeed.
             if (!_omsVerified)
             {
-                await RefreshConnectionFromSettingsAsync(requireClientToken: false);
+                await RefreshConnectionFromSettingsAsync(showBear: false);
             }
             EnsureVerified();
             await RefreshOrdersAsync();

@@ -296,7 +296,7 @@ public partial class MainWindow
             }
             else
             {
-                delegation.Name = DelegationInfo.FormatOrganisation(names.GetValueOrDefault(inn), inn);
+                delegation.Name = names.TryGetValue(inn, out var cached) ? cached : DelegationInfo.FormatOrganisation(null, inn);
             }
         }
 

@@ -134,10 +134,10 @@ public sealed class AggregationWindow : Window
     /// </summary>
     private readonly string _scope = EnvironmentMode.CacheScope;
     /// <summary>
-    /// Drafts of the default scope sit directly in aggregation-state. Other scopes get their own
+    /// Drafts of the default scope (production, "prod") sit directly in aggregation-state. Other scopes get their own
     /// subfolder, so drafts from different API modes never appear in the same list.
     /// </summary>
-    private string StateFolder => _scope == EnvironmentMode.CacheScope
+    private string StateFolder => _scope == "prod"
         ? AppDataPaths.Combine("aggregation-state")
         : AppDataPaths.Combine("aggregation-state", _scope);
     private static string PreferencesPath => AppDataPaths.Combine("aggregation-ui.json");
@@ -286,7 +286,7 @@ public sealed class AggregationWindow : Window
         controls.Children.Add(_boxMode);
         _boxMode.SelectionChanged += (_, _) => UpdateKindVisibility();
         controls.Children.Add(Label("Количество единиц в каждой одинаковой коробке:", _perBox));
-        controls.Children.Add(Label("Префикс компании 0–11 цифр:", _prefixBox, boxMode: true));
+        controls.Children.Add(Label("Префикс компании GS1 (7–10 цифр):", _prefixBox, boxMode: true));
         var hint = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 6) };
         hint.Children.Add(_prefixHint);
         _boxOnly.Add(hint);
@@ -461,7 +461,7 @@ public sealed class AggregationWindow : Window
         var prefix = _prefixBox.Text.Trim();
         if (!Sscc.IsValidCompanyPrefix(prefix))
         {
-            _prefixHint.Text = "Префикс компании можно оставить пустым или указать до 10 цифр 0 или 9.";
+            _prefixHint.Text = UiText.SscCprefix;
             _prefixHint.Foreground = Brushes.Firebrick;
             return;
         }
@@ -1210,7 +1210,7 @@ public sealed class AggregationWindow : Window
         {
             prefix = _prefixBox.Text.Trim();
             if (!Sscc.IsValidCompanyPrefix(prefix))
-                throw new InvalidOperationException("Префикс компании должен содержать от 0 до 10 цифр и начинаться цифрой 0 или 9.");
+                throw new InvalidOperationException(UiText.SscCprefix);
             var chosen = _gtinChecks.Where(c => c.Value.IsChecked == true).Select(c => c.Key).ToHashSet(StringComparer.Ordinal);
             var selected = _rows.Where(r => chosen.Contains(r.Gtin)).Select(r => new AggregateUnit(r.Sgtin, r.Gtin)).ToList();
             if (selected.Count == 0) throw new InvalidOperationException("Выберите хотя бы один товарный код для агрегации");
@@ -1344,11 +1344,13 @@ public sealed class AggregationWindow : Window
         // Introduction counts as done either from the last status check or from the recorded
         // wizard result.
         var introduced = state.UnitStatus == ProductGroups.IntroducedStatus || state.IntroductionDone;
+        // Introduction opens once the aggregation is confirmed (IntroduceAsync refuses it before).
         Step(number, "Ввод по кодам в оборот",
             introduced
                 ? "Коды товаров по данным «Честного знака» уже в продажной группе — ввод не требуется"
                 : "Создание, проверка и обязательное ожидание обработки документов ввода; после этого обязательна актуализация статуса и окончательная проверка оборота.",
-            introduced);
+            introduced,
+            state.Formed && !introduced ? new[] { new StepButton("Ввести в оборот", IntroduceAsync, true) } : Array.Empty<StepButton>());
     }
 
     private void Step(int no, string title, string text, bool done, params StepButton[] buttons)

@@ -247,7 +247,7 @@ public static class CodePoolStore
             using SqliteCommand command = connection.CreateCommand();
             command.CommandText = """
 SELECT code,order_id,gtin FROM pool
-WHERE organisation_inn=$inn AND (($group IS NULL AND product_group IS NULL) OR product_group=$group)
+WHERE organisation_inn=$inn AND ($group IS NULL OR product_group=$group)
 AND code>=$prefix AND code<$prefixEnd ORDER BY received_at, rowid
 """;
             Add(command, "$inn", inn.Trim());

@@ -8,6 +8,11 @@ namespace ChestnyZnakCli;
 /// Readable inventory of already fetched codes: codes are not generated from GTIN/date/rolls,
 /// they are stored in a local file by organisation INN and then printed selectively.
 /// </summary>
+/// <remarks>
+/// An older copy of <see cref="WarehousePage"/>, which is the page the program opens (the
+/// warehouse section); nothing opens this one. It stays because this file holds the pool's shared
+/// types (CodePoolGroup, PoolPrintQueuedEventArgs, CodeRowColors, CodeRowHighlightConverter).
+/// </remarks>
 public partial class CodePoolWindow : UserControl
 {
     private readonly string _organisationInn;
@@ -44,8 +49,7 @@ public partial class CodePoolWindow : UserControl
         var groups = CodePoolStore.LoadGroups(
                 _organisationInn,
                 _productGroup,
-                new[] { GeneratedCodeStates.Printable },
-                includeExcluded: false)
+                new[] { GeneratedCodeStates.Printable })
             .Select(x => new CodePoolGroup(x.OrderId, x.Gtin, x.ReleaseMethod, Array.Empty<string>(), NameFor(x.Gtin), x.Count, x.ProductGroup, x.Status))
             .OrderBy(x => x.Gtin)
             .ThenBy(x => x.OrderId)
@@ -67,8 +71,7 @@ public partial class CodePoolWindow : UserControl
                 {
                     CisStatusSynchronizer.ExcludedBecauseConsumed,
                     CisStatusSynchronizer.ExcludedFromLocalList
-                },
-                includeExcluded: false)
+                })
             .Select(x => new CodePoolGroup(
                 x.OrderId,
                 x.Gtin,
@@ -190,6 +193,22 @@ public partial class CodePoolWindow : UserControl
             MessageBox.Show(Window.GetWindow(this), error.Message, "Пулы кодов", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
+}
+
+/// <summary>The pool status of codes that can be printed (CodePoolWindow's upper list).</summary>
+public static class GeneratedCodeStates
+{
+    public const string Printable = CodePoolStore.StatusAvailable;
+}
+
+/// <summary>
+/// Pool statuses of codes out of the printable list (CodePoolWindow's lower list): printed codes
+/// are excluded from the list and can be returned to the pool; applied codes are consumed.
+/// </summary>
+public static class CisStatusSynchronizer
+{
+    public const string ExcludedFromLocalList = CodePoolStore.StatusPrinted;
+    public const string ExcludedBecauseConsumed = CodePoolStore.StatusApplied;
 }
 
 public sealed class CodePoolGroup

@@ -3,7 +3,7 @@ namespace ChestnyZnakCli;
 public partial class MainWindow
 {
     /// <summary>The INN of the organisation connected in True API, as the connect section shows it.</summary>
-    private string ConnectedOrganisationInn => ConnectedInnText.Text;
+    internal string ConnectedOrganisationInn => ConnectedInnText.Text;
 
     /// <summary>
     /// True once the licence in hand is what the approved purchase paid for: a valid full licence

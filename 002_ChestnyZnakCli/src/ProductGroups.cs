@@ -23,6 +23,12 @@ namespace ChestnyZnakCli
         /// </summary>
         public static int? ToId(string code) => Ids.TryGetValue(code, out var id) ? id : null;
 
+        /// <summary>Status of a True API document that was processed successfully.</summary>
+        public const string SuccessStatus = ДокументСтатусы.Выполнен;
+
+        /// <summary>Status of a code (cises/info) that is in circulation.</summary>
+        public const string IntroducedStatus = ApiDictionaries.StatusIntroduced;
+
         /// <summary>
         /// Ids are not contiguous, for example 6 is followed by 8 and 17 by 19, so do not derive an
         /// id from a position. This public Dictionary is mutable and also serves as the "known

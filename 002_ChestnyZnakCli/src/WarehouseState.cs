@@ -25,6 +25,8 @@ public sealed partial class WarehouseReport
     public DateTime CreatedAt { get; set; } = DateTime.Now;
     public DateTime UpdatedAt { get; set; } = DateTime.Now;
     public DateTime? ArchivedAt { get; set; }
+    /// <summary>A processed report is archived (UpdateFromSuz sets ArchivedAt); drafts and sent reports are not.</summary>
+    public bool Archived => ArchivedAt != null;
     /// <summary>
     /// An empty or unparsable date falls back to today rather than failing, so callers always get a
     /// usable date.

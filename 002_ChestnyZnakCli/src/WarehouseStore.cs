@@ -73,7 +73,7 @@ public static class WarehouseStore
         // unrecognised one, leaves the report as sent.
         switch (suzStatus.ToUpperInvariant())
         {
-            case "SUCCEESS": report.Status = WarehouseReport.Processed; report.StatusText = ""; report.ArchivedAt = DateTime.Now; break;
+            case "SUCCESS": report.Status = WarehouseReport.Processed; report.StatusText = ""; report.ArchivedAt = DateTime.Now; break;
             case "REJECTED": case "TECHNICAL_ERROR": case "FORMAT_ERROR": report.Status = WarehouseReport.Error; report.StatusText = string.IsNullOrWhiteSpace(error) ? suzStatus : error; break;
             default: report.Status = WarehouseReport.Sent; report.StatusText = ""; break;
         }

@@ -91,7 +91,7 @@ public sealed class SetAssemblyWindow : Window
         _releaseMethod = releaseMethod;
         _codesForGtin = codesForGtin;
         _orderComponents = orderComponents;
-        Title = "Установка УКЭП";
+        Title = "Формирование наборов";
         Width = 760; Height = 720; MinWidth = 640;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Background = (Brush)Application.Current.FindResource("BgBrush");

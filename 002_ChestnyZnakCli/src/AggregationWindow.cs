@@ -134,8 +134,9 @@ public sealed class AggregationWindow : Window
     /// </summary>
     private readonly string _scope = EnvironmentMode.CacheScope;
     /// <summary>
-    /// Drafts of the default scope (production, "prod") sit directly in aggregation-state. Other scopes get their own
-    /// subfolder, so drafts from different API modes never appear in the same list.
+    /// Drafts of the default scope (production, "prod") sit directly in aggregation-state. Other
+    /// scopes get their own subfolder, so drafts from different API modes never appear in the same
+    /// list.
     /// </summary>
     private string StateFolder => _scope == "prod"
         ? AppDataPaths.Combine("aggregation-state")

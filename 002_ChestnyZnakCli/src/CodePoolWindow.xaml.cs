@@ -10,8 +10,9 @@ namespace ChestnyZnakCli;
 /// </summary>
 /// <remarks>
 /// An older copy of <see cref="WarehousePage"/>, which is the page the program opens (the
-/// warehouse section); nothing opens this one. It stays because this file holds the pool's shared
-/// types (CodePoolGroup, PoolPrintQueuedEventArgs, CodeRowColors, CodeRowHighlightConverter).
+/// warehouse section); nothing opens this one, so its return of printed codes to the pool is not
+/// reached either. It stays because this file holds the pool's shared types (CodePoolGroup,
+/// PoolPrintQueuedEventArgs, CodeRowColors, CodeRowHighlightConverter).
 /// </remarks>
 public partial class CodePoolWindow : UserControl
 {

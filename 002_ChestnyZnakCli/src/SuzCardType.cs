@@ -42,7 +42,7 @@ public static partial class SuzCardType
         if (card.IsSet == true) return SetMarkedApi;
         // GTINs are normalized on both sides so differently padded forms of the same GTIN still
         // match.
-        var identifiedBy = card.IdentifiedBy?.FirstOrDefault(x => x.Type == "GTIN" && (InputValidation.ToGtinKey(x.Value) ?? x.Value?.Trim()) == (InputValidation.ToGtinKey(gtin) ?? gtin.Trim()));
+        var identifiedBy = card.IdentifiedBy?.FirstOrDefault(x => x.Type == "GTIN" && LabelCatalogData.NormalizeGtin(x.Value) == LabelCatalogData.NormalizeGtin(gtin));
         if (identifiedBy?.Level == "BUNDLE") return Package24;
         // Any level other than BUNDLE or UNIT leaves the type unresolved; an empty level is
         // treated like UNIT.

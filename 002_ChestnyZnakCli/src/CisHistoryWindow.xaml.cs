@@ -134,6 +134,7 @@ internal sealed partial class CisHistoryWindow : Window
 
 public static class CisStatuses
 {
+    public const string Emitted = "EMITTED";
     public static readonly Dictionary<string, string> NamesRu = new()
     {
         ["APPLIED"] = "нанесён",

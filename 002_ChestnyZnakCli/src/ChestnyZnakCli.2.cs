@@ -132,8 +132,12 @@ public sealed record BuyerEdoRoute(string Name,string Id)
   "2AJ"=>"ДИАДОК",
   _=>"Другое ("+id[..3]
  };
- public static IReadOnlyList<BuyerEdoRoute> Presets(string inn)=>inn=="7700000001"
-  ? new BuyerEdoRoute[]{new("Диадок","2AJ0000000000000000000000000000000000000001"),new("Другой EDI","2AF0000000000000000000001")} : Array.Empty<BuyerEdoRoute>();
+ /// <summary>
+ /// The recipient's routes the program holds: the one remembered with its details (Settings' EDO
+ /// parties, saved when a UPD is built or a found buyer is chosen). None for an INN without one.
+ /// </summary>
+ public static IReadOnlyList<BuyerEdoRoute> Presets(string inn)=>Settings.LoadEdoParty(inn)?.EdoId?.Trim() is {Length:>=3} id&&ManualFormatError(id) is null
+  ? new BuyerEdoRoute[]{new(OperatorLabel(id)+" из сохранённых реквизитов",id)} : Array.Empty<BuyerEdoRoute>();
 }
 public sealed class EdoUploadRejectedException(string message):InvalidOperationException(message)
 {

@@ -9,9 +9,6 @@ namespace ChestnyZnakCli;
 
 public partial class EdoDocumentWizardWindow : UserControl
 {
-    private int _marketplaceBuyerRequest;
-    private string? _pickedRoute;
-    private bool _updatingRoute;
     private void ManualBuyerId_Changed(object sender, TextChangedEventArgs e) => UpdateManualRouteStatus();
     private void UpdateManualRouteStatus()
     {

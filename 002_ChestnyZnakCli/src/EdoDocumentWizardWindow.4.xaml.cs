@@ -31,14 +31,14 @@ public partial class EdoDocumentWizardWindow : UserControl
         var documentDate = DocumentDatePicker.SelectedDate!.Value;
         var functionId = ((ComboBoxItem)FunctionCombo.SelectedItem).Tag?.ToString() ?? "СЧФДОП";
         var toEdoId = Required(buyerEdoId?.Trim() ?? string.Empty, "идентификатор покупателя в ЭДО");
-        // The buyer route must be exactly three digits followed by "@diadoc"; anything else stops
-        // the export.
-        if (!Regex.IsMatch(toEdoId, @"^\d{3}@diadoc$"))
-            throw new InvalidOperationException("Идентификатор покупателя в ЭДО указан некорректно. В тестовом контуре он задается прямо в этом мастере.");
+        // The buyer route must pass the route format check (the operators' 2AF…, 2AI…, 2AJ… ids);
+        // anything else stops the export.
+        if (BuyerEdoRoute.ManualFormatError(toEdoId) is { } routeError)
+            throw new InvalidOperationException("Идентификатор покупателя в ЭДО указан некорректно: " + routeError);
         // Only letters, digits, '-' and '_' of the seller ID survive, because the ID becomes part
         // of the file name and the ИдФайл attribute.
         var fromEdoId = SafeId(Required(sellerEdoId?.Trim() ?? string.Empty, "идентификатор продавца в ЭДО"));
-        var fileName = $"ON_NSCHFDOPPR_{toEdoId}_{fromEdoId}_{documentDate:yyyyMMdd}_{Guid.NewGuid():N}.xml";
+        var fileName = $"ON_NSCHFDOPPR_{toEdoId}_{fromEdoId}_{documentDate:yyyyMMdd}_{Guid.NewGuid():N}";
 
         decimal net = 0, vat = 0;
         var hasNonStandardVat = false;

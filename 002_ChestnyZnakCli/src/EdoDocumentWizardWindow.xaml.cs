@@ -211,7 +211,7 @@ public partial class EdoDocumentWizardWindow : System.Windows.Controls.UserContr
         if (!NeedsMarketplaceDelegation) return true;
         try
         {
-            MarketplaceUpd.ValidateDelegation(MarketplaceDelegation());
+            MarketplaceUpd.ValidateDelegation(DelegationForCheck());
             MchdValidationText.Text = "";
             return true;
         }
@@ -302,12 +302,14 @@ public partial class EdoDocumentWizardWindow : System.Windows.Controls.UserContr
         using var stream = new MemoryStream(bytes, writable: false);
         var root = System.Xml.Linq.XDocument.Load(stream).Root;
         var numerator = (string?)root?.Attribute("ИдФайл");
-        var invoice = root?.Element("Документ")?.Element("СвСчФактУчастРасч");
+        var invoice = root?.Element("Документ")?.Element("СчФактДоп");
+        var seller = invoice?.Element("СвПрПер")?.Element("ИдСв")?.Elements().FirstOrDefault();
+        var buyer = invoice?.Element("СвПокуп")?.Element("ИдСв")?.Elements().FirstOrDefault();
         // The file name must equal the file ID plus ".xml", the ID must start with the buyer ID
         // before the seller ID, and both INNs in the invoice block must match.
         if (numerator is null || fileName != numerator + ".xml" ||
-            !numerator.StartsWith("ON_NSCHFDOPPOK_" + buyerId + "_" + sellerId + "_", StringComparison.Ordinal)
-            || Attr(invoice, "ИННПрод") != sellerInn || Attr(invoice, "ИННПок") != buyerInn)
+            !numerator.StartsWith("ON_NSCHFDOPPR_" + buyerId + "_" + sellerId + "_", StringComparison.Ordinal)
+            || (Attr(seller, "ИННЮЛ") ?? Attr(seller, "ИННФЛ")) != sellerInn || (Attr(buyer, "ИННЮЛ") ?? Attr(buyer, "ИННФЛ")) != buyerInn)
             throw new InvalidOperationException("выбранный поставщик не соответствует выбранному отправителю");
     }
     void ResetRouteLookup()

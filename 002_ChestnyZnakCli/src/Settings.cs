@@ -81,13 +81,13 @@ public static class Settings
         var key = EdoDelegationKey(inn, thumbprint);
         // The value is checked in the same form it will take in the document before anything is
         // stored, so an invalid delegation never reaches the file. When Number is blank the null
-        // argument adds no attribute, so the element has no version number rather than an empty
+        // argument adds no attribute, so the element has no number rather than an empty
         // one.
-        MarketplaceUpd.ValidateDelegation(new System.Xml.Linq.XElement("Владелец",
-            new System.Xml.Linq.XAttribute("идентификатор", value.Id),
-            new System.Xml.Linq.XAttribute("датаВыдачи", value.IssueDate.ToString("yyyy-MM-dd")),
-            string.IsNullOrWhiteSpace(value.Number) ? null! : new System.Xml.Linq.XAttribute("номерВерсии", value.Number),
-            new System.Xml.Linq.XAttribute("urlХранилища", value.StorageUrl)));
+        MarketplaceUpd.ValidateDelegation(new System.Xml.Linq.XElement("ФИЛица",
+            new System.Xml.Linq.XAttribute("ИдДовер", value.Id),
+            new System.Xml.Linq.XAttribute("ДатаВыдДовер", value.IssueDate.ToString("dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture)),
+            string.IsNullOrWhiteSpace(value.Number) ? null! : new System.Xml.Linq.XAttribute("НомДовер", value.Number),
+            new System.Xml.Linq.XAttribute("ВыданКем", value.StorageUrl)));
         lock (Sync)
         {
             var path = Path.Combine(SettingsDirectory, "edo-delegations.bin");

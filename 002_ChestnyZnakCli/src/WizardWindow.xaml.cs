@@ -291,7 +291,7 @@ public partial class EdoDocumentWizardWindow
     }
     private async void PoolProductsButton_Click(object sender, RoutedEventArgs e)
     {
-        var codes = PoolCodePicker.Pick(Window.GetWindow(this));
+        var codes = PoolCodePicker.Pick(Window.GetWindow(this), _productGroup);
         if (codes is null) return;
         try
         {

@@ -154,7 +154,7 @@ public partial class DocumentWizardWindow : Window
     }
 
     private string ShelfUnit() =>
-        (ShelfUnitCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "MONTH";
+        (ShelfUnitCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "месяц";
 
     /// Loads the catalog shelf life per GTIN of the entered codes when the
     /// operation uses the «из каталога» mode.
@@ -190,7 +190,7 @@ public partial class DocumentWizardWindow : Window
         if (!_catalogShelfLife.TryGetValue(ExtractGtin(code), out var life))
             throw new InvalidOperationException(
                 "В каталоге Национального цифрового фонда нет карточки — нет «Срока годности» (пустой справочник — в СУТ тоже, иной ответ — отсутствует доступ к НСИ ЦРПТ) для GTIN " + ExtractGtin(code));
-        return ShelfLife.Add(start, life.ShelfLifeMonths, life.ShelfLifeUnit).ToString("dd.MM.yyyy");
+        return ShelfLife.Add(start, life.Value, life.Unit).ToString("dd.MM.yyyy");
     }
 
     private void EaeuCountryChanged(object sender, SelectionChangedEventArgs e)

@@ -35,6 +35,10 @@ public partial class DocumentWizardWindow : System.Windows.Window {
     private sealed record ApiOptionItem(string Code, string Name);
 
     private sealed class WizardCodeRow {
+        public const string PackageBundle = "BUNDLE";
+        public const string PackageGroup = Strings.PackagingOperator;
+        public string CheckResult => Result;
+        public string CheckDescription => Status;
         public string CodeDisplay {
             get {
                 var parts = MarkingCodeStructure.Split(Code);

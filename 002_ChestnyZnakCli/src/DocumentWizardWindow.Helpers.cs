@@ -38,13 +38,13 @@ public partial class DocumentWizardWindow
             // Содержательные колонки не сжимаются: то, что не помещается на экран,
             // доступно через горизонтальную прокрутку.
             expected.Columns.Add(new DataGridTextColumn { Header = "GTIN", Binding = new Binding(nameof(SetTableRow.Gtin)), Width = 165 });
-            expected.Columns.Add(new DataGridTextColumn { Header = "Наименование вложения", Binding = new Binding(nameof(SetTableRow.Product)), MinWidth = 330, Width = DataGridLength.Auto });
+            expected.Columns.Add(new DataGridTextColumn { Header = "Наименование вложения", Binding = new Binding(nameof(SetTableRow.Name)), MinWidth = 330, Width = DataGridLength.Auto });
             expected.Columns.Add(new DataGridTextColumn { Header = "В комплекте", Binding = new Binding(nameof(SetTableRow.Quantity)), Width = 100 });
             expected.Columns.Add(new DataGridTextColumn { Header = "Уже добавлено", Binding = new Binding(nameof(SetTableRow.Added)), Width = 85 });
             var wrap = new Style(typeof(TextBlock));
             wrap.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
-            expected.Columns.Add(new DataGridTextColumn { Header = "Состояние", Binding = new Binding(nameof(SetTableRow.Status)), Width = 280, MinWidth = 220, ElementStyle = wrap });
-            expected.Columns.Add(new DataGridTextColumn { Header = "Коды без сквозного ключа", Binding = new Binding(nameof(SetTableRow.Keys)), Width = 200, ElementStyle = wrap });
+            expected.Columns.Add(new DataGridTextColumn { Header = "Состояние", Binding = new Binding(nameof(SetTableRow.Result)), Width = 280, MinWidth = 220, ElementStyle = wrap });
+            expected.Columns.Add(new DataGridTextColumn { Header = "Коды без сквозного ключа", Binding = new Binding(nameof(SetTableRow.Codes)), Width = 200, ElementStyle = wrap });
             _setParts = parts;
             _setTable = expected;
             var stack = new DockPanel();

@@ -16,15 +16,15 @@ namespace ChestnyZnakCli;
 
 public partial class DocumentWizardWindow : Window
 {
-    private readonly DataGrid _eaeuGoodsGrid;
-    private readonly Dictionary<DataGridColumn, DataGridColumn> _eaeuGoodsFields;
+    private readonly DataGrid _eaeuGoodsGrid = new() { AutoGenerateColumns = false, CanUserAddRows = false, CanUserDeleteRows = false };
+    private readonly Dictionary<DataGridColumn, DataGridColumn> _eaeuGoodsFields = new();
     private readonly TrueApiClient _client;
     private readonly string _thumbprint;
     private readonly string _productGroup;
     private readonly string _participantInn;
     private readonly IReadOnlyList<string> _availableCodes;
     private readonly NationalCatalogClient _catalogClient;
-    private Dictionary<string, List<NationalCatalogPermitDocument>>? _permitDocuments;
+    private Dictionary<string, List<NationalCatalogPermitDocument>>? _permitDocuments = new(StringComparer.Ordinal);
     private readonly BatchObservableCollection<WizardCodeRow> _codeRows = new();
     private bool _submitted;       // document successfully created in Честный ЗНАК
     private bool _embedded;        // shown inside the main window
@@ -53,7 +53,7 @@ public partial class DocumentWizardWindow : Window
 
     // Результат проверки кодов в реестре ЕАЭС по отпуску: кэш и ключ
     // совпадения кэша с набором (чтобы не проверять ради проверки)
-    private Dictionary<string, CisInfoDetail>? _eaeuVerified;
+    private Dictionary<string, CisInfoDetail>? _eaeuVerified = new(StringComparer.Ordinal);
     private string? _eaeuKey;
 
     private string? _setStructureKey;
@@ -70,7 +70,7 @@ public partial class DocumentWizardWindow : Window
     private readonly Dictionary<string, string> _permitRegistryMessages = new();
 
     // Проблемы гармонизированной карточки НК кодов выбытия производства
-    private Dictionary<string, string>? _cardProblems;
+    private Dictionary<string, string>? _cardProblems = new(StringComparer.Ordinal);
 
     // Число кодов продукции (*) иностранного производства — подсказка про
     // инструкцию таможенного союза

@@ -23,6 +23,12 @@ namespace ChestnyZnakCli
         /// </summary>
         public static int? ToId(string code) => Ids.TryGetValue(code, out var id) ? id : null;
 
+        // Group codes the document wizard compares with: beer as its beer sums read it, tires and
+        // nicotine-containing products as the order station names them.
+        public const string Beer = "beer";
+        public const string Wheels = Gr.Tires;
+        public const string Nicotine = SuzReference.NcpGroup;
+
         /// <summary>
         /// Ids are not contiguous, for example 6 is followed by 8 and 17 by 19, so do not derive an
         /// id from a position. This public Dictionary is mutable and also serves as the "known

@@ -78,8 +78,7 @@ public partial class SuzOrderWindow
             else if (destination == SuzReference.ReleaseMethodWarehouse)
             {
                 new DocumentWizardWindow(_trueApiClient, _thumbprint, SelectedOrderGroup, _organisationInn, codes, _catalogClient,
-                        SuzReference.ReleaseMethodWarehouse, lockToReleaseMethod: true, canCreateSets: false,
-                        returnCodesToPool: true, closeAfterSuccessfulPrint: true)
+                        SuzReference.ReleaseMethodWarehouse, fixedOperation: true, setWorkspace: false)
                     { Owner = DialogOwner }
                     .ShowDialog();
             }

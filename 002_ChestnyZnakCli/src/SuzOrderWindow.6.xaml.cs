@@ -35,8 +35,7 @@ namespace ChestnyZnakCli
                     OpenRemarkDocument(order);
                     return;
                 }
-                new DocumentWizardWindow(_trueApiClient, _thumbprint, ResolveOrderProductGroup(order), _organisationInn, codes, _catalogClient, action, 
-                    introductionDocumentAvailable: true, receiptDocumentAvailable: true, remarkDocumentAvailable: true, writeOffDocumentAvailable: true) { Owner = DialogOwner }.ShowDialog();
+                new DocumentWizardWindow(_trueApiClient, _thumbprint, ResolveOrderProductGroup(order), _organisationInn, codes, _catalogClient, action) { Owner = DialogOwner }.ShowDialog();
             }
             catch (Exception ex) { MessageBox.Show(DialogOwner, AppErrorLog.ForUser(ex), "Документы по карточке заказа", MessageBoxButton.OK, MessageBoxImage.Information); }
         }

@@ -137,7 +137,7 @@ public partial class DocumentWizardWindow : Window
 
     /// <summary>
     /// In the set editor the button orders the set's codes through SUZ on a page of its own, the
-    /// received codes going into the set; otherwise it leads to the SUZ orders.
+    /// received codes going into the set; otherwise it leads to the SUZ orders of the main window.
     /// </summary>
     private void OrderCodesButton_Click(object sender, RoutedEventArgs e)
     {
@@ -148,7 +148,9 @@ public partial class DocumentWizardWindow : Window
                 throw new InvalidOperationException(CodeUi.MainWindowMissingText);
             if (_setParts is null)
             {
+                // As with remarking, the main window takes over and a separate wizard closes.
                 main.NavigateToSuzOrders();
+                if (!_embedded) Close();
                 return;
             }
             var page = main.CreateSetComponentOrderPage(_participantInn, _productGroup, _setParts,

@@ -23,6 +23,12 @@ namespace ChestnyZnakCli
         /// </summary>
         public static int? ToId(string code) => Ids.TryGetValue(code, out var id) ? id : null;
 
+        /// <summary>Status of a True API document that was processed successfully.</summary>
+        public const string SuccessStatus = ДокументСтатусы.Выполнен;
+
+        /// <summary>Status of a code (cises/info) that is in circulation.</summary>
+        public const string IntroducedStatus = ApiDictionaries.StatusIntroduced;
+
         // Group codes the document wizard compares with: beer as its beer sums read it, tires and
         // nicotine-containing products as the order station names them.
         public const string Beer = "beer";

@@ -8,12 +8,12 @@ public partial class DocumentWizardWindow : Window
     // operation codes (Api), so one operation has one code whatever the name it is read under.
     private const string AggregationLoad = Api.LkOut;
     private const string ExportEaeu = Api.LkOut;
-    private const string ExportNonEaeu = Api.LkReceipt;
+    private const string ExportNonEaeu = Api.Utilisation;
     private const string ReceiptEaeu = Api.EaeuReceipt;
     private const string ReceiptFacility = Api.DocEdoIn;
     private const string ReceiptEntrance = Api.LkImport;
-    private const string IntroductionFacility = Api.LkLoad;
-    private const string WriteOffSale = Api.LkWriteOff;
+    private const string IntroductionFacility = Api.LkWriteOff;
+    private const string WriteOffSale = Api.LkReceipt;
     private const string WriteOffSet = Api.LkSetsAggregation;
 
     /// <summary>
@@ -22,6 +22,8 @@ public partial class DocumentWizardWindow : Window
     /// </summary>
     private static readonly List<OperationItem> Operations =
     [
+        new(Api.LkWriteOff, "Ввод в оборот: производство в РФ",
+            "Ввод в оборот произведённых товаров: вид производства, дата производства и разрешительный документ."),
         new(Api.LkLoad, "Ввод в оборот: товары из стран ЕАЭС",
             "Ввод в оборот товаров, ввезённых из стран ЕАЭС: поставщик, номер и дата документа оборота."),
         new(Api.LkImport, "Ввод в оборот: импорт",
@@ -32,8 +34,6 @@ public partial class DocumentWizardWindow : Window
             "Ввод в оборот товаров, произведённых по договору: ИНН второй стороны договора и дата производства."),
         new(Api.LkRemainsMarking, "Ввод в оборот: маркировка остатков",
             "Ввод в оборот промаркированных остатков товара: дата операции."),
-        new(Api.LkWriteOff, "Списание кодов",
-            "Вывод кодов из оборота при списании: причина, дата операции и разрешительный документ."),
         new(Api.LkReceipt, "Вывод из оборота",
             "Вывод товаров из оборота: основание, номер и дата документа."),
         new(Api.Utilisation, "Выбытие кодов",
@@ -76,12 +76,10 @@ public partial class DocumentWizardWindow : Window
 
     /// <summary>The operations that put codes into circulation (the introduction workspace's documents).</summary>
     private static bool IsIntroductionOperation(string operation) =>
-        operation is Api.LkLoad or Api.LkImport or Api.DocEdoIn or Api.SellFss or Api.LkRemainsMarking;
+        operation is Api.LkWriteOff or Api.LkLoad or Api.LkImport or Api.DocEdoIn or Api.SellFss or Api.LkRemainsMarking;
 
     /// <summary>
-    /// Operations whose documents carry permit documents per GTIN: the introduction documents and
-    /// the write-off with its permit kind.
+    /// Operations whose documents carry permit documents per GTIN: the introduction documents.
     /// </summary>
-    private static bool UsesPermitDocuments(string operation) =>
-        IsIntroductionOperation(operation) || operation == Api.LkWriteOff;
+    private static bool UsesPermitDocuments(string operation) => IsIntroductionOperation(operation);
 }

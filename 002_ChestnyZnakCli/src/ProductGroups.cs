@@ -35,6 +35,16 @@ namespace ChestnyZnakCli
         public const string Wheels = Gr.Tires;
         public const string Nicotine = SuzReference.NcpGroup;
 
+        // Group codes the SUZ windows compare with: alcohol, whose orders take one release method
+        // (the order texts' S.Ka24ab98aab), and the groups whose True API code the code around
+        // does not tell, which keep a code of their own that matches no real group (the order's
+        // price column, the construction groups' registered places and package flag).
+        public const string Alco = SuzReference.SpiritsGroup;
+        public const string FurLiteApi = "fur-lite-api";
+        public const string ConstructionObjectReconstruction = "construction-object-reconstruction";
+        public const string UtilityNetwork = "utility-network";
+        public const string StroyarmRemont = "stroyarm-remont";
+
         /// <summary>
         /// Ids are not contiguous, for example 6 is followed by 8 and 17 by 19, so do not derive an
         /// id from a position. This public Dictionary is mutable and also serves as the "known

@@ -16,14 +16,6 @@ public partial class SuzUtilisationWindow : Window
         new ShelfLifeUnitItem("model", "Из карточки НКМ")
     };
 
-    private sealed partial record SentPart(
-        string Id,
-        DateTime? Expiration,
-        int Count,
-        string[]? Keys = null,
-        string Status = "IN_PROGRESS",
-        string? Error = null);
-
     private async Task ApplyMeasuresAsync(
         List<string> codes,
         Dictionary<string, UtilisationCodeRow> rows,
@@ -183,7 +175,7 @@ public partial class SuzUtilisationWindow : Window
         if (targets.Count == 0) { StatusText.Text = "Заполняемые строки отсутствуют"; return; }
         var dialog = new Window { Title = "Заполнить объём упаковки", Owner = DialogOwner, Width = 480, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize };
         var panel = new StackPanel { Margin = new Thickness(16) };
-        var scope = new ComboBox { ItemsSource = targets, DisplayMemberPath = nameof(QuantityTarget.Name), SelectedIndex = 0 };
+        var scope = new ComboBox { ItemsSource = targets, DisplayMemberPath = nameof(QuantityTarget.Label), SelectedIndex = 0 };
         var input = new System.Windows.Controls.TextBox();
         var unitLabel = new TextBlock { Margin = new Thickness(0, 12, 0, 0) };
         var message = new TextBlock { TextWrapping = TextWrapping.Wrap };

@@ -11,8 +11,15 @@ namespace ChestnyZnakCli;
 
 public partial class SuzUtilisationWindow : Window
 {
-    sealed record SentPart(
-        string? Id, DateTime? Expiration, int Count, string[] Keys, string Status, string Error);
+    // A sent report as the receipt file keeps it: .4's copy (defaults, nullable keys and error),
+    // the fuller of the two declarations, stands here in place of this file's own.
+    private sealed partial record SentPart(
+        string Id,
+        DateTime? Expiration,
+        int Count,
+        string[]? Keys = null,
+        string Status = "IN_PROGRESS",
+        string? Error = null);
 
     sealed record ShelfLifeUnitItem(string Code, string DisplayName);
 

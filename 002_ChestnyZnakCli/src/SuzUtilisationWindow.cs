@@ -13,7 +13,7 @@ namespace ChestnyZnakCli;
 public partial class SuzUtilisationWindow : Window
 {
 	// срок годности по дате производства и сроку хранения; для единицы «из каталога» — срок из каталога
-	private DateTime? CalculateExpirationDate(bool requireValid)
+	private DateTime? CalculateExpirationDate(bool requireValid = false)
 	{
 		if (ShelfLifeUnitCombo?.SelectedItem is not ShelfLifeUnitItem unit
 			|| unit.Code == ShelfLifeUnitCodes.None)
@@ -118,7 +118,7 @@ public partial class SuzUtilisationWindow : Window
 			CodeCheckSummary check = _checkedSummary != null && _checkedCodes != null
 				&& !SuzPackageMeasure.Supports(_productGroup) && ReadCodes().SequenceEqual(_checkedCodes)
 				? _checkedSummary
-				: await CheckCodesAsync(createReport: true);
+				: await CheckCodesAsync(confirmNominals: true);
 			if (check.Errors.Count > 0)
 				throw new InvalidOperationException(BuildCodeErrorMessage(check.Errors));
 			if (check.CodesForReport.Count == 0)
@@ -286,7 +286,7 @@ public partial class SuzUtilisationWindow : Window
 			// окно уже показывает созданный отчёт — обновляем его статус перед проверкой кодов
 			if (_receiptFile == null && !string.IsNullOrWhiteSpace(_reportId))
 				await ShowStatusAsync();
-			CodeCheckSummary summary = await CheckCodesAsync(createReport: false);
+			CodeCheckSummary summary = await CheckCodesAsync(confirmNominals: false);
 			// The codes are ready only when there are no errors and at least one code is left to
 			// report. An empty result is not ready.
 			_codesReadyForReport = summary.Errors.Count == 0 && summary.CodesForReport.Count > 0;

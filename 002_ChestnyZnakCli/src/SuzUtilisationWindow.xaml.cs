@@ -241,7 +241,7 @@ public partial class SuzUtilisationWindow : Window
 
     private void CloseButton_Click(object sender, RoutedEventArgs e) => CloseWindow();
 
-    public void ShowInWorkspace(Action? afterClose)
+    public void ShowInWorkspace(Action? afterClose = null)
     {
         // Without the application's main window, or when it already shows an embedded document,
         // the window opens as a modal dialog instead of taking over the workspace.
@@ -324,6 +324,65 @@ public partial class SuzUtilisationWindow : Window
         }
         await LoadCodeFilesAsync(files);
     }
+
+    /// <summary>
+    /// Reads the codes of the chosen or dropped files: tables and text files through their cells,
+    /// pictures and PDFs through the DataMatrix codes on them. The codes are added as picked codes
+    /// are, once every file has been read, so a file that fails to open changes nothing.
+    /// </summary>
+    private async Task LoadCodeFilesAsync(string[] paths)
+    {
+        if (_busy)
+        {
+            return;
+        }
+        var codes = new List<string>();
+        var problems = new List<string>();
+        try
+        {
+            SetBusy(true, "Читаю файлы с кодами…");
+            // Pages are reported through the dispatcher in the order they are read, before the
+            // read's own continuation, so every page is in the list when the await returns.
+            var progress = new Progress<ScanPageResult>(page =>
+            {
+                codes.AddRange(page.Codes);
+                if (page.Error != null)
+                {
+                    problems.Add(page.Source + " — " + page.Error);
+                }
+            });
+            foreach (var path in paths)
+            {
+                if (IsImageOrPdf(Path.GetExtension(path).ToLowerInvariant()))
+                {
+                    await Task.Run(() => DataMatrixFileReader.ReadAsync([path], progress, CancellationToken.None));
+                }
+                else
+                {
+                    codes.AddRange(await Task.Run(() => ExcelHelper.ReadMarkingCodesPreservingContent(path)));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(DialogOwner, AppErrorLog.ForUser(ex), "Загрузка кодов", MessageBoxButton.OK, MessageBoxImage.Error);
+            return;
+        }
+        finally
+        {
+            SetBusy(false);
+        }
+        AddPickedCodes(codes, "Файлы: " + string.Join(", ", paths.Select(Path.GetFileName)), "Коды из файлов");
+        LoadedFileNameText.ToolTip = string.Join(Environment.NewLine, paths);
+        if (problems.Count > 0)
+        {
+            StatusText.Text += " Не прочитано: " + string.Join("; ", problems);
+        }
+    }
+
+    /// <summary>Shows how many codes the code check has looked up so far.</summary>
+    private void ReportBatchProgress(int completed) =>
+        StatusText.Text = $"Проверяю коды с маркировкой: проверено {completed:N0}…";
 
     private void OrderCodesButton_Click(object sender, RoutedEventArgs e)
     {

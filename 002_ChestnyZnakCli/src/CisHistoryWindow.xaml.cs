@@ -135,6 +135,8 @@ internal sealed partial class CisHistoryWindow : Window
 public static class CisStatuses
 {
     public const string Emitted = "EMITTED";
+    /// <summary>Applied: the utilisation report is done and the code can be introduced.</summary>
+    public const string EmissionDone = "APPLIED";
     public static readonly Dictionary<string, string> NamesRu = new()
     {
         ["APPLIED"] = "нанесён",

@@ -7,6 +7,23 @@ namespace ChestnyZnakCli;
 public static class Localization
 {
     public static string Text(string? text) => text ?? "";
+
+    // The SUZ catalog picker (SuzCatalogPickerWindow): the lookup mode's title, button and hint,
+    // the status filter's items (in the order its switch reads them), and its messages.
+    public const string RuCatalogProductSearch = "Поиск товара в национальном каталоге";
+    public const string RuSelectProduct = "Выберите товар";
+    public const string RuSingleProductLookupHint = "Выберите одну строку и нажмите «Выберите товар».";
+    public const string RuStatusAll = "Все статусы";
+    public const string RuFilterInTurnover = "В обороте";
+    public const string RuStatusInactive = "Выведен из оборота";
+    public const string RuFilterOutOfCirculation = "Выведен из оборота для производственных целей";
+    public const string RuListLoadOtherOwner = "Список товаров уже загружается в другом окне. Дождитесь окончания загрузки.";
+    public const string RuCatalogPeriodError = "Дата начала периода позже даты его окончания.";
+    public const string LoadingOrdersError = "Ошибка загрузки товаров";
+    public const string RuCardsCheckRunning = "Проверяю карточки выбранных товаров…";
+    public const string RuCardCheckError = "Проверка карточек товаров";
+    /// <summary>The row key of a product without a catalog id, before its GTIN (ids go under "id:").</summary>
+    public const string RuCatalogProductFallback = "gtin:";
 }
 
 public static class LocalizationData

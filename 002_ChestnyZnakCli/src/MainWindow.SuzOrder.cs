@@ -128,13 +128,13 @@ public partial class SuzOrderWindow
                     {
                         busy.Visibility = Visibility.Visible;
                         busyText.Text = "Загружаем коды заказа из Честного знака…";
-                        try { await LoadWholeOrderCodesAsync(allowArchiveRecovery: true); }
+                        try { await LoadWholeOrderCodesAsync(); }
                         catch { /* Keep the order intact if CRPT is temporarily unavailable. */ }
                         finally
                         {
                             // Resets the shared busy state even when the download threw, so the
                             // main window is not left locked.
-                            SetBusy(false, resetSuzBanner: true);
+                            SetBusy(false, true);
                             busy.Visibility = Visibility.Collapsed;
                         }
                     }
@@ -308,7 +308,7 @@ public partial class SuzOrderWindow
             var utilisationWindow = new SuzUtilisationWindow(
                 CreateClient(), productGroup, codes, saved?.ReportId, saved?.Status, profile,
                 _trueApiClient, _thumbprint, _organisationInn, _catalogClient, method,
-                reportIds: saved?.ReportIds)
+                existingReportIds: saved?.ReportIds)
             { Owner = DialogOwner };
             utilisationWindow.ReportsChanged += (ids, status, _) =>
             {
@@ -508,6 +508,31 @@ public partial class SuzOrderWindow
         order.ApiReleaseMethodType ??
         (!string.IsNullOrWhiteSpace(order.OrderId) ? Settings.LoadSuzOrderMethod(_organisationInn, order.OrderId) : null) ??
         "";
+
+    /// <summary>
+    /// The order's release method as ResolveReleaseMethod gives it; when neither SUZ nor this
+    /// computer knows it, the emission type True API gives for the order's saved codes. A method
+    /// found that way is set on the order and remembered for it.
+    /// </summary>
+    private async Task<string> ResolveReleaseMethodAsync(OrderInfo order)
+    {
+        var method = ResolveReleaseMethod(order);
+        if (method.Length > 0) return method;
+        var codes = LoadSavedCodes(order);
+        if (codes.Count == 0)
+            throw new InvalidOperationException("Способ выпуска заказа неизвестен, а сохранённых кодов заказа нет.");
+        var infos = await _trueApiClient.GetCisInfoBatchAsync(codes.Select(OrderCodeKey).Distinct(StringComparer.Ordinal).ToList(),
+            ResolveOrderProductGroup(order), allowCertificateFallback: true);
+        var methods = infos.Where(entry => entry.CisInfo is not null)
+            .Select(entry => OrderInfo.NormalizeReleaseMethod(entry.CisInfo!.EmissionType))
+            .Distinct().ToList();
+        if (methods.Count != 1 || methods[0] is not { } found)
+            throw new InvalidOperationException("Способ выпуска заказа не определяется по его кодам: коды выпущены разными способами или не найдены.");
+        order.ReleaseMethodType = found;
+        if (!string.IsNullOrWhiteSpace(order.OrderId))
+            Settings.RememberSuzOrderMethod(_organisationInn, order.OrderId, found);
+        return found;
+    }
 
     private List<string> LoadSavedCodes(OrderInfo order) =>
         order.LoadArchivedCodes(CodeArchiveScope);

@@ -328,7 +328,7 @@ namespace ChestnyZnakCli
                         throw new InvalidOperationException(row.GoodName + ": «" + SuzCardType.Display(type) + "» недоступен для товарной группы «" + ProductGroups.ToRu(_group) + "»");
                     // int.Parse cannot throw here because every selected quantity passed
                     // int.TryParse above.
-                    lines.Add(new SuzOrderLine(gtin, row.GoodName ?? "", row.BrandName ?? "", row.Source.GoodStatus ?? "", int.Parse(row.QuantityText), type));
+                    lines.Add(new SuzOrderLine(gtin, row.GoodName ?? "", row.BrandName ?? "", row.Source.GoodStatus ?? "", int.Parse(row.QuantityText), type) { GoodId = row.Source.GoodId > 0 ? row.Source.GoodId.ToString() : null });
                 }
                 // The window may have closed during the card request, and setting DialogResult on
                 // a closed window would throw.

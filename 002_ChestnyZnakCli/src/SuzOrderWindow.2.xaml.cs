@@ -63,11 +63,11 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
             var printed = hasCodes ? LabelPrintHistory.CountPrintedCodes(card.Codes) : 0;
             var allPrinted = hasCodes && printed >= card.Codes.Count;
             card.Title.Text = !hasCodes
-                ? order is not null ? "" + order.OrderStatusRu : card.Waiting ? "" : ""
-                : !allReceived ? "" : allPrinted ? "" : "";
+                ? order is not null ? "Заказ кодов: " + order.OrderStatusRu : card.Waiting ? "Заказ на коды создан" : "Заказ ещё не появился в списке"
+                : !allReceived ? "Коды получены не полностью" : allPrinted ? "Коды напечатаны" : "Коды получены";
             if (order is not null)
-                card.Group.Text = "" + ProductGroups.ToRu(group) +
-                    (string.IsNullOrWhiteSpace(order.CreatedTimestampDisplay) ? "" : "" + order.CreatedTimestampDisplay);
+                card.Group.Text = "Товарная группа: " + ProductGroups.ToRu(group) +
+                    (string.IsNullOrWhiteSpace(order.CreatedTimestampDisplay) ? "" : ", создан " + order.CreatedTimestampDisplay);
             card.WaitPanel.Visibility = card.Waiting ? Visibility.Visible : Visibility.Collapsed;
             card.WaitLabel.Text = card.WaitText;
             // Printing needs a complete code set and at least one code that passes the full
@@ -75,25 +75,25 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
             card.Print.IsEnabled = order?.HasCompleteCodes(card.Codes.Count) == true &&
                 card.Codes.Any(code => LabelPrintWindow.IsFullMarkingCode(code, group));
             card.Excel.IsEnabled = hasCodes && (order?.HasCompleteCodes(card.Codes.Count) ?? false);
-            card.GetCodes.Content = hasCodes ? "" : "";
+            card.GetCodes.Content = hasCodes ? "Получить остальные коды" : "Получить коды";
             card.GetCodes.Visibility = allReceived ? Visibility.Collapsed : Visibility.Visible;
             card.GetCodes.IsEnabled = !card.Waiting;
             card.Refresh.IsEnabled = !card.Waiting && !_busy;
-            card.Print.ToolTip = "";
+            card.Print.ToolTip = "Печать доступна, когда получены все коды заказа";
             card.Steps.Children.Clear();
 
             string receivedText;
             if (expected <= 0)
-                receivedText = hasCodes ? $"{card.Codes.Count:N0}" : "";
+                receivedText = hasCodes ? $"Получено кодов: {card.Codes.Count:N0}" : "Коды ещё не получены";
             else
-                receivedText = $"{card.Codes.Count:N0}{expected:N0}" + (allReceived ? "" : "");
+                receivedText = $"Получено кодов: {card.Codes.Count:N0} из {expected:N0}" + (allReceived ? "" : " — получите остальные");
             AddCardStep(card, allReceived, receivedText, (WpfBrush)FindResource("RubinBrush"));
 
             string printedText;
             if (hasCodes && printed != 0)
-                printedText = allPrinted ? $"{printed:N0}" : $"{printed:N0}{card.Codes.Count:N0}";
+                printedText = allPrinted ? $"Напечатано: {printed:N0}" : $"Напечатано: {printed:N0} из {card.Codes.Count:N0}";
             else
-                printedText = "";
+                printedText = "Коды ещё не напечатаны";
             AddCardStep(card, allPrinted, printedText, null);
 
             var releaseMethod = order is not null ? ResolveReleaseMethod(order) : "";
@@ -105,27 +105,27 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
             var allApplied = allReceived && card.StatusKnown && card.Applied >= codeCount;
             var allIntroduced = allReceived && card.StatusKnown && card.Introduced >= codeCount;
             if (allIntroduced)
-                card.Title.Text = "";
+                card.Title.Text = "Коды введены в оборот";
             else if (allApplied)
-                card.Title.Text = "";
+                card.Title.Text = "Коды нанесены";
             var reportDone = IsReportSentOrSuccessful(report?.Status);
             // Follow-up may continue when the group needs no manual utilisation, the report is
             // sent or succeeded, or every code is already applied.
             var canContinue = !manualUtilisation || reportDone || allApplied;
             var reportProcessing = manualUtilisation &&
-                (report?.Status == "" || report?.Status == "" || report?.Status == "" || report?.Status == "");
+                (report?.Status == ReportStatuses.InProgress || report?.Status == "PENDING" || report?.Status == "PROCESSING" || report?.Status == "ACCEPTED");
             if (reportProcessing)
             {
                 card.Steps.Children.Add(new ProcessingStatusText
                 {
                     ReceiptStatus = report!.Status,
-                    Caption = report.Status == "" ? "" : "" + order?.UtilisationReportStatusRu,
+                    Caption = report.Status == ReportStatuses.InProgress ? "Отчёт о нанесении отправлен, ждём ответа СУЗ" : "Отчёт о нанесении: " + order?.UtilisationReportStatusRu,
                     Margin = new Thickness(0, 1, 0, 1)
                 });
             }
             else if (manualUtilisation)
             {
-                AddCardStep(card, allApplied, allApplied ? "" : reportDone ? "" : report is not null ? "" : "", null);
+                AddCardStep(card, allApplied, allApplied ? "Коды нанесены" : reportDone ? "Отчёт о нанесении принят" : report is not null ? "Отчёт о нанесении не принят — исправьте и отправьте снова" : "Нужен отчёт о нанесении", null);
             }
 
             var remarkByApplied = group == "" && releaseMethod == SuzReference.SuzReapplyEmissionOnlyReleaseMethodTypeId;
@@ -134,10 +134,10 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
             string introText;
             if (!allIntroduced)
                 introText = !card.StatusKnown || card.Introduced <= 0
-                    ? "" + followUpName
-                    : $"{card.Introduced:N0}{codeCount:N0}";
+                    ? "Следующий шаг: " + followUpName
+                    : $"Введено в оборот: {card.Introduced:N0} из {codeCount:N0}";
             else
-                introText = noIntroduction ? "" : "";
+                introText = noIntroduction ? "Коды готовы" : "Коды введены в оборот";
             AddCardStep(card, allIntroduced, introText, null);
 
             // Status polling runs in the background at most once per 30 seconds per card and never
@@ -147,8 +147,8 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
                 _ = CheckCardCodeStatusesAsync(card, group);
 
             card.Report.Visibility = manualUtilisation ? Visibility.Visible : Visibility.Collapsed;
-            card.Report.Content = report is null ? "" : "";
-            card.Intro.Content = releaseMethod == SuzReference.SuzReapplyEmissionOnlyReleaseMethodTypeId ? "" : "" + followUpName;
+            card.Report.Content = report is null ? "Отчёт о нанесении" : "Открыть отчёт о нанесении";
+            card.Intro.Content = releaseMethod == SuzReference.SuzReapplyEmissionOnlyReleaseMethodTypeId ? "Перемаркировка" : "Авто " + followUpName;
             card.Intro.Visibility = !noIntroduction && SuzFollowUp.CanContinue(group, releaseMethod) ? Visibility.Visible : Visibility.Collapsed;
             card.Remark.Visibility = SuzFollowUp.CanRemark(group, releaseMethod) ? Visibility.Visible : Visibility.Collapsed;
             // The sets button lookup runs once per card; the flag is set before the async call so
@@ -159,11 +159,11 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
                 _ = ShowCardSetsButtonAsync(card, order);
             }
             card.Report.IsEnabled = allReceived;
-            card.Report.ToolTip = allReceived ? null : "";
+            card.Report.ToolTip = allReceived ? null : "Отчёт доступен, когда получены все коды заказа";
             ToolTipService.SetShowOnDisabled(card.Report, true);
             card.Sets.IsEnabled = allReceived;
             if (card.SetsResult.Text.Length == 0 && SetAssemblyWindow.IsFormed(_organisationInn, card.OrderId))
-                card.SetsResult.Text = "";
+                card.SetsResult.Text = "Комплекты сформированы.";
 
             // For the reapply-emission-only method in this group, follow-up is enabled only when
             // the applied-for-remark count equals the code count exactly; other cases use
@@ -173,8 +173,8 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
             card.Remark.IsEnabled = followUpEnabled;
             card.Intro.IsEnabled = followUpEnabled;
             var followUpTip = !allReceived
-                ? ""
-                : remarkByApplied && card.AppliedForRemark != codeCount ? "" : canContinue ? null : "";
+                ? "Сначала получите все коды заказа"
+                : remarkByApplied && card.AppliedForRemark != codeCount ? "Перемаркировка доступна, когда нанесены все коды заказа" : canContinue ? null : "Сначала отправьте отчёт о нанесении и дождитесь его приёма";
             card.Remark.ToolTip = followUpTip;
             card.Intro.ToolTip = followUpTip;
             ToolTipService.SetShowOnDisabled(card.Intro, true);
@@ -282,7 +282,37 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
             UpdateButtons();
             return;
         }
-        await VerifyConnectionAsync(postToMark: false, showBear);
+        await VerifyConnectionAsync(showBear);
+    }
+
+    /// <summary>
+    /// Pings the order station with the saved OMS id and connection. Only a ping that answers
+    /// for this OMS marks the connection verified; a failure says why and leaves it unverified.
+    /// </summary>
+    private async Task<bool> VerifyConnectionAsync(bool showBear = false)
+    {
+        SetBusy(true, showBear);
+        OmsStatusText.Text = "Проверяем подключение к СУЗ…";
+        OmsStatusText.Foreground = (WpfBrush)FindResource("SubtleTextBrush");
+        try
+        {
+            var ping = await CreateClient().PingAsync();
+            _omsVerified = true;
+            OmsStatusText.Text = "СУЗ подключена, ОМС " + _omsId +
+                (string.IsNullOrWhiteSpace(ping.OmsVersion) ? "" : ", версия " + ping.OmsVersion);
+            OmsStatusText.Foreground = System.Windows.Media.Brushes.SeaGreen;
+        }
+        catch (Exception ex)
+        {
+            _omsVerified = false;
+            OmsStatusText.Text = "Нет подключения к СУЗ: " + AppErrorLog.ForUser(ex);
+            OmsStatusText.Foreground = System.Windows.Media.Brushes.Firebrick;
+        }
+        finally
+        {
+            SetBusy(false);
+        }
+        return _omsVerified;
     }
 
     private void OrdersGrid_CellEditEnding(object sender, WpfControls.DataGridCellEditEndingEventArgs e)

@@ -154,11 +154,10 @@ public partial class SuzOrderWindow : UserControl
                     new SuzOrderProduct(NormalizeGtin(row.Gtin), row.OutputType, row.Quantity, row.GoodId,
                         reapplyProducers.GetValueOrDefault(NormalizeGtin(row.Gtin))))
                     .ToList();
-            // The order is sent with the submission id when the request was split. Each order gets
-            // its own call, so earlier orders stay created if a later call throws.
+            // The submission id stays local (the part record below). Each order gets its own call,
+            // so earlier orders stay created if a later call throws.
             var response = await CreateClient().CreateOrderAsync(_productGroup, orderProducts,
-                release.Code, receiverInn: null, paymentType: SelectedPaymentType, factoryDetails: factory,
-                submissionId: submission?.Id);
+                release.Code, paymentType: SelectedPaymentType, factory: factory);
             var orderId = response.OrderId ?? throw new InvalidOperationException(S.K167e4fd4c7);
             createdIds.Add(orderId);
             // A row is taken out of the grid only after its order has been created. After a
@@ -170,7 +169,7 @@ public partial class SuzOrderWindow : UserControl
             if (submission is not null)
                 SuzOrderGroups.Save(scope, orderId,
                     new SuzOrderPart(submission, batchIndex + 1, batch.DistinctBy(static row => row.Gtin).ToDictionary(static row => row.Gtin,
-                        static row => row.OutputType)));
+                        static row => row.Name)));
             // Split requests are recorded under the submission id rather than under each order id.
             if (_workspaceCodes is not null) _workspaceOrders.Add(submission?.Id ?? orderId);
             Settings.RememberSuzOrderMethod(_organisationInn, orderId, release.Code);

@@ -162,6 +162,19 @@ public partial class SuzOrderWindow
     private string CodeArchiveScope =>
         _auth.ArchiveScope + "/" + _omsId.ToLowerInvariant();
 
+    // The texts of the order codes tab are written in Russian: L takes one as it is, F formats one
+    // with its values.
+    private static string L(string text) => text;
+    private static string F(string format, params object?[] values) => string.Format(format, values);
+
+    // The codes shown for the whole order: ShowCodes gets WholeOrderGtin, and the view then keeps
+    // WholeOrderCodesGtin as its GTIN, which no position's GTIN equals.
+    private const string WholeOrderGtin = "весь заказ";
+    private const string WholeOrderCodesGtin = "все GTIN заказа";
+
+    /// <summary>A catalog text in its composed (NFC) form, trimmed; null gives an empty text.</summary>
+    private static string NormNfc(string? value) => (value ?? string.Empty).Normalize(System.Text.NormalizationForm.FormC).Trim();
+
     private string GroupForOrder(string orderId)
     {
         var order = _orders.FirstOrDefault(x => x.OrderId == orderId);
@@ -502,10 +515,15 @@ public partial class SuzOrderWindow
         // The group is set after arranging, so every label, including rearranged ones, carries the
         // print group.
         foreach (var label in labels) label.ProductGroup = printGroup;
-        new LabelPrintWindow(labels, new NationalCatalogClient(_http, EnvironmentMode.NationalCatalogBaseUrl, _auth), setPack)
+        var printWindow = new LabelPrintWindow(labels, new NationalCatalogClient(_http, EnvironmentMode.NationalCatalogBaseUrl, _auth), setPack)
         {
             Owner = DialogOwner
-        }.ShowDialog();
+        };
+        // The codes sent to the printer go on to their next step once the print window is closed.
+        var queued = new List<string>();
+        printWindow.PrintQueued += (_, args) => queued.AddRange(args.Items.Select(item => item.Code).Except(queued, StringComparer.Ordinal));
+        printWindow.ShowDialog();
+        if (queued.Count > 0) HandleCodesSentToPrinter(order, queued);
         }
         catch (Exception ex)
         {

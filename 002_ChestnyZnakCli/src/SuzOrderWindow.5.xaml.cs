@@ -65,7 +65,7 @@ public partial class SuzOrderWindow
                         thumbprint: _thumbprint,
                         organisationInn: _organisationInn,
                         catalogClient: _catalogClient,
-                        initialReleaseMethod: releaseMethod)
+                        releaseMethod: releaseMethod)
                     { Owner = DialogOwner }
                     .ShowInWorkspace();
             }
@@ -190,6 +190,13 @@ public partial class SuzOrderWindow
         return (arranged, true);
     }
 
+    /// <summary>A code of a set arranged for the warehouse: its place in the print and its set.</summary>
+    private static void SetLabelGroup(LabelCodeItem item, string group, int number)
+    {
+        item.SequenceNumber = number;
+        item.GroupValues["Набор"] = group;
+    }
+
     private async void DownloadWholeOrderButton_Click(object sender, RoutedEventArgs e)
     {
         // SetBusy(false) runs in finally because LoadWholeOrderCodesAsync turns busy on and may
@@ -298,8 +305,8 @@ public partial class SuzOrderWindow
             }
         }
 
-        ShowCodes(orderId, "полный заказ из ответа ЧЗ", allCodes);
-        _codesForGtin = "все GTIN заказа";
+        ShowCodes(orderId, WholeOrderGtin, allCodes);
+        _codesForGtin = WholeOrderCodesGtin;
         if (OrderBuffersCombo.Items.Count > 0) OrderBuffersCombo.SelectedIndex = 0;
         CodesSummaryText.Text = $"Получено кодов: {_codes.Count:N0}, позиций заказа: {buffers.Count}";
         StatusText.Text = $"Получено кодов полного заказа: {_codes.Count:N0}.";

@@ -98,7 +98,7 @@ namespace ChestnyZnakCli
             // Component names only feed the product-group choice in the confirmation text; a GTIN
             // without a usable card or name falls back to an empty string or the GTIN itself.
             var names = cards.Where(Isgtin.ValidateProductCard).GroupBy(static c => c.Gtin!)
-                .ToDictionary(static g => g.Key, static g => string.IsNullOrWhiteSpace(g.First().Name) ? g.Key : g.First().Name!, StringComparer.Ordinal);
+                .ToDictionary(static g => g.Key, static g => string.IsNullOrWhiteSpace(g.First().GoodName) ? g.Key : g.First().GoodName!, StringComparer.Ordinal);
             var lines = string.Join(Environment.NewLine, requirements.Select(item =>
                 $"• {ProductGroups.ToRu(SuzClient.ResolveProductGroup(group, names.TryGetValue(item.Key, out var n) ? n : ""))}: {item.Value} шт."));
             if (MessageBox.Show(DialogOwner, "Будет создан отдельный заказ «СУЗ‑Партии» типа «Произведено»:" + Environment.NewLine + Environment.NewLine + lines + Environment.NewLine + Environment.NewLine + "Для создания будет использован ресурс «Коды идентификации для выбытия в связи с использованием товара». Продолжить?",
@@ -119,14 +119,14 @@ namespace ChestnyZnakCli
                 {
                     var products = batch.Select(static line => new SuzOrderProduct(line.Gtin, line.Quantity)).ToList();
                     var created = (await CreateClient().CreateOrderAsync(
-                        group, products, method, submissionId: submission?.Id)).OrderId
+                        group, products, method)).OrderId
                         ?? throw new InvalidOperationException(
                             "СУЗ-Партии не вернул идентификатор созданного заказа компонент.");
                     ids.Add(created);
                     if (submission is not null)
                         SuzOrderGroups.Save(scope, created,
                             new SuzOrderPart(submission, ids.Count, batch.ToDictionary(
-                                static line => line.Gtin, static line => line.Quantity.ToString())));
+                                static line => line.Gtin, line => names.GetValueOrDefault(line.Gtin, "—"))));
                     _orderGroups[created] = group;
                     Settings.RememberSuzOrderMethod(_organisationInn, created, method);
                     Settings.RememberSuzOrderComment(_organisationInn, created,

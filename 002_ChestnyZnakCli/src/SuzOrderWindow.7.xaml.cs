@@ -128,5 +128,5 @@ public partial class SuzOrderWindow : UserControl
         public string WaitText = "";
     }
 
-    private sealed record OrderPositionChoice(string DisplayText, OrderBufferInfo Buffer);
+    private sealed record OrderPositionChoice(string DisplayText, OrderBufferInfo? Buffer);
 }

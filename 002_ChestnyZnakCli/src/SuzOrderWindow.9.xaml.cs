@@ -14,7 +14,7 @@ public partial class SuzOrderWindow : UserControl
 	/// <summary>
 	/// Для групп с ручным нанесением: обновить квитанцию заказа и убедиться, что отчёт о нанесении отправлен.
 	/// </summary>
-	private async Task EnsureUtilisationReportSentAsync(OrderInfo order)
+	private async Task EnsureUtilisationCompletedAsync(OrderInfo order)
 	{
 		if (!ProductGroupRules.RequiresManualUtilisation(ResolveOrderProductGroup(order)))
 			return;

@@ -206,8 +206,11 @@ public partial class SuzOrderWindow : UserControl
         OrdersGrid.SelectedItem = order;
         // Cached card codes are shown again only when the screen holds another order, a
         // single-GTIN view, or fewer codes than the card.
-        if (card.Codes.Count > 0 && (_codesForOrderId != card.OrderId || _codesForGtin != "весь заказ" || _codes.Count < card.Codes.Count))
-            ShowCodes(card.OrderId, "весь заказ", card.Codes);
+        if (card.Codes.Count > 0 && (_codesForOrderId != card.OrderId || _codesForGtin != WholeOrderCodesGtin || _codes.Count < card.Codes.Count))
+        {
+            ShowCodes(card.OrderId, WholeOrderGtin, card.Codes);
+            _codesForGtin = WholeOrderCodesGtin;
+        }
         return true;
     }
 
@@ -304,11 +307,11 @@ public partial class SuzOrderWindow : UserControl
             var order = _orders.FirstOrDefault(x => x.OrderId == card.OrderId);
             if (order is not null)
             {
-                // Codes are read only once the localized status starts with "Создан"; other open
-                // statuses just update the waiting text.
-                if (order.OrderStatusRu.StartsWith("Создан", StringComparison.Ordinal))
+                // Codes are read only once the order is ready (its localized status, or READY from
+                // SUZ); other open statuses just update the waiting text.
+                if (order.OrderStatusRu == "Готов к печати" || string.Equals(order.OrderStatus, "READY", StringComparison.OrdinalIgnoreCase))
                 {
-                    card.WaitText = "Статус создан, читаем коды из файла заказа...";
+                    card.WaitText = "Заказ готов, читаем коды заказа...";
                     RefreshCreatedOrderCards();
                     if (await FetchCardCodesAsync(card, quiet: true)) return;
                     card.WaitText = "Файл заказа не готов - повторим позже";

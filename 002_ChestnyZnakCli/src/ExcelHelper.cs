@@ -537,7 +537,7 @@ public static class ExcelHelper
         var sheet = workbook.Worksheets.Add("SUZ list");
         sheet.Cell(1, 1).Value = "Label code";
         sheet.Cell(1, 2).Value = "Product name";
-        sheet.Cell(1, 3).Value = "GTIN";
+        sheet.Cell(1, 3).Value = "TN VED";
         sheet.Range(1, 1, 1, 3).Style.Font.Bold = true;
         sheet.Range(1, 1, 1, 3).Style.Fill.BackgroundColor = XLColor.LightBlue;
         var row = 2;

@@ -13,7 +13,7 @@ internal sealed record AtkExportRow(string Code, string Gtin, string ProductName
    /// </summary>
    public bool MissingDetails => ProductName.Length == 0 || Tnved.Length == 0;
 
-   public static AtkExportRow FromCode(string code, string group, CisInfoDetail info)
+   public static AtkExportRow FromCode(string code, string group, CisInfoDetail? info = null)
    {
       string product;
       // Falls back to deriving the GTIN from the code when the card gives none or the normalized

@@ -206,7 +206,7 @@ public sealed class AtkWorkspace : PackagingEditor
         var id = JsonSerializer.Deserialize<string>(File.ReadAllText(path)); if (string.IsNullOrEmpty(id)) { Result.Text = "В журнале АТК нет идентификатора документа"; return; }
         var result = DocumentProcessingResult.Parse(await _client.GetDocumentStatusJsonAsync(id, _group));
         Result.Text = "ИД: " + id + Environment.NewLine + result.Description;
-        ProcessingStatusText.Show(_receiptMark, result.Final ? result.Status : null);
+        ProcessingStatusText.Show(_receiptMark, result.Final ? result.Status : "", "");
         // Polls every 5 seconds until a final status, stopping once the control is unloaded so a
         // closed workspace stops calling the service.
         while (!result.Final && IsLoaded)
@@ -215,7 +215,7 @@ public sealed class AtkWorkspace : PackagingEditor
             if (!IsLoaded) return;
             result = DocumentProcessingResult.Parse(await _client.GetDocumentStatusJsonAsync(id, _group));
             Result.Text = "ИД: " + id + Environment.NewLine + result.Description;
-            ProcessingStatusText.Show(_receiptMark, result.Final ? result.Status : null);
+            ProcessingStatusText.Show(_receiptMark, result.Final ? result.Status : "", "");
         }
         if (result.Success) { _completedJournal = path; _next.Visibility = Visibility.Visible; }
         // A failed document frees the composition for resending, except for TECHNICAL_ERROR, whose

@@ -5,6 +5,12 @@ public static class EaeuExport
 {
     public const string Operation = "EAS_CROSSBORDER_EXPORT";
     public const int MaxProducts = 30000, MaxTotalCodes = 100000;
+    /// <summary>The document wizard's operation code of the EAEU export.</summary>
+    public const string VvodVChestnyZnakDocumentCode = DocumentOperationCodes.Eaeu;
+    /// <summary>The EAEU operation as the group rules name it (the export's own arm there).</summary>
+    public static string DocumentType => j.daltedor.qcf();
+    /// <summary>The AI that leads a logistic unit's code before its 18-digit SSCC.</summary>
+    public const string Sscc = UiText.KiTuprefix;
     public static IReadOnlyList<string> Countries(string group) => group switch
     {
         _ when group == j.daltedor.rdu() || group == j.daltedor.rdi() => [j.daltedor.szp(), j.daltedor.swj()],

@@ -192,6 +192,10 @@ public static class StatusValues
 public static class PackageTypes
 {
     public const string Item = "UNIT";
+    // The aggregates an EAEU position may be (their codes stay apart in the pricing draft).
+    public const string BoxFull = Strings.PackagingBox;
+    public const string BoxFullDetailed = "PACK";
+    public const string Pallet = "PALLET";
 }
 
 /// <summary>Withdrawal reasons of cises/info; the first is also a sale document's action.</summary>

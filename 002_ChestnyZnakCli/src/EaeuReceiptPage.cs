@@ -174,6 +174,8 @@ public sealed class EaeuReceiptPage : PackagingEditor
 
     void Refresh()
     {
+        // A cell still in edit would refuse the refresh.
+        _grid.CommitEdit(DataGridEditingUnit.Row, true);
         _grid.Items.Refresh();
         if (_acceptance is { } acceptance)
             _scanResult.ToolTip = $"Отсканировано позиций: {acceptance.Scanned} из {acceptance.Rows.Count}; повторов: {acceptance.Duplicates}; чужих кодов: {acceptance.Unexpected.Count}";

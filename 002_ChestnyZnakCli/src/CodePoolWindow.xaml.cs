@@ -277,6 +277,9 @@ public static class CodeRowColors
         DependencyProperty.RegisterAttached("Kind", typeof(string), typeof(CodeRowColors),
             new PropertyMetadata(""));
 
+    /// <summary>The status properties of the code status window's rows (CodeStatusWindow).</summary>
+    public static readonly string[] CisCode = ["Status", "ExtraStatus", "Result"];
+
     public static string GetKind(DependencyObject element) => (string)element.GetValue(KindProperty);
     public static void SetKind(DependencyObject element, string value) => element.SetValue(KindProperty, value);
 

@@ -53,3 +53,10 @@ public partial class CodeStatusWindow : Window
     private static string CodeKey(string value) => MarkingCodeStructure.Split(value.Trim()).Item1.TrimEnd('\u001D');
     private sealed record CodeStatusRow(string Code, string Status, string ExtraStatus, string Gtin, string ProductName, string Owner, string Result);
 }
+
+/// <summary>Texts of the code status table.</summary>
+internal static class CodeSystemTranslations
+{
+    // The extra status of a code the service gave no status for.
+    public const string MISSING_VALUE = "Нет данных";
+}

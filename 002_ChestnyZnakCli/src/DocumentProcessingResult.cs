@@ -9,6 +9,10 @@ public sealed record DocumentProcessingResult(string Status, string Error)
 {
     public bool Success => Status == ДокументСтатусы.Выполнен;
 
+    // The status at which the check of a sent document stops without a final result
+    // (SubmittedDocumentCheck): the remarking window then reads the codes' statuses as after success.
+    public const string InvalidArguments = UiText.STATUS_ACCEPT_REJECT;
+
     // Документ окончательно не принят (отказано, либо сервер не смог обработать).
     public bool Failed => Status is ДокументСтатусы.Отказано or ДокументСтатусы.Отклонен
         or ДокументСтатусы.ОтказаноИсключительно or ДокументСтатусы.ОшибкаОбработки or ДокументСтатусы.Ошибка

@@ -67,5 +67,17 @@ namespace ChestnyZnakCli
             j.daltedor.rdb(), j.daltedor.rel(), j.daltedor.rdr(), j.daltedor.rds(), j.daltedor.rdt(), j.daltedor.rdf(),
             j.daltedor.ren(), j.daltedor.rei(), j.daltedor.rdd(), j.daltedor.rec(), j.daltedor.syr(), j.daltedor.rdy(), j.daltedor.rdn(), j.daltedor.rdh()
         };
+
+        // Group codes the remarking window compares with (True API codes, lower case): light
+        // industry, natural fur, photo goods (the cameras and flash lamps group) and fish as the
+        // order station and the wizard name them. Seasonal goods, birds and poultry products keep a
+        // code of their own that matches no real group, since the code around does not tell theirs.
+        public const string Lp = SuzReference.ApparelGroup;
+        public const string Fur = SuzReference.NaturalFurGoodsGroup;
+        public const string PhotoGoods = SuzReference.ElectronicsGroup;
+        public const string Fish = Strings.GroupFish;
+        public const string SeasonalGoods = "seasonal-goods";
+        public const string Birds = "birds";
+        public const string Poultry = "poultry";
     }
 }

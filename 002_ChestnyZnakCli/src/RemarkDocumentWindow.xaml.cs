@@ -937,6 +937,66 @@ public partial class RemarkDocumentWindow : Window
     // Введённые данные карточки видны в свёрнутом заголовке, чтобы оператор не ошибался в скрытых полях.
     private void ProductDetails_Changed(object sender, RoutedEventArgs e) => UpdateProductDetailsState();
 
+    private void UpdateProductDetailsState()
+    {
+        // Change events can fire while the XAML is still loading: the expander's last element
+        // being there means every field is.
+        if (CatalogDocumentsStatusText == null) return;
+        var parts = new List<string>();
+        var tnved = TnvedTextBox.Text.Trim();
+        parts.Add(TnvedFromCatalogCheck.IsChecked == true ? $"ТНВЭД из каталога: {_codes.Count(row => IsTnved10(row.Tnved))} из {_codes.Count}"
+            : tnved.Length > 0 ? "ТНВЭД " + tnved : "ТНВЭД не указан");
+        if (CertificateTypeCombo.SelectedItem is CertificateType certificate)
+        {
+            var number = CertificateNumberTextBox.Text.Trim();
+            parts.Add(certificate.DisplayName + (!CertificateDetailsShown(certificate) ? ""
+                : (number.Length > 0 ? " № " + number : "") + (CertificateDatePicker.SelectedDate is { } date ? $" от {date:dd.MM.yyyy}" : "")));
+        }
+        if (PrimaryDocumentCheck.IsChecked == true)
+            parts.Add("первичный документ" + (PrimaryNumberTextBox.Text.Trim() is { Length: > 0 } primary ? " № " + primary : ""));
+        var problems = ProductDetailsProblems();
+        ProductDetailsStateText.Text = problems.Count > 0 ? "Заполните: " + string.Join(", ", problems) : string.Join("; ", parts);
+        ProductDetailsStateBadge.BorderBrush = (Brush)FindResource(problems.Count > 0 ? "WarningBorderBrush" : "BorderBrush");
+    }
+
+    // What the document would lack from the product details: a manual TNVED that is not 10
+    // digits (BuildDocument would drop it), the number and date of a declaration or certificate,
+    // the type, number and date of the primary document. A primary document type typed in is sent
+    // even with its panel hidden, so it needs its date too.
+    private List<string> ProductDetailsProblems()
+    {
+        var problems = new List<string>();
+        var tnved = TnvedTextBox.Text.Trim();
+        if (tnved.Length > 0 && !IsTnved10(tnved)) problems.Add("ТНВЭД из 10 цифр");
+        if (CertificateTypeCombo.SelectedItem is CertificateType certificate && CertificateDetailsShown(certificate))
+        {
+            if (string.IsNullOrWhiteSpace(CertificateNumberTextBox.Text)) problems.Add("номер документа");
+            if (CertificateDatePicker.SelectedDate == null) problems.Add("дату документа");
+        }
+        if (PrimaryDocumentCheck.IsChecked == true || !string.IsNullOrWhiteSpace(PrimaryTypeTextBox.Text))
+        {
+            if (string.IsNullOrWhiteSpace(PrimaryTypeTextBox.Text)) problems.Add("тип первичного документа");
+            if (string.IsNullOrWhiteSpace(PrimaryNumberTextBox.Text)) problems.Add("номер первичного документа");
+            if (PrimaryDatePicker.SelectedDate == null) problems.Add("дату первичного документа");
+        }
+        return problems;
+    }
+
+    // A declaration or a certificate carries its number and date (CatalogFlags_Changed shows
+    // those fields, BuildDocument sends them).
+    private static bool CertificateDetailsShown(CertificateType certificate) =>
+        certificate.Code is not ("POINT_REMARK_PERMIT" or "POINT_REMARK_DOCUMENT" or "");
+
+    // Stops sending with the reason for the user: codes with remarks from the check, no remarking
+    // date, or product details the document lacks.
+    private void ValidateForm()
+    {
+        if (!_validated) throw new InvalidOperationException(BuildValidationErrorMessage());
+        if (RemarkDatePicker.SelectedDate == null) throw new InvalidOperationException("Укажите дату перемаркировки");
+        var problems = ProductDetailsProblems();
+        if (problems.Count > 0) throw new InvalidOperationException("Заполните сведения о товаре: " + string.Join(", ", problems));
+    }
+
     private async void LoadCatalogDocumentsButton_Click(object sender, RoutedEventArgs e)
     {
         if (_busy) return;

@@ -381,6 +381,20 @@ public partial class MainWindow : Window
         }
     }
 
+    // A document of any type the service creates from a file (JSON, XML or XLSX, with the packing
+    // list where the type has one) is checked, signed and sent in its own window.
+    private void CreateDocumentButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (_orgClient is null || ProductGroupCombo.SelectedItem is not ProductGroupItem group)
+        {
+            MessageBox.Show(this, L.T("Val_UploadReady_Connect"), L.T("Common_AttentionTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        var window = new CreateDocumentWindow(_orgClient, _selectedThumbprint!, group.Code) { Owner = this };
+        if (window.ShowDialog() == true)
+            DocumentsStatusText.Text = UploadReadyDocumentStatusText.Text = L.T("Val_UploadReady_AddedStatus") + window.CreatedDocumentId;
+    }
+
     private void OpenSelectedDocument()
     {
         if (_orgClient is null || DocumentsGrid.SelectedItem is not TrueApiDocument item || ProductGroupCombo.SelectedItem is not ProductGroupItem group)

@@ -337,6 +337,7 @@ public partial class MainWindow
     private readonly MenuItem _deleteSelectedCodesMenuItem = new();
     private readonly Border _productsFileDropArea = new();
     private readonly Button _documentsArchiveButton = new();
+    private readonly Button _createDocumentButton = new();
     private readonly Button _edoCreateFromCodesButton = new();
     private readonly Button _edoCreateFromPdfButton = new();
     private readonly Button _reportsArchiveButton = new();
@@ -505,6 +506,7 @@ public partial class MainWindow
         AnnulDocumentButton.Click += AnnulDocumentButton_Click;
         CancelDocumentsButton.Click += CancelOperationButton_Click;
         UploadReadyDocumentButton.Click += UploadReadyDocumentButton_Click;
+        _createDocumentButton.Click += CreateDocumentButton_Click;
         DocumentsGrid.SelectionChanged += DocumentsGrid_SelectionChanged;
         DocumentsGrid.MouseDoubleClick += DocumentsGrid_MouseDoubleClick;
 
@@ -1468,6 +1470,7 @@ public partial class MainWindow
         UploadDocumentTypeCombo.SelectedValuePath = "Key";
         UploadDocumentTypeCombo.Width = 280;
         UploadReadyDocumentButton.Content = "Выбрать файл и отправить";
+        _createDocumentButton.Content = "Создать документ из файла…";
         UploadReadyDocumentStatusText.TextWrapping = TextWrapping.Wrap;
         UploadReadyDocumentStatusText.VerticalAlignment = VerticalAlignment.Center;
         DocumentsGrid.AutoGenerateColumns = false;
@@ -1496,7 +1499,7 @@ public partial class MainWindow
                     Field("ИНН получателя", DocumentReceiverInnTextBox)),
                 Line(LoadDocumentsButton, _documentsArchiveButton, ExportDocumentsButton, OpenDocumentButton, AnnulDocumentButton, CancelDocumentsButton),
                 DocumentsStatusText,
-                Line(Field("Готовый документ", UploadDocumentTypeCombo), UploadReadyDocumentButton, UploadReadyDocumentStatusText)),
+                Line(Field("Готовый документ", UploadDocumentTypeCombo), UploadReadyDocumentButton, _createDocumentButton, UploadReadyDocumentStatusText)),
             DocumentsGrid,
             DocumentDetailsTextBox);
     }

@@ -871,12 +871,13 @@ public partial class RemarkDocumentWindow : Window
     {
         var uin = MarkingCodeStructure.Split(value).Item1.TrimEnd('\x1d');
         if (uin.Length == 0) throw new InvalidOperationException("Код маркировки пуст или неполный");
-        // A code that starts with 01 must carry AI 93 right after the 14-digit GTIN and the
-        // two-character part that follows it, at positions 16 and 17. For example, a code of 01
-        // plus 14 digits plus "21" cut off at 18 characters is rejected.
-        if (uin.StartsWith("01", StringComparison.Ordinal) && (uin.Length < 19 || uin[16..18] != "93"))
+        // A code that starts with 01 must carry AI 21 (the serial number) right after the 14-digit
+        // GTIN, at positions 16 and 17, and a serial after it, as the wizard's
+        // DocumentIdentificationCode requires. For example, a code of 01 plus 14 digits plus "21"
+        // cut off at 18 characters is rejected.
+        if (uin.StartsWith("01", StringComparison.Ordinal) && (uin.Length < 19 || uin[16..18] != "21"))
             throw new InvalidOperationException(
-                "Маркировка заканчивается не крипто-блоком (идентификатор «93»): проверьте скан, он мог обрезаться или распознаться неверно");
+                "Код маркировки записан неверно: после (01) нужны 14 цифр GTIN и (21) серийный номер; проверьте скан, он мог обрезаться или распознаться неверно");
         return uin;
     }
 

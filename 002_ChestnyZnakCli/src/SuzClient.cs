@@ -8,7 +8,7 @@ namespace ChestnyZnakCli;
 public class SuzClient
 {
     public const string ProdBaseUrl = "https://suzgrid.crpt.ru/api/v3";
-    public const string TestBaseUrl = "https://suz.sandbox.crptech.ru/api/v3";
+    public const string TestBaseUrl = "https://maxkiz.mc.goznak.ru:39196/api/v3";
 
     private readonly HttpClient _http;
     private readonly string _baseUrl;

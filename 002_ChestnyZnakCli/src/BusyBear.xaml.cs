@@ -60,6 +60,9 @@ public partial class BusyBear : UserControl
     /// </summary>
     public void Show(bool visible) => Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
 
+    /// <summary>What is being done now, shown as the indicator's tool tip.</summary>
+    public void Activity(string text) => ToolTip = text;
+
     void Start()
     {
         // IsVisibleChanged can report visible again while animations are already running, and this

@@ -497,9 +497,9 @@ public static class ExcelHelper
             sheet.Cell(1, col + 1).Value = header;
             var bindingBase = column.ClipboardContentBinding ?? (column as System.Windows.Controls.DataGridBoundColumn)?.Binding;
             var propertyPath = (bindingBase as System.Windows.Data.Binding)?.Path?.Path ?? "";
-            // A property path beginning with "Attributes[]" is treated as a dynamic attribute
+            // A property path beginning with "Attributes[" is treated as a dynamic attribute
             // column, and its value is looked up by the header text.
-            if (propertyPath.StartsWith(nameof(NationalCatalogCardRow.Attributes) + "[]", StringComparison.Ordinal))
+            if (propertyPath.StartsWith(nameof(NationalCatalogCardRow.Attributes) + "[", StringComparison.Ordinal))
             {
                 for (var i = 0; i < rows.Count; i++) sheet.Cell(i + 2, col + 1).Value = rows[i].AttributeValue(header);
                 continue;

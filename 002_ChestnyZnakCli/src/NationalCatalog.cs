@@ -79,4 +79,6 @@ public class NationalCatalogProductListItem
     /// </summary>
     [JsonPropertyName("good_detailed_status")] public List<string>? DetailedStatuses { get; set; }
     [JsonPropertyName("updated_date")] public string? UpdatedAt { get; set; }
+    /// <summary>The participant's role for the card; the list prefers a row of role 2 or 4 for a shared GTIN.</summary>
+    [JsonPropertyName("role_type_id")] public int? RoleTypeId { get; set; }
 }

@@ -146,7 +146,7 @@ public partial class NationalCatalogWindow : UserControl
         CardsGrid.Columns.Add(new DataGridTextColumn
         {
             Header = name,
-            Binding = new Binding("Attr_" + (_attributeNames.Count - 1)),
+            Binding = new Binding($"{nameof(NationalCatalogCardRow.Attributes)}[{_attributeNames.Count - 1}]"),
             Width = DataGridLength.Auto,
             MinWidth = 110, MaxWidth = 320
         });

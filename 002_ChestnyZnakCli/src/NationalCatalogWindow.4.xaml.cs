@@ -416,6 +416,6 @@ public partial class NationalCatalogWindow : UserControl
 
     private async void SendBatchModerationButton_Click(object sender, RoutedEventArgs e)
     {
-        await SendBatchAsync();
+        await SendBatchAsync(moderate: true);
     }
 }

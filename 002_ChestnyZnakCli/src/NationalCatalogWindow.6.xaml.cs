@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using static ChestnyZnakCli.CatalogSizeRun;
 
 namespace ChestnyZnakCli;
 

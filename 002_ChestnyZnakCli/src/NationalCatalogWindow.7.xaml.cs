@@ -196,6 +196,49 @@ public partial class NationalCatalogWindow
     private static StackPanel LayoutField(string label, UIElement editor)
         => LayoutStack(new TextBlock { Text = label }, editor);
 
+    /// <summary>
+    /// One attribute's editor (NationalCatalogAttributeRow): its name, the value typed or picked
+    /// from its presets, the value type where the attribute has types, the axis note and the
+    /// problem found in the value. The hint is the name's and the value's tool tip.
+    /// </summary>
+    private static DataTemplate AttributeEditorTemplate()
+    {
+        var item = new FrameworkElementFactory(typeof(StackPanel));
+        item.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 6));
+        var name = new FrameworkElementFactory(typeof(TextBlock));
+        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(NationalCatalogAttributeRow.DisplayName)));
+        name.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(NationalCatalogAttributeRow.InputHint)));
+        var value = new FrameworkElementFactory(typeof(ComboBox));
+        value.SetValue(ComboBox.IsEditableProperty, true);
+        value.SetValue(FrameworkElement.MinWidthProperty, 240.0);
+        value.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
+        value.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(NationalCatalogAttributeRow.PresetValues)));
+        value.SetBinding(ComboBox.TextProperty, new Binding(nameof(NationalCatalogAttributeRow.Value)) { Mode = BindingMode.TwoWay });
+        value.SetBinding(FrameworkElement.ToolTipProperty, new Binding(nameof(NationalCatalogAttributeRow.InputHint)));
+        var unit = new FrameworkElementFactory(typeof(ComboBox));
+        unit.SetValue(FrameworkElement.MinWidthProperty, 90.0);
+        unit.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 6, 0));
+        unit.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(NationalCatalogAttributeRow.ValueTypeOptions)));
+        unit.SetBinding(Selector.SelectedItemProperty, new Binding(nameof(NationalCatalogAttributeRow.ValueType)) { Mode = BindingMode.TwoWay });
+        unit.SetBinding(VisibilityProperty, new Binding(nameof(NationalCatalogAttributeRow.UnitVisibility)));
+        var axis = new FrameworkElementFactory(typeof(TextBlock));
+        axis.SetBinding(TextBlock.TextProperty, new Binding(nameof(NationalCatalogAttributeRow.AxisNote)));
+        axis.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+        var row = new FrameworkElementFactory(typeof(StackPanel));
+        row.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        row.AppendChild(value);
+        row.AppendChild(unit);
+        row.AppendChild(axis);
+        var problem = new FrameworkElementFactory(typeof(TextBlock));
+        problem.SetBinding(TextBlock.TextProperty, new Binding(nameof(NationalCatalogAttributeRow.Problem)));
+        problem.SetValue(TextBlock.ForegroundProperty, System.Windows.Media.Brushes.Firebrick);
+        problem.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
+        item.AppendChild(name);
+        item.AppendChild(row);
+        item.AppendChild(problem);
+        return new DataTemplate { VisualTree = item };
+    }
+
     private UIElement BuildCardsTab()
     {
         CatalogGroupFilter = new ComboBox { MinWidth = 160, Margin = new Thickness(0, 0, 6, 6) };
@@ -237,26 +280,61 @@ public partial class NationalCatalogWindow
             LayoutButton("Массовый импорт", BulkImportButton_Click),
             LoadCardsButton, ModerateAllButton, SignVisibleButton, LoadFullCardsButton,
             LayoutButton("Экспорт", ExportCardsButton_Click),
+            LayoutButton("Штрихкоды маркетплейсов", MarketplaceButton_Click),
             LayoutButton("Колонки", ConfigureCardColumnsButton_Click),
             LastLoadText, CatalogBusy, CancelCatalogLoad);
 
-        QuickAll = new RadioButton { Content = "Все", Margin = new Thickness(0, 0, 10, 0) };
+        // Each quick filter's Tag is the status kind it keeps (QuickFilter_Checked); "Все" keeps all.
+        QuickAll = new RadioButton { Content = "Все", Tag = "", IsChecked = true, Margin = new Thickness(0, 0, 10, 0) };
         QuickAll.Checked += QuickFilter_Checked;
-        QuickPublished = new RadioButton { Content = "Опубликованные", Margin = new Thickness(0, 0, 10, 0) };
+        QuickPublished = new RadioButton { Content = "Опубликованные", Tag = AppText.AppCatalogPublishedStatus, Margin = new Thickness(0, 0, 10, 0) };
         QuickPublished.Checked += QuickFilter_Checked;
-        QuickDraft = new RadioButton { Content = "Черновики", Margin = new Thickness(0, 0, 10, 0) };
+        QuickDraft = new RadioButton { Content = "Черновики", Tag = AppText.AppCatalogDraftStatus, Margin = new Thickness(0, 0, 10, 0) };
         QuickDraft.Checked += QuickFilter_Checked;
-        QuickNotSigned = new RadioButton { Content = "Не подписаны", Margin = new Thickness(0, 0, 10, 0) };
+        QuickNotSigned = new RadioButton { Content = "Не подписаны", Tag = AppText.AppCatalogSignRequiredStatus, Margin = new Thickness(0, 0, 10, 0) };
         QuickNotSigned.Checked += QuickFilter_Checked;
-        QuickModeration = new RadioButton { Content = "На модерации", Margin = new Thickness(0, 0, 10, 0) };
+        QuickModeration = new RadioButton { Content = "На модерации", Tag = AppText.AppCatalogModerationStatus, Margin = new Thickness(0, 0, 10, 0) };
         QuickModeration.Checked += QuickFilter_Checked;
-        QuickErrors = new RadioButton { Content = "С ошибками", Margin = new Thickness(0, 0, 10, 0) };
+        QuickErrors = new RadioButton { Content = "С ошибками", Tag = AppText.AppCatalogErrorStatus, Margin = new Thickness(0, 0, 10, 0) };
         QuickErrors.Checked += QuickFilter_Checked;
         CardsCountText = new TextBlock();
         var quick = LayoutRow(QuickAll, QuickPublished, QuickDraft, QuickNotSigned, QuickModeration, QuickErrors, CardsCountText);
 
-        CardsGrid = new DataGrid();
+        // The row's own columns; attribute columns follow them (AddAttributeColumn). The
+        // constructor shows the manager-facing ones by header and hides the rest.
+        CardsGrid = new DataGrid { AutoGenerateColumns = false, IsReadOnly = true };
+        foreach (var (header, path) in new[]
+        {
+            ("№", nameof(NationalCatalogCardRow.Number)),
+            ("Статус", nameof(NationalCatalogCardRow.StatusChipText)),
+            ("GTIN", nameof(NationalCatalogCardRow.DisplayGtin)),
+            ("Наименование товара", nameof(NationalCatalogCardRow.GoodName)),
+            ("Бренд", nameof(NationalCatalogCardRow.BrandName)),
+            ("ТН ВЭД", nameof(NationalCatalogCardRow.Tnved)),
+            ("Товарная группа", nameof(NationalCatalogCardRow.Categories)),
+            ("Обновление", nameof(NationalCatalogCardRow.ChangedDateDisplay)),
+            ("Время обновления", nameof(NationalCatalogCardRow.ChangedTimeDisplay)),
+            ("ID товара", nameof(NationalCatalogCardRow.GoodId)),
+            ("Статус в каталоге", nameof(NationalCatalogCardRow.StatusDisplay)),
+            ("Детальный статус", nameof(NationalCatalogCardRow.DetailedStatusDisplay)),
+            ("Артикул", nameof(NationalCatalogCardRow.Article)),
+            ("Вид товара", nameof(NationalCatalogCardRow.Kind)),
+            ("Цвет", nameof(NationalCatalogCardRow.Color)),
+            ("Пол", nameof(NationalCatalogCardRow.Gender)),
+            ("Размер", nameof(NationalCatalogCardRow.Size)),
+            ("Система размера", nameof(NationalCatalogCardRow.SizeType)),
+            ("Состав", nameof(NationalCatalogCardRow.Composition)),
+            ("Технический регламент", nameof(NationalCatalogCardRow.TechnicalRegulations)),
+            ("Декларация", nameof(NationalCatalogCardRow.Declaration)),
+            ("Производитель", nameof(NationalCatalogCardRow.ProducerName)),
+            ("ИНН производителя", nameof(NationalCatalogCardRow.ProducerInn)),
+            ("Создана", nameof(NationalCatalogCardRow.CreatedDisplay)),
+            ("Опубликована", nameof(NationalCatalogCardRow.PublishedDisplay)),
+            ("Карточка загружена", nameof(NationalCatalogCardRow.DetailsLoadedDisplay))
+        })
+            CardsGrid.Columns.Add(new DataGridTextColumn { Header = header, Binding = new Binding(path) });
         CardsGrid.SelectionChanged += CardsGrid_SelectionChanged;
+        CardsGrid.MouseDoubleClick += CardsGrid_MouseDoubleClick;
 
         SideTitleText = new TextBlock { FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap };
         SideSubtitleText = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -265,7 +343,26 @@ public partial class NationalCatalogWindow
         SideErrorText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         SideErrorBox = new Border { Child = SideErrorText, Padding = new Thickness(6), Margin = new Thickness(0, 0, 0, 6) };
         ModerateSelectedButton = LayoutButton("На модерацию", ModerateSelectedButton_Click);
-        SideAttributesList = new ItemsControl();
+        // Each attribute shows its group's heading only where a new group starts (GroupVisibility).
+        var sideItem = new FrameworkElementFactory(typeof(StackPanel));
+        sideItem.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 4));
+        var sideGroup = new FrameworkElementFactory(typeof(TextBlock));
+        sideGroup.SetBinding(TextBlock.TextProperty, new Binding(nameof(SideAttribute.Group)));
+        sideGroup.SetBinding(VisibilityProperty, new Binding(nameof(SideAttribute.GroupVisibility)));
+        sideGroup.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        sideGroup.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 6, 0, 2));
+        var sideName = new FrameworkElementFactory(typeof(TextBlock));
+        sideName.SetBinding(TextBlock.TextProperty, new Binding(nameof(SideAttribute.Name)));
+        sideName.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
+        sideName.SetValue(UIElement.OpacityProperty, 0.7);
+        var sideValue = new FrameworkElementFactory(typeof(TextBlock));
+        sideValue.SetBinding(TextBlock.TextProperty, new Binding(nameof(SideAttribute.Value)));
+        sideValue.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
+        sideItem.AppendChild(sideGroup);
+        sideItem.AppendChild(sideName);
+        sideItem.AppendChild(sideValue);
+        SideAttributesList = new ItemsControl { ItemTemplate = new DataTemplate { VisualTree = sideItem } };
+        SideAttributesList.MouseDoubleClick += ViewCardGrid_MouseDoubleClick;
         CardSidePanel = new Border
         {
             Width = 320,
@@ -280,6 +377,7 @@ public partial class NationalCatalogWindow
                     SideErrorBox,
                     LayoutRow(
                         LayoutButton("Открыть", OpenSelectedCardButton_Click),
+                        LayoutButton("Просмотр", ViewCardButton_Click),
                         LayoutButton("Копировать GTIN", CopySelectedGtinButton_Click),
                         ModerateSelectedButton),
                     SideAttributesList)
@@ -306,7 +404,8 @@ public partial class NationalCatalogWindow
     {
         EditorTitleText = new TextBlock { FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 6) };
         ProductGroupContextText = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 6) };
-        var header = LayoutRow(LayoutButton("К списку карточек", ShowAllCardsButton_Click), EditorTitleText, ProductGroupContextText);
+        var header = LayoutRow(LayoutButton("К списку карточек", ShowAllCardsButton_Click),
+            LayoutButton("Новая карточка", NewCard_Click), EditorTitleText, ProductGroupContextText);
 
         GtinTextBox = new TextBox();
         GoodIdTextBox = new TextBox();
@@ -374,6 +473,7 @@ public partial class NationalCatalogWindow
         chipText.SetBinding(TextBlock.TextProperty, new Binding());
         var chipRemove = new FrameworkElementFactory(typeof(Button));
         chipRemove.SetValue(ContentControl.ContentProperty, "×");
+        chipRemove.SetBinding(FrameworkElement.TagProperty, new Binding());
         // The handler is shared by every chip; RemoveSizeChip_Click must find which size to remove
         // from the clicked button.
         chipRemove.AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler(RemoveSizeChip_Click));
@@ -385,11 +485,13 @@ public partial class NationalCatalogWindow
             ItemTemplate = new DataTemplate { VisualTree = chip },
             ItemsPanel = new ItemsPanelTemplate(chipsPanel)
         };
-        SizeOptionsList = new ListBox { MaxHeight = 160 };
+        SizeOptionsList = new ListBox { MaxHeight = 160, SelectionMode = SelectionMode.Extended };
+        SizeOptionsList.SelectionChanged += SizeOptionsList_SelectionChanged;
         SizePreviewText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         SizePanel = LayoutStack(
             LayoutRow(SizeSystemCombo, SizeTextBox, LayoutButton("Добавить", AddSizeButton_Click)),
-            SizeHintText, SizeChipsControl, SizeOptionsList, SizePreviewText);
+            SizeHintText, SizeChipsControl, SizeOptionsList,
+            LayoutButton("Удалить выбранные размеры", RemoveSizeButton_Click), SizePreviewText);
 
         TechnicalRegulationLabel = new TextBlock { Text = "Нормативный документ" };
         TechnicalRegulationCombo = new ComboBox();
@@ -408,6 +510,7 @@ public partial class NationalCatalogWindow
             Margin = new Thickness(0, 0, 0, 8),
             Content = LayoutStack(
                 LayoutField("GTIN", GtinTextBox),
+                LayoutRow(LayoutButton("Загрузить карточку", LoadCardButton_Click), LayoutButton("Создать GTIN", GenerateGtinButton_Click)),
                 LayoutField("ID товара", GoodIdTextBox),
                 LayoutStack(TnvedPromptText, LayoutRow(TnvedTextBox, LayoutButton("Проверить", EditorCheckTnved_Click))),
                 LayoutField("Категория", CategoryCombo),
@@ -429,8 +532,14 @@ public partial class NationalCatalogWindow
 
         CategoryAttributesTitleText = new TextBlock { FontWeight = FontWeights.SemiBold };
         RequiredCounterText = new TextBlock();
-        RequiredAttributesControl = new ItemsControl();
-        OptionalAttributesControl = new ItemsControl();
+        RequiredAttributesControl = new ItemsControl { ItemTemplate = AttributeEditorTemplate() };
+        // The required editors are grouped by EditorGroup (the constructor); each group gets its heading.
+        var groupHeader = new FrameworkElementFactory(typeof(TextBlock));
+        groupHeader.SetBinding(TextBlock.TextProperty, new Binding(nameof(CollectionViewGroup.Name)));
+        groupHeader.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        groupHeader.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 6, 0, 2));
+        RequiredAttributesControl.GroupStyle.Add(new GroupStyle { HeaderTemplate = new DataTemplate { VisualTree = groupHeader } });
+        OptionalAttributesControl = new ItemsControl { ItemTemplate = AttributeEditorTemplate() };
         OptionalAttributesExpander = new Expander { Header = "Необязательные атрибуты", Content = OptionalAttributesControl };
         AttributesGrid = new DataGrid { MaxHeight = 240 };
         PermissionRequirementText = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -443,7 +552,7 @@ public partial class NationalCatalogWindow
                 RequiredAttributesControl,
                 OptionalAttributesExpander,
                 AttributesGrid,
-                LayoutButton("Удалить атрибут", RemoveAttributeButton_Click),
+                LayoutRow(LayoutButton("Добавить атрибут", AddAttributeButton_Click), LayoutButton("Удалить атрибут", RemoveAttributeButton_Click)),
                 PermissionRequirementText)
         };
 
@@ -481,7 +590,7 @@ public partial class NationalCatalogWindow
                 LayoutButton("Добавить в пакет", AddProductToBatchButton_Click),
                 ValidationErrorText,
                 PublicationAgreementCheckBox,
-                LayoutRow(SaveDraftButton, ModerateButton, SignButton),
+                LayoutRow(LayoutButton("Проверить", ValidateButton_Click), SaveDraftButton, ModerateButton, SignButton),
                 LayoutRow(FeedIdTextBox, LayoutButton("Статус обработки", FeedStatusButton_Click), DownloadTemplateButton, BulkImportButton),
                 ResultTextBox,
                 StatusText)
@@ -497,6 +606,7 @@ public partial class NationalCatalogWindow
         ProductBatchGrid = new DataGrid { MaxHeight = 240 };
         ProductBatchGrid.Columns.Add(new DataGridTemplateColumn { Header = "Статус", CellTemplate = new DataTemplate { VisualTree = statusButton } });
         ProductBatchGrid.PreviewKeyDown += ProductBatchGrid_PreviewKeyDown;
+        ProductBatchGrid.MouseDoubleClick += ProductBatchGrid_MouseDoubleClick;
         EmptyBatchHint = new TextBlock { TextWrapping = TextWrapping.Wrap };
         BatchStatusText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         RemoveBatchButton = LayoutButton("Удалить строки", RemoveBatchRowsButton_Click);
@@ -508,7 +618,8 @@ public partial class NationalCatalogWindow
             ProductBatchGrid,
             EmptyBatchHint,
             BatchStatusText,
-            LayoutRow(RemoveBatchButton, CheckBatchButton, SaveBatchDraftsButton, SendBatchModerationButton));
+            LayoutRow(RemoveBatchButton, LayoutButton("Создать GTIN", GenerateBatchGtinsButton_Click), CheckBatchButton,
+                LayoutButton("Показать ошибку", ShowBatchErrorButton_Click), SaveBatchDraftsButton, SendBatchModerationButton));
 
         // The batch block docks at the bottom and the form, added last, fills the middle. Keeping
         // the form last keeps its ScrollViewer sized to the remaining height.

@@ -13,7 +13,7 @@ namespace ChestnyZnakCli
         /// Opens the selected row's card in a modal preview; the grid row supplies the GTIN, good
         /// id and statuses, and the API card supplies the name and attributes.
         /// </summary>
-        private async void OpenSelectedCardButton_Click(object sender, RoutedEventArgs e)
+        private async Task ViewSelectedCardAsync()
         {
             // A row without a GTIN cannot be looked up, so it is treated the same as no selection.
             if (CardsGrid.SelectedItem is not NationalCatalogCardRow row || string.IsNullOrWhiteSpace(row.Gtin))

@@ -31,6 +31,8 @@ public sealed class NationalCatalogAttributeRow(
     public bool ContextRequired { get; set; }
     public bool ContextBlocked { get; set; }
     public string GroupName { get; set; } = groupName;
+    /// <summary>The heading the required editors are grouped under: the catalog's attribute group.</summary>
+    public string EditorGroup => string.IsNullOrWhiteSpace(GroupName) ? "Прочие" : GroupName;
 
     private GroupGuide.Attr? _guide;
     public string Value
@@ -49,6 +51,11 @@ public sealed class NationalCatalogAttributeRow(
     }
 
     public bool IsFilled => !string.IsNullOrWhiteSpace(Value);
+    /// <summary>
+    /// A required field left empty. Blocked fields are not asked for; a context-blocked field
+    /// still is while it is required.
+    /// </summary>
+    public bool HasMissingRequiredValue => Required && !IsBlocked && !IsFilled;
     public string ValueType { get; set; } = valueType;
     public bool Required { get; set; } = required;
     public string Presets { get; set; } = presets;

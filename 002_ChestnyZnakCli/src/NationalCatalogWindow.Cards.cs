@@ -109,7 +109,25 @@ public sealed partial class NationalCatalogCardRow(
     }
 
     public int Number { get; set; }
-    // Виды отображаемого статуса.
+
+    /// <summary>
+    /// Export columns kept as text (ExcelHelper). The catalog's card list carries no such dates,
+    /// so nothing fills them and they stay empty.
+    /// </summary>
+    public string IndicatorTime { get; set; } = "";
+    public string EstimatedDate { get; set; } = "";
+    public string UtilisationReportDate { get; set; } = "";
+
+    // Виды отображаемого статуса: the codes of the status filter (CatalogStatusOption) and of the
+    // quick filters (AppText.AppCatalog*Status), which compare them with StatusKind. Pre-moderation
+    // and a card the register does not know have no filter code of their own.
+    public const string StatusKind_Moderated = AppText.AppCatalogPublishedStatus;
+    public const string StatusKind_InModeration = AppText.AppCatalogModerationStatus;
+    public const string StatusKind_PreModeration = "pre_moderation";
+    public const string StatusKind_Returned = AppText.AppCatalogErrorStatus;
+    public const string StatusKind_ReturnedDraft = AppText.AppCatalogDraftStatus;
+    public const string StatusKind_NotModerated = AppText.AppCatalogSignRequiredStatus;
+    public const string StatusKind_Other = "inactive";
     public string StatusKind
     {
         get

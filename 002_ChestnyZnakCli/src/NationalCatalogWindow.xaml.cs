@@ -21,7 +21,7 @@ public partial class NationalCatalogWindow : UserControl
     private readonly NationalCatalogProductGroupProfile _groupProfile;
     private readonly bool _isLightIndustry;
     private readonly IReadOnlyList<ProductClassifierItem> _tnveds;
-    private (string Category, long? Model)? _okpdContext;
+    private (string Tnved, long? CategoryId)? _okpdContext;
     private bool _restrictOkpd;
     private readonly ObservableCollection<NationalCatalogAttributeRow> _attributes = [];
     private readonly ObservableCollection<NationalCatalogAttributeRow> _requiredEditorAttributes = [];
@@ -41,7 +41,7 @@ public partial class NationalCatalogWindow : UserControl
     private string _inferredGender = "";
     private List<string> _productKindOptions = [];
     private List<string> _colorOptions = [];
-    private string _lastAutoName = "";
+    private string? _lastAutoName = "";
     private bool _updatingAutoName;
     private bool _gtinGuidanceShown;
     private bool _permissionDocumentsRequired;
@@ -54,7 +54,7 @@ public partial class NationalCatalogWindow : UserControl
     private bool _initialEditorOpened;
     private bool _updatingCatalogChoices;
     private string? _categoriesLoadingTnved;
-    private readonly Dictionary<long, Dictionary<int, (string Value, string Name)>> _categoryDrafts = [];
+    private readonly Dictionary<long, Dictionary<int, (string Value, string ValueType)>> _categoryDrafts = [];
     private readonly Dictionary<string, ProductCardInfo> _detailsCache = new(StringComparer.Ordinal);
     private readonly Dictionary<string, DateTime> _detailsLoadedAt = new(StringComparer.Ordinal);
     private readonly List<string> _attributeNames = [];
@@ -62,6 +62,117 @@ public partial class NationalCatalogWindow : UserControl
     private string _quickFilter = "";
     private string _lastLoadedCategoriesTnved = "";
     private bool _submitting;
+
+    // The controls InitializeComponent builds in code (NationalCatalogWindow.7.xaml.cs).
+    private TabControl WorkspaceTabs = null!;
+    private TabItem CardsTab = null!;
+    private TabItem EditorTab = null!;
+    private DataGrid CardsGrid = null!;
+    private DataGrid AttributesGrid = null!;
+    private DataGrid ProductBatchGrid = null!;
+    private ComboBox CatalogGroupFilter = null!;
+    private ComboBox ListStatusCombo = null!;
+    private ComboBox DetailedStatusCombo = null!;
+    private ComboBox TnvedTextBox = null!;
+    private ComboBox CategoryCombo = null!;
+    private ComboBox OkpdCombo = null!;
+    private ComboBox CardTypeCombo = null!;
+    private ComboBox PackageUnitCombo = null!;
+    private ComboBox ArticleTypeCombo = null!;
+    private ComboBox ProductKindCombo = null!;
+    private ComboBox ColorTextBox = null!;
+    private ComboBox GenderCombo = null!;
+    private ComboBox SizeSystemCombo = null!;
+    private ComboBox TechnicalRegulationCombo = null!;
+    private ComboBox PermissionTypeCombo = null!;
+    private TextBox TnvedFilterTextBox = null!;
+    private TextBox BrandFilterTextBox = null!;
+    private TextBox CardSearchTextBox = null!;
+    private TextBox GtinTextBox = null!;
+    private TextBox GoodIdTextBox = null!;
+    private TextBox BrandTextBox = null!;
+    private TextBox SetContentsBox = null!;
+    private TextBox ArticleTextBox = null!;
+    private TextBox SizeTextBox = null!;
+    private TextBox CompositionTextBox = null!;
+    private TextBox GoodNameTextBox = null!;
+    private TextBox PermissionNumberTextBox = null!;
+    private TextBox FeedIdTextBox = null!;
+    private TextBox ResultTextBox = null!;
+    private DatePicker CardsFromDatePicker = null!;
+    private DatePicker CardsToDatePicker = null!;
+    private DatePicker PermissionDatePicker = null!;
+    private Button CreateCardButton = null!;
+    private Button LoadCardsButton = null!;
+    private Button ModerateAllButton = null!;
+    private Button SignVisibleButton = null!;
+    private Button LoadFullCardsButton = null!;
+    private Button CancelCatalogLoad = null!;
+    private Button SideCheckTnved = null!;
+    private Button ModerateSelectedButton = null!;
+    private Button LoadModelButton = null!;
+    private Button SaveDraftButton = null!;
+    private Button ModerateButton = null!;
+    private Button SignButton = null!;
+    private Button DownloadTemplateButton = null!;
+    private Button BulkImportButton = null!;
+    private Button RemoveBatchButton = null!;
+    private Button CheckBatchButton = null!;
+    private Button SaveBatchDraftsButton = null!;
+    private Button SendBatchModerationButton = null!;
+    private RadioButton QuickAll = null!;
+    private RadioButton QuickPublished = null!;
+    private RadioButton QuickDraft = null!;
+    private RadioButton QuickNotSigned = null!;
+    private RadioButton QuickModeration = null!;
+    private RadioButton QuickErrors = null!;
+    private TextBlock StatusText = null!;
+    private TextBlock ValidationErrorText = null!;
+    private TextBlock LastLoadText = null!;
+    private TextBlock CardsCountText = null!;
+    private TextBlock RequiredCounterText = null!;
+    private TextBlock PermissionRequirementText = null!;
+    private TextBlock EditorTitleText = null!;
+    private TextBlock ProductGroupContextText = null!;
+    private TextBlock TnvedPromptText = null!;
+    private TextBlock NameHintText = null!;
+    private TextBlock CategoryAttributesTitleText = null!;
+    private TextBlock SizeHintText = null!;
+    private TextBlock SizePreviewText = null!;
+    private TextBlock OkpdHint = null!;
+    private TextBlock BatchDescriptionText = null!;
+    private TextBlock EmptyBatchHint = null!;
+    private TextBlock BatchStatusText = null!;
+    private TextBlock SideTitleText = null!;
+    private TextBlock SideSubtitleText = null!;
+    private TextBlock SideTnvedText = null!;
+    private TextBlock SideErrorText = null!;
+    private TextBlock OkpdLabel = null!;
+    private TextBlock ArticleLabel = null!;
+    private TextBlock ProductKindLabel = null!;
+    private TextBlock ColorLabel = null!;
+    private TextBlock GenderLabel = null!;
+    private TextBlock SizeLabel = null!;
+    private TextBlock TechnicalRegulationLabel = null!;
+    private TextBlock CompositionLabel = null!;
+    private Border CardSidePanel = null!;
+    private Border SideErrorBox = null!;
+    private GroupBox CardIdentifiersGroup = null!;
+    private GroupBox CategoryAttributesGroup = null!;
+    private GroupBox PermissionDocumentsGroup = null!;
+    private ItemsControl SideAttributesList = null!;
+    private ItemsControl SizeChipsControl = null!;
+    private ItemsControl RequiredAttributesControl = null!;
+    private ItemsControl OptionalAttributesControl = null!;
+    private ListBox SizeOptionsList = null!;
+    private ListBox PermissionDocumentsList = null!;
+    private Expander OptionalAttributesExpander = null!;
+    private StackPanel SetContentsPanel = null!;
+    private StackPanel SizePanel = null!;
+    private Grid ArticlePanel = null!;
+    private CheckBox PublicationAgreementCheckBox = null!;
+    private ScrollViewer EditorFormScrollViewer = null!;
+    private BusyBear CatalogBusy = null!;
 
     /// <summary>
     /// Idempotent: a second call returns early, so the cancellation, the version bumps and the
@@ -174,8 +285,8 @@ public partial class NationalCatalogWindow : UserControl
             }
             column.Visibility = managerFacing ? Visibility.Visible : Visibility.Collapsed;
         }
-        ColumnChooser.Restore(CardsGrid, "nac-card-columns");
-        ColumnChooser.TrackLayout(CardsGrid, "nac-card-columns");
+        ColumnChooser.Restore(CardsGrid, RussianText.Text.AppCatalogCardsColumnsLayoutKey);
+        ColumnChooser.TrackLayout(CardsGrid, RussianText.Text.AppCatalogCardsColumnsLayoutKey);
         // The new-card editor opens on Loaded rather than in the constructor, so the control is in
         // the visual tree and has an owner window.
         Loaded += (_, _) =>
@@ -237,7 +348,7 @@ public partial class NationalCatalogWindow : UserControl
     private static string Digits(string? value) => new([.. (value ?? "").Where(char.IsDigit)]);
 
     private async void LoadFullCardsButton_Click(object sender, RoutedEventArgs e)
-        => await ReloadCatalogAsync(importFullCards: true);
+        => await ReloadCatalogAsync(full: true);
 
     private void CancelCatalogLoad_Click(object sender, RoutedEventArgs e)
     {

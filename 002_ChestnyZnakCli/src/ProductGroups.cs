@@ -34,6 +34,9 @@ namespace ChestnyZnakCli
         public const string Beer = "beer";
         public const string Wheels = Gr.Tires;
         public const string Nicotine = SuzReference.NcpGroup;
+        // Groups the catalog window's group filter leaves out.
+        public const string MedicalDevices = Gr.MedicalProducts;
+        public const string Drugs = Gr.Pharmaceuticals;
 
         /// <summary>
         /// Ids are not contiguous, for example 6 is followed by 8 and 17 by 19, so do not derive an

@@ -77,6 +77,7 @@ public sealed class SuzCatalogProductRow : INotifyPropertyChanged
     public string GoodName => Source.GoodName;
     public string BrandName => Source.BrandName;
     public string Tnved => Source.Tnved;
+    public int? RoleTypeId => Source.RoleTypeId;
     public string QuantityText { get; set; }
     public string? CisType { get; private set; }
     public string Article { get; private set; }

@@ -1,0 +1,76 @@
+using ChestnyZnakCli;
+
+namespace ChestnyZnakCli.Tests;
+
+/// <summary>
+/// The logic beneath the National Catalog window: the card list's status kinds, the feed's
+/// attributes from a draft, the size run's names and the editor's gender check.
+/// </summary>
+public class NationalCatalogWindowTests
+{
+    [Fact]
+    public void FreshDetailsGiveTheRowTheStatusFilterCodeOfItsCard()
+    {
+        var item = new NationalCatalogProductListItem
+        {
+            GoodId = 7, Gtin = "04650117240408", GoodName = "Ботинки", GoodStatus = "CREATED", DetailedStatuses = ["created"]
+        };
+        var row = new NationalCatalogCardRow(item, []);
+        Assert.Equal(AppText.AppCatalogSignRequiredStatus, row.StatusKind);
+        Assert.True(row.CanSubmitForModeration);
+
+        // Active moderation wins over a rejection in the same list, whatever the case.
+        row.ApplyDetails(new ProductCardInfo
+        {
+            GoodId = 7, Gtin = "04650117240408", GoodStatus = "created", DetailedStatuses = ["Active_Moderation", "rejected"]
+        });
+
+        Assert.Equal(AppText.AppCatalogModerationStatus, row.StatusKind);
+        Assert.Equal("На модерации", row.StatusChipText);
+        Assert.False(row.CanSubmitForModeration);
+        Assert.Equal(NationalCatalogWindowText.ReviewingStatus, CatalogStatusOption.MainStatuses.Single(o => o.Code == row.StatusKind).Name);
+        Assert.Equal(["Active_Moderation", "rejected"], item.DetailedStatuses);
+    }
+
+    [Fact]
+    public void DraftAttributesBecomeFeedAttributesAsTheirTypesSay()
+    {
+        // ToFeedAttributes: the draft's one value type is the field's only type.
+        var composition = CatalogFieldOrder.TypedValues(new NationalCatalogAttributeDefinition
+        {
+            AttrId = 2478, AttrName = "Состав", ValueTypes = [], Multiplicity = true
+        }, "Хлопок; ; Полиэстер", "", true);
+        var size = CatalogFieldOrder.TypedValues(new NationalCatalogAttributeDefinition
+        {
+            AttrId = 35, AttrName = "Размер одежды / изделия", ValueTypes = ["МЕЖДУНАРОДНЫЙ"]
+        }, "xl", "международный", true);
+
+        Assert.Equal(["Хлопок", "Полиэстер"], composition.Select(a => a.Value));
+        Assert.All(composition, a => { Assert.Equal(2478, a.AttributeId); Assert.Null(a.ValueType); });
+        var primary = Assert.Single(size);
+        Assert.Equal((35, "XL", "МЕЖДУНАРОДНЫЙ"), (primary.AttributeId, primary.Value, primary.ValueType));
+    }
+
+    [Fact]
+    public void SizeRunCardsAreNamedByTheirSizeOrAxisValue()
+    {
+        Assert.Equal("Футболка мужская AB-12, размер XL", CatalogSizeRun.BuildSizedName(" Футболка мужская AB-12 ", "XL"));
+        Assert.Equal("Колготки детские, торговое наименование Ночка 40 den",
+            CatalogSizeRun.BuildAxisName("Колготки", "торговое наименование", "Ночка 40 den", "детские"));
+        Assert.Equal("Колготки детские, марка Ночка",
+            CatalogSizeRun.BuildAxisName("Колготки детские", "марка", "Ночка", "Детские"));
+        Assert.Equal("Велосипед горный, 26 дюйм", CatalogSizeRun.BuildBicycleName("Велосипед горный", "26", 3, "дюйм"));
+        Assert.Equal("Велосипед горный", CatalogSizeRun.BuildBicycleName("Велосипед горный", "26", 1, "дюйм"));
+    }
+
+    [Fact]
+    public void WomensGenderOnAMensGarmentCodeIsCaughtBeforeTheBatch()
+    {
+        var conflict = CatalogSizeRun.GenderConflict("6203423100", "Жен");
+
+        Assert.Contains("6203", conflict);
+        Assert.Contains("мужская", conflict);
+        Assert.Null(CatalogSizeRun.GenderConflict("6203423100", "Мальчики"));
+        Assert.Null(CatalogSizeRun.GenderConflict("6109100000", "Жен"));
+    }
+}

@@ -10,10 +10,11 @@ internal static class Literals
 
     // ── OKPD2 (CatalogOkpd) ──────────────────────────────────────────────────
 
-    // The two tab-separated tables embedded in the assembly: TN VED (first 6 digits) → OKPD2
-    // families (first 8 characters, comma-separated), and OKPD2 code → name.
-    public static string FamiliesResource() => "ChestnyZnakCli.okpd-families.tsv";
-    public static string NamesResource() => "ChestnyZnakCli.okpd-names.tsv";
+    // The two tab-separated tables embedded in the assembly (their logical names in the project):
+    // TN VED (first 6 digits) → OKPD2 families (first 8 characters, comma-separated), and OKPD2
+    // code → name.
+    public static string FamiliesResource() => "ChestnyZnakCli.Okpd2Families.tsv";
+    public static string NamesResource() => "ChestnyZnakCli.Okpd2Names.tsv";
 
     /// <summary>
     /// An OKPD2 code at the start of the text: two digits and up to three dotted groups, so

@@ -12,6 +12,8 @@ internal static class CatalogCardType
     internal const string Technical = "Техническая карточка";
     internal const string Industrial = "Карточка ИМ";
     internal const string IndustrialSet = "Набор ИМ";
+    /// <summary>The type of a row that names none: a unit of goods, which every group offers.</summary>
+    internal const string Simple = Unit;
 
     /// <summary>
     /// These card types get their GTIN from the national catalog, so a GTIN must not be supplied

@@ -4,6 +4,10 @@ namespace ChestnyZnakCli;
 
 internal static class CatalogClothingSize
 {
+    // The size systems of attribute 35 (its value types), as the guide below names them.
+    internal const string International = "МЕЖДУНАРОДНЫЙ";
+    internal const string Russian = "РОССИЯ";
+    internal const string NaN = "РОСТ-ОГ";
     internal const string Guide =
         "МЕЖДУНАРОДНЫЙ — S, M, L, XL. РОССИЯ — 48 или сдвоенный размер 50-52. " +
         "РОСТ-ОГ — рост и полный обхват груди в сантиметрах, например 176-104. " +
@@ -11,6 +15,9 @@ internal static class CatalogClothingSize
     internal const string MissingPrimary =
         "Заполните «Размер одежды / изделия» и выберите систему размера. " +
         "Поле «Размер в иных системах измерения» используется для дополнительного размера.";
+    internal const string RequiredOrConvertibleMessage =
+        "Размер одежды обязателен для этой категории: заполните «Размер одежды / изделия» и укажите " +
+        "систему размера (" + International + ", " + Russian + " или " + NaN + "), в которой его можно проверить.";
 
     internal static void ValidatePrimary(IEnumerable<NationalCatalogFeedAttribute> attributes, bool required)
     {

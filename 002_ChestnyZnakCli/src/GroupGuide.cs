@@ -14,6 +14,9 @@ namespace ChestnyZnakCli;
 /// </summary>
 public static class GroupGuide
 {
+    /// <summary>The catalog's field type (attr_field_type) of a numeric attribute.</summary>
+    public const string TypeNumber = "Число";
+
     /// <summary>
     /// One reference attribute as stored in the JSON, which uses one-letter keys. Service
     /// attributes are skipped by Find, AxisFor and the required list in Describe.

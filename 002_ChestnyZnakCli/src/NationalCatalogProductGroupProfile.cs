@@ -15,6 +15,7 @@ public sealed record NationalCatalogProductGroupProfile(
     /// Null when ProductGroups.ToId has no identifier for this code.
     /// </summary>
     public int? CatalogGroupId => ProductGroups.ToId(Code);
+    public bool IsClothingGroup => UsesLightIndustryEditor; // the light-industry group is the clothing one
     /// <summary>
     /// True only for the four codes listed here; any other code counts as non-industrial.
     /// </summary>

@@ -15,9 +15,9 @@ public static class CatalogFieldOrder
     /// </summary>
     public static string MainColumn(int id) => id switch
     {
-        3959 or 13933 => "MainProductColor",
-        2478 => "Composition",
-        2504 => "Country",
+        3959 or 13933 => "ТН ВЭД",
+        2478 => "Наименование товара",
+        2504 => "Товарный знак",
         _ => null,
     };
 

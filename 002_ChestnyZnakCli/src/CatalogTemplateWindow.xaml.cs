@@ -250,7 +250,7 @@ public partial class CatalogTemplateWindow : Window
         guide.Cell(1, 1).Value = name;
         var headers = new List<string>
         {
-            "ТНВЭД", "Артикул (код товара)", "Идентификационный номер налогоплательщика",
+            "ТНВЭД", "Наименование товара", "Товарный знак", "Артикул (код товара)", "Идентификационный номер налогоплательщика",
             "Карточка товара оператора", "Способ формирования карточки"
         };
         var headerSet = new HashSet<string>(headers);
@@ -388,6 +388,7 @@ public partial class CatalogTemplateWindow : Window
         }
 
         sheet.Row(1).Height = 110;
+        ExcelHelper.AddFieldCatalog(sheet, headers);
         // Rows 2 to 5 of the hints sheet are deliberately rewritten here, replacing the text set
         // above.
         guide.Cell(2, 1).Value = "Пояснения по обязательным полям справочника — в строке 2 подсказок.";

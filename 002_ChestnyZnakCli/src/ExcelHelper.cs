@@ -2,6 +2,7 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Microsoft.VisualBasic.FileIO;
 
@@ -616,7 +617,7 @@ public static class ExcelHelper
     }
 
     // Catalogue import template: one row = one card.
-    public sealed record CatalogTemplateColumn(string Header, bool Required = false, string? Hint = null);
+    public sealed record CatalogTemplateColumn(string Header, bool IsMain = false, string? Hint = null);
     public static void WriteCatalogTemplate(string path, IReadOnlyList<CatalogTemplateColumn> columns,
         IReadOnlyList<string>? exampleRow, List<NationalCatalogAttributeDefinition>? fields = null,
         string? cardTypeGroup = null)
@@ -628,9 +629,9 @@ public static class ExcelHelper
         for (var i = 0; i < columns.Count; i++)
         {
             var cell = sheet.Cell(1, i + 1);
-            cell.Value = (columns[i].Required ? "*" : "") + columns[i].Header;
+            cell.Value = (columns[i].IsMain ? "*" : "") + columns[i].Header;
             cell.Style.Font.Bold = true;
-            cell.Style.Fill.BackgroundColor = CatalogExamples.HeaderColor(columns[i].Required);
+            cell.Style.Fill.BackgroundColor = CatalogExamples.HeaderColor(columns[i].IsMain);
             if (!string.IsNullOrWhiteSpace(columns[i].Hint))
                 cell.GetComment().AddText(columns[i].Hint!.Length > 800 ? columns[i].Hint![..800] + "…" : columns[i].Hint);
         }
@@ -680,13 +681,10 @@ public static class ExcelHelper
         var columns = new List<CatalogTemplateColumn>
         {
             new("GTIN", true, "GTIN is an AI-01 identifier: digits only, 14 characters — a shorter code is left-padded with zeroes. Example: 04690433100027."),
-            new("Gtin", false, industrial
-                ? "Industrial category: left filled with zeroes to 10 digits."
-                : "Pharmaceutical category: left filled with zeroes to 13 digits."),
             new("TN VED EAEU", true, null),
             new("Product category", true, null),
-            new("Product short description", false, "Free text, TrueAPI truncates it to 255 characters."),
-            new("Product description", false, "Free text of up to 1000 characters."),
+            new("Product short description", true, "Free text, TrueAPI truncates it to 255 characters."),
+            new("Trademark", true, null),
         };
         if (cardTypeGroup != null)
         {
@@ -718,17 +716,17 @@ public static class ExcelHelper
             new("Products certificates expiration date", false, "Date in DD.MM.YYYY format; needed when the previous field is Yes."),
         ]);
         // Required columns stay first.
-        columns = [.. columns.OrderByDescending(c => c.Required)];
+        columns = [.. columns.OrderByDescending(c => c.IsMain)];
         {
         using var workbook = new XLWorkbook();
         var sheet = workbook.Worksheets.Add("Template");
         for (var i = 0; i < columns.Count; i++)
         {
             var cell = sheet.Cell(1, i + 1);
-            cell.Value = (columns[i].Required ? "*" : "") + columns[i].Header;
+            cell.Value = (columns[i].IsMain ? "*" : "") + columns[i].Header;
             cell.Style.Font.Bold = true;
             cell.Style.Font.FontColor = XLColor.FromHtml("#005CAB");
-            cell.Style.Fill.BackgroundColor = CatalogExamples.HeaderColor(columns[i].Required);
+            cell.Style.Fill.BackgroundColor = CatalogExamples.HeaderColor(columns[i].IsMain);
             cell.Style.Alignment.WrapText = true;
             if (!string.IsNullOrWhiteSpace(columns[i].Hint)) cell.GetComment().AddText(columns[i].Hint!);
         }
@@ -738,7 +736,7 @@ public static class ExcelHelper
         // FindIndex returns -1 for a missing header, which would write to column 0. These headers
         // are always present in the list built above.
         sheet.Cell(2, columns.FindIndex(c => c.Header == "Product short description") + 1).SetValue(category?.CatName ?? "");
-        sheet.Cell(2, columns.FindIndex(c => c.Header == "Product description") + 1).SetValue("No");
+        AddFieldCatalog(sheet, columns.Select(c => c.Header).ToList());
         // Every value is typed as text so that leading zeroes survive.
         sheet.Columns(1, columns.Count).Style.NumberFormat.Format = "@";
         sheet.SheetView.FreezeRows(1);
@@ -815,6 +813,45 @@ public static class ExcelHelper
         workbook.SaveAs(path);
         }
     }
+    /// <summary>
+    /// Writes the hidden _FieldCatalog sheet through which ReadCatalogRows reads a template: each
+    /// header shown in the template's row 1 (column A) beside the column's name as the catalog
+    /// import reads it (column B), under the ATTRIBUTE mark in D1.
+    /// </summary>
+    internal static void AddFieldCatalog(IXLWorksheet template, IReadOnlyList<string> headers)
+    {
+        var keys = template.Workbook.AddWorksheet("_FieldCatalog");
+        keys.Cell(1, 4).Value = "ATTRIBUTE";
+        for (var i = 0; i < headers.Count; i++)
+        {
+            keys.Cell(i + 1, 1).SetValue(template.Cell(1, i + 1).GetString());
+            keys.Cell(i + 1, 2).SetValue(CatalogImportColumn(headers[i]));
+        }
+        keys.Hide();
+    }
+
+    /// <summary>
+    /// A template's header in the catalog import's words: "[id] name" and "id|name" become
+    /// "Атрибут id: name", the templates' names of the import's base columns become its own, and
+    /// any other header stays as it is.
+    /// </summary>
+    internal static string CatalogImportColumn(string header)
+    {
+        var raw = header.TrimStart('*', ' ');
+        var attribute = Regex.Match(raw, @"^(?:\[(\d+)\] |(\d+)\|)");
+        if (attribute.Success) return "Атрибут " + attribute.Groups[1].Value + attribute.Groups[2].Value + ": " + raw[attribute.Length..];
+        return raw switch
+        {
+            "ТНВЭД" or "TN VED EAEU" => "ТН ВЭД",
+            "Карточка товара оператора" or "Product category" => "Категория",
+            "Product short description" => "Наименование товара",
+            "Trademark" => "Товарный знак",
+            "Способ формирования карточки" or "Card type" => CatalogCardType.Column,
+            "Содержимое карточки" or "Contents cards" => "Условный набор",
+            _ => raw,
+        };
+    }
+
     public static (List<string> Headers, List<List<string>> Rows) ReadCatalogRows(string path)
     {
         void CheckWidth(int columns)

@@ -555,7 +555,7 @@ public partial class CatalogImportWindow : Window
     private void ExportButton_Click(object sender, RoutedEventArgs e)
     {
         if (_rows.Count == 0) return;
-        var dialog = new SaveFileDialog { Filter = "CSV таблица (*.csv)|*.csv", FileName = $"Результат_загрузки_карточек_{DateTime.Now:yyyyMMdd_HHmm}.csv" };
+        var dialog = new SaveFileDialog { Filter = "Таблица Excel (*.xlsx)|*.xlsx", FileName = $"Результат_загрузки_карточек_{DateTime.Now:yyyyMMdd_HHmm}.xlsx" };
         if (dialog.ShowDialog() is not true) return;
         try
         {

@@ -816,7 +816,7 @@ public partial class CatalogImportWindow : Window
             // An ОКПД value that yields an empty code always fails; when the list is strict, the
             // value must also match a listed entry or its code.
             return CatalogOkpd.Code(raw).Length == 0 || strict && !allowed.Any(s => s == raw || CatalogOkpd.Code(s) == raw)
-                ? "Размер одежды не соответствует коду ТН ВЭД " + tnved + "."
+                ? "Код ОКПД2 не соответствует коду ТН ВЭД " + tnved + "."
                 : "";
         }
         // Многозначный атрибут вводится через «;» — проверяется каждое значение.

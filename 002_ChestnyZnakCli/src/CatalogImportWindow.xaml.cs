@@ -555,7 +555,7 @@ public partial class CatalogImportWindow : Window
     private void ExportButton_Click(object sender, RoutedEventArgs e)
     {
         if (_rows.Count == 0) return;
-        var dialog = new SaveFileDialog { Filter = "CSV таблица (*.csv)|*.csv", FileName = $"Результат_загрузки_карточек_{DateTime.Now:yyyyMMdd_HHmm}.csv" };
+        var dialog = new SaveFileDialog { Filter = "Таблица Excel (*.xlsx)|*.xlsx", FileName = $"Результат_загрузки_карточек_{DateTime.Now:yyyyMMdd_HHmm}.xlsx" };
         if (dialog.ShowDialog() is not true) return;
         try
         {
@@ -816,7 +816,7 @@ public partial class CatalogImportWindow : Window
             // An ОКПД value that yields an empty code always fails; when the list is strict, the
             // value must also match a listed entry or its code.
             return CatalogOkpd.Code(raw).Length == 0 || strict && !allowed.Any(s => s == raw || CatalogOkpd.Code(s) == raw)
-                ? "Размер одежды не соответствует коду ТН ВЭД " + tnved + "."
+                ? "Код ОКПД2 не соответствует коду ТН ВЭД " + tnved + "."
                 : "";
         }
         // Многозначный атрибут вводится через «;» — проверяется каждое значение.

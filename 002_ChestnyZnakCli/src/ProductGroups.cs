@@ -34,6 +34,9 @@ namespace ChestnyZnakCli
         public const string Beer = "beer";
         public const string Wheels = Gr.Tires;
         public const string Nicotine = SuzReference.NcpGroup;
+        // Groups the catalog window's group filter leaves out.
+        public const string MedicalDevices = Gr.MedicalProducts;
+        public const string Drugs = Gr.Pharmaceuticals;
 
         // Group codes the SUZ windows compare with: alcohol, whose orders take one release method
         // (the order texts' S.Ka24ab98aab), and the groups whose True API code the code around

@@ -30,7 +30,8 @@ public class SuzOrderCodesTests : IDisposable
 
     public SuzOrderCodesTests()
     {
-        Directory.CreateDirectory(_folder);
+        // The data folder must exist: local application data names no folder that does not.
+        Directory.CreateDirectory(Path.Combine(_folder, "data"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_folder, "data"));
     }
 

@@ -9,27 +9,12 @@ namespace ChestnyZnakCli.Tests;
 /// through a True API stand-in (cises/info, each code's history, the documents it refers to) and
 /// saved as a workbook that is read back.
 /// </summary>
-[Collection("data folder")]
-public class CodeHistoryReportTests : IDisposable
+public class CodeHistoryReportTests : DataFolderTest
 {
     private const string CodeA = "0104600000000017215aaaaaaaaaaaaa";
     private const string CodeB = "0104600000000017215bbbbbbbbbbbbb";
     private const string CodeC = "0104600000000017215ccccccccccccc";
 
-    private readonly string _folder = Path.Combine(Path.GetTempPath(), "code-history-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public CodeHistoryReportTests()
-    {
-        Directory.CreateDirectory(_folder);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _folder);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(_folder, recursive: true);
-    }
 
     [Fact]
     public async Task Report_rows_are_built_from_each_code_s_movements_and_saved_as_a_workbook()
@@ -98,7 +83,7 @@ public class CodeHistoryReportTests : IDisposable
         Assert.Equal("Сливки", c.ProductName);
         Assert.Equal("История движения пуста; код не найден", c.Result);
 
-        var file = Path.Combine(_folder, "Передвижение кодов.xlsx");
+        var file = Path.Combine(DataHome, "Передвижение кодов.xlsx");
         CodeHistoryExcel.Save(report.Rows, file);
 
         using var workbook = new XLWorkbook(file);

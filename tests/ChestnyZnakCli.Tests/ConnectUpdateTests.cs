@@ -8,28 +8,13 @@ namespace ChestnyZnakCli.Tests;
 /// The update check: the update source is a setting in the data folder, and with none set nothing
 /// is offered. Every test gets a data folder of its own as the user's local application data.
 /// </summary>
-[Collection("data folder")]
-public class ConnectUpdateTests : IDisposable
+public class ConnectUpdateTests : DataFolderTest
 {
     private const string Source = "https://updates.example.test/markassist/latest.json";
 
-    private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "update-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
     private readonly List<Uri> _requests = [];
 
-    public ConnectUpdateTests()
-    {
-        Directory.CreateDirectory(_dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(_dataHome, recursive: true);
-    }
-
-    private string DataFolder => Path.Combine(_dataHome, AppUpdateService.AppDataFolderName);
+    private string DataFolder => Path.Combine(DataHome, AppUpdateService.AppDataFolderName);
 
     private void SetSource(string address)
     {

@@ -6,27 +6,11 @@ namespace ChestnyZnakCli.Tests;
 /// The check of a sent document as the wizard runs it after sending: SubmittedDocumentCheck polls
 /// the document's status in True API (a stand-in of the test's own) and reports each step.
 /// </summary>
-[Collection("data folder")]
-public class DocumentProcessingCheckTests : IDisposable
+public class DocumentProcessingCheckTests : DataFolderTest
 {
     private const string Code1 = "0104600000000017215aaaaaaaaaaaaa";
     private const string Code2 = "0104600000000017215bbbbbbbbbbbbb";
 
-    // The client keeps the statuses it reads in the local archive: a data folder of the test's own.
-    private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "document-check-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public DocumentProcessingCheckTests()
-    {
-        Directory.CreateDirectory(_dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(_dataHome, recursive: true);
-    }
 
     [Fact]
     public async Task Polls_until_the_document_is_processed_and_counts_the_new_codes_ready_meanwhile()

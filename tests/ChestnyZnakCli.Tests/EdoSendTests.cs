@@ -10,28 +10,13 @@ namespace ChestnyZnakCli.Tests;
 /// the buyer's route found in the history of UPDs sent. The archive lives in a data folder of the
 /// test's own.
 /// </summary>
-[Collection("data folder")]
-public sealed class EdoSendTests : IDisposable
+public sealed class EdoSendTests : DataFolderTest
 {
     private const string SellerInn = "7707083893";
     private const string BuyerInn = "7701234567";
     private const string BuyerRoute = "2AJ0123456789ABCDEFGHIJKLMNOPQ";
     private const string SellerRoute = "2AF-7707083893";
 
-    private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "edo-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public EdoSendTests()
-    {
-        Directory.CreateDirectory(_dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(_dataHome, recursive: true);
-    }
 
     /// <summary>A UPD as the wizard's BuildXml lays it out: the file id, the parties and one code.</summary>
     private static byte[] Upd(string buyerInn, string buyerRoute)
@@ -74,7 +59,7 @@ public sealed class EdoSendTests : IDisposable
             """{"Errors":[{"document.errorDescription":"Кодировка имени файла не соответствует формату"}]}""",
             HttpStatusCode.BadRequest));
         var client = TrueApiStandIn.Client(handler);
-        var receipts = Path.Combine(_dataHome, "receipts");
+        var receipts = Path.Combine(DataHome, "receipts");
         const string source = SellerInn + ":" + BuyerInn + ":15.01.2026:WB-15";
         const string fileName = "ON_NSCHFDOPPR_" + BuyerRoute + "_" + SellerRoute + "_20260115_0123456789abcdef0123456789abcdef.xml";
 

@@ -1,25 +1,10 @@
 namespace ChestnyZnakCli.Tests;
 
 /// <summary>The sidebar's layout (hidden, renamed and ordered items) as the settings page keeps it.</summary>
-[Collection("data folder")]
-public sealed class NavLayoutTests : IDisposable
+public sealed class NavLayoutTests : DataFolderTest
 {
-    private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "nav-layout-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-    public NavLayoutTests()
-    {
-        Directory.CreateDirectory(_dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(_dataHome, recursive: true);
-    }
-
-    private string Folder => Path.Combine(_dataHome, "МаркАссист");
+    private string Folder => Path.Combine(DataHome, "МаркАссист");
 
     [Fact]
     public void SavedLayoutLoadsBackAndResetForgetsIt()

@@ -7,8 +7,7 @@ namespace ChestnyZnakCli.Tests;
 /// marked printed, applied and introduced. The database lives in the data folder, which is a
 /// temporary folder of the test's own.
 /// </summary>
-[Collection("data folder")]
-public class PoolStoreTests : IDisposable
+public class PoolStoreTests : DataFolderTest
 {
     private const string Inn = "7707083893";
     private const string Group = "lp";
@@ -20,20 +19,11 @@ public class PoolStoreTests : IDisposable
     private static readonly string CodeB = "0104600000000017215BBBBBBBBBBBBB" + Gs + "93Ab2+";
     private static readonly string CodeC = "0104600000000017215CCCCCCCCCCCCC" + Gs + "93Ab3+";
 
-    private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "pool-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-    public PoolStoreTests()
-    {
-        Directory.CreateDirectory(_dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         SqliteConnection.ClearAllPools();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(_dataHome, recursive: true);
+        base.Dispose();
     }
 
     private static Dictionary<string, int> CountsByStatus() =>

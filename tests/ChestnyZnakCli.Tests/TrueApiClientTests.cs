@@ -60,34 +60,13 @@ internal sealed class TrueApiStandIn : HttpMessageHandler
     }
 }
 
-/// <summary>
-/// The local archive lives in the data folder: every test of the client gets a folder of its own
-/// as the user's local application data, so nothing lands in the real one.
-/// </summary>
-[CollectionDefinition("data folder", DisableParallelization = true)]
-public sealed class DataFolderCollection;
-
-[Collection("data folder")]
-public class TrueApiClientTests : IDisposable
+/// <summary>The local archive lives in the data folder: every test of the client gets one of its own.</summary>
+public class TrueApiClientTests : DataFolderTest
 {
     private const string Code1 = "0104600000000017215aaaaaaaaaaaaa";
     private const string Code2 = "0104600000000017215bbbbbbbbbbbbb";
     private const string Code3 = "0104600000000017215ccccccccccccc";
 
-    private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "trueapi-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public TrueApiClientTests()
-    {
-        Directory.CreateDirectory(_dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(_dataHome, recursive: true);
-    }
 
     [Fact]
     public async Task Cis_info_batch_gives_the_found_codes_and_the_error_entry_in_request_order()

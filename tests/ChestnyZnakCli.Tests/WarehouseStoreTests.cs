@@ -5,27 +5,12 @@ namespace ChestnyZnakCli.Tests;
 /// report per day, which follows the status of its SUZ utilisation reports. The store's file lives
 /// in the user's local application data, here a temporary folder of the test's own.
 /// </summary>
-[Collection("data folder")]
-public class WarehouseStoreTests : IDisposable
+public class WarehouseStoreTests : DataFolderTest
 {
     private const string Inn = "7707083893";
     private const string Group = "lp";
     private const string Method = "PRODUCTION";
 
-    private readonly string _dataHome = Path.Combine(Path.GetTempPath(), "warehouse-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly string? _previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-
-    public WarehouseStoreTests()
-    {
-        Directory.CreateDirectory(_dataHome);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previousDataHome);
-        Directory.Delete(_dataHome, recursive: true);
-    }
 
     [Fact]
     public void Prints_of_a_day_share_a_report_that_is_archived_once_suz_processed_it()

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using ChestnyZnakCli;
@@ -13,7 +12,7 @@ namespace ChestnyZnakCli.Tests;
 /// </summary>
 internal sealed class NationalCatalogTestService : HttpMessageHandler
 {
-    public const string AuthBase = "https://markirovka.crpt.ru/api/v3/true-api";
+    public const string AuthBase = TrueApiAuth.ProdAuthBaseUrl;
     public const string CatalogBase = "https://nk.crpt.ru";
 
     private readonly Func<CatalogRequest, HttpResponseMessage> _answer;
@@ -69,11 +68,6 @@ internal sealed class NationalCatalogTestService : HttpMessageHandler
     public NationalCatalogClient CreateClient()
     {
         var http = new HttpClient(this);
-        var auth = new TrueApiAuth(http, AuthBase, new string('A', 40), null);
-        // Test-only seam: CryptoPro signing is a Windows COM host, so the private challenge signer
-        // is replaced by one that returns a fixed base64 signature.
-        typeof(TrueApiAuth).GetField("_signChallenge", BindingFlags.Instance | BindingFlags.NonPublic)!
-            .SetValue(auth, (Func<string, byte[], bool, Task<string>>)((_, _, _) => Task.FromResult(FixedSignature)));
-        return new NationalCatalogClient(http, CatalogBase, auth);
+        return new NationalCatalogClient(http, CatalogBase, TrueApiStandIn.Auth(http, null, FixedSignature));
     }
 }

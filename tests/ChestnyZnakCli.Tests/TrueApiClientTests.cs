@@ -52,11 +52,17 @@ internal sealed class TrueApiStandIn : HttpMessageHandler
     public static TrueApiClient Client(TrueApiStandIn handler)
     {
         var http = new HttpClient(handler);
-        var auth = new TrueApiAuth(http, TrueApiAuth.ProdAuthBaseUrl, new string('A', 40), "7707083893");
+        return new TrueApiClient(http, Auth(http, "7707083893", "U0lHTkFUVVJF"), "https://markirovka.crpt.ru/api/v3/true-api",
+            "https://markirovka.crpt.ru:443", "https://edo-gismt.crpt.tech", sandbox: false);
+    }
+
+    /// <summary>TrueApiAuth on the production address, its challenge signed with <paramref name="signature"/>.</summary>
+    public static TrueApiAuth Auth(HttpClient http, string? inn, string signature)
+    {
+        var auth = new TrueApiAuth(http, TrueApiAuth.ProdAuthBaseUrl, new string('A', 40), inn);
         typeof(TrueApiAuth).GetField("_signChallenge", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(auth, new Func<string, byte[], bool, Task<string>>((_, _, _) => Task.FromResult("U0lHTkFUVVJF")));
-        return new TrueApiClient(http, auth, "https://markirovka.crpt.ru/api/v3/true-api", "https://markirovka.crpt.ru:443",
-            "https://edo-gismt.crpt.tech", sandbox: false);
+            .SetValue(auth, new Func<string, byte[], bool, Task<string>>((_, _, _) => Task.FromResult(signature)));
+        return auth;
     }
 }
 

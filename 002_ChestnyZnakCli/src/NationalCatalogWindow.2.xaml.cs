@@ -184,46 +184,10 @@ public partial class NationalCatalogWindow : UserControl
             {
                 Remaining = [new CatalogListPeriod(from, to, null, 0)]
             };
-            // Копируем в локальный словарь каждую строку один раз по GoodId/GTIN, без перебора всего
-            // справочника на каждую позицию новой страницы.
-            var merged = _directory.Rows.ToDictionary(row => row.Source.GoodId > 0
-                ? "own:" + row.Source.GoodId : "gtin:" + LabelCatalogData.NormalizeGtin(row.Gtin));
             try
             {
-                await _client.GetOwnProductsAsync(from, to, null, null, token, page =>
-                {
-                    foreach (var item in page)
-                    {
-                        SuzCatalogProductRow buffered;
-                        // Rows with GoodId 0 or less are never matched by id. Each one gets a new
-                        // row under "own:0", or whatever its id is, and replaces the earlier entry
-                        // in the dictionary.
-                        if (item.GoodId > 0 && merged.TryGetValue("own:" + item.GoodId, out buffered))
-                            buffered.Update(item);
-                        else
-                        {
-                            buffered = new SuzCatalogProductRow(item);
-                            merged["own:" + item.GoodId] = buffered;
-                        }
-                        var gtinKey = LabelCatalogData.NormalizeGtin(buffered.Gtin);
-                        if (!string.IsNullOrEmpty(gtinKey))
-                        {
-                            var gtinRowKey = "gtin:" + gtinKey;
-                            var owner = merged.GetValueOrDefault(gtinRowKey);
-                            if (owner == null)
-                                merged[gtinRowKey] = buffered;
-                            else
-                            {
-                                // When two rows share a GTIN, a row with role 4 or 2 wins.
-                                // Otherwise the newer row replaces the owner unless the owner has
-                                // role 4 or 2 and the new row does not.
-                                var preferred = buffered.RoleTypeId is 4 or 2 || owner.RoleTypeId is not 4 and not 2
-                                    ? buffered : owner;
-                                merged[gtinRowKey] = preferred;
-                            }
-                        }
-                    }
-                }, _directory.Pending, () => Task.Run(_directory.Save));
+                await _client.GetOwnProductsAsync(from, to, null, null, token, _directory.DirectoryMerger(),
+                    _directory.Pending, () => Task.Run(_directory.Save));
                 // The sync time is taken from when the checkpoint started, not when it finished.
                 // Changes made during the download fall inside the next window.
                 _directory.LastSuccessfulSync = _directory.Pending.StartedAt;

@@ -72,6 +72,55 @@ public sealed partial class SuzCatalogSession
         }
     }
     public void SaveSnapshot(SuzCatalogCacheEntry entry) => Settings.SaveSuzCatalogCache(_organisationInn, _group, entry);
+    /// <summary>
+    /// The page handler of the National Catalog window's directory download: each listed card is
+    /// merged into Rows by GoodId/GTIN and Rows is rebuilt from the merge after every page, so the
+    /// list shows new cards and the checkpoint save that follows the page keeps them.
+    /// </summary>
+    public Action<IReadOnlyList<NationalCatalogProductListItem>> DirectoryMerger()
+    {
+        // Копируем в локальный словарь каждую строку один раз по GoodId/GTIN, без перебора всего
+        // справочника на каждую позицию новой страницы.
+        var merged = Rows.ToDictionary(row => row.Source.GoodId > 0
+            ? "own:" + row.Source.GoodId : "gtin:" + LabelCatalogData.NormalizeGtin(row.Gtin));
+        return page =>
+        {
+            foreach (var item in page)
+            {
+                SuzCatalogProductRow buffered;
+                // Rows with GoodId 0 or less are never matched by id. Each one gets a new
+                // row under "own:0", or whatever its id is, and replaces the earlier entry
+                // in the dictionary.
+                if (item.GoodId > 0 && merged.TryGetValue("own:" + item.GoodId, out buffered))
+                    buffered.Update(item);
+                else
+                {
+                    buffered = new SuzCatalogProductRow(item);
+                    merged["own:" + item.GoodId] = buffered;
+                }
+                var gtinKey = LabelCatalogData.NormalizeGtin(buffered.Gtin);
+                if (!string.IsNullOrEmpty(gtinKey))
+                {
+                    var gtinRowKey = "gtin:" + gtinKey;
+                    var owner = merged.GetValueOrDefault(gtinRowKey);
+                    if (owner == null)
+                        merged[gtinRowKey] = buffered;
+                    else
+                    {
+                        // When two rows share a GTIN, a row with role 4 or 2 wins.
+                        // Otherwise the newer row replaces the owner unless the owner has
+                        // role 4 or 2 and the new row does not.
+                        var preferred = buffered.RoleTypeId is 4 or 2 || owner.RoleTypeId is not 4 and not 2
+                            ? buffered : owner;
+                        merged[gtinRowKey] = preferred;
+                    }
+                }
+            }
+            // Each row stands under its GoodId and often under its GTIN as well, so it is written
+            // back once. Snapshot copies Rows under the same lock.
+            lock (Rows) { var rows = merged.Values.Distinct().ToList(); Rows.Clear(); Rows.AddRange(rows); }
+        };
+    }
 }
 public sealed record SuzCatalogCacheEntry(
     DateTime SavedAt,

@@ -1,10 +1,11 @@
 using ChestnyZnakCli;
+using static ChestnyZnakCli.Tests.NationalCatalogTestService;
 
 namespace ChestnyZnakCli.Tests;
 
 /// <summary>
-/// The logic beneath the National Catalog window: the card list's status kinds, the feed's
-/// attributes from a draft, the size run's names and the editor's gender check.
+/// The logic beneath the National Catalog window: the card list's status kinds, the directory's
+/// download, the feed's attributes from a draft, the size run's names and the editor's gender check.
 /// </summary>
 public class NationalCatalogWindowTests
 {
@@ -30,6 +31,24 @@ public class NationalCatalogWindowTests
         Assert.False(row.CanSubmitForModeration);
         Assert.Equal(NationalCatalogWindowText.ReviewingStatus, CatalogStatusOption.MainStatuses.Single(o => o.Code == row.StatusKind).Name);
         Assert.Equal(["Active_Moderation", "rejected"], item.DetailedStatuses);
+    }
+
+    [Fact]
+    public async Task AListedCardTheDirectoryDidNotHoldIsShownAndSaved()
+    {
+        var service = new NationalCatalogTestService(_ => Ok(
+            """{"result":{"limit":1000,"offset":0,"total":2,"goods":[{"good_id":1,"gtin":"04650117240408"},{"good_id":2,"gtin":"04650117240415","good_name":"Кеды"}]}}"""));
+        var directory = new SuzCatalogSession("7707083893", "suz-catalog-test");
+        directory.Rows.Add(new SuzCatalogProductRow(new NationalCatalogProductListItem { GoodId = 1, Gtin = "04650117240408" }));
+        SuzCatalogCacheEntry? saved = null;
+
+        // As the window's download joins them: each page goes to the directory's merger, then the
+        // checkpoint is saved.
+        await service.CreateClient().GetOwnProductsAsync(new DateTime(2010, 1, 1), DateTime.Today, onPage: directory.DirectoryMerger(),
+            checkpointSaved: () => { saved = directory.Snapshot(); return Task.CompletedTask; });
+
+        Assert.Equal([1L, 2L], directory.Rows.Select(row => row.Source.GoodId));
+        Assert.Equal("Кеды", saved!.Items.Single(item => item.GoodId == 2).GoodName);
     }
 
     [Fact]

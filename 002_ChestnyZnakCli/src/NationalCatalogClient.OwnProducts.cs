@@ -11,6 +11,8 @@ public sealed partial class NationalCatalogClient
     /// halves until each half fits.
     /// </summary>
     private const int ProductListWindow = 10_000;
+    /// <summary>The request status of the list's pages, which the catalog window's cards tab shows.</summary>
+    public const string ListStatus = "Национальный каталог: список товаров";
 
     /// <summary>
     /// Справочник своих карточек организации (сеанс, общий с подбором товаров СУЗ). The catalog
@@ -81,7 +83,7 @@ public sealed partial class NationalCatalogClient
                     ("to_date", periodTo?.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)),
                     ("good_status", periodStatus),
                     ("good_detailed_status", detailedStatus)),
-                $"Национальный каталог: список товаров, получено {all.Count}", cancellationToken).ConfigureAwait(false);
+                $"{ListStatus}, получено {all.Count}", cancellationToken).ConfigureAwait(false);
             var result = Deserialize<NationalCatalogProductListResponse>(body)?.Result;
             var goods = result?.Goods ?? [];
             var total = result?.Total ?? 0;

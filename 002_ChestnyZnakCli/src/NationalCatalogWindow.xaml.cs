@@ -205,11 +205,12 @@ public partial class NationalCatalogWindow : UserControl
         _isLightIndustry = _groupProfile.UsesLightIndustryEditor;
         _tnveds = ProductClassifier.ForGroup(productGroup);
         _directory = client.GetDirectorySession(ownerInn);
-        // Every status report from the client switches to the first workspace tab, so the busy
-        // indicator is visible while a request runs.
+        // The card list's load switches to the first workspace tab (the cards), so its busy
+        // indicator is visible; the editor's own requests (the draft's feed-status poll, batch
+        // sends) leave the tab as it is.
         _client.RequestStatusProgress = new Progress<string>(value =>
         {
-            if (WorkspaceTabs.SelectedIndex != 0) WorkspaceTabs.SelectedIndex = 0;
+            if (value.StartsWith(NationalCatalogClient.ListStatus, StringComparison.Ordinal) && WorkspaceTabs.SelectedIndex != 0) WorkspaceTabs.SelectedIndex = 0;
             CatalogBusy.Activity(НацкаталогТексты.СтатусДляПользователя(value));
         });
         AttributesGrid.ItemsSource = _attributes;

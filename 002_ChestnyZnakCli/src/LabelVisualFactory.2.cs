@@ -56,8 +56,10 @@ public static class LabelVisualFactory
     };
 
     internal static string ExpandText(string template, Dictionary<string, string>? fields, LabelCodeItem item, LabelLayoutSettings layout, LabelElementSetting element, ISet<string>? missing = null)
-        => System.Text.RegularExpressions.Regex.Replace(template, @"\{\{\s*([A-Za-z][A-Za-z0-9_.]*)\s*\}\}", match =>
+        => System.Text.RegularExpressions.Regex.Replace(template, @"\{\{\s*([^{}]+?)\s*\}\}", match =>
         {
+            // A token is any name without braces, so the designer's fields named after their
+            // Russian titles, such as {{Цвет из группы}}, are read as the designer writes them.
             // The FixedText token becomes a literal "{{", so templates can print braces.
             if (match.Value == LabelRenderSettings.FixedText) return "{{";
             var key = match.Groups[1].Value;

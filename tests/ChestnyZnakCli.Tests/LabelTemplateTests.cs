@@ -6,7 +6,8 @@ namespace ChestnyZnakCli.Tests;
 /// <summary>
 /// Label layouts through the program's own readers and writers, in a folder of the test's own:
 /// the template exchange file (the layout store itself writes only under the user's data folder
-/// and takes no path, so it is not run here) and the MXL import as the template window calls it.
+/// and takes no path, so it is not run here), a text element's fields as the label shows them and
+/// the MXL import as the template window calls it.
 /// </summary>
 public sealed class LabelTemplateTests : IDisposable
 {
@@ -63,6 +64,21 @@ public sealed class LabelTemplateTests : IDisposable
 
         Assert.Contains("«Наименование товара» выходит за границы", error.Message);
         Assert.False(File.Exists(path));
+    }
+
+    [Fact]
+    public void A_designer_field_token_named_after_its_title_is_expanded_on_the_label()
+    {
+        // The designer's text with fields names a group field's token after its title and keeps
+        // the token's source in the element's fields.
+        var text = new LabelElementSetting(LabelRenderSettings.StaticText, "Текст с полями", true, "", 2, 2, 30, 8, 7)
+        {
+            TextTemplate = "Цвет: {{Цвет из группы}}, {{Article}}",
+            TextFields = new() { ["Цвет из группы"] = "catalogField+gv:Цвет" },
+        };
+        var item = new LabelCodeItem { Article = "AB-12", GroupValues = new() { ["Цвет"] = "Черный" } };
+
+        Assert.Equal("Цвет: Черный, AB-12", LabelVisualFactory.DisplayText(item, new LabelLayoutSettings(), text));
     }
 
     /// <summary>

@@ -32,6 +32,9 @@ public static class LabelCatalogData
                 FieldByName("Дата производства", "Срок годности"),
             "f:cz_attr.18013" =>
                 FieldByName("Тираж", "НГТ") is var p && p.Length > 0 ? p : item.GroupValues.GetValueOrDefault("size", ""),
+            // «Товарная группа»: only the designer's sample item carries a "group" value; a printed
+            // item names its product group.
+            "gv:group" => item.GroupValues.GetValueOrDefault("group") is { Length: > 0 } g ? g : ProductGroups.ToRu(item.ProductGroup ?? ""),
             _ when key.StartsWith("gv:") => item.GroupValues.GetValueOrDefault(key[3..], ""),
             _ => item.Fields.GetValueOrDefault(key, "")
         };

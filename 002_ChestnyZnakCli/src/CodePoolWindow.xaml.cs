@@ -9,10 +9,11 @@ namespace ChestnyZnakCli;
 /// they are stored in a local file by organisation INN and then printed selectively.
 /// </summary>
 /// <remarks>
-/// An older copy of <see cref="WarehousePage"/>, which is the page the program opens (the
-/// warehouse section); nothing opens this one, so its return of printed codes to the pool is not
-/// reached either. It stays because this file holds the pool's shared types (CodePoolGroup,
-/// PoolPrintQueuedEventArgs, CodeRowColors, CodeRowHighlightConverter).
+/// Opened from the warehouse section by <see cref="WarehousePage"/>'s «Пулы кодов» button: the whole
+/// pool by GTIN and the printed list, whose «Вернуть в пул» makes printed codes printable again.
+/// The page marks this window's prints as printed (PrintQueued) as it does its own. This file also
+/// holds the pool's shared types (CodePoolGroup, PoolPrintQueuedEventArgs, CodeRowColors,
+/// CodeRowHighlightConverter).
 /// </remarks>
 public partial class CodePoolWindow : UserControl
 {

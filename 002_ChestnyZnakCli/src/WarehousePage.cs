@@ -49,10 +49,10 @@ public sealed class WarehousePage:UserControl
   // Choosing a stock row fills the quantity with its full available count, so a print without
   // edits uses the whole row.
   _stockGrid.SelectionChanged+=(_,_)=>{if(_stockGrid.SelectedItem is CodePoolGroup g)_quantity.Text=g.AvailableCount.ToString();};
-  var print=Btn(j.daltedor.ptl());print.Click+=(_,_)=>PrintSelected();
+  var print=Btn(j.daltedor.ptl());print.Click+=(_,_)=>PrintSelected();var pools=Btn("Пулы кодов",true);pools.Click+=(_,_)=>OpenCodePool();
   WrapPanel toolbar=new(){Margin=new(0,12,0,0)};
   toolbar.Children.Add(new TextBlock{Text=j.daltedor.zfc(),VerticalAlignment=VerticalAlignment.Center,Margin=new(0,0,6,0)});toolbar.Children.Add(_template);
-  toolbar.Children.Add(Label(j.daltedor.sji()));toolbar.Children.Add(_productionDate);toolbar.Children.Add(Label(j.daltedor.zfd()));toolbar.Children.Add(_quantity);toolbar.Children.Add(print);
+  toolbar.Children.Add(Label(j.daltedor.sji()));toolbar.Children.Add(_productionDate);toolbar.Children.Add(Label(j.daltedor.zfd()));toolbar.Children.Add(_quantity);toolbar.Children.Add(print);toolbar.Children.Add(pools);
   StackPanel p=new();p.Children.Add(Muted().With(j.daltedor.zfe()));p.Children.Add(new Border{Margin=new(0,10,0,0),Child=_stockGrid});p.Children.Add(toolbar);p.Children.Add(_stockSummary.With(margin:new(0,8,0,0)));
   _stockTab=AddTab(j.daltedor.zff(),Card(p));
  }
@@ -83,6 +83,13 @@ public sealed class WarehousePage:UserControl
    // selects the new report by Id, because Reload rebuilds the collection with fresh objects.
    window.PrintQueued+=(_,args)=>{var printedCodes=args.Items.Select(x=>x.Code).ToList();Printed?.Invoke(printedCodes);var report=WarehouseStore.AddPrinted(_inn,_group,row.ReleaseMethod,selectedDate,printedCodes);Reload();if(_reportsTab!=null)_reportsTab.IsChecked=true;_reportsGrid.SelectedItem=_reports.FirstOrDefault(r=>r.Id==report.Id);};window.ShowDialog();
   }catch(Exception x){MessageBox.Show(owner,x.Message,j.daltedor.rvp(),MessageBoxButton.OK,MessageBoxImage.Warning);}
+ }
+ // The code pool window: the pool by GTIN, its printed list and «Вернуть в пул». Its prints are marked
+ // as this page's own (Printed), and the stock is reloaded when it closes, as returned codes count again.
+ private void OpenCodePool()
+ {
+  CodePoolWindow pool=new(_inn,_group,_catalog);pool.PrintQueued+=(_,args)=>Printed?.Invoke(args.Items.Select(x=>x.Code).ToList());
+  new Window{Title="Пулы кодов",Content=pool,Width=900,Height=640,Owner=Window.GetWindow(this),WindowStartupLocation=WindowStartupLocation.CenterOwner}.ShowDialog();Reload();
  }
  private void BuildReportsTab()
  {

@@ -22,7 +22,7 @@ public static class EnvironmentMode
             Settings.SaveSandboxMode(value);
         }
     }
-    public static string SuzBaseUrl => IsSandbox ? "https://maxkiz.mc.goznak.ru:39196/api/v3/true-api" : "https://suzgrid.crpt.ru/api/v3/true-api";
+    public static string SuzBaseUrl => IsSandbox ? SuzClient.TestBaseUrl : SuzClient.ProdBaseUrl;
     public static string NationalCatalogBaseUrl => IsSandbox ? "https://maxkiz.mc.goznak.ru:38281" : "https://nk.crpt.ru";
     public static string TrueApiBaseUrlV3 => IsSandbox ? "https://maxkiz.mc.goznak.ru:38395/api/v3/true-api" : "https://markirovka.crpt.ru/api/v3/true-api";
     public static string TrueApiBaseUrlV4 => IsSandbox ? "https://maxkiz.mc.goznak.ru:38280" : "https://markirovka.crpt.ru:443";

@@ -46,7 +46,7 @@ public class SuzClientTests
     /// </summary>
     private static SuzClient Client(SuzHandler handler, List<byte[]> signed, Func<Task<string>>? token = null, Func<Task>? invalidate = null)
     {
-        var client = new SuzClient(new HttpClient(handler), SuzClient.ProdBaseUrl, OmsId,
+        var client = new SuzClient(new HttpClient(handler), EnvironmentMode.SuzBaseUrl, OmsId,
             token ?? (() => Task.FromResult("token-1")), Thumbprint, invalidate);
         Func<string, byte[], bool, string> sign = (thumbprint, data, detached) =>
         {

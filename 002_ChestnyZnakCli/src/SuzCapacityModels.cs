@@ -49,10 +49,12 @@ public class SuzOrderProduct
 
     /// <summary>
     /// A product of an order line: a set line is ordered as set codes, a box line as box codes,
-    /// anything else as individual codes.
+    /// anything else as individual codes. Its template follows from the group, the line's card
+    /// type and the code length chosen (SuzCardType.Template).
     /// </summary>
-    public SuzOrderProduct(string gtin, string outputType, int quantity, string? goodId, string? producerInn) : this(gtin, quantity)
+    public SuzOrderProduct(string gtin, string outputType, int quantity, string? goodId, string? producerInn, string group, string cardType, bool shortCode) : this(gtin, quantity)
     {
+        TemplateId = SuzCardType.Template(group, cardType, shortCode);
         CisType = outputType switch
         {
             "set" => "SET",

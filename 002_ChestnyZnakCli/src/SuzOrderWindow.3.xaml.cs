@@ -152,7 +152,7 @@ public partial class SuzOrderWindow : UserControl
                 CreateOrdersProgressText.Text = batchIndex + S.K86b5e06fe6 + batches.Count;
                 var orderProducts = batch.Select(row =>
                     new SuzOrderProduct(NormalizeGtin(row.Gtin), row.OutputType, row.Quantity, row.GoodId,
-                        reapplyProducers.GetValueOrDefault(NormalizeGtin(row.Gtin))))
+                        reapplyProducers.GetValueOrDefault(NormalizeGtin(row.Gtin)), _productGroup, row.CisType, ShortCodeSelected))
                     .ToList();
             // The submission id stays local (the part record below). Each order gets its own call,
             // so earlier orders stay created if a later call throws.

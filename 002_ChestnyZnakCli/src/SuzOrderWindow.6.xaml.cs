@@ -117,7 +117,7 @@ namespace ChestnyZnakCli
             {
                 try
                 {
-                    var products = batch.Select(static line => new SuzOrderProduct(line.Gtin, line.Quantity)).ToList();
+                    var products = batch.Select(line => new SuzOrderProduct(line.Gtin, line.Quantity) { TemplateId = SuzCardType.Template(group, SuzCardType.Standard) }).ToList();
                     var created = (await CreateClient().CreateOrderAsync(
                         group, products, method)).OrderId
                         ?? throw new InvalidOperationException(

@@ -67,7 +67,8 @@ public class SuzClientTests
         var group = SuzReference.MilkGroup;
         var products = new List<SuzOrderProduct>
         {
-            new("04601234567896", "", 500, null, null) { TemplateId = SuzCardType.Template(group, SuzCardType.Standard) }
+            // A line of ordinary codes as the window makes it, the short code chosen.
+            new("04601234567896", "", 500, null, null, group, SuzCardType.Standard, true)
         };
 
         var created = await Client(handler, signed).CreateOrderAsync(group, products, CisWithdrawMarksRequest.ReleaseIntroduction);
@@ -84,7 +85,7 @@ public class SuzClientTests
         var product = Assert.Single(body.RootElement.GetProperty("products").EnumerateArray().ToList());
         Assert.Equal("04601234567896", product.GetProperty("gtin").GetString());
         Assert.Equal(500, product.GetProperty("quantity").GetInt32());
-        Assert.Equal(72, product.GetProperty("templateId").GetInt32());
+        Assert.Equal(73, product.GetProperty("templateId").GetInt32());
         Assert.Equal("UNIT", product.GetProperty("cisType").GetString());
         Assert.Equal("OPERATOR", product.GetProperty("serialNumberType").GetString());
         Assert.False(product.TryGetProperty("goodId", out _));

@@ -192,7 +192,7 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
         _workspaceCodes = received;
         _products.Clear();
         foreach (var part in parts.Where(p => p.Quantity > 0))
-            _products.Add(new SuzOrderLine(part.Gtin, part.Name, "", "", part.Quantity, ""));
+            _products.Add(new SuzOrderLine(part.Gtin, part.Name, "", "", part.Quantity, SuzCardType.Standard));
         OrderCommentTextBox.Text = "Заказ кодов маркировки для комплекта";
         OrderGroupCombo.IsEnabled = false;
         UpdateOrderCompositionTitle();

@@ -77,7 +77,7 @@ internal static class CheckedSetWorkflow {
 
         var orderLines = requirements.Select(x => new SuzOrderLine(x.Key,
             names.GetValueOrDefault(x.Key, "GTIN " + x.Key), "Без наименования",
-            "Без ассортимента СУЗ", x.Value, "PRODUCT")).ToList();
+            "Без ассортимента СУЗ", x.Value, SuzCardType.Product)).ToList();
         var orderedIds = new List<string>();
         // Lines are split into several orders by OperationRequirements. Each part becomes its own
         // order request.
@@ -86,8 +86,8 @@ internal static class CheckedSetWorkflow {
                 var products = part.Select(line => new SuzOrderProduct {
                     Gtin = line.Gtin,
                     Quantity = line.Quantity,
-                    CisType = "PRODUCT",
-                    TemplateId = SuzCardType.Template(group, "PRODUCT")
+                    CisType = SuzCardType.Product,
+                    TemplateId = SuzCardType.Template(group, SuzCardType.Product)
                 }).ToList();
                 var id = (await suz().CreateOrderAsync(group, products, releaseMethod)).OrderId
                     ?? throw new InvalidOperationException("ГИС МТ не вернуло номер заказа.");

@@ -301,7 +301,7 @@ public partial class DocumentWizardWindow
             // The method is resolved from the emission types of the assemblable rows. Anything
             // outside these four methods is rejected before the workflow opens.
             var method = SuzFollowUp.ResolveMethod(null, rows.Select(row => row.ApiEmissionType));
-            if (method is not (ApiDictionaries.EmissionProduction or ApiDictionaries.EmissionOwnAccount or ApiDictionaries.EmissionToOrder or ApiDictionaries.EmissionMarkedGoodsCreation))
+            if (method is not (ReleaseMethodType.SelfMade or ApiDictionaries.EmissionOwnAccount or ApiDictionaries.EmissionToOrder or ApiDictionaries.EmissionMarkedGoodsCreation))
                 throw new InvalidOperationException(CodeUi.SetAssemblyMethodError);
             CheckedSetWorkflow.Create(DialogOwner, _client, _catalogClient,
                 () => (System.Windows.Application.Current.MainWindow as MainWindow

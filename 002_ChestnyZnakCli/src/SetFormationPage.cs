@@ -58,7 +58,7 @@ public sealed class SetFormationPage : PackagingEditor
             return;
         }
         var method = SuzFollowUp.ResolveMethod(null, sets.Select(set => set.Emission));
-        if (method is not (ApiDictionaries.EmissionProduction or ApiDictionaries.EmissionOwnAccount or ApiDictionaries.EmissionToOrder or ApiDictionaries.EmissionMarkedGoodsCreation))
+        if (method is not (ReleaseMethodType.SelfMade or ApiDictionaries.EmissionOwnAccount or ApiDictionaries.EmissionToOrder or ApiDictionaries.EmissionMarkedGoodsCreation))
             throw new InvalidOperationException(CodeUi.SetAssemblyMethodError);
         Result.Text = string.Join(Environment.NewLine, refused.Prepend($"Наборов к сборке: {sets.Count}"));
         CheckedSetWorkflow.Create(OwnerWindow, _client, catalog,

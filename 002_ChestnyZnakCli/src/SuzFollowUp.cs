@@ -17,13 +17,13 @@ public static class SuzFollowUp
         // Method is upper-cased so the production-order comparison ignores case and surrounding
         // spaces.
         method = method?.Trim().ToUpperInvariant();
-        // Production orders offer both confirmation and rejection; other methods have at most one
-        // confirming document, or none.
+        // Production orders offer the confirmation (the rejection is no operation of the document
+        // wizard, so it is not offered); other methods have at most one confirming document, or
+        // none.
         var choices = method == "PRODUCTION_ORDER"
             ? new[]
             {
                 new Choice(SuzWorkspaceOperations.DocumentOperations.Open, "Подтвердить ввод в оборот", "UPD785 формируется сначала на стороне участника, затем подтверждается в ГИС МТ"),
-                new Choice(SuzWorkspaceOperations.DocumentOperations.Reject, "Отказаться от ввода в оборот", "UPD791 отправляется в ГИС МТ по выбранной выпущенной маркировке"),
             }
             : SuzReference.FollowUpDocument(method) is { } document
                 ? [new Choice(document, "Подтвердить " + SuzReference.FollowUpActionName(method), "")]
@@ -133,11 +133,14 @@ public static class SuzFollowUp
     }
 
     /// <summary>
-    /// Legacy method names are mapped to the current reference constants; null becomes empty, and
-    /// all other values pass through trimmed and upper-cased.
+    /// Legacy method names, and the emission types True API gives for made and imported codes, are
+    /// mapped to the current reference constants; null becomes empty, and all other values pass
+    /// through trimmed and upper-cased.
     /// </summary>
     internal static string Normalize(string? value) => value?.Trim().ToUpperInvariant() switch
     {
+        EmissionType.SelfMade => ReleaseMethodType.SelfMade,
+        EmissionType.Unmanaged => ReleaseMethodType.Unmanaged,
         "ZERO" => SuzReference.RetailReleaseMethod,
         "CROSSBORDER" => SuzReference.ExportReleaseMethod,
         null => "",

@@ -198,16 +198,17 @@ public static partial class SuzReference
 
     /// <summary>
     /// Matching is case-insensitive because the input is upper-cased first, which assumes the
-    /// release constants are upper case. Manual withdrawal and unknown or null methods give null.
+    /// release constants are upper case. Each document is the document wizard's operation that
+    /// builds it; a method whose document no wizard operation builds, manual withdrawal and unknown
+    /// or null methods give null.
     /// </summary>
     public static string? FollowUpDocument(string? releaseMethod)
     {
         return releaseMethod?.ToUpperInvariant() switch
         {
-            CisWithdrawMarksRequest.ReleaseIntroduction => "LP_APPLY_MARK",
+            CisWithdrawMarksRequest.ReleaseIntroduction => Api.LkWriteOff,
             CisWithdrawMarksRequest.ReleaseIntroductionPartner => "LP_CROSS_BORDER",
             CisWithdrawMarksRequest.ReleaseImport => "LP_INTRODUCE_M2M",
-            CisWithdrawMarksRequest.ReleaseTransfer => "LK_CERTIFICATE",
             CisWithdrawMarksRequest.ReleaseSampleExcised => CisWithdrawMarksRequest.ReleaseSampleExcised,
             _ => null
         };

@@ -121,4 +121,14 @@ public class SuzOrderCodesTests : IDisposable
         Assert.NotEqual(0xEF, bytes[0]);
         Assert.Equal([CodeB1, CodeA1, CodeA2], File.ReadAllLines(path, Encoding.UTF8));
     }
+
+    [Fact]
+    public void A_production_order_s_codes_lead_to_the_wizard_s_introduction_of_goods_made_in_Russia()
+    {
+        // The order's method as the window finds it from its codes, checked against the emission
+        // type True API gives each code; the follow-up names the document wizard's operation.
+        var method = SuzFollowUp.ResolveMethod(OrderInfo.NormalizeReleaseMethod("LOCAL"), ["LOCAL", "LOCAL"]);
+
+        Assert.Equal(Api.LkWriteOff, SuzReference.FollowUpDocument(method));
+    }
 }

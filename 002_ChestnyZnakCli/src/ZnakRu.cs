@@ -30,7 +30,7 @@ internal static class ZnakRu
     public static string DocumentLpOutcome => DocumentOperationCodes.AtkTransfer!;
     public static string DocumentUtilTransfer => DocumentOperationCodes.Eaeu;
     public static string DocumentLpIntroduceOst => Api.EaeuReceipt;
-    public static string DocumentLpUtilisation => Api.LkWriteOff;
+    public static string DocumentLpUtilisation => Api.Utilisation;
 
     // Operation tabs: their titles and messages.
     public static string ConnectFirstForOperation => "Сначала подключитесь к организации и выберите товарную группу в разделе «Подключение».";

@@ -273,9 +273,6 @@ public partial class MainWindow : Window
                 ZnakRu.Operation, MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        // Packaging is the aggregation window, not a wizard tab.
-        if (operation == ZnakRu.DocumentAggregation) { OpenAggregation(group); return; }
-
         // One wizard per operation is kept and reused, so switching back to a tab keeps the data
         // already entered.
         if (!_operationWizards.TryGetValue(operation, out var wizard))

@@ -325,7 +325,7 @@ public partial class DocumentWizardWindow
         if (_busy || _submitted) return;
         var selected = SelectedCodeRows().ToList();
         _codeRows.RemoveRange(selected);
-        if (Selected.Code == AggregationLoad && selected.Count > 0)
+        if (Selected?.Code == AggregationLoad && selected.Count > 0)
             StatusText.Text = $"{CodeUi.RemovedRowsLead}{selected.Count.ToString(CodeUi.CountFormat)}{CodeUi.RemovedRowsMiddle}{_codeRows.Count.ToString(CodeUi.CountFormat)}{CodeUi.RemovedRowsSuffix}";
     }
 
@@ -333,7 +333,7 @@ public partial class DocumentWizardWindow
     {
         // Delete removes rows only outside cell editing. While a cell is being edited, the key
         // still edits the text.
-        if (Selected.Code == AggregationLoad && e.Key == System.Windows.Input.Key.Delete
+        if (Selected?.Code == AggregationLoad && e.Key == System.Windows.Input.Key.Delete
             && FindParentCell(System.Windows.Input.Keyboard.FocusedElement as DependencyObject)?.IsEditing != true)
         {
             RemoveSelectedCodesButton_Click(sender, new RoutedEventArgs());

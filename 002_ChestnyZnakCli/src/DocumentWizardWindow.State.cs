@@ -51,7 +51,7 @@ public partial class DocumentWizardWindow : Window
     {
         var hasCodes = _codeRows.Any(row => !string.IsNullOrWhiteSpace(row.Code))
             || Selected?.Code is Api.DocEdoOut or Api.LkCorrections;
-        CheckCodesButton.IsEnabled = !_busy && !_submitted && _codeRows.Count > 0;
+        CheckCodesButton.IsEnabled = !_busy && !_submitted && Selected is not null && _codeRows.Count > 0;
         PreviewButton.IsEnabled = !_busy && Selected is not null && (hasCodes || _submitted);
         SendButton.IsEnabled = !_busy && !_submitted && !_sendInProgress && Selected is not null && hasCodes;
     }

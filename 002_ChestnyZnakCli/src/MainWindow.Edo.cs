@@ -36,6 +36,7 @@ public partial class MainWindow
         var client = _orgClient;
         var inn = ConnectedInnText.Text.Trim();
         var direction = (EdoDirectionCombo.SelectedItem as DocumentDirectionItem)?.Code;
+        var (partnerInn, dateFrom, dateTo) = (EdoPartnerInnTextBox.Text.Trim(), EdoDateFromPicker.SelectedDate, EdoDateToPicker.SelectedDate);
         // Results of a load that started under another connection are dropped.
         var operationConnectionVersion = _connectionVersion;
         _edoDocuments.Clear();
@@ -62,9 +63,9 @@ public partial class MainWindow
             }
             var loaded = new List<EdoDocumentItem>();
             if (direction != DocumentDirections.Outgoing)
-                loaded.AddRange(await client.GetAllEdoDocumentsAsync(true, operation.Token));
+                loaded.AddRange(await client.GetAllEdoDocumentsAsync(true, operation.Token, partnerInn, dateFrom, dateTo));
             if (direction != DocumentDirections.Incoming)
-                loaded.AddRange(await client.GetAllEdoDocumentsAsync(false, operation.Token));
+                loaded.AddRange(await client.GetAllEdoDocumentsAsync(false, operation.Token, partnerInn, dateFrom, dateTo));
             if (operationConnectionVersion != _connectionVersion || operation.IsCancellationRequested)
                 return;
             foreach (var document in loaded)

@@ -112,7 +112,7 @@ public partial class MainWindow
             foreach (var line in archived.History)
                 text.AppendLine(line);
         }
-        else text.AppendLine("Документа нет в архиве программы: открыть, напечатать и подписать можно документы, отправленные из неё.");
+        else text.AppendLine("Документа нет в архиве программы: «Открыть» и «Печать» загрузят его у оператора ЭДО; подписать можно документы, отправленные из программы.");
         EdoDetailsTextBox.Text = text.ToString();
     }
 
@@ -122,16 +122,16 @@ public partial class MainWindow
             OpenEdoButton_Click(sender, e);
     }
 
-    private void OpenEdoButton_Click(object sender, RoutedEventArgs e)
+    private async void OpenEdoButton_Click(object sender, RoutedEventArgs e)
     {
-        if (EdoGrid.SelectedItem is not EdoDocumentItem item || ArchivedEdoContent(item) is not { } content)
+        if (EdoGrid.SelectedItem is not EdoDocumentItem item || await EdoContentAsync(item) is not { } content)
             return;
         new EdoContentWindow(content, "Документ ЭДО " + EdoTitle(item)) { Owner = this }.ShowDialog();
     }
 
-    private void EdoPrintButton_Click(object sender, RoutedEventArgs e)
+    private async void EdoPrintButton_Click(object sender, RoutedEventArgs e)
     {
-        if (EdoGrid.SelectedItem is not EdoDocumentItem item || ArchivedEdoContent(item) is not { } content)
+        if (EdoGrid.SelectedItem is not EdoDocumentItem item || await EdoContentAsync(item) is not { } content)
             return;
         var dialog = new PrintDialog();
         if (dialog.ShowDialog() != true)
@@ -270,14 +270,27 @@ public partial class MainWindow
             document.Service == TrueApiClient.ServiceEdo && document.Id == item.Id && document.Scope == scope);
     }
 
-    /// <summary>The document's bytes as the archive keeps them; null, with the reason shown, when it keeps none.</summary>
-    private byte[]? ArchivedEdoContent(EdoDocumentItem item)
+    /// <summary>
+    /// The document's bytes as the archive keeps them, else as the EDO operator gives them (then
+    /// kept in the archive); null, with the reason shown, when there are none.
+    /// </summary>
+    private async Task<byte[]?> EdoContentAsync(EdoDocumentItem item)
     {
         var archived = ArchivedEdo(item);
         var base64 = archived?.SubmittedBase64 ?? archived?.DownloadedBase64;
+        try
+        {
+            if (string.IsNullOrEmpty(base64) && _orgClient is { } client)
+                base64 = await client.DownloadEdoDocumentAsync(item);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, AppErrorLog.ForUser(ex), EdoCaption, MessageBoxButton.OK, MessageBoxImage.Error);
+            return null;
+        }
         if (!string.IsNullOrEmpty(base64))
             return Convert.FromBase64String(base64);
-        MessageBox.Show(this, "Содержимого документа нет в архиве программы: открыть и напечатать можно документы, отправленные из неё.", EdoCaption);
+        MessageBox.Show(this, "Содержимого документа нет в архиве программы: сначала подключитесь к кабинету организации.", EdoCaption);
         return null;
     }
 

@@ -7,7 +7,7 @@ namespace ChestnyZnakCli;
 public partial class EdoDocumentWizardWindow : System.Windows.Controls.UserControl
 {
     int _marketplaceBuyerRequest;
-    Func<string, Task<EdoSubscriber?>>? _buyerSubscriber;
+    Func<string, Task<EdoSubscriber>>? _buyerSubscriber;
     Func<string, Task<EdoPartyCandidate?>>? _buyerDetails, _buyerLegal;
     const string MchdRequiredStatus = "Для отправки заполните реквизиты МЧД. Коды и товары сохранены в форме.";
     string? _reservedUpdNumber;
@@ -27,7 +27,7 @@ public partial class EdoDocumentWizardWindow : System.Windows.Controls.UserContr
     readonly SignerProfile _certificateSigner;
     HashSet<string>? _marketplaceCodes;
     Task? _sellerLoading;
-    Func<string, Task<EdoSubscriber?>>? _sellerSubscriber;
+    Func<string, Task<EdoSubscriber>>? _sellerSubscriber;
     Func<string, Task<EdoPartyCandidate?>>? _sellerDetails;
     /// <summary>
     /// Only the INN is trimmed; the other fields are kept as typed, and the comparisons below rely

@@ -16,6 +16,9 @@ public sealed class EdoSubscriber
     [JsonIgnore] public string? AddressSummary => string.IsNullOrWhiteSpace(LegalAddress) ? Address : LegalAddress;
 }
 
+/// <summary>The EDO operator has no subscriber under the INN asked for.</summary>
+public sealed class EdoSubscriberNotFoundException(string inn) : Exception("ИНН " + inn + " не найден среди абонентов оператора ЭДО.");
+
 /// <summary>A document in the EDO operator's list of incoming or outgoing documents.</summary>
 public sealed class EdoDocumentItem
 {

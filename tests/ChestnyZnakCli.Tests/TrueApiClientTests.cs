@@ -360,6 +360,15 @@ public class TrueApiClientTests : DataFolderTest
     }
 
     [Fact]
+    public async Task An_inn_with_no_edo_subscriber_is_a_named_error_that_the_party_details_lookup_takes()
+    {
+        var client = TrueApiStandIn.Client(new TrueApiStandIn(_ => TrueApiStandIn.Json("""{"items":[]}""")));
+
+        await Assert.ThrowsAsync<EdoSubscriberNotFoundException>(() => client.GetEdoSubscriberAsync("7701234567"));
+        Assert.Null(await client.FindEdoPartyDetailsAsync("7701234567", legalAddress: true));
+    }
+
+    [Fact]
     public async Task Documents_list_is_followed_page_after_page_from_the_last_document()
     {
         var handler = new TrueApiStandIn(request => request.Uri.Query.Contains("did=", StringComparison.Ordinal)

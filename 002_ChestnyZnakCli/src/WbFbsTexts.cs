@@ -181,11 +181,14 @@ public static class StatusExValues
     public const string Sold = StatusExtension.RetiredSale;
 }
 
-/// <summary>Code statuses of cises/info that the FBS rules compare with.</summary>
+/// <summary>
+/// Code statuses of cises/info that the FBS rules compare with, under the rules' names: a code in
+/// circulation, not yet sold ("Emitted"), and one withdrawn from circulation, sold ("Introduced").
+/// </summary>
 public static class StatusValues
 {
-    public const string Emitted = ApiDictionaries.StatusEmitted;
-    public const string Introduced = ApiDictionaries.StatusIntroduced;
+    public const string Emitted = ApiDictionaries.StatusIntroduced;
+    public const string Introduced = RawStatuses.Retired;
 }
 
 /// <summary>Package types of cises/info.</summary>

@@ -54,14 +54,14 @@ public class MarketplaceWbFbsTests : IDisposable
         return path;
     }
 
-    /// <summary>Честный знак's answer: unsold codes of the seller are emitted, returned ones were sold at retail.</summary>
+    /// <summary>Честный знак's answer: unsold codes of the seller are in circulation, returned ones were withdrawn by retail sale.</summary>
     private static List<CisInfoEntry> Answer(IEnumerable<string> codes, ISet<string> returned) =>
         codes.Select(code => new CisInfoEntry
         {
             CisInfo = new CisInfoDetail
             {
                 RequestedCis = code, Cis = code, ProductGroup = Group, OwnerInn = Inn, PackageType = PackageTypes.Item,
-                Status = returned.Contains(code) ? StatusValues.Introduced : StatusValues.Emitted,
+                Status = returned.Contains(code) ? "RETIRED" : "INTRODUCED",
                 StatusEx = returned.Contains(code) ? StatusExValues.Sold : null,
                 WithdrawReason = returned.Contains(code) ? WithdrawReasons.RetailSale : null,
             }

@@ -36,6 +36,7 @@ public partial class MainWindow
         var client = _orgClient;
         var inn = ConnectedInnText.Text.Trim();
         var direction = (EdoDirectionCombo.SelectedItem as DocumentDirectionItem)?.Code;
+        var (partnerInn, dateFrom, dateTo) = (EdoPartnerInnTextBox.Text.Trim(), EdoDateFromPicker.SelectedDate, EdoDateToPicker.SelectedDate);
         // Results of a load that started under another connection are dropped.
         var operationConnectionVersion = _connectionVersion;
         _edoDocuments.Clear();
@@ -62,9 +63,9 @@ public partial class MainWindow
             }
             var loaded = new List<EdoDocumentItem>();
             if (direction != DocumentDirections.Outgoing)
-                loaded.AddRange(await client.GetAllEdoDocumentsAsync(true, operation.Token));
+                loaded.AddRange(await client.GetAllEdoDocumentsAsync(true, operation.Token, partnerInn, dateFrom, dateTo));
             if (direction != DocumentDirections.Incoming)
-                loaded.AddRange(await client.GetAllEdoDocumentsAsync(false, operation.Token));
+                loaded.AddRange(await client.GetAllEdoDocumentsAsync(false, operation.Token, partnerInn, dateFrom, dateTo));
             if (operationConnectionVersion != _connectionVersion || operation.IsCancellationRequested)
                 return;
             foreach (var document in loaded)
@@ -111,7 +112,7 @@ public partial class MainWindow
             foreach (var line in archived.History)
                 text.AppendLine(line);
         }
-        else text.AppendLine("Документа нет в архиве программы: открыть, напечатать и подписать можно документы, отправленные из неё.");
+        else text.AppendLine("Документа нет в архиве программы: «Открыть» и «Печать» загрузят его у оператора ЭДО; подписать можно документы, отправленные из программы.");
         EdoDetailsTextBox.Text = text.ToString();
     }
 
@@ -121,16 +122,16 @@ public partial class MainWindow
             OpenEdoButton_Click(sender, e);
     }
 
-    private void OpenEdoButton_Click(object sender, RoutedEventArgs e)
+    private async void OpenEdoButton_Click(object sender, RoutedEventArgs e)
     {
-        if (EdoGrid.SelectedItem is not EdoDocumentItem item || ArchivedEdoContent(item) is not { } content)
+        if (EdoGrid.SelectedItem is not EdoDocumentItem item || await EdoContentAsync(item) is not { } content)
             return;
         new EdoContentWindow(content, "Документ ЭДО " + EdoTitle(item)) { Owner = this }.ShowDialog();
     }
 
-    private void EdoPrintButton_Click(object sender, RoutedEventArgs e)
+    private async void EdoPrintButton_Click(object sender, RoutedEventArgs e)
     {
-        if (EdoGrid.SelectedItem is not EdoDocumentItem item || ArchivedEdoContent(item) is not { } content)
+        if (EdoGrid.SelectedItem is not EdoDocumentItem item || await EdoContentAsync(item) is not { } content)
             return;
         var dialog = new PrintDialog();
         if (dialog.ShowDialog() != true)
@@ -269,14 +270,27 @@ public partial class MainWindow
             document.Service == TrueApiClient.ServiceEdo && document.Id == item.Id && document.Scope == scope);
     }
 
-    /// <summary>The document's bytes as the archive keeps them; null, with the reason shown, when it keeps none.</summary>
-    private byte[]? ArchivedEdoContent(EdoDocumentItem item)
+    /// <summary>
+    /// The document's bytes as the archive keeps them, else as the EDO operator gives them (then
+    /// kept in the archive); null, with the reason shown, when there are none.
+    /// </summary>
+    private async Task<byte[]?> EdoContentAsync(EdoDocumentItem item)
     {
         var archived = ArchivedEdo(item);
         var base64 = archived?.SubmittedBase64 ?? archived?.DownloadedBase64;
+        try
+        {
+            if (string.IsNullOrEmpty(base64) && _orgClient is { } client)
+                base64 = await client.DownloadEdoDocumentAsync(item);
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, AppErrorLog.ForUser(ex), EdoCaption, MessageBoxButton.OK, MessageBoxImage.Error);
+            return null;
+        }
         if (!string.IsNullOrEmpty(base64))
             return Convert.FromBase64String(base64);
-        MessageBox.Show(this, "Содержимого документа нет в архиве программы: открыть и напечатать можно документы, отправленные из неё.", EdoCaption);
+        MessageBox.Show(this, "Содержимого документа нет в архиве программы: сначала подключитесь к кабинету организации.", EdoCaption);
         return null;
     }
 

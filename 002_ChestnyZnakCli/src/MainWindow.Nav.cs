@@ -120,6 +120,8 @@ namespace ChestnyZnakCli
                 AnimateSection(active);
             SuzPanel.Visibility = NavSuz.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
             WarehousePanel.Visibility = NavWarehouse.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
+            // Panels moved to windows of their own (⧉) stay shown whatever section this window shows.
+            foreach (var window in _detachedWorkspaceWindows.Values) if (window.Content is UIElement detachedPanel) detachedPanel.Visibility = Visibility.Visible;
             if (NavWarehouse.IsChecked == true)
                 ShowWarehousePage();
             if (NavSuz.IsChecked == true)
@@ -181,15 +183,7 @@ namespace ChestnyZnakCli
                 sender == NavWarehouse ? ("nav.warehouse", NavWarehouse.Content!.ToString()!) :
                 sender == NavIntroduction ? ("nav.introduction", NavIntroduction.Content!.ToString()!) :
                 sender == NavRemarking ? ("nav.remarking", NavRemarking.Content!.ToString()!) :
-                sender == NavSetFormation ? ("nav.setformation", NavSetFormation.Content!.ToString()!) :
-                sender == NavPackaging ? ("nav.packaging", NavPackaging.Content!.ToString()!) :
-                sender == NavAtk ? ("nav.atk", NavAtk.Content!.ToString()!) :
-                sender == NavEasShipment ? ("nav.sales", NavEasShipment.Content!.ToString()!) :
-                sender == NavAccept ? ("nav.acceptance", NavAccept.Content!.ToString()!) :
-                sender == NavReturn ? ("nav.return", NavReturn.Content!.ToString()!) :
-                sender == NavCorrection ? ("nav.correction", NavCorrection.Content!.ToString()!) :
-                sender == NavWithdrawal ? ("nav.withdrawal", NavWithdrawal.Content!.ToString()!) :
-                sender == NavWriteOff ? ("nav.write", NavWriteOff.Content!.ToString()!) :
+                OperationForNavigation(sender) is { } operation ? ("op:" + operation, ((RadioButton)sender).Content!.ToString()!) :
                 sender == NavDocuments ? ("nav.documents", NavDocuments.Content!.ToString()!) :
                 sender == NavEdo ? ("nav.edo", NavEdo.Content!.ToString()!) :
                 sender == NavMarketplaces ? ("nav.marketplaces", NavMarketplaces.Content!.ToString()!) :

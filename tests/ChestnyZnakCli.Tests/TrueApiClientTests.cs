@@ -49,7 +49,7 @@ internal sealed class TrueApiStandIn : HttpMessageHandler
     /// _signChallenge delegate is replaced by reflection with one returning a fixed base64 string:
     /// a test-only seam.
     /// </summary>
-    public static TrueApiClient Client(TrueApiStandIn handler)
+    public static TrueApiClient Client(HttpMessageHandler handler)
     {
         var http = new HttpClient(handler);
         return new TrueApiClient(http, Auth(http, "7707083893", "U0lHTkFUVVJF"), "https://markirovka.crpt.ru/api/v3/true-api",
@@ -378,6 +378,53 @@ public class TrueApiClientTests : DataFolderTest
         Assert.Contains("participantInn=7707083893", next);
         Assert.Contains("did=n-2", next);
         Assert.Contains("pageDir=NEXT", next);
+    }
+
+    [Fact]
+    public async Task Documents_probe_hands_its_page_over_on_the_caller_s_context()
+    {
+        var handler = new TrueApiStandIn(_ => TrueApiStandIn.Json("""{"results":[{"number":"n-1","docDate":"2024-01-03T00:00:00Z","type":"LP_SHIP_GOODS","status":"CHECKED_OK"}],"nextPage":false}"""));
+        var client = TrueApiStandIn.Client(new AnswersLater { InnerHandler = handler });
+        using var context = new OneThreadContext();
+        var onContextThread = new List<bool>();
+        var started = new TaskCompletionSource<Task<bool>>();
+
+        context.Post(_ => started.SetResult(client.ProbeDocumentsAsync(false, "7707083893", 0, 100, null,
+            _ => onContextThread.Add(Thread.CurrentThread == context.Thread),
+            page => onContextThread.Add(Thread.CurrentThread == context.Thread && page.Count == 1), null, CancellationToken.None)), null);
+
+        Assert.False(await await started.Task);
+        Assert.Equal([true, true], onContextThread);
+    }
+
+    /// <summary>Answers after a delay, on a pool thread, as a network does.</summary>
+    private sealed class AnswersLater : DelegatingHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            await Task.Delay(10, cancellationToken).ConfigureAwait(false);
+            return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>A UI thread's context: what is posted to it runs on its one thread, in order.</summary>
+    private sealed class OneThreadContext : SynchronizationContext, IDisposable
+    {
+        private readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _posted = [];
+        public Thread Thread { get; }
+
+        public OneThreadContext()
+        {
+            Thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (callback, state) in _posted.GetConsumingEnumerable()) callback(state);
+            }) { IsBackground = true };
+            Thread.Start();
+        }
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Add((d, state));
+        public void Dispose() => _posted.CompleteAdding();
     }
 
     /// <summary>Reports at once, on the calling thread, unlike Progress&lt;T&gt;.</summary>

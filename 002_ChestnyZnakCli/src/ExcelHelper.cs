@@ -17,6 +17,11 @@ public static class ExcelHelper
     private const long MaximumInputFileBytes = 50L * 1024 * 1024;
     private const int MaximumInputGtins = 100000;
     internal const int MaximumInputMarkingCodes = 1000000;
+    /// <summary>
+    /// The code column's header: the codes grid shows it (so «Выгрузить в Excel» writes it), the
+    /// other code exports write it and the imports find the code column by it.
+    /// </summary>
+    internal const string CodeColumnHeader = "Код маркировки";
 
     public static IEnumerable<string> ReadPopulatedCodeCells(string path)
     {
@@ -125,8 +130,8 @@ public static class ExcelHelper
             // header mode.
             var firstRow = sheet.FirstRowUsed()?.CellsUsed().ToList();
             var codeColumn = firstRow?.FirstOrDefault(cell =>
-                cell.GetString().Trim().Equals("Label code", StringComparison.OrdinalIgnoreCase) ||
-                cell.GetString().Contains("label code", StringComparison.OrdinalIgnoreCase))
+                cell.GetString().Trim().Equals(CodeColumnHeader, StringComparison.OrdinalIgnoreCase) ||
+                cell.GetString().Contains(CodeColumnHeader, StringComparison.OrdinalIgnoreCase))
                 ?.Address.ColumnNumber;
             var headerMode = codeColumn != null;
             // Files this class exported carry this custom property. Without a header the code
@@ -274,7 +279,7 @@ public static class ExcelHelper
         }
         // FirstOrDefault on an empty match returns key 0. Column numbers start at 1, so 0 safely
         // means "not found".
-        var codeColumn = headers.FirstOrDefault(x => x.Value == "Label code").Key;
+        var codeColumn = headers.FirstOrDefault(x => x.Value == CodeColumnHeader).Key;
         // Without a label code column the sheet is not an export.
         if (codeColumn == 0) return null;
         var inputColumn = headers.FirstOrDefault(x => x.Value == "INPUT").Key;
@@ -365,7 +370,7 @@ public static class ExcelHelper
     {
         using var workbook = new XLWorkbook();
         var sheet = workbook.Worksheets.Add("Results");
-        var headers = new[] { "Label code", "Status", "Extended status", "Gtin", "Emission date", "Production date",
+        var headers = new[] { CodeColumnHeader, "Status", "Extended status", "Gtin", "Emission date", "Production date",
             "Expiration date", "Introduction date", "Emission type", "TN VED EAEU", "Mark withdraw",
             "Package type", "Product name", "Brand", "Owner", "Owner INN", "Producer", "Producer INN",
             "Certificates", "Licences", "Attributes", "Verification", "Transfer document",
@@ -536,7 +541,7 @@ public static class ExcelHelper
     {
         using var workbook = new XLWorkbook();
         var sheet = workbook.Worksheets.Add("SUZ list");
-        sheet.Cell(1, 1).Value = "Label code";
+        sheet.Cell(1, 1).Value = CodeColumnHeader;
         sheet.Cell(1, 2).Value = "Product name";
         sheet.Cell(1, 3).Value = "TN VED";
         sheet.Range(1, 1, 1, 3).Style.Font.Bold = true;

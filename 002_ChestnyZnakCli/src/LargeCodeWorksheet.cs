@@ -10,11 +10,11 @@ internal static class LargeCodeWorksheet
     /// <summary>
     /// Reads the first worksheet of a workbook too large for ClosedXML as a stream, as
     /// ExcelHelper's readers read a small one. By default it gives the marking codes: the column
-    /// headed "Label code" in the first used row (that row skipped), else column 1, with an INPUT
+    /// headed "Код маркировки" in the first used row (that row skipped), else column 1, with an INPUT
     /// column's part appended; values without a digit are dropped and AI parentheses stripped. With
     /// <paramref name="expandComposition"/> every filled cell of the first 50 columns is given
     /// instead. The codes are in sheet order, repeats included. An export's edit buffer (row 1's
-    /// headers, keyed by the Label code) goes to <paramref name="editedExportLoaded"/> when it has
+    /// headers, keyed by the marking code) goes to <paramref name="editedExportLoaded"/> when it has
     /// one.
     /// </summary>
     public static List<string> Read(string path, CancellationToken cancellationToken = default,
@@ -52,7 +52,7 @@ internal static class LargeCodeWorksheet
                 if (cells.Values.All(cell => cell.Text.Length == 0)) continue;
                 headerRow = rowNumber;
                 var ordered = cells.Where(x => x.Value.Text.Length > 0).OrderBy(x => x.Key).ToList();
-                codeColumn = ordered.FirstOrDefault(x => x.Value.Text.Contains("label code", StringComparison.OrdinalIgnoreCase)).Key is var code and > 0 ? code : null;
+                codeColumn = ordered.FirstOrDefault(x => x.Value.Text.Contains(ExcelHelper.CodeColumnHeader, StringComparison.OrdinalIgnoreCase)).Key is var code and > 0 ? code : null;
                 inputColumn = ordered.FirstOrDefault(x => x.Value.Text.Trim() == "INPUT").Key is var input and > 0 ? input : null;
                 if (codeColumn == null && HasResultsMarker(archive))
                     throw new InvalidOperationException("Cannot recognise the marking-code column in this file.");
@@ -73,7 +73,7 @@ internal static class LargeCodeWorksheet
         return values;
 
         // The edit buffer as ExcelHelper.ReadEditedExport builds it: headers from row 1 ("No"
-        // left out), the row's code under "Label code" (+ INPUT), the other columns' trimmed text,
+        // left out), the row's code under "Код маркировки" (+ INPUT), the other columns' trimmed text,
         // the three date columns' dates as yyyy-MM-dd; a repeated code keeps its last row.
         void AddToEditBuffer(int rowNumber, Dictionary<int, Cell> cells)
         {
@@ -82,7 +82,7 @@ internal static class LargeCodeWorksheet
                 bufferHeaders = cells.Select(x => (x.Key, Header: x.Value.Text.Trim()))
                     .Where(x => x.Header.Length > 0 && x.Header != "No")
                     .ToDictionary(x => x.Key, x => x.Header);
-                bufferCodeColumn = bufferHeaders.FirstOrDefault(x => x.Value == "Label code").Key;
+                bufferCodeColumn = bufferHeaders.FirstOrDefault(x => x.Value == ExcelHelper.CodeColumnHeader).Key;
                 bufferInputColumn = bufferHeaders.FirstOrDefault(x => x.Value == "INPUT").Key;
                 return;
             }

@@ -23,7 +23,7 @@ public partial class MainWindow
 
     /// <summary>
     /// The codes table's Excel menu: the visible rows exported for editing (a workbook with a
-    /// "Label code" column, which the import reads back with its other columns as the rows' file
+    /// "Код маркировки" column, which the import reads back with its other columns as the rows' file
     /// fields) and that import.
     /// </summary>
     private void MoreCodeActionsButton_Click(object sender, RoutedEventArgs e)

@@ -1383,7 +1383,7 @@ public partial class MainWindow
         CertDocumentsColumn.Visibility = Visibility.Collapsed;
         (string Header, string Path)[] columns =
         [
-            ("Отметка", "Selected"), ("Код маркировки", "Cis"), ("GTIN", "Gtin"), ("Товар", "ProductName"),
+            ("Отметка", "Selected"), (ExcelHelper.CodeColumnHeader, "Cis"), ("GTIN", "Gtin"), ("Товар", "ProductName"),
             ("Статус", "StatusDisplay"), ("Особый статус", "StatusExDisplay"), ("Товарная группа", "RegistryGroupDisplay"),
             ("Бренд", "Brand"), ("Владелец", "OwnerName"), ("ИНН владельца", "OwnerInn"), ("Производитель", "ProducerName"),
             ("ИНН производителя", "ProducerInn"), ("ТН ВЭД", "TnVedEaes"), ("Дата эмиссии", "EmissionDateDisplay"),

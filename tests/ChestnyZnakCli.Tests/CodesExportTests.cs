@@ -1,4 +1,5 @@
 using ChestnyZnakCli;
+using ClosedXML.Excel;
 
 namespace ChestnyZnakCli.Tests;
 
@@ -46,5 +47,27 @@ public class CodesExportTests : IDisposable
         Assert.False(first.ContainsKey("Attributes"));
         Assert.Equal(rows[1].VerificationDisplay, fields[rows[1].Cis!]["Verification"]);
         Assert.Equal("INVALID", fields[rows[1].Cis!]["Structure"]);
+    }
+
+    [Fact]
+    public void A_workbook_exported_from_the_codes_grid_reads_back_by_its_code_column()
+    {
+        // «Выгрузить в Excel» (ExportCodesView, over the WPF grid: not run here) writes the grid's
+        // visible columns under their headers, the code column's being CodeColumnHeader, and marks
+        // the workbook as its export.
+        const string code = "0104607014000223215KCnWOE";
+        var path = Path.Combine(_folder.FullName, "Коды_1.xlsx");
+        using (var workbook = new XLWorkbook())
+        {
+            workbook.CustomProperties.Add("ChestnyZnakResultsV2", "1");
+            var sheet = workbook.Worksheets.Add("Коды");
+            sheet.Cell(1, 1).Value = "Отметка"; sheet.Cell(1, 2).Value = ExcelHelper.CodeColumnHeader; sheet.Cell(1, 3).Value = "Бренд";
+            sheet.Cell(2, 1).Value = "False"; sheet.Cell(2, 2).Value = code; sheet.Cell(2, 3).Value = "Alfa";
+            workbook.SaveAs(path);
+        }
+        Dictionary<string, Dictionary<string, string>>? fields = null;
+
+        Assert.Equal([code], ExcelHelper.ReadMarkingCodesPreservingContent(path, CancellationToken.None, table => fields = table));
+        Assert.Equal("Alfa", fields![code]["Бренд"]);
     }
 }

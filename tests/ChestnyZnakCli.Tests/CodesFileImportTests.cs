@@ -31,7 +31,7 @@ public class CodesFileImportTests : IDisposable
             var sheet = workbook.Worksheets.Add("Коды");
             string[][] cells =
             [
-                ["No", "Label code", "Статус", "Бренд"],
+                ["No", "Код маркировки", "Статус", "Бренд"],
                 ["1", "0104607014000223215KCnWOE\u001d93dGVz", "введён в оборот", " Alfa "],
                 ["2", "0104607014000230215ZXcvBN", "", "Beta"],
             ];

@@ -35,7 +35,7 @@ public class SuzOrderExportTests : IDisposable
         Assert.Equal(codes, ExcelHelper.ReadMarkingCodesPreservingContent(path));
         using var workbook = new XLWorkbook(path);
         var sheet = workbook.Worksheet(1);
-        Assert.Equal(["Label code", "Product name", "TN VED"], sheet.Row(1).Cells(1, 3).Select(cell => cell.GetString()));
+        Assert.Equal(["Код маркировки", "Product name", "TN VED"], sheet.Row(1).Cells(1, 3).Select(cell => cell.GetString()));
         Assert.Equal(["Кроссовки беговые", "6404110000"], sheet.Row(3).Cells(2, 3).Select(cell => cell.GetString()));
         Assert.Equal(["", ""], sheet.Row(4).Cells(2, 3).Select(cell => cell.GetString()));
     }

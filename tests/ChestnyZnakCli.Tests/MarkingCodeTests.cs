@@ -58,10 +58,20 @@ public class MarkingCodeTests
         var pack = "04606203099399x-UJ*UzABm8wAYa";
         var tobacco = MarkingCodeStructure.LookupFormatGroup(pack, null);
 
-        Assert.Equal(j.daltedor.rej(), tobacco);
+        Assert.Equal(Gr.Cigarettes, tobacco);
         Assert.Equal("04606203099399x-UJ*Uz", MarkingCodeStructure.ForTrueApi(pack, tobacco));
         Assert.True(MarkingCodeStructure.IsTobaccoIdentificationCode(MarkingCodeStructure.ForTrueApi(pack, null), tobacco));
         Assert.False(MarkingCodeStructure.IsNonGs1Tobacco(pack, "shoes"));
         Assert.False(MarkingCodeStructure.Parse(pack, "shoes").IsValid);
+    }
+
+    [Fact]
+    public void TobaccoPackCodeOfTheRegistrysTobaccoGroupIsValidAndAskedByItsIdentification()
+    {
+        // cises/info names the group "tobacco"; the row keeps it as its registry group.
+        var row = new CisResult { Cis = "04606203099399x-UJ*UzABm8wAYa", RegistryGroup = "tobacco" };
+
+        Assert.True(MarkingCodeStructure.Parse(row.Cis, row.RegistryGroup).IsValid);
+        Assert.Equal("04606203099399x-UJ*Uz", row.IdentificationCode);
     }
 }

@@ -35,7 +35,8 @@ public sealed class CisResult
     public string? RegistryGroup { get; set; }
     /// <summary>The group the code's structure was checked against.</summary>
     public string? StructureProductGroup { get; set; }
-    public bool StructureValid { get; set; }
+    /// <summary>Null until the structure is checked.</summary>
+    public bool? StructureValid { get; set; }
     public string? StructureError { get; set; }
 
     public bool InfoRequested { get; set; }

@@ -24,7 +24,7 @@ public class CodesExportTests : IDisposable
                 EmissionType = ApiDictionaries.EmissionProduction, Brand = "Alfa", ProducedDate = "2026-03-01",
                 StructureValid = true, CatalogColor = "красный",
             },
-            new() { Cis = "0104607014000230215ZXcvBN", Gtin = "04607014000230", VerificationPassed = false },
+            new() { Cis = "0104607014000230215ZXcvBN", Gtin = "04607014000230", StructureValid = false, VerificationPassed = false },
         };
         var path = Path.Combine(_folder.FullName, "Коды_2.xlsx");
 
@@ -47,6 +47,16 @@ public class CodesExportTests : IDisposable
         Assert.False(first.ContainsKey("Attributes"));
         Assert.Equal(rows[1].VerificationDisplay, fields[rows[1].Cis!]["Verification"]);
         Assert.Equal("INVALID", fields[rows[1].Cis!]["Structure"]);
+    }
+
+    [Fact]
+    public void A_row_whose_structure_was_not_checked_exports_as_skipped_not_invalid()
+    {
+        var path = Path.Combine(_folder.FullName, "Коды_1.xlsx");
+
+        ExcelHelper.ExportResultsToExcel([new CisResult { Cis = "0104607014000230215ZXcvBN" }], path);
+
+        Assert.Equal("skipped", ExcelHelper.ReadEditedExport(path)!["0104607014000230215ZXcvBN"]["Structure"]);
     }
 
     [Fact]

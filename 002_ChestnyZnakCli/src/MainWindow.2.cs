@@ -87,9 +87,9 @@ public partial class MainWindow : Window
         _resultsView.Filter = IsCodeRowVisible;
         CodeColumnFilterCombo.ItemsSource = CodeColumnFilters;
         CodeColumnFilterCombo.SelectedIndex = 0;
-        StructureFilterCombo.ItemsSource = new[] { "Все", "SSCC с кодами", "GTIN в SSCC" };
+        StructureFilterCombo.ItemsSource = new[] { "Все", "Корректные", "Некорректные" };
         StructureFilterCombo.SelectedIndex = 0;
-        VerificationFilterCombo.ItemsSource = new[] { "Все", "Ошибки", "Предупреждения", "Дубли" };
+        VerificationFilterCombo.ItemsSource = new[] { "Все", "Подлинные", "Не прошли проверку", "Не проверялись" };
         VerificationFilterCombo.SelectedIndex = 0;
         DocumentsGrid.ItemsSource = _documents;
         TrueApiClient.ArchiveWarning += OnArchiveWarning;

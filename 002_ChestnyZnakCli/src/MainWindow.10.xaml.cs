@@ -361,8 +361,8 @@ public partial class MainWindow : Window
 
             UploadReadyDocumentButton.IsEnabled = false;
             UploadReadyDocumentStatusText.Text = L.T("Val_UploadReady_Sending");
-            // The whole file is signed with an attached signature, using the certificate chosen at
-            // connection time.
+            // The whole file is signed with a detached signature, as the other document uploads
+            // are, using the certificate chosen at connection time.
             var signature = Signing.SignBytes(_selectedThumbprint!, document, detached: true);
             var created = await _orgClient.CreateDocumentAsync(group.Code, documentType, format, document, signature);
             UploadReadyDocumentStatusText.Text = L.T("Val_UploadReady_AddedStatus") + created.DocumentId;

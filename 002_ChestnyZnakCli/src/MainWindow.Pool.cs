@@ -21,21 +21,4 @@ public partial class MainWindow
 
     /// <summary>The status the utilisation window is given for such a report: the final error, so it is not watched again.</summary>
     private const string ReceiptErrorText = StatusReceiptError;
-
-    /// <summary>
-    /// The Packaging section: the aggregation window over the codes in the results table, or over
-    /// its saved drafts when the table is empty.
-    /// </summary>
-    private void OpenAggregation(ProductGroupItem group)
-    {
-        try
-        {
-            new AggregationWindow(_orgClient!, CreateNationalCatalogClient(), _selectedThumbprint,
-                ConnectedInnText.Text.Trim(), group.Code, _results, _results.Count == 0) { Owner = this }.ShowDialog();
-        }
-        catch (Exception ex)
-        {
-            MessageBox.Show(this, AppErrorLog.ForUser(ex), "Агрегация", MessageBoxButton.OK, MessageBoxImage.Information);
-        }
-    }
 }

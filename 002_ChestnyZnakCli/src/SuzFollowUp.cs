@@ -59,7 +59,7 @@ public static class SuzFollowUp
         var choices = Options(group, method);
         if (choices.Count == 0) throw new InvalidOperationException($"Этот способ вывода ({SuzReference.ReleaseMethodTypeToRu(method)}) для группы «{ProductGroups.ToRu(group)}» не поддерживает UPD по ГИС МТ.");
         // A single option is taken without asking, except for production orders, where the dialog
-        // always appears because rejection is an equal alternative.
+        // always appears.
         if (!string.Equals(method, "PRODUCTION_ORDER", StringComparison.OrdinalIgnoreCase) && choices.Count == 1) return choices[0].Operation;
 
         var dialog = CreateChoiceDialog(owner, group, method);

@@ -950,7 +950,7 @@ public partial class CatalogImportWindow : Window
                 ShowResultBadge("Данные проверены", "AccentFill", "AccentSubtle");
             else if (_previewRows.Count > 0 && _loadedDataRows.Count == 0)
                 ShowResultBadge("Данные готовы к загрузке", "GreenText", "GreenSubtle");
-            else if (signed > 0 && signed == _rows.Count)
+            else if (signed > 0 && signed == _rows.Count && _rows.All(r => r.Signed))
                 ShowResultBadge($"Подписаны и переданы: {signed}", "GreenText", "GreenSubtle");
             else
                 ShowResultBadge("", "AccentFill", "AccentSubtle");

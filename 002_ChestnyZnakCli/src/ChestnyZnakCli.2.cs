@@ -10,7 +10,7 @@ public partial class EdoDocumentWizardWindow : UserControl
   /// </summary>
   public static readonly UnitOfMeasureOption Pieces=new("796","шт","Штука");
   public static IReadOnlyList<UnitOfMeasureOption> All{get;}=new List<UnitOfMeasureOption>{Pieces,
-   new("112","л","Литр"),new("356","мл","Миллилитр"),new("163","г","Грамм"),new("166","кг","Килограмм"),new("168","т","Тонна"),
+   new("112","л","Литр"),new("111","мл","Миллилитр"),new("163","г","Грамм"),new("166","кг","Килограмм"),new("168","т","Тонна"),
    new("006","м","Метр"),new("055","м²","Квадратный метр"),new("004","м³","Кубический метр"),new("222","упак","Упаковка")};
  }
 }
@@ -114,7 +114,7 @@ public sealed record BuyerEdoRoute(string Name,string Id)
   // Whitespace is tested before the character set, so spaces get their own message instead of the
   // generic one.
   if(Regex.IsMatch(id,@"\s"))return "ID содержит пробелы. Проверьте значение и попробуйте ещё раз.";
-  if(!Regex.IsMatch(id,@"^[A-Z0-9._-]+$"))return "В ID есть недопустимые символы. Допустимы латинские буквы, цифры, точка, дефис и подчёркивание.";
+  if(!Regex.IsMatch(id,@"^[A-Za-z0-9._-]+$"))return "В ID есть недопустимые символы. Допустимы латинские буквы, цифры, точка, дефис и подчёркивание.";
   // An ID starting with 2AJ must have exactly 27 letters or digits after the prefix, 30 characters
   // in all.
   if(id.StartsWith("2AJ",StringComparison.OrdinalIgnoreCase)&&!Regex.IsMatch(id[3..],@"^[0-9a-zA-Z]{27}$"))

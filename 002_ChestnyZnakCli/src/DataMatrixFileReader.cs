@@ -231,9 +231,10 @@ public static class DataMatrixFileReader
                     await decoded.Writer.WriteAsync(
                         new DecodedPage(page.Number, page.Total, codes, codes.Count == 0 ? "Код на странице не распознан" : null), token);
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (token.IsCancellationRequested)
                 {
-                    // Cancellation ends the worker; any other error becomes an error record for
+                    // Cancellation of the caller's token ends the worker; any other error,
+                    // including a timeout, becomes an error record for
                     // that page, and the other pages keep going.
                     throw;
                 }

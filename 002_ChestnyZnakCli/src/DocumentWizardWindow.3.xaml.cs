@@ -252,9 +252,9 @@ public partial class DocumentWizardWindow : Window
                 Extra1TextBox.Visibility = Visibility.Collapsed;
                 // The list is filled only once; later visits keep the same array.
                 ReturnPaidCombo.ItemsSource ??= new[] { "Возмездный", "Безвозмездный" };
-                Place(Extra2Label, 2, 0, 1);
-                Place(Extra2TextBox, 2, 1, 1);
-                Extra2Label.Margin = new Thickness(0, 6, 8, 0);
+                Place(Extra2Label, 2, 2, 1);
+                Place(Extra2TextBox, 2, 3, 1);
+                Extra2Label.Margin = new Thickness(8, 6, 8, 0);
                 Extra2Label.Text = "Номер документа возврата";
                 Extra2TextBox.ToolTip = "Номер документа, по которому товар возвращается в оборот";
                 Place(Extra4Label, 3, 0, 1);

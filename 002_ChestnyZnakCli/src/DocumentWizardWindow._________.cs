@@ -184,10 +184,10 @@ public partial class DocumentWizardWindow : Window
         string senderId, string docNumber, string docDate, string acceptDate, string releaseOrder,
         string exporterId, string exporterName, string transferText)
     {
-        // The invariant culture is tried first and Russian second, so both "2024-03-05" and
+        // Russian is tried first and the invariant culture second, so both "2024-03-05" and
         // "05.03.2024" style input parse.
-        if (!DateTime.TryParse(transferText, CultureInfo.InvariantCulture, DateTimeStyles.None, out var customsClearance) &&
-            !DateTime.TryParse(transferText, new CultureInfo("ru-RU"), DateTimeStyles.None, out customsClearance))
+        if (!DateTime.TryParse(transferText, new CultureInfo("ru-RU"), DateTimeStyles.None, out var customsClearance) &&
+            !DateTime.TryParse(transferText, CultureInfo.InvariantCulture, DateTimeStyles.None, out customsClearance))
             throw new InvalidOperationException(Strings.AcceptTransferDateStop);
         return new Dictionary<string, object>
         {

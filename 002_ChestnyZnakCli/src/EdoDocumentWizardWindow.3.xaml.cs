@@ -476,12 +476,15 @@ public partial class EdoDocumentWizardWindow : UserControl
             {
                 throw new InvalidOperationException("Такой код уже есть в документе.");
             }
+            var gtin = string.IsNullOrWhiteSpace(detail.Gtin)
+                ? MarkingCodeStructure.Parse(replacement).Gtin
+                : detail.Gtin;
             var name = string.IsNullOrWhiteSpace(detail.ProductName)
-                ? "Товар без наименования (GTIN " + detail.Gtin
+                ? "Товар без наименования (GTIN " + gtin
                 : detail.ProductName;
             // A replacement has to have the row's exact GTIN and resolved name; otherwise it is
             // refused, so the row is never moved to another product.
-            if (!string.Equals(row.Gtin, detail.Gtin ?? "", StringComparison.Ordinal)
+            if (!string.Equals(row.Gtin, gtin ?? "", StringComparison.Ordinal)
                 || !string.Equals(row.Name, name, StringComparison.Ordinal))
             {
                 throw new InvalidOperationException(

@@ -213,10 +213,10 @@ public partial class EdoDocumentWizardWindow : UserControl
 
         // For a 12-digit INN the name is treated as a sole proprietor's full name. The
         // "индивидуальный предприниматель" wording is removed wherever it appears, and a leading
-        // "ИП" plus the character after it is cut off, so the remaining words read as surname,
+        // "ИП" followed by a space is cut off, so the remaining words read as surname,
         // first name and optional patronymic.
         var normalizedName = name.Replace("индивидуальный предприниматель", string.Empty, StringComparison.OrdinalIgnoreCase).Trim();
-        if (normalizedName.StartsWith("ИП", StringComparison.OrdinalIgnoreCase)) normalizedName = normalizedName[3..].Trim();
+        if (normalizedName.StartsWith("ИП ", StringComparison.OrdinalIgnoreCase)) normalizedName = normalizedName[3..].Trim();
         // Example: "ИП Иванов Иван Петрович Оглы" gives surname "Иванов", first name "Иван" and
         // patronymic "Петрович Оглы"; every word after the second is joined into the patronymic.
         var parts = normalizedName.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
@@ -263,14 +263,15 @@ public partial class EdoDocumentWizardWindow : UserControl
         // Agent-calculated VAT is not derived from the rate. It is taken as typed, so the row
         // total depends on the user-entered amount.
         if (vatRate == "НДС исчислен агентом") return ParseDecimal(displayedVat, "НДС агента");
-        // A fraction rate such as "20/120" extracts VAT from a VAT-inclusive amount. Example: net
-        // 120.00 * 20 / 120 = 20.00, rounded to 2 places.
+        // A fraction rate such as "20/120" is the VAT's share of the VAT-inclusive amount, so on
+        // the net it is 20 / (120 - 20). Example: net 100.00 * 20 / 100 = 20.00, rounded to 2
+        // places, for a gross of 120.00.
         if (vatRate.Contains('/'))
         {
             var pair = vatRate.Split('/');
             var vat = ParseDecimal(pair[0], "ставка НДС");
             var gross = ParseDecimal(pair[1], "ставка НДС");
-            return decimal.Round(net * vat / gross, 2);
+            return decimal.Round(net * vat / (gross - vat), 2);
         }
         // A percentage rate is applied to the row net sum. Example: "20%" on 150.00 gives 30.00;
         // "10%" on 0.05 gives 0.005, which rounds to 0.00 under the default banker's rounding.

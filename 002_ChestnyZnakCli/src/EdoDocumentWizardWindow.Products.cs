@@ -163,8 +163,10 @@ public partial class EdoDocumentWizardWindow
             {
                 var parts = rate.Split('/');
                 if (!TryDecimal(parts[0], out var numerator) || !TryDecimal(parts[1], out var denominator) || denominator == 0) return false;
-                // For example, a net of 110 at 10/110 gives a VAT of 10.
-                vat = decimal.Round(net * numerator / denominator, 2);
+                // The rate is the tax share of the gross, as in the gross setter, so on the net it
+                // is numerator / (denominator - numerator). For example, a net of 100 at 10/110
+                // gives a VAT of 10.
+                vat = decimal.Round(net * numerator / (denominator - numerator), 2);
             }
             else { if (!TryDecimal(rate.Replace("%", ""), out var percent)) return false; vat = decimal.Round(net * percent / 100m, 2); }
             gross = net + vat; return true;

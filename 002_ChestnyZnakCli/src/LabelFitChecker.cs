@@ -43,7 +43,7 @@ public sealed class LabelFitChecker
             // the maximum's length. For example, a maximum of 4711 is measured as the prefix plus
             // "8888".
             var numberText = element.Prefix + new string('8', Math.Max(1, maxText.Length));
-            var probe = new TextBlock { Text = numberText, FontFamily = new FontFamily(element.FontFamily), FontSize = Math.Max(1, element.FontSize), FontWeight = element.Bold ? FontWeights.Bold : FontWeights.Normal };
+            var probe = new TextBlock { Text = numberText, FontFamily = element.FontFamily == LabelLayoutSettings.EmbeddedFontFamily ? LabelVisualFactory.EmbeddedFont ?? new FontFamily(element.FontFamily) : new FontFamily(element.FontFamily), FontStyle = element.Italic ? System.Windows.FontStyles.Italic : System.Windows.FontStyles.Normal, FontSize = Math.Max(1, element.FontSize), FontWeight = element.Bold ? FontWeights.Bold : FontWeights.Normal };
             probe.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // Converts the width to millimetres and adds 1 mm of margin.
             var neededMm = probe.DesiredSize.Width / 3.7795275590551185 + 1;

@@ -553,8 +553,8 @@ public partial class LabelPrintWindow : Window
             dialog.ShowDialog();
             var loaded = MarketplaceBarcodeStore.Load();
             // Reloaded from the store after the dialog, so edits made there reach the items. A
-            // GTIN with no saved barcode gets the no-value text.
-            foreach (var item in _items) item.MarketplaceBarcode = loaded.GetValueOrDefault(item.Gtin, Txt.Get("Common.NoValue"));
+            // GTIN with no saved barcode is left without one.
+            foreach (var item in _items) item.MarketplaceBarcode = loaded.GetValueOrDefault(item.Gtin, "");
             RefreshPreview();
         }
         catch (Exception ex) { MessageBox.Show(this, AppErrorLog.ForUser(ex), Txt.Get("LabelWindow.Marketplace")); }

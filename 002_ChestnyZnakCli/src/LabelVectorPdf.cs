@@ -351,6 +351,11 @@ internal sealed class LabelVectorPdf
             bytes = memory.ToArray();
         }
 
+        // A collection holds several faces; only the used face is extracted as a standalone font.
+        if (bytes.Length > 4 && bytes[0] == (byte)'t' && bytes[1] == (byte)'t' &&
+            bytes[2] == (byte)'c' && bytes[3] == (byte)'f')
+            bytes = typeface.ComputeSubset(font.Widths.Keys);
+
         // A leading OTTO tag marks CFF outlines, which embed as FontFile3/CIDFontType0; other data
         // is treated as TrueType with FontFile2 and Length1.
         var opentype = bytes.Length > 4 && bytes[0] == (byte)'O' && bytes[1] == (byte)'T' &&

@@ -348,7 +348,7 @@ public sealed record SuzPackageMeasure(
             throw new System.InvalidOperationException("AI упаковки не совпал с типом измерения карточки");
         }
 
-        var mantissaStart = Prefix == "3100" ? 2 : 4;
+        var mantissaStart = 4;
         if (segment.Length <= mantissaStart)
         {
             throw new System.InvalidOperationException("Сегмент AI 31 не содержит мантиссы");

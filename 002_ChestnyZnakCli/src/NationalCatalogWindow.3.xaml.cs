@@ -66,7 +66,7 @@ public partial class NationalCatalogWindow
                 row.Value = ProductKindCombo.Text.Trim();
             else if (name.Contains("вид") && name.Contains("изделия для пожилых и инвалидов")) row.Value = "";
             else if (name.Contains("цвет")) row.Value = ColorTextBox.Text.Trim();
-            else if (name.Contains("пол") || name == "гендерный признак") row.Value = GenderCombo.Text.Trim();
+            else if ((name.Contains("пол") && !name.Contains("наименование")) || name == "гендерный признак") row.Value = GenderCombo.Text.Trim();
             else if (name.Contains("состав")) row.Value = CompositionTextBox.Text.Trim();
             else if (name.Contains("реквизиты подтверждающего документа") ||
                      name.Contains("основного документа технического регулирования") ||
@@ -295,10 +295,9 @@ public partial class NationalCatalogWindow
         {
             var start = int.Parse(range.Groups[1].Value);
             var end = int.Parse(range.Groups[2].Value);
-            // A range typed without a step leaves group 3 empty, so int.Parse throws and the
-            // message shown is the parse error, not the range hint. Example: "40-50;2" gives 40,
-            // 42, 44, 46, 48, 50.
-            var step = int.Parse(range.Groups[3].Value);
+            // A range typed without a step leaves group 3 empty, so the step defaults to one.
+            // Example: "40-50;2" gives 40, 42, 44, 46, 48, 50.
+            var step = range.Groups[3].Success ? int.Parse(range.Groups[3].Value) : 1;
             // Caps a range at 101 values and rejects reversed or zero-step ranges before
             // Enumerable.Range is sized.
             if (step <= 0 || end < start || (end - start) / step > 100)

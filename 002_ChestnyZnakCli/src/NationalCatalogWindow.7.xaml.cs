@@ -36,9 +36,9 @@ public partial class NationalCatalogWindow
     private string RequiredCurrentTnved()
     {
         var value = CurrentTnvedInput();
-        // Light industry accepts only 10 digits here, despite its message mentioning 4–10; other
-        // groups also accept a 4-digit group code. A 6- or 8-digit code is rejected in both cases.
-        if (!((value.Length == 10 || (!_isLightIndustry && value.Length == 4)) && value.All(char.IsDigit))) throw new InvalidOperationException(_isLightIndustry
+        // Light industry also accepts a 4-digit group code; other groups accept only 10 digits.
+        // A 6- or 8-digit code is rejected in both cases.
+        if (!((value.Length == 10 || (_isLightIndustry && value.Length == 4)) && value.All(char.IsDigit))) throw new InvalidOperationException(_isLightIndustry
             ? "Введите или выберите существующий 4–10-значный код ТН ВЭД лёгкой промышленности."
             : "Введите или выберите существующий 10-значный код ТН ВЭД.");
         return value;
@@ -61,11 +61,11 @@ public partial class NationalCatalogWindow
         // international, digital, Asian, marking) before the system check applies.
         if (!IsSizeValueAttribute(name)) return false;
         var russian = ContainsAny(name, "росс", "оте");
-        // With a Russian size system selected, only non-Russian size attributes match. With none
+        // With a Russian size system selected, only Russian size attributes match. With none
         // selected or any other system, Russian ones match, and so do the rest unless they name
         // Spain or the USA.
         if (!string.IsNullOrWhiteSpace(sizeSystem) && sizeSystem.Contains("росс", StringComparison.OrdinalIgnoreCase))
-            return !russian;
+            return russian;
         return russian || !ContainsAny(name, "испания", "сша");
     }
 

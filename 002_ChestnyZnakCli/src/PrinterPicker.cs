@@ -173,9 +173,9 @@ internal static class PrinterPicker
     private static PrintTicket TicketFor(string name, PrintQueue queue)
     {
         queue.Refresh();
-        // Refresh pulls the queue's current settings. The user ticket is preferred, then the queue
-        // default, then an empty ticket, so the result is never null.
-        return queue.UserPrintTicket ?? queue.DefaultPrintTicket ?? new PrintTicket();
+        // Refresh pulls the queue's current settings. The stored ticket is preferred, then the user
+        // ticket, then the queue default, then an empty ticket, so the result is never null.
+        return LoadTicket(name) ?? queue.UserPrintTicket ?? queue.DefaultPrintTicket ?? new PrintTicket();
     }
 
     /// <param name="preview">

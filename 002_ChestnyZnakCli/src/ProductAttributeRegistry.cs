@@ -8,7 +8,7 @@ public sealed record ProductGroupInfo(string[] Prefixes, string Name, string Not
 public static class AttributeGuidance
 {
     /// <summary>
-    /// Group code that Check compares a 10-digit article or code value against; empty means that
+    /// Group code that Check compares a 10- or 4-digit article or code value against; empty means that
     /// comparison never rejects.
     /// </summary>
     public static string CurrentTnved { get; set; } = "";
@@ -177,7 +177,8 @@ public static class AttributeGuidance
             // 4-значный код — это GTIN, а правильный код ТН ВЭД 10 цифр.
             // Если код текущей группы — 10 цифр, а введено 4, Честный знак
             // отклонит с: «артикул/код ТН ВЭД не соответствует группе».
-            if (CurrentTnved.Length >= digits.Length && !CurrentTnved.StartsWith(digits, StringComparison.Ordinal) && digits.Length == 10)
+            if ((CurrentTnved.Length >= digits.Length && !CurrentTnved.StartsWith(digits, StringComparison.Ordinal) && digits.Length == 10)
+                || (CurrentTnved.Length == 10 && digits.Length == 4))
                 return "артикул/код ТН ВЭД не совпадает с кодом группы — Честный знак отклонит группу";
         }
         else if (n.Contains("температур"))
@@ -194,10 +195,9 @@ public static class AttributeGuidance
             if (!double.TryParse(v.Replace(',', '.'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var number) || number <= 0)
                 return "объём содержит лишние символы — нужно только число в литрах, например 5.6";
         }
-        else if (n.Contains("состав") && !n.Contains("процент") && !n.Contains("проц"))
+        else if (n.Contains("назначен") || n.Contains("применен"))
         {
-            // These limits apply only to composition names without a percentage word; percentage
-            // composition is not validated here.
+            // These limits apply only to purpose or use names; composition is not validated here.
             if (v.Length > 30)
                 return "назначение или применение должно быть краткой фразой для каждого вида товара";
             if (v.Contains(',') || v.Contains(';'))

@@ -159,8 +159,9 @@ namespace ChestnyZnakCli
                 foreach (var row in _rows)
                     row.IsCryptographicallyValid = result.GetValueOrDefault(row.Cis);
                 CodesGrid.Items.Refresh();
-                // Only an explicit false counts toward the attention total.
-                var invalid = _rows.Count(row => row.IsCryptographicallyValid == false);
+                // Every row not explicitly confirmed, including unverified ones, counts toward the
+                // attention total.
+                var invalid = _rows.Count(row => row.IsCryptographicallyValid != true);
                 StatusText.Text = invalid == 0
                     ? $"Проверка завершена: подлинны все коды ({_rows.Count})"
                     : $"Проверка завершена: {invalid} строк требуют внимания из {_rows.Count}";

@@ -601,7 +601,7 @@ public partial class RemarkDocumentWindow : Window
             var responses = await _client.GetCisInfoBatchAsync(uniqueCodes, _productGroup);
             // Ответ может содержать тысячи КМ, поэтому словарь строится один раз.
             var byCode = responses.Where(e => e.CisInfo != null)
-                .GroupBy(e => DocumentUin(e.CisInfo!.RequestedCis ?? e.CisInfo.Cis ?? ""))
+                .GroupBy(e => UinKey(e.CisInfo!.RequestedCis ?? e.CisInfo.Cis ?? ""))
                 .ToDictionary(g => g.Key, g => g.First().CisInfo!, StringComparer.Ordinal);
             var checkedLines = 0;
             mismatches = [];
@@ -613,7 +613,7 @@ public partial class RemarkDocumentWindow : Window
                 var newParsed = MarkingCodeStructure.Parse(row.NewCode);
                 if (row.NewCode.Length == 0) errors.Add("нет нового кода");
                 else if (!newParsed.IsValid && !IsBareIdentification(row.NewCode)) errors.Add("вводимый код не является кодом маркировки");
-                else if (!byCode.TryGetValue(DocumentUin(row.NewCode), out newDetail))
+                else if (!byCode.TryGetValue(UinKey(row.NewCode), out newDetail))
                 {
                     row.Gtin = newParsed.Gtin;
                     row.NewStatus = "не найден в шлюзе";
@@ -641,7 +641,7 @@ public partial class RemarkDocumentWindow : Window
                 var oldErrors = new List<string>();
                 if (row.PreviousCode.Length > 0)
                 {
-                    if (!byCode.TryGetValue(DocumentUin(row.PreviousCode), out var oldDetail))
+                    if (!byCode.TryGetValue(UinKey(row.PreviousCode), out var oldDetail))
                     {
                         oldErrors.Add("выводимый код не найден в шлюзе");
                         row.OldStatus = "не найден";
@@ -681,7 +681,7 @@ public partial class RemarkDocumentWindow : Window
                 var foreignOldCode = oldErrors.Count > 0
                     && oldErrors.All(m => m.StartsWith("выводимый код принадлежит участнику", StringComparison.Ordinal))
                     && !requiresOldCode;
-                if (foreignOldCode && byCode.TryGetValue(DocumentUin(row.PreviousCode), out var foreignDetail))
+                if (foreignOldCode && byCode.TryGetValue(UinKey(row.PreviousCode), out var foreignDetail))
                     mismatches.Add((row.Number - 1, foreignDetail.OwnerInn));
 
                 row.Validation = errors.Count > 0 ? string.Join("; ", errors)

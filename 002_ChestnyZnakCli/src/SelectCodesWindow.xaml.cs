@@ -53,6 +53,7 @@ public partial class SelectCodesWindow : Window
 
     private void SelectVisibleButton_Click(object sender, RoutedEventArgs e)
     {
+        CodesGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
         foreach (var row in _visible)
             row.IsSelected = true;
         // SelectCodeRow raises no change notifications, so the grid only shows the new checkbox
@@ -62,6 +63,7 @@ public partial class SelectCodesWindow : Window
 
     private void ClearButton_Click(object sender, RoutedEventArgs e)
     {
+        CodesGrid.CommitEdit(System.Windows.Controls.DataGridEditingUnit.Row, true);
         foreach (var row in _all)
             row.IsSelected = false;
         CodesGrid.Items.Refresh();

@@ -45,7 +45,7 @@ public static class ShelfLife
 		// numbers are matched.
 		if (text.Length == 0 || text.Contains('%') || text.Contains('[') || text.Contains(']'))
 			return null;
-		var matches = Regex.Matches(text, @"(\d+(?:[.,]\d+)?)\s*(г|а|у|м|д|ч)(?:ут|[оае]?д|[оае]?д|[оае]?д)?\b");
+		var matches = Regex.Matches(text, @"(\d+(?:[.,]\d+)?)\s*([а-я]+)?");
 		if (matches.Count == 0)
 			return null;
 		double totalDays = 0; int totalMonths = 0; bool anyDays = false;
@@ -124,7 +124,7 @@ public static class ShelfLife
 			return "месяц";
 		if (token.StartsWith("нед"))
 			return "неделя";
-		if (token.StartsWith("сут") || token.StartsWith("дня") || token.StartsWith("дне"))
+		if (token.StartsWith("сут") || token.StartsWith("дня") || token.StartsWith("дне") || token.StartsWith("ден"))
 			return "день";
 		if (token.StartsWith("час") || token.StartsWith("часа") || token == "ч")
 			return "час";

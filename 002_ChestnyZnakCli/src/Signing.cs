@@ -230,7 +230,7 @@ public static class Signing
         DateTime validFrom = Convert.ToDateTime(validCertificate.ValidFromDate);
         DateTime validTo = Convert.ToDateTime(validCertificate.ValidToDate);
         if (now < validFrom || now > validTo) throw new InvalidOperationException(Russian.CertificateNotCurrentlyValid);
-        try { if (!(bool)validCertificate.IsValid()) throw new InvalidOperationException(Russian.CertificateChainInvalid); }
+        try { if (!(bool)validCertificate.IsValid().Result) throw new InvalidOperationException(Russian.CertificateChainInvalid); }
         catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { }
         var signer = Activator.CreateInstance(Type.GetTypeFromProgID(Russian.CadesSignerProgId)!)!;
         ((dynamic)signer).Certificate = certificate;

@@ -42,7 +42,7 @@ public class SuzClient
     /// </summary>
     public async Task<SuzPingResponse> PingAsync()
     {
-        var url = $"{_baseUrl}/orders/reference/gtin/{Uri.EscapeDataString(_omsId)}";
+        var url = $"{_baseUrl}/ping?omsId={Uri.EscapeDataString(_omsId)}";
         using var response = await SendAsync(HttpMethod.Get, url, signBody: true);
         await ThrowIfError(response);
         var ping = JsonSerializer.Deserialize<SuzPingResponse>(await response.Content.ReadAsStringAsync())

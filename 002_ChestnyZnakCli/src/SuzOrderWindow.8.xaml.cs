@@ -469,7 +469,7 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
                          line.IsSet ? "set" :
                          "component")
                      .OrderBy(g => g.Key == "water" ? 0 : g.Key == "set" ? 1 : 2)
-                     .Take((Math.Min(bufferLines.Count, 10) + 1) / 2))
+                     .Take(Math.Min(bufferLines.Count, 10)))
             {
                 string key = group.Key;
                 string typeTitle = key == "component" ? SuzUi.Text("component", "Компонент") : SuzUi.Text(key, key == "water" ? "Вода" : "Набор");
@@ -536,6 +536,12 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
             Button ActionButton(string text, string style, RoutedEventHandler click) =>
                 SuzUi.CreateSecondaryButton(text, style, click);
 
+            Button AtColumn(Button button, int column)
+            {
+                Grid.SetColumn(button, column);
+                return button;
+            }
+
             bufferPanel.Children.Add(new System.Windows.Controls.Grid
             {
                 Margin = new Thickness(0, 12, 0, 0),
@@ -549,10 +555,10 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
                 },
                 Children =
                 {
-                    ActionButton(SuzUi.Text("mark_filled", "Заполненным"), "PrimaryButtonStyle", (_, _) => AssignEmptyBufferCodes(card)),
-                    ActionButton(SuzUi.Text("export_csv", "CSV"), "SecondaryButtonStyle", (_, _) => { RestoreCardSelection(card); OrderCsvExportButton_Click(this, new RoutedEventArgs()); }),
-                    ActionButton(SuzUi.Text("export_excel", "Excel"), "SecondaryButtonStyle", (_, _) => { RestoreCardSelection(card); OrderExcelExportButton_Click(this, new RoutedEventArgs()); }),
-                    ActionButton(SuzUi.Text("fix_production", "Зафиксировать ввод"), "SecondaryButtonStyle", (_, _) => { RestoreCardSelection(card); CreateUtilisationMenuItem_Click(this, new RoutedEventArgs());  })
+                    AtColumn(ActionButton(SuzUi.Text("mark_filled", "Заполненным"), "PrimaryButtonStyle", (_, _) => AssignEmptyBufferCodes(card)), 0),
+                    AtColumn(ActionButton(SuzUi.Text("export_csv", "CSV"), "SecondaryButtonStyle", (_, _) => { RestoreCardSelection(card); OrderCsvExportButton_Click(this, new RoutedEventArgs()); }), 1),
+                    AtColumn(ActionButton(SuzUi.Text("export_excel", "Excel"), "SecondaryButtonStyle", (_, _) => { RestoreCardSelection(card); OrderExcelExportButton_Click(this, new RoutedEventArgs()); }), 2),
+                    AtColumn(ActionButton(SuzUi.Text("fix_production", "Зафиксировать ввод"), "SecondaryButtonStyle", (_, _) => { RestoreCardSelection(card); CreateUtilisationMenuItem_Click(this, new RoutedEventArgs());  }), 3)
                 }
             });
 

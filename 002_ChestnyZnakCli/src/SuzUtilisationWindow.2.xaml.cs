@@ -127,14 +127,14 @@ public partial class SuzUtilisationWindow : Window
         if (lines.Length == 0)
             yield break;
 
-        // The scan keeps the first line whose cells mention a code-like header word. Everything up
-        // to and including that line is skipped. With no header, headerIndex stays -1 and reading
-        // starts at line 0.
+        // The scan keeps the first line that holds no code and whose cells mention a code-like
+        // header word. Everything up to and including that line is skipped. With no header,
+        // headerIndex stays -1 and reading starts at line 0.
         var headerIndex = -1;
         for (var line = 0; line < lines.Length; line++)
         {
             var cells = UnquoteCell(lines[line]).Split(['\t', ';', ',']);
-            if (headerIndex < 0 && cells.Select(cell => UnquoteCell(cell).ToLowerInvariant()).Any(cell => cell.Contains("код") || cell.Contains("cis") || cell.Contains("марк") || cell.Contains("datamatrix") || cell.Contains("data matrix")))
+            if (headerIndex < 0 && ExtractMarkingCode(lines[line]) == null && cells.Select(cell => UnquoteCell(cell).ToLowerInvariant()).Any(cell => cell.Contains("код") || cell.Contains("cis") || cell.Contains("марк") || cell.Contains("datamatrix") || cell.Contains("data matrix")))
                 headerIndex = line;
         }
 

@@ -390,7 +390,7 @@ public partial class SuzUtilisationWindow // Utilisation/report dialog.
         var grouped = errors.GroupBy(error => error[(error.IndexOf(": ", StringComparison.Ordinal) + 2)..]).ToList();
         // When every code failed with this same reason, the lookup service is blamed rather than
         // the codes.
-        if (grouped.Count == 1 && grouped[0].Key == "Код не введён в оборот у владельца: для отчёта СУЗБГ/ЗАК он должен быть в статусе «Выбыл» или «В обороте».")
+        if (grouped.Count == 1 && grouped[0].Key == "Token.CIS не вернул данные по коду.")
         {
             return $"Проверены все {errors.Count} кодов. Token.CIS и резервный сервис проверки кодов не вернули по ним данных — возможно, сервис временно недоступен.{Environment.NewLine}{Environment.NewLine}Повторите проверку, не собирая файл заново. При повторном отказе не коды неверные, а проверка временно не удалась.";
         }

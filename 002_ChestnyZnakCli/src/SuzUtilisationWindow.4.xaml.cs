@@ -179,7 +179,7 @@ public partial class SuzUtilisationWindow : Window
         var input = new System.Windows.Controls.TextBox();
         var unitLabel = new TextBlock { Margin = new Thickness(0, 12, 0, 0) };
         var message = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        Action updateUnit = () => unitLabel.Text = $"Изделий данной группы в первичной упаковке, {(scope.SelectedItem is QuantityTarget t ? t.Rows[0].QuantityRule!.Unit : "")}:";
+        Action updateUnit = () => unitLabel.Text = $"Изделий данной группы в первичной упаковке, {(scope.SelectedItem is QuantityTarget t ? t.Rows[0].QuantityRule?.Unit ?? "" : "")}:";
         scope.SelectionChanged += (_, _) => updateUnit();
         updateUnit();
         var apply = new Button { Content = "Применить", IsDefault = true, IsEnabled = false };
@@ -191,7 +191,7 @@ public partial class SuzUtilisationWindow : Window
         {
             // The input is checked only against the first row's rule. ApplyQuantity checks every
             // row again when the value is applied.
-            try { if (scope.SelectedItem is QuantityTarget selected) selected.Rows[0].QuantityRule!.Encode(input.Text); apply.IsEnabled = true; message.ClearValue(TextBlock.ForegroundProperty); message.Text = ""; }
+            try { if (scope.SelectedItem is QuantityTarget selected) selected.Rows[0].QuantityRule?.Encode(input.Text); apply.IsEnabled = true; message.ClearValue(TextBlock.ForegroundProperty); message.Text = ""; }
             catch (InvalidOperationException ex) { apply.IsEnabled = false; message.Foreground = System.Windows.Media.Brushes.DarkRed; message.Text = ex.Message; }
         };
         apply.Click += (_, _) =>

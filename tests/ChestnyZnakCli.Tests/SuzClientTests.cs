@@ -118,6 +118,17 @@ public class SuzClientTests
     }
 
     [Fact]
+    public async Task Ping_asks_the_station_for_its_own_oms_id()
+    {
+        var handler = new SuzHandler(Answer($"{{\"omsId\":\"{Oms}\",\"apiVersion\":\"3\",\"omsVersion\":\"3.1\"}}"));
+
+        var ping = await Client(handler, []).PingAsync();
+
+        Assert.Equal(Oms, ping.OmsId);
+        Assert.Equal($"/api/v3/ping?omsId={Oms}", Assert.Single(handler.Requests).Uri.PathAndQuery);
+    }
+
+    [Fact]
     public async Task Utilisation_report_is_sent_and_its_status_read()
     {
         // A group that needs the report in SUZ (the hidden table's codes, as the program has them).

@@ -82,4 +82,23 @@ public class SuzExpirationRulesTests
 
         Assert.Equal("Срок годности не может быть раньше даты производства.", error.Message);
     }
+
+    [Fact]
+    public void Shelf_life_is_read_from_the_card_s_words()
+    {
+        Assert.Equal((24, "месяц"), ShelfLife.FromCard(Card(null, ("Срок годности", "2 года"))));
+        Assert.Equal((18, "месяц"), ShelfLife.FromCard(Card(null, ("Срок годности", "1 год 6 месяцев"))));
+        Assert.Equal((1, "день"), ShelfLife.FromCard(Card(null, ("Срок годности", "1 день"))));
+    }
+
+    [Fact]
+    public void A_weight_measure_of_the_card_reads_back_the_segment_it_writes()
+    {
+        var measure = SuzPackageMeasure.FromCard("18", Card(null, ("Тип переменной характеристики", "Кратное весу")))!;
+
+        var segment = measure.Encode("12");
+
+        Assert.Equal("310000000012", segment);
+        Assert.Equal(12m, measure.Decode(segment));
+    }
 }

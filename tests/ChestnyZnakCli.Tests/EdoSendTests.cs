@@ -43,6 +43,7 @@ public sealed class EdoSendTests : DataFolderTest
         // The operators' ids pass: the check BuildXml, the directory and the history apply.
         Assert.Null(BuyerEdoRoute.ManualFormatError(BuyerRoute));
         Assert.Null(BuyerEdoRoute.ManualFormatError(SellerRoute));
+        Assert.Null(BuyerEdoRoute.ManualFormatError("2AL-c7b4e0a1-3f2d-4e5b-9a6c-1d2e3f4a5b6c-00001"));
         Assert.Equal("ДИАДОК", BuyerEdoRoute.OperatorLabel(BuyerRoute));
 
         Assert.Contains("пробел", BuyerEdoRoute.ManualFormatError("2AJ 0123456789"));

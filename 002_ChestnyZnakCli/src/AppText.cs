@@ -14,7 +14,7 @@ internal static class AppText
     public static string CertificatesFoundSuffix() => ".";
     public static string NoCertificatesFound() => "Сертификаты не найдены. Подключите носитель с ключом и нажмите «Обновить».";
 
-    // "--open-tab key environment INN group", as MainWindow.5 starts a new window.
+    // "--open-tab key environment INN group", as MainWindow.WorkspaceTabs starts a new window.
     public static string OpenTabArgument() => "--open-tab";
     public static string SandboxEnvironment() => "sandbox";
     public static string ProductionEnvironment() => "production";

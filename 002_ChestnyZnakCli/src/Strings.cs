@@ -3,7 +3,7 @@ namespace ChestnyZnakCli;
 /// <summary>Тексты и значения главного окна, мастера документов, отправки WB FBS и выбора кодов из базы.</summary>
 internal static class Strings
 {
-    // National Catalog lookup for the codes table (MainWindow.9).
+    // National Catalog lookup for the codes table (MainWindow.CatalogInfo).
     public const string Uoz = "В выбранных строках нет GTIN: сведения из Национального каталога запросить не по чему.";
     public const string Gyx = "Национальный каталог";
     public const string Uya = "Запрашиваю карточки Национального каталога: GTIN ";
@@ -40,7 +40,7 @@ internal static class Strings
     // Stored when the card gives no shelf life, so the column counts as filled.
     public const string Vd = "не указан";
 
-    // Column layout key of the codes table, the same as in MainWindow.2.
+    // Column layout key of the codes table, the same as in MainWindow.State.
     public const string Vm = "results:main";
     public const string Vn = "";
 

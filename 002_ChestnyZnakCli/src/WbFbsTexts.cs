@@ -60,7 +60,7 @@ public static partial class L
     public const string WbFbsDocumentAddress = "Для продажи укажите код ФИАС адреса места деятельности (GUID).";
     public const string WbFbsDocumentKpp = "КПП должен состоять из 9 символов.";
 
-    // The documents section's and the codes table's Excel export texts, by key (MainWindow.10).
+    // The documents section's and the codes table's Excel export texts, by key (MainWindow.Documents).
 
     /// <summary>The text of a key; a key the table lacks is shown as itself.</summary>
     public static string T(string key) => Texts.TryGetValue(key, out var text) ? text : key;

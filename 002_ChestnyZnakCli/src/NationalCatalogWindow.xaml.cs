@@ -63,7 +63,7 @@ public partial class NationalCatalogWindow : UserControl
     private string _lastLoadedCategoriesTnved = "";
     private bool _submitting;
 
-    // The controls InitializeComponent builds in code (NationalCatalogWindow.7.xaml.cs).
+    // The controls InitializeComponent builds in code (NationalCatalogWindow.Layout.cs).
     private TabControl WorkspaceTabs = null!;
     private TabItem CardsTab = null!;
     private TabItem EditorTab = null!;

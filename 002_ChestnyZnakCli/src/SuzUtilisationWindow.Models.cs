@@ -11,8 +11,7 @@ namespace ChestnyZnakCli;
 
 public partial class SuzUtilisationWindow : Window
 {
-    // A sent report as the receipt file keeps it: .4's copy (defaults, nullable keys and error),
-    // the fuller of the two declarations, stands here in place of this file's own.
+    // A sent report as the receipt file keeps it.
     private sealed partial record SentPart(
         string Id,
         DateTime? Expiration,

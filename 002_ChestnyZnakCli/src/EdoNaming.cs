@@ -2,7 +2,7 @@ namespace ChestnyZnakCli;
 
 /// <summary>
 /// Texts and formats of the UPD wizard's route, marketplace and PDF import parts
-/// (EdoDocumentWizardWindow.2.xaml.cs).
+/// (EdoDocumentWizardWindow.Import.cs).
 /// </summary>
 internal static class EdoNaming
 {

@@ -1,6 +1,6 @@
 namespace ChestnyZnakCli;
 
-/// <summary>Texts of the UPD wizard's buyer search and code loading (WizardWindow.xaml.cs).</summary>
+/// <summary>Texts of the UPD wizard's buyer search and code loading (EdoDocumentWizardWindow.Parties.cs).</summary>
 internal static class WizardStrings
 {
     // Buyer search.

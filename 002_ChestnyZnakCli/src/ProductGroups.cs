@@ -39,7 +39,7 @@ namespace ChestnyZnakCli
         public const string Drugs = Gr.Pharmaceuticals;
 
         // Group codes the SUZ windows compare with: alcohol, whose orders take one release method
-        // (the order texts' S.Ka24ab98aab), and the groups whose True API code the code around
+        // (the order texts' SuzOrderTexts.FixedReleaseGroup), and the groups whose True API code the code around
         // does not tell, which keep a code of their own that matches no real group (the order's
         // price column, the construction groups' registered places and package flag).
         public const string Alco = SuzReference.SpiritsGroup;

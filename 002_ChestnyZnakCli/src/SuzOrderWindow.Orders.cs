@@ -23,46 +23,46 @@ public partial class SuzOrderWindow : UserControl
             EnsureVerified();
             if (!OrderProductsGrid.CommitEdit(DataGridEditingUnit.Cell, true) ||
                 !OrderProductsGrid.CommitEdit(DataGridEditingUnit.Row, true))
-                throw new InvalidOperationException(S.K7cfba33e12);
-            if (_products.Count == 0) throw new InvalidOperationException(S.K4caf8add0c);
+                throw new InvalidOperationException(SuzOrderTexts.GridEditFailed);
+            if (_products.Count == 0) throw new InvalidOperationException(SuzOrderTexts.NoOrderRows);
             if (SuzReference.TemplateIdByProductGroup.GetValueOrDefault(_productGroup) <= 0)
-                throw new InvalidOperationException(S.K27f45c7f22);
+                throw new InvalidOperationException(SuzOrderTexts.NoCodeTemplate);
             var rows = _products.ToList();
             var containsSet = rows.Any(static row => row.OutputType == "set");
             var batches = OperationRequirements.SplitSuzOrders(rows);
             // Refuses requests that would be split into more than 100 orders. Nothing is sent in
             // that case.
             if (batches.Count > 100)
-                throw new InvalidOperationException(S.K1097beee7f + batches.Count +
-                                                    S.Kaec4760d5c + 100 + S.K1a3e1b7ce5);
+                throw new InvalidOperationException(SuzOrderTexts.TooManyOrdersPrefix + batches.Count +
+                                                    SuzOrderTexts.TooManyOrdersMiddle + 100 + SuzOrderTexts.TooManyOrdersSuffix);
             foreach (var batch in batches)
             foreach (var row in batch)
             {
                 NormalizeGtin(row.Gtin);
                 if (!SuzCardType.IsSupported(_productGroup, row.CisType))
-                    throw new InvalidOperationException(S.Kdb11c90184 + row.TypeDisplay + S.K337b886980);
+                    throw new InvalidOperationException(SuzOrderTexts.CodeTypeUnavailablePrefix + row.TypeDisplay + SuzOrderTexts.CodeTypeUnavailableSuffix);
                 // The limit per row depends on how many rows share an order: 2,000,000 for an
                 // order with one row, 150,000 for each row in a batch of several.
                 var maximum = batch.Count == 1 ? 2000000 : 150000;
                 if (row.Quantity < 1 || row.Quantity > maximum)
-                    throw new InvalidOperationException(S.Kc16e1836c6 + row.Gtin + S.K519aa7b6ef + maximum
-                                                        + S.Kc4be1b2627);
+                    throw new InvalidOperationException(SuzOrderTexts.QuantityRangePrefix + row.Gtin + SuzOrderTexts.QuantityRangeMiddle + maximum
+                                                        + SuzOrderTexts.QuantityRangeSuffix);
             }
 
-            var release = _productGroup == S.Ka24ab98aab
-                ? new ReleaseMethodTypeItem(S.K50ac9643e7, S.K50ac9643e7)
+            var release = _productGroup == SuzOrderTexts.FixedReleaseGroup
+                ? new ReleaseMethodTypeItem(SuzOrderTexts.FixedReleaseMethod, SuzOrderTexts.FixedReleaseMethod)
                 : ReleaseMethodCombo.SelectedItem as ReleaseMethodTypeItem ??
-                  throw new InvalidOperationException(S.Kd7483f9ac2);
+                  throw new InvalidOperationException(SuzOrderTexts.ChooseReleaseMethod);
             var needsAggregation = rows.Any(static row => row.OutputType is "box" or "piece");
             if (needsAggregation && release.Code is "LK_REMARK" or "LK_REAPPLY")
-                throw new InvalidOperationException(S.Kc019f235d2 + release.DisplayName + S.K7f7161858e);
-            if (_productGroup != S.Ka24ab98aab && !SuzReference.GetReleaseMethods(_productGroup)
+                throw new InvalidOperationException(SuzOrderTexts.ReleaseAggregationPrefix + release.DisplayName + SuzOrderTexts.ReleaseAggregationSuffix);
+            if (_productGroup != SuzOrderTexts.FixedReleaseGroup && !SuzReference.GetReleaseMethods(_productGroup)
                 .Any(item => item.Code == release.Code))
-                throw new InvalidOperationException(S.K91ef414f58);
+                throw new InvalidOperationException(SuzOrderTexts.ReleaseMethodUnavailable);
             if (SuzCardType.NeedsOrdinaryCard(_productGroup, release.Code))
             {
                 SetBusy(true);
-                CreateStatusText.Text = S.K0c4d863c23;
+                CreateStatusText.Text = SuzOrderTexts.CheckingCatalogCards;
                 var gtins = rows.Select(static row => row.Gtin).Distinct().ToList();
                 var cards = await _catalogClient.GetProductInfoAsync(gtins);
                 SuzCardType.CheckTechnicalCards(_productGroup, release.Code, cards);
@@ -85,7 +85,7 @@ public partial class SuzOrderWindow : UserControl
                 SetBusy(true);
                 if (rows.Any(static row => row.OutputType is "box" or "piece"))
                     throw new InvalidOperationException(
-                        S.K486c612100 + release.DisplayName + S.K802da105cd);
+                        SuzOrderTexts.ReapplyAggregationPrefix + release.DisplayName + SuzOrderTexts.ReapplyAggregationSuffix);
                 var gtins = rows.Select(static row => row.Gtin).Distinct().ToList();
                 var cards = await _catalogClient.GetProductInfoAsync(gtins);
                 // Any GTIN missing from the organisation's own cards is looked up again with
@@ -108,25 +108,25 @@ public partial class SuzOrderWindow : UserControl
             // The factory details are filled into a throwaway dictionary. Any exception thrown by
             // Fill therefore stops the order before the confirmation is shown.
             factory?.Fill(new Dictionary<string, object>());
-            if (_productGroup == S.K3097a88265)
+            if (_productGroup == SuzOrderTexts.CardIdRequiredGroup)
             {
                 var missingGoodId = rows.FirstOrDefault(static row => string.IsNullOrWhiteSpace(row.GoodId));
                 if (missingGoodId is not null)
-                    throw new InvalidOperationException(S.K2dd31a3a7f + missingGoodId.Gtin + S.Kfbddf642c2);
+                    throw new InvalidOperationException(SuzOrderTexts.MissingCardIdPrefix + missingGoodId.Gtin + SuzOrderTexts.MissingCardIdSuffix);
             }
             // The sum is made in long so that many rows with large quantities cannot overflow int.
             var totalCodes = rows.Sum(static row => (long)row.Quantity);
-            var confirmation = S.K9faf90a672 + Environment.NewLine + Environment.NewLine +
-                               S.Kf86bb8f2e3 + rows.Count + Environment.NewLine +
-                               S.Kd10a12ab52 + totalCodes +
+            var confirmation = SuzOrderTexts.ConfirmQuestion + Environment.NewLine + Environment.NewLine +
+                               SuzOrderTexts.ConfirmRowsPrefix + rows.Count + Environment.NewLine +
+                               SuzOrderTexts.ConfirmTotalPrefix + totalCodes +
                                (batches.Count > 1
-                                   ? Environment.NewLine + S.Kd70047584f + batches.Count +
-                                     S.K9ce657b7dc
-                                   : S.K0abc82de26) + Environment.NewLine + Environment.NewLine +
-                               S.K990dc460bd;
+                                   ? Environment.NewLine + SuzOrderTexts.ConfirmSplitPrefix + batches.Count +
+                                     SuzOrderTexts.SentenceSeparator
+                                   : SuzOrderTexts.ConfirmSingleOrder) + Environment.NewLine + Environment.NewLine +
+                               SuzOrderTexts.ConfirmContinue;
             // The default button is No, so pressing Enter cancels. After a refusal nothing has
             // been sent and the finally block has nothing to add.
-            if (MessageBox.Show(DialogOwner, confirmation, S.K827220e340, MessageBoxButton.YesNo,
+            if (MessageBox.Show(DialogOwner, confirmation, SuzOrderTexts.ConfirmTitle, MessageBoxButton.YesNo,
                     MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
 
             SetBusy(true);
@@ -144,12 +144,12 @@ public partial class SuzOrderWindow : UserControl
             {
                 var batch = batches[batchIndex];
                 StatusText.Text = submission is not null
-                    ? S.K5b005860b1 + (batchIndex + 1) + S.Kde2a89ea46 + batches.Count + S.K9d87ddf413
-                    : S.K970a729781;
+                    ? SuzOrderTexts.CreatingPartPrefix + (batchIndex + 1) + SuzOrderTexts.CreatingPartOf + batches.Count + SuzOrderTexts.Ellipsis
+                    : SuzOrderTexts.CreatingOrder;
                 CreateStatusText.Text = StatusText.Text;
                 // Shows how many orders are done, not which one is being sent now. The first order
                 // shows as "0" of the total.
-                CreateOrdersProgressText.Text = batchIndex + S.K86b5e06fe6 + batches.Count;
+                CreateOrdersProgressText.Text = batchIndex + SuzOrderTexts.ProgressOf + batches.Count;
                 var orderProducts = batch.Select(row =>
                     new SuzOrderProduct(NormalizeGtin(row.Gtin), row.OutputType, row.Quantity, row.GoodId,
                         reapplyProducers.GetValueOrDefault(NormalizeGtin(row.Gtin)), _productGroup, row.CisType, ShortCodeSelected))
@@ -158,7 +158,7 @@ public partial class SuzOrderWindow : UserControl
             // so earlier orders stay created if a later call throws.
             var response = await CreateClient().CreateOrderAsync(_productGroup, orderProducts,
                 release.Code, paymentType: SelectedPaymentType, factory: factory);
-            var orderId = response.OrderId ?? throw new InvalidOperationException(S.K167e4fd4c7);
+            var orderId = response.OrderId ?? throw new InvalidOperationException(SuzOrderTexts.NoOrderIdReturned);
             createdIds.Add(orderId);
             // A row is taken out of the grid only after its order has been created. After a
             // failure the grid holds just the rows that still have to be ordered, and submitting
@@ -178,11 +178,11 @@ public partial class SuzOrderWindow : UserControl
             _orderGroups[orderId] = _productGroup;
             OrderIdTextBox.Text = orderId;
             CreateOrdersProgressBar.Value = batchIndex + 1;
-            CreateOrdersProgressText.Text = batchIndex + 1 + S.K86b5e06fe6 + batches.Count;
+            CreateOrdersProgressText.Text = batchIndex + 1 + SuzOrderTexts.ProgressOf + batches.Count;
             }
             CreateStatusText.Text = createdIds.Count == 1
-                ? S.K00ea08d88c + createdIds[0]
-                : S.K6731e27322 + createdIds.Count + S.K63b262bc43;
+                ? SuzOrderTexts.OrderCreatedPrefix + createdIds[0]
+                : SuzOrderTexts.CreatedCountPrefix + createdIds.Count + SuzOrderTexts.CreatedCountSuffix;
             if (Application.Current.MainWindow is MainWindow main) main.NotifyBalanceMayHaveChanged();
             // A failed refresh only warns the user, because the orders were already created and
             // must not be reported as an error.
@@ -193,29 +193,29 @@ public partial class SuzOrderWindow : UserControl
             catch (Exception refreshException)
             {
                 MessageBox.Show(DialogOwner,
-                    S.K520137cf17 + refreshException.Message +
-                    S.K43b6c2da45, S.K78f18d306a, MessageBoxButton.OK, MessageBoxImage.Warning);
+                    SuzOrderTexts.RefreshFailedPrefix + refreshException.Message +
+                    SuzOrderTexts.RefreshFailedSuffix, SuzOrderTexts.OrderCodesTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
 
             MessageBox.Show(DialogOwner,
                 createdIds.Count == 1
-                    ? S.K802b4e8429 + createdIds[0]
-                    : S.K873e6a1ab2 + totalCodes + S.Kb9fe55fd74 + createdIds.Count + S.K63b262bc43,
-                S.K78f18d306a, MessageBoxButton.OK, MessageBoxImage.Information);
+                    ? SuzOrderTexts.OrderCreatedNumberPrefix + createdIds[0]
+                    : SuzOrderTexts.OrderedCodesPrefix + totalCodes + SuzOrderTexts.OrderedCodesCreatedMiddle + createdIds.Count + SuzOrderTexts.CreatedCountSuffix,
+                SuzOrderTexts.OrderCodesTitle, MessageBoxButton.OK, MessageBoxImage.Information);
             if (containsSet && MessageBox.Show(DialogOwner,
-                    S.Kebb8c4d36c,
-                    S.K3ffd8990dc, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) ==
+                    SuzOrderTexts.GoToSetFormationQuestion,
+                    SuzOrderTexts.SetFormationTitle, MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) ==
                 MessageBoxResult.Yes)
             {
                 if (Application.Current.MainWindow is MainWindow window)
                     window.NavigateToSetFormation();
                 else
-                    throw new InvalidOperationException(S.Kc09bb985ad);
+                    throw new InvalidOperationException(SuzOrderTexts.MainWindowNotFound);
             }
         }
         catch (Exception ex)
         {
-            MessageBox.Show(DialogOwner, AppErrorLog.ForUser(ex), S.K5cfb453d85, MessageBoxButton.OK,
+            MessageBox.Show(DialogOwner, AppErrorLog.ForUser(ex), SuzOrderTexts.OrderErrorTitle, MessageBoxButton.OK,
                 MessageBoxImage.Error);
         }
         finally
@@ -231,12 +231,12 @@ public partial class SuzOrderWindow : UserControl
                 _orderGroups[submission.Id] = _orderGroups[createdIds[0]];
                 AddCreatedOrderCard(submission.Id);
                 StatusText.Text = CreateStatusText.Text =
-                    S.K3c6162c8ab + createdIds.Count + S.K9ce657b7dc + submission.PartCount + S.K5b1ff34037;
+                    SuzOrderTexts.SplitCreatedPrefix + createdIds.Count + SuzOrderTexts.SentenceSeparator + submission.PartCount + SuzOrderTexts.SplitCreatedSuffix;
             }
             else if (createdIds.Count == 1)
             {
                 AddCreatedOrderCard(createdIds[0]);
-                StatusText.Text = S.K7122eab611;
+                StatusText.Text = SuzOrderTexts.OrderCreated;
             }
         }
     }
@@ -247,23 +247,23 @@ public partial class SuzOrderWindow : UserControl
         {
             EnsureVerified();
             SetBusy(true);
-            StatusText.Text = S.K8c7c85ca55;
+            StatusText.Text = SuzOrderTexts.LoadingOrders;
             await RefreshOrdersAsync();
         }
         catch (Exception ex)
         {
-            MessageBox.Show(DialogOwner, AppErrorLog.ForUser(ex), S.K5cfb453d85, MessageBoxButton.OK,
+            MessageBox.Show(DialogOwner, AppErrorLog.ForUser(ex), SuzOrderTexts.OrderErrorTitle, MessageBoxButton.OK,
                 MessageBoxImage.Error);
         }
         finally
         {
             SetBusy(false);
-            StatusText.Text = S.K17258678d2;
+            StatusText.Text = SuzOrderTexts.Done;
         }
     }
 
     private string SuzPartsScope =>
-        $"{Settings.EnvironmentOrganisationKey(_organisationInn)}{S.Kb537f8ad37}{_omsId?.Trim().ToLowerInvariant()}";
+        $"{Settings.EnvironmentOrganisationKey(_organisationInn)}{SuzOrderTexts.ScopeSeparator}{_omsId?.Trim().ToLowerInvariant()}";
 
     private async Task RefreshOrdersAsync()
     {
@@ -324,8 +324,8 @@ public partial class SuzOrderWindow : UserControl
                 : value.OrderId is not null
                     ? Settings.LoadSuzOrderMethod(_organisationInn, value.OrderId) is { } methodCode
                         ? SuzReference.ReleaseMethodTypeToRu(methodCode)
-                        : S.Kae9f3ccba4
-                    : S.Kae9f3ccba4;
+                        : SuzOrderTexts.NotSpecified
+                    : SuzOrderTexts.NotSpecified;
         }
 
         var orderId = OrderIdTextBox.Text.Trim();
@@ -390,7 +390,7 @@ public partial class SuzOrderWindow : UserControl
                 ReleaseMethodType = first.ApiReleaseMethodType,
                 ReleaseMethodText = first.ReleaseMethodText,
                 Comment = first.Comment,
-                OrderStatus = statuses.Count == 1 ? statuses[0] : S.Ka8488b9272,
+                OrderStatus = statuses.Count == 1 ? statuses[0] : SuzOrderTexts.MixedPartStatuses,
                 Buffers = parts1.SelectMany(static p => p.Buffers ?? []).ToList()
             });
         }

@@ -462,7 +462,7 @@ public sealed class AggregationWindow : Window
         var prefix = _prefixBox.Text.Trim();
         if (!Sscc.IsValidCompanyPrefix(prefix))
         {
-            _prefixHint.Text = UiText.SscCprefix;
+            _prefixHint.Text = UiText.SsccCompanyPrefixLength;
             _prefixHint.Foreground = Brushes.Firebrick;
             return;
         }
@@ -1211,7 +1211,7 @@ public sealed class AggregationWindow : Window
         {
             prefix = _prefixBox.Text.Trim();
             if (!Sscc.IsValidCompanyPrefix(prefix))
-                throw new InvalidOperationException(UiText.SscCprefix);
+                throw new InvalidOperationException(UiText.SsccCompanyPrefixLength);
             var chosen = _gtinChecks.Where(c => c.Value.IsChecked == true).Select(c => c.Key).ToHashSet(StringComparer.Ordinal);
             var selected = _rows.Where(r => chosen.Contains(r.Gtin)).Select(r => new AggregateUnit(r.Sgtin, r.Gtin)).ToList();
             if (selected.Count == 0) throw new InvalidOperationException("Выберите хотя бы один товарный код для агрегации");

@@ -27,7 +27,7 @@ public static class ColumnChooser
             // An old visibility list with the plain code header is migrated so that both the Cis
             // and PrintCount columns are shown. Remove returning false leaves newer lists
             // untouched.
-            if (key == СтатическиеТексты.ПоданныеCisВыбор() && names.Remove(СтатическиеТексты.PlainCis()))
+            if (key == СтатическиеТексты.CodesTableKey() && names.Remove(СтатическиеТексты.PlainCis()))
             {
                 names.Add(СтатическиеТексты.Cis());
                 names.Add(СтатическиеТексты.PrintCount());
@@ -66,7 +66,7 @@ public static class ColumnChooser
             // Migration only applies to this one table key, and only while the file still holds
             // the old plain code header. Once saved again, the old name is gone and this step
             // stops running.
-            ColumnLayout? code = null; var movesCodeBeforePrintCount = key == СтатическиеТексты.ПоданныеCisВыбор() && layout.Remove(СтатическиеТексты.PlainCis(), out code);
+            ColumnLayout? code = null; var movesCodeBeforePrintCount = key == СтатическиеТексты.CodesTableKey() && layout.Remove(СтатическиеТексты.PlainCis(), out code);
             if (movesCodeBeforePrintCount) layout[СтатическиеТексты.Cis()] = code!;
             // Columns are assigned in ascending saved index, so each DisplayIndex assignment
             // shifts only columns already placed after it and the final order matches the saved
@@ -129,7 +129,7 @@ public static class ColumnChooser
         var info = new TextBlock { Text = СтатическиеТексты.ColumnsChooserInfo(), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12) };
         DockPanel.SetDock(info, Dock.Top); panel.Children.Add(info);
         var search = new TextBox { Margin = new Thickness(0, 0, 0, 8) };
-        if (key == СтатическиеТексты.ПоданныеCisВыбор())
+        if (key == СтатическиеТексты.CodesTableKey())
         {
             var searchLabel = new Label { Content = СтатическиеТексты.SearchLabel(), Target = search };
             DockPanel.SetDock(searchLabel, Dock.Top);

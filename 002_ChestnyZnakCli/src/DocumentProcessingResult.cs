@@ -11,7 +11,7 @@ public sealed record DocumentProcessingResult(string Status, string Error)
 
     // The status at which the check of a sent document stops without a final result
     // (SubmittedDocumentCheck): the remarking window then reads the codes' statuses as after success.
-    public const string InvalidArguments = UiText.STATUS_ACCEPT_REJECT;
+    public const string InvalidArguments = UiText.StatusWaitAcceptance;
 
     // Документ окончательно не принят (отказано, либо сервер не смог обработать).
     public bool Failed => Status is ДокументСтатусы.Отказано or ДокументСтатусы.Отклонен

@@ -27,7 +27,7 @@ internal static class Api
     // Permit kinds of the permit combo: the card's documents from the National Catalog, none at
     // all, and the kinds whose number and date are typed in (sent as the permit data's type, as
     // NationalCatalogPermitDocument.TrueApiType names the card's documents).
-    public const string PermitDirectExport = Strings.AitP;
+    public const string PermitDirectExport = Strings.PermitFromCard;
     public const string PermitEaeuEntry = Strings.RuleOnly;
     public const string PermitAfterImport = "CERTIFICATE";
     public const string PermitApi = "DECLARATION";

@@ -128,9 +128,9 @@ public partial class DocumentWizardWindow : Window
               ?? throw new InvalidOperationException(Strings.OksmResolveStop1 + countryText + Strings.OksmResolveStop2);
 
         object[] manualDocs = null;
-        // Manual permit data is built once and shared by all packages. An empty kind, AitP and
+        // Manual permit data is built once and shared by all packages. An empty kind, PermitFromCard and
         // RuleOnly skip it, and the document number and date are required otherwise.
-        if (docKind is not ("" or Strings.AitP or Strings.RuleOnly))
+        if (docKind is not ("" or Strings.PermitFromCard or Strings.RuleOnly))
             manualDocs = new object[] { new Dictionary<string, object>
             {
                 ["ait_type"] = docKind,
@@ -249,9 +249,9 @@ public partial class DocumentWizardWindow : Window
 
     private string PermitConfirmationNotice()
     {
-        // The notice applies only to AitP with box, aggregation or operator packaging. Every other
+        // The notice applies only to PermitFromCard with box, aggregation or operator packaging. Every other
         // case returns an empty string.
-        if (PermitKind != Strings.AitP || Selected.Code is not (
+        if (PermitKind != Strings.PermitFromCard || Selected.Code is not (
                 Strings.PackagingBox or Strings.PackagingAggregation or Strings.PackagingOperator))
             return "";
 
@@ -273,9 +273,9 @@ public partial class DocumentWizardWindow : Window
     {
         var documentKind = PermitKind;
         if (documentKind == Strings.RuleOnly) return Array.Empty<object>();
-        // Boxes under AitP carry no permit data at all.
-        if (documentKind == Strings.AitP && Selected.Code == Strings.PackagingBox) return Array.Empty<object>();
-        if (documentKind != Strings.AitP)
+        // Boxes under PermitFromCard carry no permit data at all.
+        if (documentKind == Strings.PermitFromCard && Selected.Code == Strings.PackagingBox) return Array.Empty<object>();
+        if (documentKind != Strings.PermitFromCard)
         {
             var number = Required(DocumentNumberTextBox.Text.Trim(), Strings.DocNumberLabel);
             var date = DocumentDatePicker.SelectedDate ?? throw new InvalidOperationException(Strings.DocDateExcInitStop);

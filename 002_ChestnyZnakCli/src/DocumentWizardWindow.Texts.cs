@@ -12,8 +12,8 @@ internal static class CodeUi
     public const string FirstCodeExtension = ".xlsx";
     public const string SecondCodeExtension = ".csv";
     public const string ThirdCodeExtension = ".txt";
-    public const string NoCodeFilesText = Strings.Aagd;
-    public const string NoCodeFilesTitle = Strings.Aage;
+    public const string NoCodeFilesText = Strings.NoSupportedDroppedFiles;
+    public const string NoCodeFilesTitle = Strings.LoadCodesTitle;
     public const string ReadingExcelText = "Читаю коды из файлов…";
     public const string LoadedFilesPrefix = "Файлы: ";
     public const string LoadedFileSeparator = ", ";
@@ -72,8 +72,8 @@ internal static class CodeUi
     public const string RemovedRowsLead = "Убрано позиций: ";
     public const string RemovedRowsMiddle = "; осталось ";
     public const string RemovedRowsSuffix = ".";
-    public const string EmptyClipboardText = Strings.Sph;
-    public const string PasteCodesTitle = Strings.Spi;
+    public const string EmptyClipboardText = Strings.ClipboardHasNoCodes;
+    public const string PasteCodesTitle = Strings.PasteCodesTitle;
     public const string PastedFromClipboard = "Из буфера обмена";
     public const string PastedAddedPrefix = "Добавлено кодов: ";
     public const string PastedAddedMiddle = "; всего ";

@@ -10,7 +10,7 @@ public static class EaeuExport
     /// <summary>The EAEU operation as the group rules name it (the export's own arm there).</summary>
     public static string DocumentType => j.daltedor.qcf();
     /// <summary>The AI that leads a logistic unit's code before its 18-digit SSCC.</summary>
-    public const string Sscc = UiText.KiTuprefix;
+    public const string Sscc = UiText.KituPrefix;
     public static IReadOnlyList<string> Countries(string group) => group switch
     {
         _ when group == j.daltedor.rdu() || group == j.daltedor.rdi() => [j.daltedor.szp(), j.daltedor.swj()],

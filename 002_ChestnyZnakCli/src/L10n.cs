@@ -6,7 +6,7 @@ internal static class L10n
     public const string Settings = "Настройки";
 
     /// <summary>Prefix of a section title's key in the nav layout; the same key MainWindow reads.</summary>
-    public const string Title = Shell.GroupHeaderPrefix;
+    public const string SectionTitleKeyPrefix = Shell.GroupHeaderPrefix;
 
     /// <summary>Keys of application resources (App.xaml).</summary>
     internal static class Res

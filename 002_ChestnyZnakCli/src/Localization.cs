@@ -19,7 +19,7 @@ public static class Localization
     public const string RuFilterOutOfCirculation = "Выведен из оборота для производственных целей";
     public const string RuListLoadOtherOwner = "Список товаров уже загружается в другом окне. Дождитесь окончания загрузки.";
     public const string RuCatalogPeriodError = "Дата начала периода позже даты его окончания.";
-    public const string LoadingOrdersError = "Ошибка загрузки товаров";
+    public const string RuProductsLoadError = "Ошибка загрузки товаров";
     public const string RuCardsCheckRunning = "Проверяю карточки выбранных товаров…";
     public const string RuCardCheckError = "Проверка карточек товаров";
     /// <summary>The row key of a product without a catalog id, before its GTIN (ids go under "id:").</summary>
@@ -31,14 +31,14 @@ public static class LocalizationData
     /// <summary>The main window's texts that the hidden string table does not hold.</summary>
     public static class app
     {
-        public const string vmpchknalzapsktoievuptekrsbqehv = "Сначала подключитесь к организации и выберите товарную группу.";
+        public const string ConnectAndChooseGroupFirst = "Сначала подключитесь к организации и выберите товарную группу.";
         /// <summary>The operation the introduction window opens with.</summary>
-        public static string vpzkpokpoktooktsebe => Api.LkLoad;
-        public const string vmqapdsozcyoy = "Создан документ: ";
+        public static string IntroductionOperation => Api.LkLoad;
+        public const string DocumentCreatedPrefix = "Создан документ: ";
         /// <summary>The product group combo's DisplayMemberPath.</summary>
-        public const string label = nameof(ProductGroupItem.DisplayName);
-        public const string vmteqounnuemnetvzk = "Доступно товарных групп: ";
-        public const string abewgnrsbxgnbk = "; приостановлены: ";
-        public const string abexb = ".";
+        public const string ProductGroupDisplayPath = nameof(ProductGroupItem.DisplayName);
+        public const string AvailableGroupsPrefix = "Доступно товарных групп: ";
+        public const string LockedGroupsPrefix = "; приостановлены: ";
+        public const string Period = ".";
     }
 }

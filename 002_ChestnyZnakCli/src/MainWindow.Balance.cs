@@ -301,12 +301,12 @@ public partial class MainWindow : Window
     }
 
     private static string OperationDisplayName(string operation) =>
-        operation == ZnakRu.DocumentDescription ? ZnakRu.ThPodskaz1039
-        : operation == ZnakRu.DocumentWithdraw ? ZnakRu.StrSoprMainWindow479
+        operation == ZnakRu.DocumentDescription ? ZnakRu.CorrectionWorkspace
+        : operation == ZnakRu.DocumentWithdraw ? ZnakRu.WithdrawalWorkspace
         : operation == ZnakRu.DocumentReturn ? ZnakRu.ReturnWorkspace
         : operation == ZnakRu.DocumentSetAggregation ? ZnakRu.SetFormationWorkspace
-        : operation == ZnakRu.DocumentAggregation ? ZnakRu.StrSoprMainWindow387
-        : operation == ZnakRu.DocumentLpOutcome ? ZnakRu.StrSoprMainWindow392
+        : operation == ZnakRu.DocumentAggregation ? ZnakRu.AggregationWorkspace
+        : operation == ZnakRu.DocumentLpOutcome ? ZnakRu.AtkWorkspace
         : operation == ZnakRu.DocumentUtilTransfer ? ZnakRu.UtilTransferWorkspace
         : operation == ZnakRu.DocumentLpUtilisation ? ZnakRu.WriteOffWorkspace
         : ApiDictionaries.FormatDocumentType(operation);

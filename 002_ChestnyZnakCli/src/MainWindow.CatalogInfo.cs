@@ -44,13 +44,13 @@ namespace ChestnyZnakCli
                 .ToList();
             if (gtins.Count == 0)
             {
-                MessageBox.Show(this, Strings.Uoz, Strings.Gyx);
+                MessageBox.Show(this, Strings.CatalogNoGtinSelected, Strings.CatalogTitle);
                 return;
             }
 
             CatalogInfoButton.IsEnabled = false;
-            SearchStatusText.Text = Strings.Uya + gtins.Count + Strings.Uzg;
-            StatusBarText.Text = Strings.Uzh;
+            SearchStatusText.Text = Strings.CatalogRequestPrefix + gtins.Count + Strings.CatalogRequestSuffix;
+            StatusBarText.Text = Strings.CatalogLoadingStatus;
             var operation = BeginOperation();
             try
             {
@@ -67,7 +67,7 @@ namespace ChestnyZnakCli
 
                 var found = await catalogClient.GetProductInfoAsync(
                     gtins,
-                    new Progress<int>(count => SearchStatusText.Text = Strings.Uzl + count + Strings.Uzm + gtins.Count + Strings.Uzn),
+                    new Progress<int>(count => SearchStatusText.Text = Strings.CatalogProgressPrefix + count + Strings.CatalogProgressOf + gtins.Count + Strings.CatalogProgressSuffix),
                     operation.Token,
                     verboseLogging: true,
                     observer: batch =>
@@ -95,7 +95,7 @@ namespace ChestnyZnakCli
                     .ToList();
                 if (missing.Count > 0)
                 {
-                    SearchStatusText.Text = Strings.Uzo + missing.Count + Strings.Uzp;
+                    SearchStatusText.Text = Strings.CatalogRetryPrefix + missing.Count + Strings.CatalogRetrySuffix;
                     // The second pass requests only the GTINs that are still missing. It reports
                     // no count progress and uses quiet logging. Its cards are merged into the same
                     // list before the final application.
@@ -132,28 +132,28 @@ namespace ChestnyZnakCli
                     var gtinKey = InputValidation.ToGtinKey(row.Gtin);
                     if (gtinKey == null || !byGtin.TryGetValue(gtinKey, out var card)) continue;
 
-                    var article = card.AttributeValues(Strings.Uzq, Strings.Uzr);
-                    var composition = card.AttributeValues(Strings.Uzs, Strings.Uzu, Strings.Uzv);
+                    var article = card.AttributeValues(Strings.AttrArticle, Strings.AttrModel);
+                    var composition = card.AttributeValues(Strings.AttrComposition, Strings.AttrUpperMaterial, Strings.AttrProductMaterial);
                     var size = card.SizeValues;
                     row.CatalogCard = card;
                     row.CatalogAttributes = card.FullSummary;
                     row.CatalogArticle = article;
                     row.CatalogComposition = composition;
-                    row.CatalogModel = card.AttributeValues(Strings.Uzr);
-                    var catalogColor = card.AttributeValues(Strings.Uzw, Strings.Uzx);
+                    row.CatalogModel = card.AttributeValues(Strings.AttrModel);
+                    var catalogColor = card.AttributeValues(Strings.AttrColor, Strings.AttrProductColor);
                     // An empty catalog colour never overwrites a colour the row already has.
                     if (!string.IsNullOrEmpty(catalogColor)) row.CatalogColor = catalogColor;
                     row.CatalogSize = size;
-                    row.CatalogKind = card.AttributeValues(Strings.Uzy, Strings.Uzz);
+                    row.CatalogKind = card.AttributeValues(Strings.AttrProductKind, Strings.AttrItemKind);
                     row.CatalogSizeType = card.SizeTypeValues;
-                    row.CatalogGender = card.AttributeValues(Strings.Va);
-                    row.CatalogCountry = card.AttributeValues(Strings.Vb, Strings.Vc);
+                    row.CatalogGender = card.AttributeValues(Strings.AttrTargetGender);
+                    row.CatalogCountry = card.AttributeValues(Strings.AttrProductionCountry, Strings.AttrManufactureCountry);
                     // When the catalog gives no shelf life, the placeholder string is stored
                     // instead of an empty value. For the column-visibility check, the column then
                     // counts as having data.
-                    row.CatalogShelfLife = ShelfLife.Describe(card) is { Length: > 0 } shelf ? shelf : Strings.Vd;
-                    row.CatalogShelfLifeType = card.AttributeValues(Strings.Ve) is { Length: > 0 } lifeType ? lifeType : Strings.Vd;
-                    var catalogCertificate = card.AttributeValues(Strings.Vf, Strings.Vg);
+                    row.CatalogShelfLife = ShelfLife.Describe(card) is { Length: > 0 } shelf ? shelf : Strings.ShelfLifeNotStated;
+                    row.CatalogShelfLifeType = card.AttributeValues(Strings.AttrShelfLifeType) is { Length: > 0 } lifeType ? lifeType : Strings.ShelfLifeNotStated;
+                    var catalogCertificate = card.AttributeValues(Strings.AttrConformityCertificate, Strings.AttrConformityDeclaration);
                     if (!string.IsNullOrWhiteSpace(catalogCertificate))
                         row.CertDocuments = catalogCertificate;
                     // Name, brand, producer and tax number are filled only when the row lacks
@@ -172,15 +172,15 @@ namespace ChestnyZnakCli
 
                 ResultsGrid.Items.Refresh();
                 RefreshCodesTableFilter();
-                SearchStatusText.Text = Strings.Vh + byGtin.Count + Strings.Uzm + gtins.Count
-                                        + Strings.Vi + withCard + Strings.Vj;
+                SearchStatusText.Text = Strings.CardsFoundPrefix + byGtin.Count + Strings.CatalogProgressOf + gtins.Count
+                                        + Strings.CardsFoundRowsMiddle + withCard + Strings.CardsFoundSuffix;
                 UpdateCatalogColumnVisibility();
             }
             catch (OperationCanceledException)
             {
                 // Cancellation ends quietly with a status message, and only while the connection
                 // is unchanged.
-                if (operationConnectionVersion == _connectionVersion) SearchStatusText.Text = Strings.Pax;
+                if (operationConnectionVersion == _connectionVersion) SearchStatusText.Text = Strings.CatalogRequestCancelled;
             }
             catch (Exception ex)
             {
@@ -188,7 +188,7 @@ namespace ChestnyZnakCli
                 // that partial data and updates which columns are visible.
                 ResultsGrid.Items.Refresh();
                 UpdateCatalogColumnVisibility();
-                MessageBox.Show(this, ex.Message + Strings.Vk, Strings.Vl, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(this, ex.Message + Strings.CardsAppliedNote, Strings.CatalogErrorTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -218,8 +218,8 @@ namespace ChestnyZnakCli
                 if (gtinKey is null || !rowsByGtin.TryGetValue(gtinKey, out var matchingRows)) continue;
 
                 // Атрибуты карточки вычисляем один раз и применяем ко всем строкам с её GTIN.
-                var article = card.AttributeValues(Strings.Uzq, Strings.Uzr);
-                var composition = card.AttributeValues(Strings.Uzs, Strings.Uzu, Strings.Uzv);
+                var article = card.AttributeValues(Strings.AttrArticle, Strings.AttrModel);
+                var composition = card.AttributeValues(Strings.AttrComposition, Strings.AttrUpperMaterial, Strings.AttrProductMaterial);
                 var size = card.SizeValues;
                 // Several rows can share one GTIN, for example duplicates or rows holding full
                 // codes, and they all receive the same card.
@@ -229,17 +229,17 @@ namespace ChestnyZnakCli
                     row.CatalogAttributes = card.FullSummary;
                     row.CatalogArticle = article;
                     row.CatalogComposition = composition;
-                    row.CatalogModel = card.AttributeValues(Strings.Uzr);
-                    var catalogColor = card.AttributeValues(Strings.Uzw, Strings.Uzx);
+                    row.CatalogModel = card.AttributeValues(Strings.AttrModel);
+                    var catalogColor = card.AttributeValues(Strings.AttrColor, Strings.AttrProductColor);
                     if (!string.IsNullOrEmpty(catalogColor)) row.CatalogColor = catalogColor;
                     row.CatalogSize = size;
-                    row.CatalogKind = card.AttributeValues(Strings.Uzy, Strings.Uzz);
+                    row.CatalogKind = card.AttributeValues(Strings.AttrProductKind, Strings.AttrItemKind);
                     row.CatalogSizeType = card.SizeTypeValues;
-                    row.CatalogGender = card.AttributeValues(Strings.Va);
-                    row.CatalogCountry = card.AttributeValues(Strings.Vb, Strings.Vc);
-                    row.CatalogShelfLife = ShelfLife.Describe(card) is { Length: > 0 } shelf ? shelf : Strings.Vd;
-                    row.CatalogShelfLifeType = card.AttributeValues(Strings.Ve) is { Length: > 0 } lifeType ? lifeType : Strings.Vd;
-                    var catalogCertificate = card.AttributeValues(Strings.Vf, Strings.Vg);
+                    row.CatalogGender = card.AttributeValues(Strings.AttrTargetGender);
+                    row.CatalogCountry = card.AttributeValues(Strings.AttrProductionCountry, Strings.AttrManufactureCountry);
+                    row.CatalogShelfLife = ShelfLife.Describe(card) is { Length: > 0 } shelf ? shelf : Strings.ShelfLifeNotStated;
+                    row.CatalogShelfLifeType = card.AttributeValues(Strings.AttrShelfLifeType) is { Length: > 0 } lifeType ? lifeType : Strings.ShelfLifeNotStated;
+                    var catalogCertificate = card.AttributeValues(Strings.AttrConformityCertificate, Strings.AttrConformityDeclaration);
                     if (!string.IsNullOrWhiteSpace(catalogCertificate))
                         row.CertDocuments = catalogCertificate;
                     if (string.IsNullOrWhiteSpace(row.ProductName)) row.ProductName = card.ProductTitle;
@@ -258,7 +258,7 @@ namespace ChestnyZnakCli
         private void UpdateCatalogColumnVisibility()
         {
             // Сохранённый выбор столбцов имеет приоритет над авто-показом.
-            if (ColumnChooser.Restore(ResultsGrid, Strings.Vm)) return;
+            if (ColumnChooser.Restore(ResultsGrid, Strings.ResultsLayoutKey)) return;
             var rows = GetVisibleCodeRows().ToList();
             var catalogBindings = new HashSet<string>(StringComparer.Ordinal)
             {
@@ -271,7 +271,7 @@ namespace ChestnyZnakCli
             foreach (var column in ResultsGrid.Columns.OfType<DataGridTextColumn>())
             {
                 // Колонка отметки видна всегда; колонки каталога прячем, если по ним нет данных.
-                var bindingPath = (column.Binding as Binding)?.Path?.Path ?? Strings.Vn;
+                var bindingPath = (column.Binding as Binding)?.Path?.Path ?? Strings.Empty;
                 // The mark column is forced visible before the catalog filter, even if a previous
                 // pass collapsed it.
                 if (bindingPath == nameof(CisResult.Selected))
@@ -292,23 +292,23 @@ namespace ChestnyZnakCli
         {
             var dialog = new Microsoft.Win32.OpenFileDialog
             {
-                Filter = Strings.Lih,
+                Filter = Strings.CodeFilesFilter,
                 Multiselect = true,
-                Title = Strings.Lii
+                Title = Strings.ChooseGtinFilesTitle
             };
 
             if (dialog.ShowDialog() != true) return;
 
-            GtinsFileNameText.Text = Strings.Zsv + string.Join(Strings.Lal, dialog.FileNames.Select(System.IO.Path.GetFileName));
+            GtinsFileNameText.Text = Strings.GtinFilesPrefix + string.Join(Strings.FileNameSeparator, dialog.FileNames.Select(System.IO.Path.GetFileName));
             GtinsFileNameText.ToolTip = string.Join(Environment.NewLine, dialog.FileNames);
 
             try
             {
                 LoadGtinsButton.IsEnabled = false;
                 var fileCount = dialog.FileNames.Length;
-                SearchStatusText.Text = Strings.Lij + fileCount + Strings.Ivj;
+                SearchStatusText.Text = Strings.ReadingFilesStart + fileCount + Strings.ReadingFilesSuffix;
                 var progress = new Progress<int>(done =>
-                    SearchStatusText.Text = Strings.Lik + done + Strings.Lil + fileCount + Strings.Ivj);
+                    SearchStatusText.Text = Strings.ReadingFilesPrefix + done + Strings.ReadingFilesOf + fileCount + Strings.ReadingFilesSuffix);
 
                 // File reading runs off the UI thread. The Progress object was created on the UI
                 // thread, so its callback updates the status text there.
@@ -320,31 +320,31 @@ namespace ChestnyZnakCli
                 if (gtins.Count == 0)
                 {
                     MessageBox.Show(this,
-                        Strings.Lim + string.Join(Strings.Lin, result.Errors.Take(20)),
-                        Strings.Lio);
+                        Strings.NoGtinInFiles + string.Join(Strings.LineBreak, result.Errors.Take(20)),
+                        Strings.GtinLoadTitle);
                     return;
                 }
 
                 var current = GtinsTextBox.Text.TrimEnd();
                 // Loaded GTINs are appended to the text already in the box rather than replacing
                 // it.
-                GtinsTextBox.Text = (current.Length > 0 ? current + Strings.Lin : Strings.Vn)
-                                    + string.Join(Strings.Lin, gtins);
-                SearchStatusText.Text = Strings.Lip + result.FileCount
-                    + Strings.Liq + gtins.Count + Strings.Lir + result.Errors.Count + Strings.Lis;
+                GtinsTextBox.Text = (current.Length > 0 ? current + Strings.LineBreak : Strings.Empty)
+                                    + string.Join(Strings.LineBreak, gtins);
+                SearchStatusText.Text = Strings.GtinLoadedFilesPrefix + result.FileCount
+                    + Strings.GtinLoadedCountMiddle + gtins.Count + Strings.GtinLoadedErrorsMiddle + result.Errors.Count + Strings.GtinLoadedSuffix;
                 if (result.Errors.Count > 0)
                 {
                     // The full error list is shown in a separate window only when some files or
                     // lines failed.
                     new GeneratedDocumentPreviewWindow(
-                        Strings.Lit,
-                        string.Join(Strings.Lin, result.Errors))
+                        Strings.GtinFileErrorsTitle,
+                        string.Join(Strings.LineBreak, result.Errors))
                     { Owner = this }.ShowDialog();
                 }
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, AppErrorLog.ForUser(ex), Strings.Liu, MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(this, AppErrorLog.ForUser(ex), Strings.FileReadErrorTitle, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -358,9 +358,9 @@ namespace ChestnyZnakCli
         {
             var dialog = new Microsoft.Win32.OpenFileDialog
             {
-                Filter = Strings.Lih,
+                Filter = Strings.CodeFilesFilter,
                 Multiselect = true,
-                Title = Strings.Liv
+                Title = Strings.ChooseCodeFilesTitle
             };
             if (dialog.ShowDialog(this) != true)
                 return;
@@ -394,7 +394,7 @@ namespace ChestnyZnakCli
                 // error.
                 if (string.IsNullOrWhiteSpace(text))
                 {
-                    MessageBox.Show(this, Strings.Sph, Strings.Spi, MessageBoxButton.OK,
+                    MessageBox.Show(this, Strings.ClipboardHasNoCodes, Strings.PasteCodesTitle, MessageBoxButton.OK,
                         MessageBoxImage.Information);
                     return;
                 }
@@ -403,7 +403,7 @@ namespace ChestnyZnakCli
             }
             catch (Exception ex)
             {
-                MessageBox.Show(this, AppErrorLog.ForUser(ex), Strings.Spi, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(this, AppErrorLog.ForUser(ex), Strings.PasteCodesTitle, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
 
@@ -420,10 +420,10 @@ namespace ChestnyZnakCli
                 return;
             // The extension check ignores case. Unsupported dropped files are skipped silently
             // when at least one file is supported.
-            var supportedFiles = files.Where(path => Strings.Aagc.Contains(System.IO.Path.GetExtension(path), StringComparer.OrdinalIgnoreCase)).ToArray();
+            var supportedFiles = files.Where(path => Strings.CodeFileExtensions.Contains(System.IO.Path.GetExtension(path), StringComparer.OrdinalIgnoreCase)).ToArray();
             if (supportedFiles.Length == 0)
             {
-                MessageBox.Show(this, Strings.Aagd, Strings.Aage, MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(this, Strings.NoSupportedDroppedFiles, Strings.LoadCodesTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
             await LoadCisCodeFilesAsync(supportedFiles);

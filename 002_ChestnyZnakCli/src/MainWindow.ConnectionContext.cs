@@ -44,7 +44,7 @@ public partial class MainWindow : Window
         // and sent to the connection page instead.
         if (_orgClient is null || ProductGroupCombo.SelectedItem is not ProductGroupItem group)
         {
-            _ = MessageBox.Show(this, Localization.Text(LocalizationData.app.vmpchknalzapsktoievuptekrsbqehv), Localization.Text(j.daltedor.pss()));
+            _ = MessageBox.Show(this, Localization.Text(LocalizationData.app.ConnectAndChooseGroupFirst), Localization.Text(j.daltedor.pss()));
             ReturnFromDirectWindow(connectionRequired: true);
             return;
         }
@@ -53,11 +53,11 @@ public partial class MainWindow : Window
         // Each result contributes its CIS, or its SGTIN when CIS is null; blank codes are dropped.
         var codes = _results.Select(result => result.Cis ?? result.Sgtin).Where(code => !string.IsNullOrWhiteSpace(code)).Select(code => code!);
         var window = new DocumentWizardWindow(_orgClient, _selectedThumbprint, group.Code, innText, codes,
-            CreateNationalCatalogClient(), Localization.Text(LocalizationData.app.vpzkpokpoktooktsebe), true, false, false, true); window.Owner = this;
+            CreateNationalCatalogClient(), Localization.Text(LocalizationData.app.IntroductionOperation), true, false, false, true); window.Owner = this;
         _ = window.ShowDialog();
         // The status bar changes only when the wizard reports a created document id; cancelling
         // leaves it as it was.
-        if (!string.IsNullOrWhiteSpace(window.CreatedDocumentId)) StatusBarText.Text = Localization.Text(LocalizationData.app.vmqapdsozcyoy) + window.CreatedDocumentId;
+        if (!string.IsNullOrWhiteSpace(window.CreatedDocumentId)) StatusBarText.Text = Localization.Text(LocalizationData.app.DocumentCreatedPrefix) + window.CreatedDocumentId;
         ReturnFromDirectWindow(connectionRequired: false);
     }
 
@@ -253,13 +253,13 @@ public partial class MainWindow : Window
         SidebarProductGroupCombo.ItemsSource = items;
         SidebarProductGroupCombo.IsEnabled = items.Count > 0;
         _syncingSidebarSelectors = false;
-        ProductGroupCombo.DisplayMemberPath = Localization.Text(LocalizationData.app.label);
+        ProductGroupCombo.DisplayMemberPath = Localization.Text(LocalizationData.app.ProductGroupDisplayPath);
         ProductGroupCombo.IsEnabled = items.Count > 0;
         ProductGroupHintText.Text = items.Count switch
         {
             0 => Localization.Text(j.daltedor.vms()),
             1 => Localization.Text(j.daltedor.ple()),
-            _ => Localization.Text(LocalizationData.app.vmteqounnuemnetvzk) + items.Count,
+            _ => Localization.Text(LocalizationData.app.AvailableGroupsPrefix) + items.Count,
         };
         if (items.Count > 0)
         {
@@ -379,7 +379,7 @@ public partial class MainWindow : Window
             SuzConnectionStatusText.Text = Localization.Text(j.daltedor.abet()) + (profile.ProfileStatus ?? Localization.Text(j.daltedor.vfx())) + Localization.Text(j.daltedor.abeu()) +
                 FormatProductGroups(profile.ProductGroups) +
                 (profile.BlockedProductGroups?.Count > 0 ? Localization.Text(j.daltedor.abev()) + FormatProductGroups(profile.BlockedProductGroups) : Localization.Text(j.daltedor.ple())) +
-                (profile.LockedProductGroups?.Count > 0 ? Localization.Text(LocalizationData.app.abewgnrsbxgnbk) + FormatProductGroups(profile.LockedProductGroups) : Localization.Text(j.daltedor.ple())) + Localization.Text(LocalizationData.app.abexb);
+                (profile.LockedProductGroups?.Count > 0 ? Localization.Text(LocalizationData.app.LockedGroupsPrefix) + FormatProductGroups(profile.LockedProductGroups) : Localization.Text(j.daltedor.ple())) + Localization.Text(LocalizationData.app.Period);
         }
         catch (Exception ex)
         {

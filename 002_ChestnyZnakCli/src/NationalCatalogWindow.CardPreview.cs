@@ -48,11 +48,11 @@ namespace ChestnyZnakCli
                         continue;
                     }
 
-                    var type = string.IsNullOrWhiteSpace(attr.AttrValueType) ? NationalCatalogWindowText.NoLawyerValue : $"{NationalCatalogWindowText.ValueTypePrefix}{attr.AttrValueType}";
+                    var type = string.IsNullOrWhiteSpace(attr.AttrValueType) ? NationalCatalogWindowText.Empty : $"{NationalCatalogWindowText.ValueTypePrefix}{attr.AttrValueType}";
                     report.AppendLine($"{attr.AttrName}: {attr.AttrValue}{type}");
                 }
 
-                StatusText.Text = NationalCatalogWindowText.NoLawyerValue;
+                StatusText.Text = NationalCatalogWindowText.Empty;
                 // Busy is cleared before ShowDialog, because the modal call blocks until the
                 // preview closes.
                 SetBusy(false);

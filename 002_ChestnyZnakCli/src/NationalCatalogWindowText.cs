@@ -24,7 +24,7 @@ internal static class NationalCatalogWindowText
     public const string ProductLabel = "Товар:";
     public const string StatusLabel = "Статус:";
     /// <summary>Nothing: an attribute without a value type gets no suffix, and the status line is cleared.</summary>
-    public const string NoLawyerValue = "";
+    public const string Empty = "";
     public const string ValueTypePrefix = " ";
     public const string CardPrefix = "Карточка ";
     public const string CannotOpenCard = "Не удалось открыть карточку.";

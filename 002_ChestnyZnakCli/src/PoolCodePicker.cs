@@ -18,10 +18,10 @@ namespace ChestnyZnakCli
             var b = new Button
             {
                 Content = text,
-                Style = (Style)Application.Current.FindResource(Strings.C.PoolPickerButtonStyleKey()),
-                ToolTip = Strings.C.PoolPickerTooltip()
+                Style = (Style)Application.Current.FindResource(Strings.PoolPicker.PoolPickerButtonStyleKey()),
+                ToolTip = Strings.PoolPicker.PoolPickerTooltip()
             };
-            ButtonIcon.SetIcon(b, (Geometry)Application.Current.FindResource(Strings.C.PoolPickerIconKey()));
+            ButtonIcon.SetIcon(b, (Geometry)Application.Current.FindResource(Strings.PoolPicker.PoolPickerIconKey()));
             b.Click += (_, _) =>
             {
                 // The product group is read at click time, so a tab change after the button is
@@ -57,8 +57,8 @@ namespace ChestnyZnakCli
             var inn = (Application.Current.MainWindow as MainWindow)?.ConnectedOrganisationInn.Trim() ?? "";
             if (inn.Length == 0)
             {
-                MessageBox.Show(owner, Strings.C.PoolPickerNoOrganisation(),
-                    Strings.C.PoolPickerTitle(), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(owner, Strings.PoolPicker.PoolPickerNoOrganisation(),
+                    Strings.PoolPicker.PoolPickerTitle(), MessageBoxButton.OK, MessageBoxImage.Information);
                 return null;
             }
 
@@ -74,15 +74,15 @@ namespace ChestnyZnakCli
             {
                 // Any load failure is shown to the user with its message and ends the pick with
                 // null rather than propagating.
-                MessageBox.Show(owner, Strings.C.PoolPickerLoadError() + ex.Message,
-                    Strings.C.PoolPickerTitle(), MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(owner, Strings.PoolPicker.PoolPickerLoadError() + ex.Message,
+                    Strings.PoolPicker.PoolPickerTitle(), MessageBoxButton.OK, MessageBoxImage.Error);
                 return null;
             }
 
             if (groups.Count == 0)
             {
-                var emptyText = ordersOnly ? Strings.C.PoolPickerNoOrders() : Strings.C.PoolPickerEmpty();
-                MessageBox.Show(owner, emptyText, ordersOnly ? Strings.C.PoolPickerOrdersTitle() : Strings.C.PoolPickerTitle(),
+                var emptyText = ordersOnly ? Strings.PoolPicker.PoolPickerNoOrders() : Strings.PoolPicker.PoolPickerEmpty();
+                MessageBox.Show(owner, emptyText, ordersOnly ? Strings.PoolPicker.PoolPickerOrdersTitle() : Strings.PoolPicker.PoolPickerTitle(),
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 return null;
             }
@@ -97,10 +97,10 @@ namespace ChestnyZnakCli
         /// <summary>Понятное имя статуса кода маркировки, остальное — как есть.</summary>
         public static string StatusName(string status) => status switch
         {
-            _ when status == Strings.C.StatusPrinted() => Strings.C.StatusPrintedName(),
-            _ when status == Strings.C.StatusIntroduced() => Strings.C.StatusIntroducedName(),
-            _ when status == Strings.C.StatusRemain() => Strings.C.StatusRemainName(),
-            _ when status == Strings.C.StatusApplied() => Strings.C.StatusAppliedName(),
+            _ when status == Strings.PoolPicker.StatusPrinted() => Strings.PoolPicker.StatusPrintedName(),
+            _ when status == Strings.PoolPicker.StatusIntroduced() => Strings.PoolPicker.StatusIntroducedName(),
+            _ when status == Strings.PoolPicker.StatusRemain() => Strings.PoolPicker.StatusRemainName(),
+            _ when status == Strings.PoolPicker.StatusApplied() => Strings.PoolPicker.StatusAppliedName(),
             _ => status
         };
     }

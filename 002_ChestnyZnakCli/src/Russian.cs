@@ -33,7 +33,7 @@ public static class Russian
 
     public static class DateFormat
     {
-        public const string SemiColon = "dd.MM.yyyy";
+        public const string DayMonthYear = "dd.MM.yyyy";
     }
 
     /// <summary>Patterns over a certificate's subject line ("CN=…, ИНН ЮЛ=…, …").</summary>

@@ -41,7 +41,7 @@ namespace ChestnyZnakCli
         public static string CheckDigit(string digits)
         {
             if (string.IsNullOrEmpty(digits) || !digits.All(char.IsAsciiDigit))
-                throw new ArgumentException(UiText.SscCdigits, nameof(digits));
+                throw new ArgumentException(UiText.SsccDigitsOnly, nameof(digits));
             int sum = 0;
             // Weights run 3,1,3,... from the rightmost digit, so the digit next to the future
             // check digit always gets weight 3 whatever the input length.
@@ -54,9 +54,9 @@ namespace ChestnyZnakCli
 
         public static string Build(char extension, string companyPrefix, long serial)
         {
-            if (!char.IsAsciiDigit(extension)) throw new ArgumentException(UiText.SscCextension, nameof(extension));
-            if (!IsValidCompanyPrefix(companyPrefix)) throw new ArgumentException(UiText.SscCprefix, nameof(companyPrefix));
-            if (serial < 0 || serial > MaxSerial(companyPrefix)) throw new ArgumentOutOfRangeException(nameof(serial), $"{UiText.SscCserial}{companyPrefix}-{MaxSerial(companyPrefix)}.");
+            if (!char.IsAsciiDigit(extension)) throw new ArgumentException(UiText.SsccExtensionDigit, nameof(extension));
+            if (!IsValidCompanyPrefix(companyPrefix)) throw new ArgumentException(UiText.SsccCompanyPrefixLength, nameof(companyPrefix));
+            if (serial < 0 || serial > MaxSerial(companyPrefix)) throw new ArgumentOutOfRangeException(nameof(serial), $"{UiText.SsccSerialOutOfRange}{companyPrefix}-{MaxSerial(companyPrefix)}.");
             // Left padding keeps the result at exactly 17 digits, e.g. prefix 2900001 and serial
             // 42 give 0 2900001 000000042.
             string digits = $"{extension}{companyPrefix}{serial.ToString().PadLeft(SerialLength(companyPrefix), '0')}";
@@ -66,15 +66,15 @@ namespace ChestnyZnakCli
         /// <summary>Kitu для документов CIS: 00 + SSCC-18.</summary>
         public static string ToKitu(string sscc18)
         {
-            if (!IsValidSscc(sscc18)) throw new ArgumentException(UiText.KiTuvalid18, nameof(sscc18));
-            return UiText.KiTuprefix + sscc18;
+            if (!IsValidSscc(sscc18)) throw new ArgumentException(UiText.KituInvalidSscc, nameof(sscc18));
+            return UiText.KituPrefix + sscc18;
         }
 
         public static bool IsValidSscc(string? value)
             => value is { Length: 18 } && value.All(char.IsAsciiDigit) && CheckDigit(value[..17]) == value[17].ToString();
 
         public static bool IsValidKitu(string? value)
-            => value is { Length: 20 } && value.StartsWith(UiText.KiTuprefix, StringComparison.Ordinal) && IsValidSscc(value[2..]);
+            => value is { Length: 20 } && value.StartsWith(UiText.KituPrefix, StringComparison.Ordinal) && IsValidSscc(value[2..]);
 
         /// <summary>SSCC делится на сегменты: расширение, префикс компании (если он не
         /// распознан — 7 цифр), серийный номер и контрольная цифра.</summary>
@@ -110,14 +110,14 @@ namespace ChestnyZnakCli
 
         public long Reserve(string companyPrefix, int count)
         {
-            if (!Sscc.IsValidCompanyPrefix(companyPrefix)) throw new ArgumentException(UiText.SscCprefix, nameof(companyPrefix));
+            if (!Sscc.IsValidCompanyPrefix(companyPrefix)) throw new ArgumentException(UiText.SsccCompanyPrefixLength, nameof(companyPrefix));
             if (count < 1) throw new ArgumentOutOfRangeException(nameof(count));
             // Local\ scope locks across processes in the same user session only.
             using var mutex = new Mutex(false, "Local\\ChestnyZnakCli.SSCC");
             bool acquired;
             try { acquired = mutex.WaitOne(TimeSpan.FromSeconds(10)); }
             catch (AbandonedMutexException) { acquired = true; }
-            if (!acquired) throw new InvalidOperationException(UiText.SSCCnumberreservat);
+            if (!acquired) throw new InvalidOperationException(UiText.SsccReservedElsewhere);
             try
             {
                 // The Monitor guards threads of this process; the mutex alone is per-call and
@@ -129,7 +129,7 @@ namespace ChestnyZnakCli
                     // Reserves next..next+count-1 inclusive, so the last number must still be
                     // within MaxSerial.
                     if (next < 0 || next + count - 1 > max)
-                        throw new InvalidOperationException(UiText.SSCCnumberexhausted + companyPrefix + ".");
+                        throw new InvalidOperationException(UiText.SsccNumbersExhausted + companyPrefix + ".");
                     // The stored value is the next free serial, not the last used one.
                     counters[companyPrefix] = next + count;
                     Save(counters);
@@ -147,7 +147,7 @@ namespace ChestnyZnakCli
                 // from a random serial.
                 return File.Exists(_path) ? JsonSerializer.Deserialize<Dictionary<string, long>>(File.ReadAllText(_path)) ?? [] : [];
             }
-            catch (JsonException) { throw new InvalidOperationException(UiText.SSCCnumberbroken + _path); }
+            catch (JsonException) { throw new InvalidOperationException(UiText.SsccCounterCorrupt + _path); }
         }
         private void Save(Dictionary<string, long> counters)
         {

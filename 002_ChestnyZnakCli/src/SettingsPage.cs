@@ -92,7 +92,7 @@ internal sealed class SettingsPage : UserControl
                 };
                 // A section title is stored under the Title prefix plus the section key. An empty
                 // entry or one equal to the key clears the override.
-                headerBox.LostFocus += (_, _) => Change(l => SetTitle(l, L10n.Title + key, headerBox.Text, key));
+                headerBox.LostFocus += (_, _) => Change(l => SetTitle(l, L10n.SectionTitleKeyPrefix + key, headerBox.Text, key));
                 heading.Children.Add(headerBox);
                 stack.Children.Add(heading);
             }

@@ -5,7 +5,7 @@ internal static class Shell
 {
     /// <summary>
     /// Prefix of a section title's key in the nav layout's Titles map (MainWindow.ApplyNavLayout);
-    /// item names are stored bare, so the two never collide. SettingsPage writes it as L10n.Title.
+    /// item names are stored bare, so the two never collide. SettingsPage writes it as L10n.SectionTitleKeyPrefix.
     /// </summary>
     public const string GroupHeaderPrefix = "group:";
 }

@@ -300,6 +300,6 @@ public static class Signing
     {
         public string ValidFrom { get; init; } = Russian.Zero;
         public string DisplayWithDates => $"{DisplayName}   {DateOnly(ValidFrom)} – {DateOnly(ValidTo)}";
-        private static string DateOnly(string value) => DateTime.TryParse(value, out var date) ? date.ToString(Russian.DateFormat.SemiColon) : Russian.UnknownDate;
+        private static string DateOnly(string value) => DateTime.TryParse(value, out var date) ? date.ToString(Russian.DateFormat.DayMonthYear) : Russian.UnknownDate;
     }
 }

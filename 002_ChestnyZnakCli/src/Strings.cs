@@ -4,70 +4,70 @@ namespace ChestnyZnakCli;
 internal static class Strings
 {
     // National Catalog lookup for the codes table (MainWindow.CatalogInfo).
-    public const string Uoz = "В выбранных строках нет GTIN: сведения из Национального каталога запросить не по чему.";
-    public const string Gyx = "Национальный каталог";
-    public const string Uya = "Запрашиваю карточки Национального каталога: GTIN ";
-    public const string Uzg = "...";
-    public const string Uzh = "Загрузка сведений из Национального каталога...";
-    public const string Uzl = "Национальный каталог: обработано GTIN ";
-    public const string Uzm = " из ";
-    public const string Uzn = "...";
-    public const string Uzo = "Повторный запрос по GTIN без карточки: ";
-    public const string Uzp = "...";
-    public const string Pax = "Запрос к Национальному каталогу отменён.";
-    public const string Vh = "Карточки найдены: ";
-    public const string Vi = " GTIN. Заполнено строк: ";
-    public const string Vj = ".";
-    public const string Vk = "\n\nУже полученные карточки применены к таблице.";
-    public const string Vl = "Ошибка Национального каталога";
+    public const string CatalogNoGtinSelected = "В выбранных строках нет GTIN: сведения из Национального каталога запросить не по чему.";
+    public const string CatalogTitle = "Национальный каталог";
+    public const string CatalogRequestPrefix = "Запрашиваю карточки Национального каталога: GTIN ";
+    public const string CatalogRequestSuffix = "...";
+    public const string CatalogLoadingStatus = "Загрузка сведений из Национального каталога...";
+    public const string CatalogProgressPrefix = "Национальный каталог: обработано GTIN ";
+    public const string CatalogProgressOf = " из ";
+    public const string CatalogProgressSuffix = "...";
+    public const string CatalogRetryPrefix = "Повторный запрос по GTIN без карточки: ";
+    public const string CatalogRetrySuffix = "...";
+    public const string CatalogRequestCancelled = "Запрос к Национальному каталогу отменён.";
+    public const string CardsFoundPrefix = "Карточки найдены: ";
+    public const string CardsFoundRowsMiddle = " GTIN. Заполнено строк: ";
+    public const string CardsFoundSuffix = ".";
+    public const string CardsAppliedNote = "\n\nУже полученные карточки применены к таблице.";
+    public const string CatalogErrorTitle = "Ошибка Национального каталога";
 
     // Catalog attribute names, looked up by name in the card.
-    public const string Uzq = "Артикул";
-    public const string Uzr = "Модель";
-    public const string Uzs = "Состав";
-    public const string Uzu = "Материал верха";
-    public const string Uzv = "Материал изделия";
-    public const string Uzw = "Цвет";
-    public const string Uzx = "Цвет изделия";
-    public const string Uzy = "Вид товара";
-    public const string Uzz = "Вид изделия";
-    public const string Va = "Целевой пол";
-    public const string Vb = "Страна производства";
-    public const string Vc = "Страна изготовления";
-    public const string Ve = "Тип срока годности";
-    public const string Vf = "Сертификат соответствия";
-    public const string Vg = "Декларация о соответствии";
+    public const string AttrArticle = "Артикул";
+    public const string AttrModel = "Модель";
+    public const string AttrComposition = "Состав";
+    public const string AttrUpperMaterial = "Материал верха";
+    public const string AttrProductMaterial = "Материал изделия";
+    public const string AttrColor = "Цвет";
+    public const string AttrProductColor = "Цвет изделия";
+    public const string AttrProductKind = "Вид товара";
+    public const string AttrItemKind = "Вид изделия";
+    public const string AttrTargetGender = "Целевой пол";
+    public const string AttrProductionCountry = "Страна производства";
+    public const string AttrManufactureCountry = "Страна изготовления";
+    public const string AttrShelfLifeType = "Тип срока годности";
+    public const string AttrConformityCertificate = "Сертификат соответствия";
+    public const string AttrConformityDeclaration = "Декларация о соответствии";
     // Stored when the card gives no shelf life, so the column counts as filled.
-    public const string Vd = "не указан";
+    public const string ShelfLifeNotStated = "не указан";
 
     // Column layout key of the codes table, the same as in MainWindow.State.
-    public const string Vm = "results:main";
-    public const string Vn = "";
+    public const string ResultsLayoutKey = "results:main";
+    public const string Empty = "";
 
     // GTIN and code files.
-    public const string Lih = "Файлы Excel, CSV и TXT (*.xlsx;*.csv;*.txt)|*.xlsx;*.csv;*.txt|Все файлы (*.*)|*.*";
-    public static readonly string[] Aagc = [".xlsx", ".csv", ".txt"];
-    public const string Lii = "Выберите файлы с GTIN";
-    public const string Liv = "Выберите файлы с кодами маркировки";
-    public const string Zsv = "GTIN: ";
-    public const char Lal = ';';
-    public const string Lij = "Читаю файлы: 0 из ";
-    public const string Lik = "Читаю файлы: ";
-    public const string Lil = " из ";
-    public const string Ivj = "...";
-    public const string Lim = "Ни в одном файле не найдено GTIN.\n\n";
-    public static readonly string Lin = Environment.NewLine;
-    public const string Lio = "Загрузка GTIN";
-    public const string Lip = "Файлов: ";
-    public const string Liq = ". Загружено GTIN: ";
-    public const string Lir = ". Ошибок: ";
-    public const string Lis = ".";
-    public const string Lit = "Ошибки чтения файлов с GTIN";
-    public const string Liu = "Ошибка чтения файла";
-    public const string Sph = "В буфере обмена нет текста с кодами маркировки.";
-    public const string Spi = "Вставка кодов";
-    public const string Aagd = "Среди перетащенных файлов нет поддерживаемых: нужны файлы .xlsx, .csv или .txt.";
-    public const string Aage = "Загрузка кодов";
+    public const string CodeFilesFilter = "Файлы Excel, CSV и TXT (*.xlsx;*.csv;*.txt)|*.xlsx;*.csv;*.txt|Все файлы (*.*)|*.*";
+    public static readonly string[] CodeFileExtensions = [".xlsx", ".csv", ".txt"];
+    public const string ChooseGtinFilesTitle = "Выберите файлы с GTIN";
+    public const string ChooseCodeFilesTitle = "Выберите файлы с кодами маркировки";
+    public const string GtinFilesPrefix = "GTIN: ";
+    public const char FileNameSeparator = ';';
+    public const string ReadingFilesStart = "Читаю файлы: 0 из ";
+    public const string ReadingFilesPrefix = "Читаю файлы: ";
+    public const string ReadingFilesOf = " из ";
+    public const string ReadingFilesSuffix = "...";
+    public const string NoGtinInFiles = "Ни в одном файле не найдено GTIN.\n\n";
+    public static readonly string LineBreak = Environment.NewLine;
+    public const string GtinLoadTitle = "Загрузка GTIN";
+    public const string GtinLoadedFilesPrefix = "Файлов: ";
+    public const string GtinLoadedCountMiddle = ". Загружено GTIN: ";
+    public const string GtinLoadedErrorsMiddle = ". Ошибок: ";
+    public const string GtinLoadedSuffix = ".";
+    public const string GtinFileErrorsTitle = "Ошибки чтения файлов с GTIN";
+    public const string FileReadErrorTitle = "Ошибка чтения файла";
+    public const string ClipboardHasNoCodes = "В буфере обмена нет текста с кодами маркировки.";
+    public const string PasteCodesTitle = "Вставка кодов";
+    public const string NoSupportedDroppedFiles = "Среди перетащенных файлов нет поддерживаемых: нужны файлы .xlsx, .csv или .txt.";
+    public const string LoadCodesTitle = "Загрузка кодов";
 
     // Document wizard: information change, import through customs (FTS), acceptance of goods.
     // Emission types and package types are True API values, compared with the upper-cased code info.
@@ -78,7 +78,7 @@ internal static class Strings
     public const string PackagingOperator = "GROUP";
     // Permit kinds compared with the wizard's permit combo value: documents taken from the
     // catalog card, and no document at all.
-    public const string AitP = "card";
+    public const string PermitFromCard = "card";
     public const string RuleOnly = "none";
     // True API product group codes.
     public const string GroupFootwear = "shoes";
@@ -150,34 +150,34 @@ internal static class Strings
     public const string OrderedCodeSearchAddToTableTooltip = "Добавить выбранные коды в таблицу (или двойной щелчок по строке)";
 
     // WB FBS sending.
-    public const string gvt = "Документ уже отправлялся: повторная отправка заблокирована.";
-    public const string gvu = "Накладная сменилась: отправка остановлена.";
-    public const string gvv = "Накладная сменилась во время проверки кодов: отправка остановлена.";
-    public const string gvw = "Проверка кодов трижды устарела до отправки: отправка остановлена.";
-    public const string gvx = "Накладная сменилась перед отправкой: документ не отправлен.";
-    public const string gvy = "Честный знак не вернул номер документа.";
-    public const string gvz = "Отправлено, документ ";
-    public const string gwa = "Строка ";
-    public const string gwb = ": ";
-    public const string gwp = ". Документ не отправлен.";
-    public const string gwc = "Строка уже отправлялась: повторная отправка заблокирована.";
+    public const string DocumentAlreadySent = "Документ уже отправлялся: повторная отправка заблокирована.";
+    public const string WaybillChanged = "Накладная сменилась: отправка остановлена.";
+    public const string WaybillChangedDuringCheck = "Накладная сменилась во время проверки кодов: отправка остановлена.";
+    public const string CheckStaleThreeTimes = "Проверка кодов трижды устарела до отправки: отправка остановлена.";
+    public const string WaybillChangedBeforeSend = "Накладная сменилась перед отправкой: документ не отправлен.";
+    public const string NoDocumentIdReturned = "Честный знак не вернул номер документа.";
+    public const string SentDocumentPrefix = "Отправлено, документ ";
+    public const string RowPrefix = "Строка ";
+    public const string RowReasonSeparator = ": ";
+    public const string DocumentNotSentSuffix = ". Документ не отправлен.";
+    public const string RowAlreadySent = "Строка уже отправлялась: повторная отправка заблокирована.";
 
     // WB FBS preferences: one JSON file per contour and INN; contours as EnvironmentMode.CacheScope.
-    public const string gwd = "sandbox";
-    public const string gwe = "prod";
-    public const string gwf = "Настройки WB FBS: неверный ИНН или контур.";
-    public const string gwg = "WbFbs";
-    public const string gwh = "-";
-    public const string gwi = ".json";
-    public const string gwj = "D";
-    public const string gwk = "Сохранённый код ФИАС повреждён.";
-    public const string gwl = "Код ФИАС должен быть GUID вида xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx.";
-    public const string gwm = ".";
-    public const string gwn = "N";
-    public const string gwo = ".tmp";
+    public const string SandboxScope = "sandbox";
+    public const string ProductionScope = "prod";
+    public const string InvalidInnOrScope = "Настройки WB FBS: неверный ИНН или контур.";
+    public const string PreferencesFolder = "WbFbs";
+    public const string ScopeInnSeparator = "-";
+    public const string JsonExtension = ".json";
+    public const string FiasGuidFormat = "D";
+    public const string StoredFiasCorrupt = "Сохранённый код ФИАС повреждён.";
+    public const string FiasMustBeGuid = "Код ФИАС должен быть GUID вида xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx.";
+    public const string TempNameSeparator = ".";
+    public const string TempGuidFormat = "N";
+    public const string TempExtension = ".tmp";
 
     /// <summary>Выбор кодов из сохранённых (PoolCodePicker).</summary>
-    internal static class C
+    internal static class PoolPicker
     {
         public static string PoolPickerButtonStyleKey() => "SecondaryButton";
         public static string PoolPickerIconKey() => "BarcodeIcon";

@@ -70,20 +70,20 @@ namespace ChestnyZnakCli
                 case MessageBoxButton.OKCancel:
                     // Buttons are added left to right in a right-aligned panel, so the primary
                     // button ends up rightmost.
-                    AddButton(UiText.NotExecuted, MessageBoxResult.Cancel, false, defaultResult);
-                    AddButton(UiText.Btnok, MessageBoxResult.OK, true, defaultResult);
+                    AddButton(UiText.BtnCancel, MessageBoxResult.Cancel, false, defaultResult);
+                    AddButton(UiText.BtnOk, MessageBoxResult.OK, true, defaultResult);
                     break;
                 case MessageBoxButton.YesNo:
                     AddButton(UiText.BtnNo, MessageBoxResult.No, false, defaultResult);
                     AddButton(UiText.BtnYes, MessageBoxResult.Yes, true, defaultResult);
                     break;
                 case MessageBoxButton.YesNoCancel:
-                    AddButton(UiText.NotExecuted, MessageBoxResult.Cancel, false, defaultResult);
+                    AddButton(UiText.BtnCancel, MessageBoxResult.Cancel, false, defaultResult);
                     AddButton(UiText.BtnNo, MessageBoxResult.No, false, defaultResult);
                     AddButton(UiText.BtnYes, MessageBoxResult.Yes, true, defaultResult);
                     break;
                 default:
-                    AddButton(UiText.Btnok, MessageBoxResult.OK, true, defaultResult);
+                    AddButton(UiText.BtnOk, MessageBoxResult.OK, true, defaultResult);
                     break;
             }
         }
@@ -100,7 +100,7 @@ namespace ChestnyZnakCli
                 IsCancel = result == MessageBoxResult.Cancel || (result == MessageBoxResult.No && _closeResult == MessageBoxResult.No),
             };
             if (!primary)
-                button.Style = (Style)FindResource(UiText.Buttonsecondary);
+                button.Style = (Style)FindResource(UiText.SecondaryButtonStyle);
             button.Click += ResultButton_Click;
             ButtonsPanel.Children.Add(button);
         }

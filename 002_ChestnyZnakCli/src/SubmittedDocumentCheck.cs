@@ -53,8 +53,8 @@ namespace ChestnyZnakCli
                     var summary = UiText.Document + id + UiText.DocumentIs + ApiDictionaries.FormatDocumentStatus(receipt.Status);
                     // ACCEPT_REJECT ends polling even when Final is not set; ACCEPTED ends it only
                     // if the caller asks.
-                    var stop = receipt.Final || receipt.Status == UiText.STATUS_ACCEPT_REJECT
-                        || (acceptedIsFinal && receipt.Status == UiText.STATUSAccepted);
+                    var stop = receipt.Final || receipt.Status == UiText.StatusWaitAcceptance
+                        || (acceptedIsFinal && receipt.Status == UiText.StatusAccepted);
                     if (!stop) summary = UiText.Document + id + UiText.StatusWaitingProcessed + ApiDictionaries.FormatDocumentStatus(receipt.Status) + ".";
                     show(stop ? summary : summary + progress);
                     if (stop) return receipt;
@@ -71,17 +71,17 @@ namespace ChestnyZnakCli
                                 // a failed check does not stop the receipt from being shown.
                                 var items = await client.GetCisInfoBatchAsync(codes, group, null, token, null, true);
                                 token.ThrowIfCancellationRequested();
-                                int ready = items.Where(e => e.CisInfo?.Status == UiText.AVAILABLE)
+                                int ready = items.Where(e => e.CisInfo?.Status == UiText.CisStatusApplied)
                                     .Select(e => e.CisInfo!.RequestedCis ?? e.CisInfo.Cis)
                                     .Where(c => !string.IsNullOrWhiteSpace(c)).Distinct().Count();
-                                progress = UiText.NewCISAvailableForCommission + ready + UiText.From + codes.Count + ".";
+                                progress = UiText.CodesReadyPrefix + ready + UiText.From + codes.Count + ".";
                                 // Once all codes are available, later passes skip the code check.
                                 if (ready == codes.Count) newCodeIds = null;
                             }
                             catch (Exception ex) when (!token.IsCancellationRequested)
                             {
-                                AppErrorLog.Write(ex, UiText.NewCISAvailableForCommissionChecksItWillBeRepeatedLater);
-                                progress = UiText.AvailableCISAvailableForCommissionCheckIsTemporarilyUnavailable;
+                                AppErrorLog.Write(ex, UiText.CodeCheckFailedLog);
+                                progress = UiText.CodeCheckUnavailable;
                             }
                             show(summary + progress);
                         }
@@ -89,8 +89,8 @@ namespace ChestnyZnakCli
                         // polled every 5.
                         nextCodeCheck = DateTime.UtcNow.AddSeconds(30);
                     }
-                    if (!keepPolling()) { show(summary + progress + UiText.FrequencyCheckDocumentStatusInProcessingLastLTryLastBtn); return receipt; }
-                    show(summary + progress + UiText.Nextcheckin + UiText.In5Seconds);
+                    if (!keepPolling()) { show(summary + progress + UiText.StillProcessingCheckLater); return receipt; }
+                    show(summary + progress + UiText.NextCheckIn + UiText.In5Seconds);
                     // Reset only after a full successful pass, so failures count consecutive
                     // errors.
                     failures = 0;
@@ -99,7 +99,7 @@ namespace ChestnyZnakCli
                 {
                     // A third consecutive failure is rethrown; earlier ones back off 5s, then 10s.
                     failures++; if (failures >= 3) throw;
-                    show(UiText.Document + id + UiText.StatusTrueAPIIsTemporarilyUnavailable + 5 * failures + UiText.WITAterValue);
+                    show(UiText.Document + id + UiText.StatusTrueAPIIsTemporarilyUnavailable + 5 * failures + UiText.SecondsSuffix);
                 }
                 // The delay follows the failure count: 5s normally, 5*failures after errors.
                 await Task.Delay(TimeSpan.FromSeconds(5 * Math.Max(1, failures)), token);

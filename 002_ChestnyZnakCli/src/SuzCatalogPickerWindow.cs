@@ -148,7 +148,7 @@ namespace ChestnyZnakCli
             catch (Exception ex)
             {
                 StatusText.Text = "Ошибка загрузки; получено товаров: " + _session.Rows.Count + ".";
-                if (!_closed) MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.LoadingOrdersError, MessageBoxButton.OK, MessageBoxImage.Error);
+                if (!_closed) MessageBox.Show(this, AppErrorLog.ForUser(ex), Localization.RuProductsLoadError, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

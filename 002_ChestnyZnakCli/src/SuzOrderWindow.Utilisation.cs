@@ -28,14 +28,14 @@ public partial class SuzOrderWindow
             MinHeight = 360,
             Owner = owner,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Background = (Brush)FindResource(AppResources.MagicPaper)
+            Background = (Brush)FindResource(AppResources.AppBackgroundBrush)
         };
         var orders = new StackPanel();
         var status = new TextBlock
         {
             Text = "Проверяем заказы в Честный знак…",
             Margin = new Thickness(0, 6, 0, 0),
-            Foreground = (Brush)FindResource(AppResources.MagicBarkSoft),
+            Foreground = (Brush)FindResource(AppResources.TextSecondaryBrush),
             TextWrapping = TextWrapping.Wrap
         };
         var checkingBear = new BusyBear { Visibility = Visibility.Visible, HorizontalAlignment = HorizontalAlignment.Left };
@@ -43,13 +43,13 @@ public partial class SuzOrderWindow
         header.Children.Add(new TextBlock
         {
             Text = "Заказы, оформленные ранее",
-            Style = (Style)FindResource(AppResources.MagicPageTitle)
+            Style = (Style)FindResource(AppResources.PageTitleStyle)
         });
         header.Children.Add(new TextBlock
         {
             Text = "Если коды по набору формировали, но пока не ввели в оборот по заказу, программа может продолжить с того же места после перезапуска.",
             TextWrapping = TextWrapping.Wrap,
-            Foreground = (Brush)FindResource(AppResources.MagicBarkSoft),
+            Foreground = (Brush)FindResource(AppResources.TextSecondaryBrush),
             Margin = new Thickness(0, 6, 0, 0)
         });
         header.Children.Add(checkingBear);
@@ -158,7 +158,7 @@ public partial class SuzOrderWindow
                         {
                             Text = $"Заказ {order.OrderId}; наборов {order.Buffers?.Count ?? 0}; {order.CodesProgressDisplay}" +
                                    (order.Comment.Length > 0 ? $"; комментарий: {order.Comment}" : ""),
-                            Foreground = (Brush)FindResource(AppResources.MagicBarkSoft),
+                            Foreground = (Brush)FindResource(AppResources.TextSecondaryBrush),
                             Margin = new Thickness(0, 2, 0, 0)
                         },
                         busy
@@ -173,7 +173,7 @@ public partial class SuzOrderWindow
                 row.Children.Add(text);
                 orders.Children.Add(new Border
                 {
-                    Style = (Style)FindResource(AppResources.MagicCreamCard),
+                    Style = (Style)FindResource(AppResources.CardStyle),
                     Margin = new Thickness(0, 0, 0, 10),
                     Child = row
                 });

@@ -13,10 +13,10 @@ internal static class T
     public const string PoolFilterAll = "Все товарные группы";
     public const string PoolStatusAll = "Все статусы";
     // The status filter compares these with PoolCodePicker.StatusName, so they are its names.
-    public static string PoolStatusFresh => Strings.C.StatusRemainName();
-    public static string PoolStatusPrint => Strings.C.StatusPrintedName();
-    public static string PoolStatusApply => Strings.C.StatusAppliedName();
-    public static string PoolStatusIntroduced => Strings.C.StatusIntroducedName();
+    public static string PoolStatusFresh => Strings.PoolPicker.StatusRemainName();
+    public static string PoolStatusPrint => Strings.PoolPicker.StatusPrintedName();
+    public static string PoolStatusApply => Strings.PoolPicker.StatusAppliedName();
+    public static string PoolStatusIntroduced => Strings.PoolPicker.StatusIntroducedName();
     public const string PoolSearchTip = "GTIN, номер заказа или от 4 символов кода";
     public const string FilterSearchLabel = "Поиск:";
     public const string PoolColTake = "Взять";

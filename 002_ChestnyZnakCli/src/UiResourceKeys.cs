@@ -15,8 +15,8 @@ internal static class UiResourceKeys
 /// <summary>Ключи ресурсов приложения для окна ранее оформленных заказов наборов (SuzOrderWindow).</summary>
 internal static class AppResources
 {
-    public const string MagicPaper = "AppBackgroundBrush";
-    public const string MagicBarkSoft = "TextSecondaryBrush";
-    public const string MagicPageTitle = "PageTitleStyle";
-    public const string MagicCreamCard = "CardStyle";
+    public const string AppBackgroundBrush = "AppBackgroundBrush";
+    public const string TextSecondaryBrush = "TextSecondaryBrush";
+    public const string PageTitleStyle = "PageTitleStyle";
+    public const string CardStyle = "CardStyle";
 }

@@ -36,12 +36,12 @@ internal static class ZnakRu
     public static string ConnectFirstForOperation => "Сначала подключитесь к организации и выберите товарную группу в разделе «Подключение».";
     public static string Operation => "Операция";
     public static string OperationUnavailable => "Эта операция недоступна для выбранной товарной группы.";
-    public static string ThPodskaz1039 => "Корректировка сведений";
-    public static string StrSoprMainWindow479 => "Вывод из оборота";
+    public static string CorrectionWorkspace => "Корректировка сведений";
+    public static string WithdrawalWorkspace => "Вывод из оборота";
     public static string ReturnWorkspace => "Возврат в оборот";
     public static string SetFormationWorkspace => "Формирование наборов";
-    public static string StrSoprMainWindow387 => "Агрегация";
-    public static string StrSoprMainWindow392 => "АТК";
+    public static string AggregationWorkspace => "Агрегация";
+    public static string AtkWorkspace => "АТК";
     public static string UtilTransferWorkspace => "Отгрузка в ЕАЭС";
     public static string WriteOffWorkspace => "Списание";
 

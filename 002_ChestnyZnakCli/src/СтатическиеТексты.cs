@@ -13,7 +13,7 @@ internal static class СтатическиеТексты
     /// The codes table's key (MainWindow's "results:main"): its chooser gets a search box, and its
     /// saved files written under the old plain code header are migrated.
     /// </summary>
-    public static string ПоданныеCisВыбор() => Strings.Vm;
+    public static string CodesTableKey() => Strings.ResultsLayoutKey;
     public static string PlainCis() => "Код";
     public static string Cis() => "Код КИ";
     public static string PrintCount() => "Кол-во печати";

@@ -138,7 +138,7 @@ public class MarketplaceWbFbsTests : IDisposable
         var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => WbFbsFastQueue.SendAsync(repeat, Inn, Group, journal,
             CheckCodes, bytes => "SIGNATURE", (_, _, _) => throw new InvalidOperationException("sent twice"),
             () => true, (_, _) => { }, CancellationToken.None, _ => Task.CompletedTask));
-        Assert.Equal(Strings.gwc, refused.Message);
+        Assert.Equal(Strings.RowAlreadySent, refused.Message);
         Assert.Equal(3, Directory.GetFiles(journal.DirectoryPath, FileNames.WbFbsPrefix + "*.json").Length);
     }
 

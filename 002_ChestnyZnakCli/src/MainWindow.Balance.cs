@@ -177,13 +177,12 @@ public partial class MainWindow : Window
                 return;
             }
 
-            var answer = MessageBox.Show(this,
+            if (MessageBox.Show(this,
                 $"Для товарной группы «{group.DisplayName}» у участника {inn} не найден договор об обеспечении. Открыть резервный кабинет Честного Знака?",
                 ZnakRu.TopUp,
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Information,
-                MessageBoxResult.No);
-            if (answer != MessageBoxResult.Yes)
+                MessageBoxResult.No) != MessageBoxResult.Yes)
             {
                 return;
             }

@@ -15,7 +15,7 @@ namespace ChestnyZnakCli
         private async void CatalogInfoButton_Click(object sender, RoutedEventArgs e)
         {
             if (_orgAuth == null) return;
-            var organization = _orgAuth;
+            var auth = _orgAuth;
             // The connection version is captured before any await. Each later check compares
             // against it, so results, progress and status from a connection that changed
             // mid-request are not written to the grid or status bar.
@@ -54,7 +54,7 @@ namespace ChestnyZnakCli
             var operation = BeginOperation();
             try
             {
-                var catalogClient = new NationalCatalogClient(_http, EnvironmentMode.NationalCatalogBaseUrl, organization)
+                var catalogClient = new NationalCatalogClient(_http, EnvironmentMode.NationalCatalogBaseUrl, auth)
                 {
                     RequestStatusProgress = new Progress<string>(message =>
                     {

@@ -49,7 +49,7 @@ public partial class MainWindow : Window
             });
             // Collects extra columns keyed by code across all files. If the same code appears in
             // several files, the values from the file read last replace the earlier ones.
-            var edited = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
+            var fileFieldsByCode = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
             var batch = await Task.Run(() => FileBatchImport.Read(fileNames,
                 path => ExcelHelper.ReadMarkingCodesPreservingContent(path, importToken,
                     table =>
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
                         // This callback runs on the worker thread inside Task.Run. The dictionary
                         // is read only after the await, so no lock is needed as long as the files
                         // are read one after another.
-                        foreach (var (code, values) in table) edited[code] = values;
+                        foreach (var (code, values) in table) fileFieldsByCode[code] = values;
                     }), progress, importToken), importToken);
             var codes = batch.Values;
             // Checked right after the await, because the connection may have been switched while
@@ -88,13 +88,13 @@ public partial class MainWindow : Window
             // equals the number of codes added in this import.
             _results.ReplaceAll(rows);
             var merged = 0;
-            if (edited.Count > 0)
+            if (fileFieldsByCode.Count > 0)
             {
                 foreach (var row in _results)
                 {
                     // The lookup goes through CodeKey, so the dictionary keys built by the reader
                     // and the row codes must be normalised the same way.
-                    if (edited.TryGetValue(ExcelHelper.CodeKey(row.Cis), out var values))
+                    if (fileFieldsByCode.TryGetValue(ExcelHelper.CodeKey(row.Cis), out var values))
                     {
                         ApplyFileFields(row, values);
                         merged++;
@@ -211,8 +211,7 @@ public partial class MainWindow : Window
                 .ToDictionary(x => x.Key, x => x.First(), StringComparer.Ordinal);
             foreach (var row in validTargets)
             {
-                var productCode = row.IdentificationCode;
-                infoByProductCode.TryGetValue(productCode, out var entry);
+                infoByProductCode.TryGetValue(row.IdentificationCode, out var entry);
                 // When no info comes back for the product part, the verification mark is cleared
                 // so the row is not shown as passed.
                 if (entry == null)
@@ -276,7 +275,7 @@ public partial class MainWindow : Window
             ResultsGrid.Items.Refresh();
             if (invalid > 0 && MessageBox.Show(this, $"Некорректных КИЗ для маркировочных листов: {invalid} из {codes.Count}.\nПечатать только корректные?", "Маркировочные листы", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
                 return;
-            var items = codes.Where(x => x.StructureValid == true).Select(x => { var item = new LabelCodeItem { Code = x.Cis, ProductGroup = (ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code, Gtin = x.Gtin ?? LabelPrintWindow.ExtractGtin(x.Cis), MarketplaceBarcode = x.MarketplaceBarcode, ProductName = x.ProductName ?? "", Brand = x.Brand ?? "", Article = !string.IsNullOrWhiteSpace(x.CatalogArticle) ? x.CatalogArticle : FindCatalogValue(x.CatalogAttributes, "\u0430\u0440\u0442\u0438\u043a\u0443\u043b", "\u043c\u043e\u0434\u0435\u043b\u044c"), Size = !string.IsNullOrWhiteSpace(x.CatalogSize) ? x.CatalogSize : FindCatalogValue(x.CatalogAttributes, "\u0440\u0430\u0437\u043c\u0435\u0440"), GroupValues = CodeGroupValues(x) }; return item; }).ToList();
+            var items = codes.Where(x => x.StructureValid == true).Select(x => new LabelCodeItem { Code = x.Cis, ProductGroup = (ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code, Gtin = x.Gtin ?? LabelPrintWindow.ExtractGtin(x.Cis), MarketplaceBarcode = x.MarketplaceBarcode, ProductName = x.ProductName ?? "", Brand = x.Brand ?? "", Article = !string.IsNullOrWhiteSpace(x.CatalogArticle) ? x.CatalogArticle : FindCatalogValue(x.CatalogAttributes, "\u0430\u0440\u0442\u0438\u043a\u0443\u043b", "\u043c\u043e\u0434\u0435\u043b\u044c"), Size = !string.IsNullOrWhiteSpace(x.CatalogSize) ? x.CatalogSize : FindCatalogValue(x.CatalogAttributes, "\u0440\u0430\u0437\u043c\u0435\u0440"), GroupValues = CodeGroupValues(x) }).ToList();
             if (items.Count == 0) throw new InvalidOperationException("\u0412 \u0442\u0430\u0431\u043b\u0438\u0446\u0435 \u043d\u0435\u0442 \u0432\u0430\u043b\u0438\u0434\u043d\u044b\u0445 \u043a\u043e\u0434\u043e\u0432.");
             var nationalClient = _orgAuth == null ? null : CreateNationalCatalogClient();
             // Passes catalog cards already loaded for any row, so the print window can use them.

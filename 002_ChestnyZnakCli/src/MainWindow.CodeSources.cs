@@ -21,7 +21,7 @@ public partial class MainWindow : Window
         var key = OrderedSearchKey(query);
         // Keys shorter than 4 characters return an empty list rather than matching most of the
         // pool.
-        if (key.Length < 4)
+        if (key.Length < OrderedSearchMinLength)
             return new List<CodePoolEntry>();
 
         // Case-sensitive pass first: Data Matrix codes are case-significant, so an ordinal match
@@ -48,7 +48,7 @@ public partial class MainWindow : Window
         _orderedSearchHint.Foreground = (Brush)FindResource("Text3");
         // The same 4-character threshold as FindOrderedCodes: a shorter query hides the hint and
         // shows nothing.
-        if (OrderedSearchKey(query).Length < 4)
+        if (OrderedSearchKey(query).Length < OrderedSearchMinLength)
         {
             _orderedSearchHint.Visibility = Visibility.Collapsed;
             return;
@@ -208,8 +208,7 @@ public partial class MainWindow : Window
                     // is the total read; for example 10 codes with 3 repeats give 7 added and 3
                     // duplicates.
                     if (!known.Add(code)) { duplicates++; continue; }
-                    var item = new CisResult { Cis = code, Gtin = LabelPrintWindow.ExtractGtin(code) };
-                    fresh.Add(item);
+                    fresh.Add(new CisResult { Cis = code, Gtin = LabelPrintWindow.ExtractGtin(code) });
                     added++;
                 }
                 if (fresh.Count > 0)

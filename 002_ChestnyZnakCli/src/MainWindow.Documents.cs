@@ -149,8 +149,7 @@ public partial class MainWindow : Window
             async Task ReadDocumentsAsync(bool incoming)
             {
                 var cursor = 0;
-                var reserveNameCursor = 0;
-                var guard = 0;
+                var pagesRead = 0;
                 while (true)
                 {
                     operation.Token.ThrowIfCancellationRequested();
@@ -162,11 +161,9 @@ public partial class MainWindow : Window
                         return;
                     }
                     var batchCount = 0;
-                    var batchNumber = guard + 1;
+                    var batchNumber = pagesRead + 1;
                     // Pages of 100 are requested from the current cursor. The last argument passes
-                    // the document at reserveNameCursor when one has been loaded, and null
-                    // otherwise. reserveNameCursor stays at 0 here, so this is the first loaded
-                    // document or null.
+                    // the first loaded document, or null when none has been loaded yet.
                     var loadMore = await client.ProbeDocumentsAsync(
                         incoming,
                         organisationInn,
@@ -187,8 +184,7 @@ public partial class MainWindow : Window
                                 // A document is a duplicate only when number, date, type and
                                 // direction all match. It is counted in alreadyLoaded and not
                                 // added again.
-                                var duplicate = loaded.Any(item => item.Number == added.Number && item.DocDate == added.DocDate && item.Type == added.Type && item.IsIncoming == added.IsIncoming);
-                                if (duplicate)
+                                if (loaded.Any(item => item.Number == added.Number && item.DocDate == added.DocDate && item.Type == added.Type && item.IsIncoming == added.IsIncoming))
                                 {
                                     alreadyLoaded++;
                                     continue;
@@ -204,15 +200,15 @@ public partial class MainWindow : Window
                                     : string.Format(L.T("Val_DocumentsOutgoingStatus"), batchNumber, found.Count, loaded.Count);
                             }
                         },
-                        reserveNameCursor < loaded.Count ? loaded[reserveNameCursor] : null,
+                        loaded.Count > 0 ? loaded[0] : null,
                         operation.Token);
                     cursor += batchCount;
-                    var shownByBatch = DocumentDisplayFilters.Matching(loaded, number, receiverInn, status, types, dateFrom, dateTo).Count();
-                    guard++;
+                    var shownCount = DocumentDisplayFilters.Matching(loaded, number, receiverInn, status, types, dateFrom, dateTo).Count();
+                    pagesRead++;
                     // Reading stops on a short page, when the server reports no more pages, after
                     // 50 pages (about 5,000 documents per direction), or once enough rows would be
                     // displayed.
-                    if (batchCount < 100 || !loadMore || guard >= 50 || ReachedDisplayTarget(shownByBatch))
+                    if (batchCount < 100 || !loadMore || pagesRead >= 50 || ReachedDisplayTarget(shownCount))
                     {
                         return;
                     }
@@ -401,8 +397,7 @@ public partial class MainWindow : Window
         {
             return;
         }
-        var window = new DocumentDetailsWindow(_orgClient, item, group.Code) { Owner = this };
-        window.ShowDialog();
+        new DocumentDetailsWindow(_orgClient, item, group.Code) { Owner = this }.ShowDialog();
     }
 
     private async Task EnrichDocumentPartyNamesAsync(IReadOnlyCollection<TrueApiDocument> documents, int version, CancellationToken cancellationToken)
@@ -595,13 +590,13 @@ public partial class MainWindow : Window
         var operation = BeginOperation();
         try
         {
-            var attachedSignature = Signing.SignBytes(_selectedThumbprint!, bytes, detached: true);
+            var signature = Signing.SignBytes(_selectedThumbprint!, bytes, detached: true);
             var created = await _orgClient.CreateDocumentAsync(
                 group.Code,
                 annulmentType,
                 DocumentFormats.Json,
                 bytes,
-                attachedSignature,
+                signature,
                 cancellationToken: operation.Token);
             MessageBox.Show(this, L.T("Val_AnnulDoc_CreatedFmt1") + created.DocumentId + L.T("Val_AnnulDoc_CreatedFmt2"), L.T("Val_AnnulDoc_CreatedTitle"), MessageBoxButton.OK, MessageBoxImage.Information);
             DocumentsStatusText.Text = L.T("Val_AnnulDoc_Created");

@@ -149,7 +149,6 @@ public partial class MainWindow : Window
         {
             button.Style = (Style)FindResource("SecondaryButton");
         }
-        button.MinHeight = 28;
         button.Click += (_, e) =>
         {
             // Marked handled so a button click does not bubble up to the tile's mouse handler. Any

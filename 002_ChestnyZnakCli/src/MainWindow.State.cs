@@ -108,9 +108,9 @@ public partial class MainWindow : Window
         statuses.AddRange(CisStatuses.NamesRu.Select(kv => new StatusItem(kv.Key, kv.Value)));
         StatusCombo.ItemsSource = statuses;
         StatusCombo.SelectedIndex = 0;
-        var fetchTypes = new List<EmissionTypeItem> { new(null, "все") };
-        fetchTypes.AddRange(ApiDictionaries.EmissionTypes.Select(pair => new EmissionTypeItem(pair.Key, pair.Value)));
-        EmissionTypeCombo.ItemsSource = fetchTypes;
+        var emissionTypes = new List<EmissionTypeItem> { new(null, "все") };
+        emissionTypes.AddRange(ApiDictionaries.EmissionTypes.Select(pair => new EmissionTypeItem(pair.Key, pair.Value)));
+        EmissionTypeCombo.ItemsSource = emissionTypes;
         EmissionTypeCombo.SelectedIndex = 0;
         DateFieldCombo.ItemsSource = DateFieldOptions;
         DateFieldCombo.SelectedIndex = 0;

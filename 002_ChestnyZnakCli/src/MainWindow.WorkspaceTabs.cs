@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             startInfo.ArgumentList.Add(EnvironmentMode.IsSandbox ? "sandbox" : "production");
             startInfo.ArgumentList.Add(ConnectedInnText.Text.Trim());
             // With no product group selected the new process is started with "lp".
-            startInfo.ArgumentList.Add((ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code ?? "lp");
+            startInfo.ArgumentList.Add((ProductGroupCombo.SelectedItem as ProductGroupItem)?.Code ?? ProductGroups.Lp);
             // The Process handle is only disposed; the new window runs on its own and is not
             // tracked by this one.
             Process.Start(startInfo)?.Dispose();
@@ -251,8 +251,8 @@ public partial class MainWindow : Window
             var operation = key["op:".Length..];
             var target = NavigationForOperation(operation);
             // Setting IsChecked on an already checked button raises no Checked event, so
-            // Nav_Checked is called directly to still refresh the section; the same applies at
-            // line 225.
+            // Nav_Checked is called directly to still refresh the section; the same applies to
+            // the navigation button below.
             if (target is not null) { var wasChecked = target.IsChecked == true; target.IsChecked = true; if (wasChecked) Nav_Checked(target, new RoutedEventArgs()); }
             return;
         }

@@ -213,13 +213,12 @@ namespace ChestnyZnakCli
                 // The response may be an array or a single object. Only the first array element is
                 // shown as metadata. An empty array or a scalar falls back to serialising the
                 // whole node.
-                JsonNode? source = node switch
+                JsonObject? obj = node switch
                 {
                     JsonArray { Count: > 0 } array => array[0] as JsonObject,
                     JsonObject { } single => single,
                     _ => null
                 };
-                var obj = source as JsonObject;
                 // The embedded "document" string is moved to its own tab and removed from the
                 // metadata object, so it is not shown twice. A "document" value that is not a
                 // string throws InvalidOperationException, which the JsonException catch does not
@@ -314,11 +313,8 @@ namespace ChestnyZnakCli
         private static bool IsCodeProperty(string? name)
             => name != null && (name.Equals("cis", StringComparison.OrdinalIgnoreCase)
                                 || name.Equals("сis", StringComparison.OrdinalIgnoreCase)
-                                || name.Equals("cis", StringComparison.OrdinalIgnoreCase)
                                 || name.Equals("oldcis", StringComparison.OrdinalIgnoreCase)
-                                || name.Equals("oldCis", StringComparison.OrdinalIgnoreCase)
                                 || name.Equals("prevcis", StringComparison.OrdinalIgnoreCase)
-                                || name.Equals("prevCis", StringComparison.OrdinalIgnoreCase)
                                 || name.Equals("decomissioncis", StringComparison.OrdinalIgnoreCase));
     }
 

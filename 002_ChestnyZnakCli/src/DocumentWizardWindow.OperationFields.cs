@@ -400,8 +400,8 @@ public partial class DocumentWizardWindow : Window
             _permitFieldsHooked = true;
             DocumentNumberTextBox.TextChanged += (_, _) =>
             {
-                // This check mirrors apiMode in UpdatePermitKindFields. Typing in the number
-                // refreshes the column only for kinds whose text includes the number and date.
+                // This check mirrors needsNumberAndDate in UpdatePermitKindFields. Typing in the
+                // number refreshes the column only for kinds whose text includes the number and date.
                 if (PermitKind != Api.PermitDirectExport && PermitKind != Api.PermitEaeuEntry) RefreshPermitColumn();
             };
             DocumentDatePicker.SelectedDateChanged += (_, _) =>
@@ -433,12 +433,12 @@ public partial class DocumentWizardWindow : Window
         // This does nothing while the combo is hidden, so operations without a permit kind keep
         // the visibility their own case set.
         if (PermitKindCombo.Visibility != Visibility.Visible) return;
-        var apiMode = PermitKind != Api.PermitDirectExport && PermitKind != Api.PermitEaeuEntry;    // номер и дата документа нужны не для всех видов
-        SetFieldVisibility(DocumentNumberLabel, DocumentNumberTextBox, apiMode);
-        SetFieldVisibility(DocumentDateLabel, DocumentDatePicker, apiMode);
+        var needsNumberAndDate = PermitKind != Api.PermitDirectExport && PermitKind != Api.PermitEaeuEntry;    // номер и дата документа нужны не для всех видов
+        SetFieldVisibility(DocumentNumberLabel, DocumentNumberTextBox, needsNumberAndDate);
+        SetFieldVisibility(DocumentDateLabel, DocumentDatePicker, needsNumberAndDate);
         // When number and date become visible, a date equal to today is cleared. The permit text
         // then carries a date only after one is picked.
-        if (apiMode && DocumentDatePicker.SelectedDate == DateTime.Today)
+        if (needsNumberAndDate && DocumentDatePicker.SelectedDate == DateTime.Today)
             DocumentDatePicker.SelectedDate = null;
         RefreshPermitColumn();
     }
@@ -453,16 +453,16 @@ public partial class DocumentWizardWindow : Window
         // The cache lives for one refresh only, with exact string keys. Each distinct GTIN calls
         // DescribeAutoPermit once per refresh, not once per row.
         var cache = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var cod in _codeRows)
+        foreach (var row in _codeRows)
         {
             // A GTIN that is already 14 characters is used as is. Otherwise it is taken from the
             // marking code itself.
-            var gtin = cod.Gtin.Length == 14 ? cod.Gtin : ExtractGtin(cod.Code);
+            var gtin = row.Gtin.Length == 14 ? row.Gtin : ExtractGtin(row.Code);
             // With direct export, DocEdoIn gets one fixed reason and other operations a text per
             // GTIN. Every other kind needs a typed number, otherwise the fixed fallback text is
             // used. Example: kind name "X", number "12" and date 5 March 2025 give "X № 12 от
             // 5.03.25". Without a date, the " от …" part is left out.
-            cod.Permit = PermitKind switch
+            row.Permit = PermitKind switch
             {
                 Api.PermitEaeuEntry => Api.PermitReasonAfterImport,
                 Api.PermitDirectExport => Selected.Code == Api.DocEdoIn

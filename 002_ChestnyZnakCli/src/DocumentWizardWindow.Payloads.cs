@@ -160,7 +160,7 @@ public partial class DocumentWizardWindow : Window
             }
             // Manual documents take priority. RuleOnly sends none. Otherwise each code's permit
             // data is remapped from "type" to "ait_type".
-            var products = manualDocs ?? (docKind == Strings.RuleOnly
+            var permitDocuments = manualDocs ?? (docKind == Strings.RuleOnly
                 ? Array.Empty<object>()
                 : PermitData(row.Code).Select(item =>
                 {
@@ -173,8 +173,8 @@ public partial class DocumentWizardWindow : Window
                     };
                 }).ToArray());
             // The olive/PET group never gets permitDocument, even when documents were found.
-            if (products.Length > 0 && _productGroup != Strings.GroupUhtOlivePet)
-                data["permitDocument"] = products;
+            if (permitDocuments.Length > 0 && _productGroup != Strings.GroupUhtOlivePet)
+                data["permitDocument"] = permitDocuments;
             return data;
         }).ToList();
         return info;

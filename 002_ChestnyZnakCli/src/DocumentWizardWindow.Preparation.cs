@@ -163,7 +163,7 @@ public partial class DocumentWizardWindow : Window
         // The map is reset on every call, so catalog values for earlier codes never carry over. It
         // stays empty outside operation 29 with catalog mode on.
         _catalogShelfLife = new Dictionary<string, (int, string)>(StringComparer.Ordinal);
-        if (Selected.Code != "29" || !(ShelfFromCatalogCheck.IsChecked ?? false)) return;
+        if (Selected.Code != Api.DocWithdraw || !(ShelfFromCatalogCheck.IsChecked ?? false)) return;
         if (_catalogClient is null)
             throw new InvalidOperationException("Клиент каталога НСИ не настроен — срок годности из каталога взять неоткуда");
         SetBusy(true, "Срок годности из каталога…");
@@ -195,7 +195,7 @@ public partial class DocumentWizardWindow : Window
 
     private void EaeuCountryChanged(object sender, SelectionChangedEventArgs e)
     {
-        ExportScanPanel.Visibility = (OperationCombo.SelectedItem as OperationItem)?.Code == "17" &&
+        ExportScanPanel.Visibility = (OperationCombo.SelectedItem as OperationItem)?.Code == Api.LkOut &&
             EaeuExport.AllowsAggregates(_productGroup, EaeuCountryCombo.SelectedValue?.ToString() ?? "")
                 ? Visibility.Visible : Visibility.Collapsed;
         // The country is part of the prepared export: an earlier verification
@@ -208,16 +208,16 @@ public partial class DocumentWizardWindow : Window
     private EaeuExport.Header EaeuHeader()
     {
         var group = _productGroup;
-        var holder = _participantInn;
+        var senderInn = _participantInn;
         var counterparty = CounterpartyTextBox.Text.Trim();
-        var extra1 = Extra1TextBox.Text.Trim();
+        var receiverName = Extra1TextBox.Text.Trim();
         var country = EaeuCountryCombo.SelectedValue?.ToString() ?? "";
-        var extra2 = Extra3TextBox.Text.Trim();
+        var gln = Extra3TextBox.Text.Trim();
         var number = DocumentNumberTextBox.Text.Trim();
         // Both dates are required. The first missing one raises its own message.
         _ = DocumentDatePicker.SelectedDate ?? throw new InvalidOperationException("Укажите дату документа");
         _ = OperationDatePicker.SelectedDate ?? throw new InvalidOperationException("Укажите дату операции");
-        return new EaeuExport.Header(group, holder, counterparty, extra1, country, extra2, number,
+        return new EaeuExport.Header(group, senderInn, counterparty, receiverName, country, gln, number,
             DocumentDatePicker.SelectedDate.Value, OperationDatePicker.SelectedDate.Value);
     }
 
@@ -246,7 +246,7 @@ public partial class DocumentWizardWindow : Window
         var rows = ReadCodeRows();
         // Between 1 and 30000 entered codes are accepted. Duplicates count toward the limit here
         // but are requested only once.
-        if (rows.Count is < 1 or > 30_000)
+        if (rows.Count is < 1 or > EaeuExport.MaxProducts)
             throw new InvalidOperationException("Выгрузка Союза принимает от 1 до 30000 кодов маркировки");
         var key = PrepareKey();
         // The busy state that was active on entry is restored, so a caller that was already busy
@@ -304,7 +304,7 @@ public partial class DocumentWizardWindow : Window
                 // The walk stops after six expansion rounds, or once the attempted set would pass
                 // 100000 codes. For example, 99990 attempted plus 20 new children is 100010 and is
                 // refused before the request goes out.
-                if (level >= maximumAggregateLevels || attempted.Count + children.Count > 100_000)
+                if (level >= maximumAggregateLevels || attempted.Count + children.Count > EaeuExport.MaxTotalCodes)
                     throw new InvalidOperationException(
                         $"Агрегаты идут более {maximumAggregateLevels} уровней вложенности или содержат слишком много кодов (больше 100000) — проверить цепочку не удалось");
                 attempted.UnionWith(children);
@@ -354,7 +354,7 @@ public partial class DocumentWizardWindow : Window
     /// Key of the prepared state: operation, permit kind, the export country
     /// for operation 17 and the entered codes.
     private string PrepareKey() => Selected.Code + "|" + PermitKind + "|" +
-        (Selected.Code == "17" ? EaeuCountryCombo.SelectedValue?.ToString() : "") + "|" +
+        (Selected.Code == Api.LkOut ? EaeuCountryCombo.SelectedValue?.ToString() : "") + "|" +
         string.Join(",", ReadCodeRows().Select(r => r.Code));
 
     /// Fills the set maps (aggregate → children, child → parent) from

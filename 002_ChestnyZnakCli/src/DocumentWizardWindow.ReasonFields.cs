@@ -197,11 +197,11 @@ public partial class DocumentWizardWindow
 
     private void UpdateFtsDocumentFields()
     {
-        var operation = ReasonCombo.SelectedValue?.ToString();
-        // A null selection hides the optional fields, as do the two operations that carry no
+        var reason = ReasonCombo.SelectedValue?.ToString();
+        // A null selection hides the optional fields, as do the two reasons that carry no
         // optional document.
-        bool optionalDocument = operation is not null
-            && operation is not "consignment_permission" and not "cargo_release";
+        bool optionalDocument = reason is not null
+            && reason is not "consignment_permission" and not "cargo_release";
         SetFieldVisibility(Extra1Label, Extra1TextBox, optionalDocument);
         SetFieldVisibility(DocumentDateLabel, DocumentDatePicker, optionalDocument);
     }
@@ -222,10 +222,10 @@ public partial class DocumentWizardWindow
 
     private void UpdateContractRoleFields()
     {
-        bool purchase = string.Equals(ReasonCombo.SelectedValue?.ToString(),
+        bool soldByExecutor = string.Equals(ReasonCombo.SelectedValue?.ToString(),
             "sold_executor", StringComparison.Ordinal);
-        CounterpartyLabel.Text = purchase ? "ИНН комитента:" : "ИНН заказчика:";
-        CounterpartyTextBox.ToolTip = purchase
+        CounterpartyLabel.Text = soldByExecutor ? "ИНН комитента:" : "ИНН заказчика:";
+        CounterpartyTextBox.ToolTip = soldByExecutor
             ? "Укажите ИНН комитента; если он совпадает с вашим ИНН, второй контрагент будет равен тому же ИНН."
             : "Укажите ИНН заказчика; если он совпадает с вашим ИНН, второй контрагент будет равен тому же ИНН.";
         // Clearing leaves the field for the counterparty's own INN; InnsEqual decides what counts
@@ -255,9 +255,9 @@ public partial class DocumentWizardWindow
         bool permit = !CorrectionNoPermitGroups.Contains(group);
         bool emission = !CorrectionNoEmissionGroups.Contains(group);
         bool radio = group == "radio-electronic devices";
-        ((FrameworkElement)CorrectionProductionSection).Visibility = Visibility.Visible;
-        ((FrameworkElement)CorrectionPermitSection).Visibility = permit ? Visibility.Visible : Visibility.Collapsed;
-        ((FrameworkElement)CorrectionProductSection).Visibility =
+        CorrectionProductionSection.Visibility = Visibility.Visible;
+        CorrectionPermitSection.Visibility = permit ? Visibility.Visible : Visibility.Collapsed;
+        CorrectionProductSection.Visibility =
             vsd || tnved || weight || radio
             ? Visibility.Visible
             : Visibility.Collapsed;
@@ -275,7 +275,7 @@ public partial class DocumentWizardWindow
         Place(Extra4Label, 10, 2);             Place(Extra4TextBox, 10, 3);
         SetFieldVisibility(ReasonLabel, ReasonCombo, emission);
         ShowCorrectionPermitFields(permit);
-        ((FrameworkElement)ShelfLifePanel).Visibility = expiration
+        ShelfLifePanel.Visibility = expiration
             ? Visibility.Visible
             : Visibility.Collapsed;
         // Shelf-life and free-text values are reset on each apply so values from a previous group

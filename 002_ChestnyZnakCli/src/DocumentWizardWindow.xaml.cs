@@ -37,7 +37,7 @@ public partial class DocumentWizardWindow : Window
     private readonly Dictionary<string, NationalCatalogPermitDocument> _chosenPermits = new();
     private bool _permitFieldsHooked;
 
-    private Dictionary<FrameworkElement, (int Row, int RowSpan, int ColumnSpan, Thickness Margin)>? _defaultPlacement;
+    private Dictionary<FrameworkElement, (int Row, int Column, int ColumnSpan, Thickness Margin)>? _defaultPlacement;
 
     // Память проверки наборов: ключ — набор полей формы, при котором
     // результат позиций был корректен

@@ -100,13 +100,13 @@ public partial class NationalCatalogWindow
                     !string.IsNullOrWhiteSpace(r.Value) &&
                     sourceValues.Contains(r.Value.Trim(), StringComparer.OrdinalIgnoreCase)))
                 {
-                    foreach (var rule2 in rule.Atters ?? new List<NationalCatalogDependentAttributeRef>())
+                    foreach (var targetRef in rule.Atters ?? new List<NationalCatalogDependentAttributeRef>())
                     {
-                        if (!byId.TryGetValue(rule2.AttrId, out var target))
+                        if (!byId.TryGetValue(targetRef.AttrId, out var target))
                             continue;
                         // A reference with no AttrType is treated as REQUIRED; any other type only
                         // unblocks the target without making it required.
-                        var needsValue = rule2.AttrType is "REQUIRED" or null;
+                        var needsValue = targetRef.AttrType is "REQUIRED" or null;
                         // Only a real change of flags counts, so a pass that merely repeats
                         // earlier assignments ends the loop.
                         if (target.IsBlocked || needsValue && !target.Required)

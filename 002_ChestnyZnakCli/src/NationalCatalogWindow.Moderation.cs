@@ -29,8 +29,7 @@ public partial class NationalCatalogWindow : UserControl
         var failed = new List<string>();
         var submitted = 0; var alreadyModerating = 0; var alreadyAdvanced = 0;
         _submitting = true;
-        var submitButton = SignVisibleButton;
-        ModerateAllButton.IsEnabled = submitButton.IsEnabled = false;
+        ModerateAllButton.IsEnabled = SignVisibleButton.IsEnabled = false;
         UpdateModerationButton();
         SetBusy(true);
         try
@@ -149,7 +148,7 @@ public partial class NationalCatalogWindow : UserControl
                     // The row was just marked as under moderation, but the server still reports
                     // only the earlier status. The action has not landed yet, so this row is
                     // queried again on the next pass instead of taking stale details.
-                    var labelCopied = row.StatusKind == j.daltedor.svk()
+                    var moderationNotApplied = row.StatusKind == j.daltedor.svk()
                         && details.DetailedStatuses?.SequenceEqual(new[] { j.daltedor.svi() })
                             == true;
                     // Same rule for signing: the row is marked queued, but the server still shows
@@ -157,7 +156,7 @@ public partial class NationalCatalogWindow : UserControl
                     var signatureQueued = row.StatusKind == j.daltedor.wnq()
                         && details.DetailedStatuses?.SequenceEqual(new[] { j.daltedor.svn() })
                             == true;
-                    if (labelCopied || signatureQueued)
+                    if (moderationNotApplied || signatureQueued)
                     {
                         stillPending.Add(row);
                         continue;

@@ -21,8 +21,7 @@ public partial class NationalCatalogWindow : UserControl
         // real example.
         try
         {
-            NationalCatalogProductListResult nationalCatalogProductListResult = await _client.GetOwnProductsAsync(null, null, j.daltedor.svy());
-            string? gtin = nationalCatalogProductListResult.Goods?.FirstOrDefault(g => !string.IsNullOrWhiteSpace(g.Gtin))?.Gtin;
+            string? gtin = (await _client.GetOwnProductsAsync(null, null, j.daltedor.svy())).Goods?.FirstOrDefault(g => !string.IsNullOrWhiteSpace(g.Gtin))?.Gtin;
             if (gtin != null)
             {
                 sampleCard = (await _client.GetProductInfoAsync(new string[1] { gtin })).FirstOrDefault();
@@ -33,18 +32,18 @@ public partial class NationalCatalogWindow : UserControl
         }
         // Typed input takes priority; the sample card's code is only a fallback, and with neither
         // the export stops.
-        string str = CurrentTnvedInput();
-        if (str.Length == 0)
+        string tnvedInput = CurrentTnvedInput();
+        if (tnvedInput.Length == 0)
         {
-            str = sampleCard?.Tnved ?? j.daltedor.ple();
+            tnvedInput = sampleCard?.Tnved ?? j.daltedor.ple();
         }
-        if (str.Length == 0)
+        if (tnvedInput.Length == 0)
         {
             throw new InvalidOperationException(j.daltedor.abrm());
         }
         // The code must be 4 to 10 digits before it is used for the attribute lookup and the file
         // name.
-        string tnved = RequiredDigits(str, j.daltedor.qjg(), 4, 10);
+        string tnved = RequiredDigits(tnvedInput, j.daltedor.qjg(), 4, 10);
         long? categoryId = ((CategoryCombo.SelectedItem as NationalCatalogCategory)?.CatId ?? sampleCard?.Categories?.FirstOrDefault()?.CatId);
         // The category must be positive and belong to the current group, because the generated
         // example later calls First on _groupCategories with this id and would throw otherwise.
@@ -90,7 +89,7 @@ public partial class NationalCatalogWindow : UserControl
         {
             // Attributes with several values for one id are joined into a single cell; ids of zero
             // or below are skipped.
-            Dictionary<int, string> dictionary = (from a in sampleCard.GoodAttrs ?? new List<ProductAttribute>()
+            Dictionary<int, string> sampleValuesById = (from a in sampleCard.GoodAttrs ?? new List<ProductAttribute>()
                 where a.AttrId > 0
                 group a by a.AttrId).ToDictionary((IGrouping<int, ProductAttribute> g) => g.Key, (IGrouping<int, ProductAttribute> g) => string.Join(j.daltedor.rxu(), g.Select((ProductAttribute a) => a.AttrValue)));
             example = new List<string>
@@ -107,15 +106,15 @@ public partial class NationalCatalogWindow : UserControl
             };
             // This loop must mirror the column loop above exactly, adding a type entry only where
             // HasTypes is true, or example values shift under the wrong headers.
-            foreach (NationalCatalogAttributeDefinition item2 in CatalogFieldOrder.ForCategory(attributes).Where((NationalCatalogAttributeDefinition f) => CatalogFieldOrder.MainColumn(f.AttrId) == null))
+            foreach (NationalCatalogAttributeDefinition definition in CatalogFieldOrder.ForCategory(attributes).Where((NationalCatalogAttributeDefinition f) => CatalogFieldOrder.MainColumn(f.AttrId) == null))
             {
-                if (CatalogFieldOrder.HasTypes(item2))
+                if (CatalogFieldOrder.HasTypes(definition))
                 {
                     example.Add(string.Join(j.daltedor.rxu(), from a in sampleCard.GoodAttrs ?? new List<ProductAttribute>()
-                        where a.AttrId == item2.AttrId
+                        where a.AttrId == definition.AttrId
                         select a.AttrValueType));
                 }
-                example.Add(dictionary.GetValueOrDefault(item2.AttrId, j.daltedor.ple()));
+                example.Add(sampleValuesById.GetValueOrDefault(definition.AttrId, j.daltedor.ple()));
             }
         }
         SaveFileDialog dialog = new SaveFileDialog
@@ -129,32 +128,31 @@ public partial class NationalCatalogWindow : UserControl
         }
         // Stable sort puts IsMain columns first while keeping their relative order; the same index
         // list reorders the example row so values stay aligned with headers.
-        List<int> source = Enumerable.Range(0, columns.Count).OrderByDescending(index => columns[index].IsMain).ToList();
-        List<ExcelHelper.CatalogTemplateColumn> orderedColumns = source.Select(index => columns[index]).ToList();
-        IReadOnlyList<string> readOnlyList;
+        List<int> columnOrder = Enumerable.Range(0, columns.Count).OrderByDescending(index => columns[index].IsMain).ToList();
+        List<ExcelHelper.CatalogTemplateColumn> orderedColumns = columnOrder.Select(index => columns[index]).ToList();
+        IReadOnlyList<string> orderedExample;
         if (example != null)
         {
             // The example row was built in the same order as columns (nine fixed entries, then an
-            // optional type value and a value per attribute), so every index in source exists in
+            // optional type value and a value per attribute), so every index in columnOrder exists in
             // it.
-            readOnlyList = source.Select(index => example[index]).ToList();
+            orderedExample = columnOrder.Select(index => example[index]).ToList();
         }
         else
         {
-            readOnlyList = CatalogExamples.ForCategory(orderedColumns.Select((ExcelHelper.CatalogTemplateColumn c) => c.Header).ToList(), _groupCategories.First(c => c.CatId == categoryId), tnved, attributes).First();
+            orderedExample = CatalogExamples.ForCategory(orderedColumns.Select((ExcelHelper.CatalogTemplateColumn c) => c.Header).ToList(), _groupCategories.First(c => c.CatId == categoryId), tnved, attributes).First();
         }
-        IReadOnlyList<string> values = readOnlyList;
         // These columns are appended after ordering, so they always come last regardless of
         // IsMain.
         orderedColumns.Add(new ExcelHelper.CatalogTemplateColumn(j.daltedor.rgk(), IsMain: false, j.daltedor.abrr()));
-        List<string> values2 = values.ToList();
-        values2.Add(j.daltedor.rda());
+        List<string> templateValues = orderedExample.ToList();
+        templateValues.Add(j.daltedor.rda());
         if (CatalogCardType.Choices(_productGroup).Any(CatalogCardType.HasContents))
         {
             orderedColumns.Add(new ExcelHelper.CatalogTemplateColumn(j.daltedor.rkj(), IsMain: false, j.daltedor.tyk()));
-            values2.Add(j.daltedor.ple());
+            templateValues.Add(j.daltedor.ple());
         }
-        ExcelHelper.WriteCatalogTemplate(dialog.FileName, orderedColumns, values2, attributes, _productGroup);
+        ExcelHelper.WriteCatalogTemplate(dialog.FileName, orderedColumns, templateValues, attributes, _productGroup);
         // The count adds 4 for the main fixed columns to the number of attributes of the main
         // type.
         ResultTextBox.Text = j.daltedor.abrs() + dialog.FileName + j.daltedor.rmc() + j.daltedor.abrt() + columns.Count + j.daltedor.abru() + (attributes.Count((NationalCatalogAttributeDefinition x) => x.AttrType == j.daltedor.tyo()) + 4) + j.daltedor.xwl() + j.daltedor.rlr();

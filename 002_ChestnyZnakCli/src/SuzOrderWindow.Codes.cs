@@ -227,9 +227,9 @@ public partial class SuzOrderWindow
             // earlier save.
             try { _lastVisibleCopy = SuzCodeArchive.SaveVisibleCopy(orderId, gtin, block.Codes ?? new List<string>()); }
             catch { /* видимая копия не требуется для сохранения кодов */ }
-            var orderMethod = _orders.FirstOrDefault(x => string.Equals(x.OrderId, orderId, StringComparison.Ordinal));
+            var order = _orders.FirstOrDefault(x => string.Equals(x.OrderId, orderId, StringComparison.Ordinal));
             CodePoolStore.Upsert(_organisationInn, SelectedOrderGroup, orderId, gtin,
-                orderMethod != null ? ResolveReleaseMethod(orderMethod) : Settings.LoadSuzOrderMethod(_organisationInn, orderId) ?? string.Empty,
+                order != null ? ResolveReleaseMethod(order) : Settings.LoadSuzOrderMethod(_organisationInn, orderId) ?? string.Empty,
                 block.Codes);
             // Reloading from the archive after saving merges blocks stored earlier; ShowCodes
             // removes repeats.

@@ -43,7 +43,7 @@ public partial class SuzOrderWindow : UserControl
                     throw new InvalidOperationException(SuzOrderTexts.CodeTypeUnavailablePrefix + row.TypeDisplay + SuzOrderTexts.CodeTypeUnavailableSuffix);
                 // The limit per row depends on how many rows share an order: 2,000,000 for an
                 // order with one row, 150,000 for each row in a batch of several.
-                var maximum = batch.Count == 1 ? 2000000 : 150000;
+                var maximum = batch.Count == 1 ? 2000000 : OperationRequirements.MaxQuantityInSharedOrder;
                 if (row.Quantity < 1 || row.Quantity > maximum)
                     throw new InvalidOperationException(SuzOrderTexts.QuantityRangePrefix + row.Gtin + SuzOrderTexts.QuantityRangeMiddle + maximum
                                                         + SuzOrderTexts.QuantityRangeSuffix);
@@ -378,20 +378,20 @@ public partial class SuzOrderWindow : UserControl
             // Only the first part seen for a submission adds the combined entry. The other parts
             // of the same submission are skipped.
             if (!represented.Add(submission.Id)) continue;
-            var parts1 = parts[submission.Id].OrderBy(static p => p.LocalPart.Number).ToList();
-            var first = parts1[0];
-            var statuses = parts1.Select(static p => p.OrderStatus).Distinct().ToList();
+            var submissionParts = parts[submission.Id].OrderBy(static p => p.LocalPart.Number).ToList();
+            var first = submissionParts[0];
+            var statuses = submissionParts.Select(static p => p.OrderStatus).Distinct().ToList();
             result.Add(new OrderInfo
             {
                 OrderId = submission.Id,
-                Parts = parts1,
+                Parts = submissionParts,
                 CreatedTimestamp = first.CreatedTimestamp,
                 ProductGroup = first.ProductGroup,
                 ReleaseMethodType = first.ApiReleaseMethodType,
                 ReleaseMethodText = first.ReleaseMethodText,
                 Comment = first.Comment,
                 OrderStatus = statuses.Count == 1 ? statuses[0] : SuzOrderTexts.MixedPartStatuses,
-                Buffers = parts1.SelectMany(static p => p.Buffers ?? []).ToList()
+                Buffers = submissionParts.SelectMany(static p => p.Buffers ?? []).ToList()
             });
         }
 

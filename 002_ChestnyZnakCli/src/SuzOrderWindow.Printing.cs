@@ -108,7 +108,7 @@ public partial class SuzOrderWindow
         var cards = await LoadCardsAsync(gtins);
         // Only cards marked as sets, with a non-empty component list and a GTIN that occurs in the
         // source, count as set products; duplicates of one GTIN keep the first card.
-        var productions = cards.Values
+        var setCards = cards.Values
             .Where(card => card.IsSet == true && card.SetGtins is { Count: > 0 } && !string.IsNullOrWhiteSpace(card.Gtin))
             .Where(card => gtins.Contains(card.Gtin!.PadLeft(14, '0')))
             .GroupBy(card => card.Gtin!.PadLeft(14, '0'), StringComparer.Ordinal)
@@ -116,7 +116,7 @@ public partial class SuzOrderWindow
 
         // With no set products among the loaded cards, the caller gets the input list back
         // unchanged and Arranged = false.
-        if (productions.Count == 0) return (source, false);
+        if (setCards.Count == 0) return (source, false);
 
         var queues = source.GroupBy(item => item.Gtin.PadLeft(14, '0'), StringComparer.Ordinal)
             .ToDictionary(group => group.Key, group => new Queue<LabelCodeItem>(group), StringComparer.Ordinal);
@@ -124,10 +124,10 @@ public partial class SuzOrderWindow
         // by two sets is checked against its combined need. Example: 3 set codes with 2 units of
         // component A and 2 set codes with 1 unit of A need 8 codes of A.
         var componentDemand = new Dictionary<string, long>(StringComparer.Ordinal);
-        foreach (var production in productions)
+        foreach (var setCard in setCards)
         {
-            var produced = queues.GetValueOrDefault(production.Gtin!.PadLeft(14, '0'))?.Count ?? 0;
-            foreach (var component in (production.SetGtins ?? []).Where(x => !string.IsNullOrWhiteSpace(x.Gtin) && x.Quantity > 0))
+            var produced = queues.GetValueOrDefault(setCard.Gtin!.PadLeft(14, '0'))?.Count ?? 0;
+            foreach (var component in (setCard.SetGtins ?? []).Where(x => !string.IsNullOrWhiteSpace(x.Gtin) && x.Quantity > 0))
             {
                 var key = component.Gtin.PadLeft(14, '0');
                 // The long cast keeps produced × quantity from overflowing int for large orders.
@@ -151,9 +151,9 @@ public partial class SuzOrderWindow
         // "НАБОР №n" group, so a warehouse can pick one kit per group.
         var arranged = new List<LabelCodeItem>(source.Count);
         var sequence = 0;
-        foreach (var production in productions)
+        foreach (var setCard in setCards)
         {
-            var productionGtin = production.Gtin!.PadLeft(14, '0');
+            var productionGtin = setCard.Gtin!.PadLeft(14, '0');
             var productionQueue = queues[productionGtin];
             while (productionQueue.Count > 0)
             {
@@ -162,7 +162,7 @@ public partial class SuzOrderWindow
                 SetLabelGroup(set, $"НАБОР №{sequence}", sequence);
                 arranged.Add(set);
 
-                foreach (var component in (production.SetGtins ?? []).Where(x => !string.IsNullOrWhiteSpace(x.Gtin) && x.Quantity > 0))
+                foreach (var component in (setCard.SetGtins ?? []).Where(x => !string.IsNullOrWhiteSpace(x.Gtin) && x.Quantity > 0))
                 {
                     var gtin = component.Gtin.PadLeft(14, '0');
                     for (var copy = 0; copy < component.Quantity; copy++)
@@ -233,9 +233,8 @@ public partial class SuzOrderWindow
         int position = 0;
         foreach (var pair in buffers)
         {
-            var orderAtDownload = pair.Item1;
             var buffer = pair.Item2;
-            string physicalId = orderAtDownload.OrderId;
+            string physicalId = pair.Item1.OrderId;
             position++;
             string gtin = NormalizeGtin(buffer.Gtin);
             // Codes already archived locally are loaded first, so a position that is already

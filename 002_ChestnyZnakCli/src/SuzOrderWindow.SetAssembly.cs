@@ -104,16 +104,16 @@ namespace ChestnyZnakCli
             if (MessageBox.Show(DialogOwner, "Будет создан отдельный заказ «СУЗ‑Партии» типа «Произведено»:" + Environment.NewLine + Environment.NewLine + lines + Environment.NewLine + Environment.NewLine + "Для создания будет использован ресурс «Коды идентификации для выбытия в связи с использованием товара». Продолжить?",
                 "Добавление компонент в СУЗ", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) != MessageBoxResult.Yes)
                 return Array.Empty<string>();
-            var lines2 = requirements.Select(pair => new SuzOrderLine(pair.Key, pair.Value)).ToList();
+            var orderLines = requirements.Select(pair => new SuzOrderLine(pair.Key, pair.Value)).ToList();
             // The components may be split into several orders; with more than one, all batches
             // share one submission id, and each part is saved under its 1-based position, e.g.
             // parts 1, 2, 3 for three batches.
-            var sets = OperationRequirements.SplitSuzOrders(lines2);
+            var batches = OperationRequirements.SplitSuzOrders(orderLines);
             var ids = new List<string>();
-            var submission = sets.Count > 1 ? new SuzSubmission(Guid.NewGuid().ToString(), DateTime.Now,
-                sets.Count, lines2.Sum(static l => l.Quantity)) : null;
+            var submission = batches.Count > 1 ? new SuzSubmission(Guid.NewGuid().ToString(), DateTime.Now,
+                batches.Count, orderLines.Sum(static l => l.Quantity)) : null;
             var scope = SuzPartsScope;
-            foreach (var batch in sets)
+            foreach (var batch in batches)
             {
                 try
                 {
@@ -161,7 +161,7 @@ namespace ChestnyZnakCli
             var gtins = (order.Buffers ?? new()).Select(static b => (b.Gtin ?? "").PadLeft(14, '0'))
                 .Where(g => g.Trim('0').Length > 0).Distinct(StringComparer.Ordinal).ToList();
             if (gtins.Count < 1 || !ProductGroupRules.CanFormSets(ResolveOrderProductGroup(order))) return false;
-            var unknown = gtins.Where(g => !_setGtins.ContainsKey(g)).ToList();
+            var unknown = gtins.Where(g => !_isSetByGtin.ContainsKey(g)).ToList();
             if (unknown.Count > 0)
                 try
                 {
@@ -171,18 +171,18 @@ namespace ChestnyZnakCli
                     // lookup below.
                     try { cards = await _catalogClient.GetProductInfoAsync(unknown, null, default, true); }
                     catch { cards = new(); }
-                    // Despite the name, this holds the GTINs the first read did not return, and
-                    // only these are asked again.
-                    var found = unknown.Where(g => !cards.Any(c => (c.Gtin ?? "").PadLeft(14, '0') == g)).ToList();
-                    if (found.Count > 0) cards.AddRange(await _catalogClient.GetProductInfoAsync(found));
+                    // This holds the GTINs the first read did not return, and only these are asked
+                    // again.
+                    var notReturned = unknown.Where(g => !cards.Any(c => (c.Gtin ?? "").PadLeft(14, '0') == g)).ToList();
+                    if (notReturned.Count > 0) cards.AddRange(await _catalogClient.GetProductInfoAsync(notReturned));
                     foreach (var card in cards.Where(static c => !string.IsNullOrWhiteSpace(c.Gtin)))
-                        _setGtins[card.Gtin!.PadLeft(14, '0')] = card.IsSet == true && (card.SetGtins?.Count ?? 0) > 0;
+                        _isSetByGtin[card.Gtin!.PadLeft(14, '0')] = card.IsSet == true && (card.SetGtins?.Count ?? 0) > 0;
                     // GTINs that no card came back for are cached as not-sets, so they are not
                     // asked again the next time the card opens.
-                    foreach (var gtin in unknown) _setGtins.TryAdd(gtin, false);
+                    foreach (var gtin in unknown) _isSetByGtin.TryAdd(gtin, false);
                 }
                 catch { return false; }
-            return gtins.Any(g => _setGtins.GetValueOrDefault(g));
+            return gtins.Any(g => _isSetByGtin.GetValueOrDefault(g));
         }
         private void UpdateOrderDocumentButton()
         {

@@ -34,9 +34,9 @@ public partial class SuzOrderWindow : System.Windows.Controls.UserControl
     private string _codesForGtin = "";
     private readonly HashSet<string> _workspaceOrders = new HashSet<string>(StringComparer.Ordinal);
     private readonly HashSet<string> _setCompositionAsked = new HashSet<string>(StringComparer.Ordinal);
-    private readonly Dictionary<string, bool> _setGtins = new Dictionary<string, bool>(StringComparer.Ordinal);
+    private readonly Dictionary<string, bool> _isSetByGtin = new Dictionary<string, bool>(StringComparer.Ordinal);
     private string SelectedOrderGroup =>
-        (OrdersGrid.SelectedItem as OrderInfo) is { } selected
+        OrdersGrid.SelectedItem is OrderInfo selected
             ? ResolveOrderProductGroup(selected)
             : _productGroup;
     internal bool HasCreatedWorkspaceOrders => _workspaceOrders.Count > 0;

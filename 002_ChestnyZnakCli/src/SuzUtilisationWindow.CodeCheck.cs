@@ -111,37 +111,37 @@ public partial class SuzUtilisationWindow // Utilisation/report dialog.
             var status = cisInfo.Status?.ToUpperInvariant() ?? string.Empty;
             if (row != null) { row.StatusRu = CisStatuses.ToRu(status.Length == 0 ? "Неизвестно" : status); }
             if (row != null) { row.ProductName = cisInfo.ProductName ?? cisInfo.Brand ?? string.Empty; }
-            string? error2 = null;
+            string? codeError = null;
             // The checks below run in priority order and only the first failing one is reported; a
             // code passes only when none of the earlier conditions applies.
             if (!string.IsNullOrWhiteSpace(cisInfo.ProductGroup) && !string.Equals(cisInfo.ProductGroup, _productGroup, StringComparison.OrdinalIgnoreCase))
             {
-                error2 = "Эмиссия относится к группе " + ProductGroups.ToRu(cisInfo.ProductGroup.ToLowerInvariant()) + ", а не к выбранной " + ProductGroups.ToRu(_productGroup) + ".";
+                codeError = "Эмиссия относится к группе " + ProductGroups.ToRu(cisInfo.ProductGroup.ToLowerInvariant()) + ", а не к выбранной " + ProductGroups.ToRu(_productGroup) + ".";
             }
             else if (!string.IsNullOrWhiteSpace(entry!.ErrorMessage))
             {
                 // Keep the raw Token.CIS reason visible to the user/operator.
-                error2 = entry.ErrorMessage!.Trim();
+                codeError = entry.ErrorMessage!.Trim();
             }
             else if (_productGroup is Pg.BottledWater or Pg.Chemistry or Pg.Carton
                 && (string.IsNullOrWhiteSpace(cisInfo.ProductGroup) || string.IsNullOrWhiteSpace(cisInfo.OwnerInn)))
             {
                 // These groups must report an explicit product group and owner INN in Token.CIS output.
-                error2 = "В проверке кодов Token.CIS не вернул товарную группу и ИНН владельца эмиссии.";
+                codeError = "В проверке кодов Token.CIS не вернул товарную группу и ИНН владельца эмиссии.";
             }
             else if (!string.IsNullOrWhiteSpace(cisInfo.OwnerInn) && !InputValidation.InnsEqual(cisInfo.OwnerInn, _organisationInn))
             {
                 // Any owner other than the selected organisation blocks the code; the message
                 // shows the owner's INN.
-                error2 = "ИНН владельца " + cisInfo.OwnerInn + ".";
+                codeError = "ИНН владельца " + cisInfo.OwnerInn + ".";
             }
             else if (cisInfo.MarkWithdraw == true)
             {
-                error2 = "Код у владельца выведен из оборота и недоступен для разрешительного документа.";
+                codeError = "Код у владельца выведен из оборота и недоступен для разрешительного документа.";
             }
             else if (!string.IsNullOrWhiteSpace(cisInfo.StatusEx) && !cisInfo.StatusEx.Equals("None", StringComparison.OrdinalIgnoreCase) && !cisInfo.StatusEx.Equals("_none", StringComparison.OrdinalIgnoreCase))
             {
-                error2 = "Код недоступен для разрешительного документа: " + cisInfo.StatusEx;
+                codeError = "Код недоступен для разрешительного документа: " + cisInfo.StatusEx;
             }
             else if (status == "APPLIED")
             {
@@ -153,9 +153,9 @@ public partial class SuzUtilisationWindow // Utilisation/report dialog.
             {
                 // For production orders the industry check runs only after the duplicate report
                 // check has passed.
-                if (reported.Contains(CodeKey(code))) { error2 = "Код уже указан в одном из последних ста отчётов СУЗ."; }
-                else if (_profile?.UtilisationType == "production_order") { error2 = SuzUtilisationProfiles.IndustryCodeError(_productGroup, code); }
-                if (error2 == null)
+                if (reported.Contains(CodeKey(code))) { codeError = "Код уже указан в одном из последних ста отчётов СУЗ."; }
+                else if (_profile?.UtilisationType == "production_order") { codeError = SuzUtilisationProfiles.IndustryCodeError(_productGroup, code); }
+                if (codeError == null)
                 {
                     forReport.Add(code);
                     if (row != null) { row.CheckResult = "Отчёт СУЗ будет отправлен"; }
@@ -163,16 +163,16 @@ public partial class SuzUtilisationWindow // Utilisation/report dialog.
             }
             else if (status == "EMITTED")
             {
-                error2 = "Код не введён в оборот у владельца: для отчёта СУЗБГ/ЗАК он должен быть в статусе «Выбыл» или «В обороте».";
+                codeError = "Код не введён в оборот у владельца: для отчёта СУЗБГ/ЗАК он должен быть в статусе «Выбыл» или «В обороте».";
             }
             else
             {
-                error2 = "Статус кода " + CisStatuses.ToRu(status.Length == 0 ? "Неизвестно" : status);
+                codeError = "Статус кода " + CisStatuses.ToRu(status.Length == 0 ? "Неизвестно" : status);
             }
-            if (error2 != null)
+            if (codeError != null)
             {
-                if (row != null) { row.CheckResult = error2; }
-                errors.Add(ShortCode(code) + ": " + error2);
+                if (row != null) { row.CheckResult = codeError; }
+                errors.Add(ShortCode(code) + ": " + codeError);
             }
         }
         // Measures are applied only to codes that passed, and may add further errors.
@@ -254,9 +254,9 @@ public partial class SuzUtilisationWindow // Utilisation/report dialog.
             }
             // A stale catalogue request must not reassociate old cards with a changed manually edited code list.
             if (revision != _setDetectionRevision) { return; }
-            foreach (var kv in cards.Where(c => c.IsSet == true && c.SetGtins is { Count: > 0 } && !string.IsNullOrWhiteSpace(c.Gtin)))
+            foreach (var card in cards.Where(c => c.IsSet == true && c.SetGtins is { Count: > 0 } && !string.IsNullOrWhiteSpace(c.Gtin)))
             {
-                var gtin = kv.Gtin!.PadLeft(14, '0');
+                var gtin = card.Gtin!.PadLeft(14, '0');
                 if (byGtin.TryGetValue(gtin, out var parentCodes))
                 {
                     // Duplicate codes under one GTIN are stored once.

@@ -460,7 +460,7 @@ public partial class SuzUtilisationWindow : Window
             ExpirationDateText.Text = _productGroup == "saleitems" ? "Не планируется" : "Определит ГИС МТ";
             return;
         }
-        var shelfLifeItem = (ShelfLifeUnitCombo as Selector)?.SelectedItem as ShelfLifeUnitItem;
+        var shelfLifeItem = ShelfLifeUnitCombo?.SelectedItem as ShelfLifeUnitItem;
         // In "auto" and "model" modes no manual quantity is used, so the quantity input is
         // disabled and hidden.
         ShelfLifeQuantityTextBox.IsEnabled = shelfLifeItem?.Code is not ("auto" or "model");

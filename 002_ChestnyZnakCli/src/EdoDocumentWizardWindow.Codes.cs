@@ -86,7 +86,7 @@ public partial class EdoDocumentWizardWindow : UserControl
             }
 
             var hasPdfProducts = _products.Any(static p => p.ImportedFromPdf);
-            var unmatchedGroups = new List<(string Code, string Gtin, string Name)>();
+            var unmatchedCodes = new List<(string Code, string Gtin, string Name)>();
             // Codes are grouped by GTIN plus catalog name; when the API gives no GTIN it is read
             // from the code itself, and the same fallback is repeated for the group's first item
             // so the key and the row GTIN agree.
@@ -113,7 +113,7 @@ public partial class EdoDocumentWizardWindow : UserControl
                     // here; it waits for the manual matching dialog.
                     if (row == null && hasPdfProducts)
                     {
-                        unmatchedGroups.Add((item.CodeKi, gtin, name));
+                        unmatchedCodes.Add((item.CodeKi, gtin, name));
                         continue;
                     }
 
@@ -133,11 +133,11 @@ public partial class EdoDocumentWizardWindow : UserControl
                 }
             }
 
-            if (unmatchedGroups.Count > 0)
+            if (unmatchedCodes.Count > 0)
             {
                 // Each unmatched code becomes its own single-code group, so the dialog lets every
                 // code be assigned to a different row.
-                var unmatched = unmatchedGroups
+                var unmatched = unmatchedCodes
                     .Select(static item => new EdoUnmatchedCodeGroup(item.Gtin, item.Name, new[] { item.Code }))
                     .ToList();
                 var availableRows = _products

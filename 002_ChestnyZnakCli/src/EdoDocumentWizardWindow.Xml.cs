@@ -41,7 +41,7 @@ public partial class EdoDocumentWizardWindow : UserControl
         var fileName = $"ON_NSCHFDOPPR_{toEdoId}_{fromEdoId}_{documentDate:yyyyMMdd}_{Guid.NewGuid():N}";
 
         decimal net = 0, vat = 0;
-        var hasNonStandardVat = false;
+        var hasVatRate = false;
         var productElements = new List<XElement>();
         var row = 0;
         foreach (var product in _products)
@@ -59,7 +59,7 @@ public partial class EdoDocumentWizardWindow : UserControl
             vat += rowVat;
             // Any rate other than "без НДС", including "0%", makes the totals block carry a
             // numeric VAT sum instead of the "без НДС" marker.
-            if (rate != "без НДС") hasNonStandardVat = true;
+            if (rate != "без НДС") hasVatRate = true;
             var unit = product.SelectedUnit ?? UnitOfMeasureOption.Pieces;
 
             productElements.Add(new XElement("СвТов",
@@ -67,11 +67,11 @@ public partial class EdoDocumentWizardWindow : UserControl
                 new XAttribute("НазТов", Required(product.Name, "Товар")),
                 new XAttribute("ОКЕИ_Тов", unit.Code),
                 new XAttribute("НаимЕдИзм", unit.ShortName),
-                new XAttribute("КолТов", F(qty)),
-                new XAttribute("ЦенаТов", F(price)),
-                new XAttribute("СтТовБезНДС", F(rowNet)),
+                new XAttribute("КолТов", FormatAmount(qty)),
+                new XAttribute("ЦенаТов", FormatAmount(price)),
+                new XAttribute("СтТовБезНДС", FormatAmount(rowNet)),
                 new XAttribute("НалСтав", rate),
-                new XAttribute("СтТовУчНал", F(rowGross)),
+                new XAttribute("СтТовУчНал", FormatAmount(rowGross)),
                 string.IsNullOrWhiteSpace(product.CustomsDeclaration) ? null : new XElement("ДопИнфОЕИТов",
                     new XAttribute("ПрТов", product.CountryCode.Trim()),
                     new XAttribute("НомерДтОЕИТов", product.CustomsDeclaration.Trim())),
@@ -80,7 +80,7 @@ public partial class EdoDocumentWizardWindow : UserControl
                     string.IsNullOrWhiteSpace(product.Article) ? null : new XAttribute("Значен", product.Article),
                     new XElement("Текст", product.Codes.Select(code => new XElement("Значен", MarkingCodeForEdoXml(code))))),
                 new XElement("СумАкциз", new XElement("БезАкциз", "без акциза")),
-                new XElement("СумНал", rate == "без НДС" ? new XElement("БезНДС", "без НДС") : new XElement("СумНал", F(rowVat)))));
+                new XElement("СумНал", rate == "без НДС" ? new XElement("БезНДС", "без НДС") : new XElement("СумНал", FormatAmount(rowVat)))));
         }
 
         var dateNow = DateTime.Now.ToString("dd.MM.yyyy");
@@ -97,9 +97,9 @@ public partial class EdoDocumentWizardWindow : UserControl
             new XAttribute("НомОсн", NumberTextBox.Text.Trim()),
             new XAttribute("ДатаОсн", docDate));
         var productBlock = new XElement("ТаблСчФакт", productElements, new XElement("ВсегоОпл",
-            new XAttribute("СтТовБезНДСВсего", F(net)),
-            new XAttribute("СтТовУчНалВсего", F(net + vat)),
-            new XElement("СумНалВсего", hasNonStandardVat ? new XElement("СумНал", F(vat)) : new XElement("БезНДС", "без НДС"))));
+            new XAttribute("СтТовБезНДСВсего", FormatAmount(net)),
+            new XAttribute("СтТовУчНалВсего", FormatAmount(net + vat)),
+            new XElement("СумНалВсего", hasVatRate ? new XElement("СумНал", FormatAmount(vat)) : new XElement("БезНДС", "без НДС"))));
         var sellerTransfer = new XElement("СвПер",
             new XAttribute("СодОпер", "Товары переданы"),
             new XAttribute("ДатаПер", docDate));
@@ -296,7 +296,7 @@ public partial class EdoDocumentWizardWindow : UserControl
     /// <summary>
     /// Every amount is written with exactly two decimals and a dot separator, whatever the culture.
     /// </summary>
-    private static string F(decimal value) => value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+    private static string FormatAmount(decimal value) => value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 
     private static string SafeId(string value)
     {

@@ -47,9 +47,9 @@ public sealed class MarketplaceUpd
         BuyerInn = ReadInn(document, "СвПокуп");
         if (!InputValidation.TryNormalizeInn(SellerInn, out _) || !InputValidation.TryNormalizeInn(BuyerInn, out _))
             throw new InvalidDataException("ИНН УПД должны быть валидными 10 или 12 цифрами.");
-        var zglv = document.Element("ОснПер") ?? throw new InvalidDataException("Нет реквизитов ОснПер.");
-        Number = (string?)zglv.Attribute("НомерДок") ?? "";
-        Date = (string?)zglv.Attribute("ДатаДок") ?? "";
+        var basis = document.Element("ОснПер") ?? throw new InvalidDataException("Нет реквизитов ОснПер.");
+        Number = (string?)basis.Attribute("НомерДок") ?? "";
+        Date = (string?)basis.Attribute("ДатаДок") ?? "";
         if (Number.Length == 0 || !DateTime.TryParseExact(Date, "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
             throw new InvalidDataException("Нет НомерДок/ДатаДок УПД.");
         var seen = new HashSet<string>(StringComparer.Ordinal);
@@ -115,8 +115,7 @@ public sealed class MarketplaceUpd
             throw new InvalidDataException("Для отправки должен остаться хотя бы одн proof of origin API230.");
         // Routing is rewritten first and the result reparsed, so exclusions and the signer stamp
         // apply to a copy and never to this instance's Document or OriginalBytes.
-        var working = new MarketplaceUpd(PrepareSenderRouting(connectedInn, senderId).Bytes);
-        var copy = working.Document;
+        var copy = new MarketplaceUpd(PrepareSenderRouting(connectedInn, senderId).Bytes).Document;
         foreach (var node in copy.Descendants("ШтрихкодТов").Where(x => excluded.Contains(x.Value)).ToList()) node.Remove();
         // A Маркировка left without children after exclusions is removed rather than sent empty.
         foreach (var marking in copy.Descendants("Маркировка").Where(x => !x.Elements().Any()).ToList()) marking.Remove();
@@ -142,20 +141,20 @@ public sealed class MarketplaceUpd
     {
         if (!string.Equals(SellerInn, connectedInn, StringComparison.Ordinal)) throw new InvalidDataException("ИНН продавца в УПД не совпадает с подключённым ЭДО-ящиком.");
         if (!Regex.IsMatch(senderId, @"^[1-9]\d{9}$|^\d{12}$")) throw new InvalidDataException("Идентификатор отправителя ЭДО некорректен.");
-        var zglv = Document.Descendants("ИнфПолФХЖ4").Single();
-        var fio = zglv.Element("ФИОПодтв");
+        var signerBlock = Document.Descendants("ИнфПолФХЖ4").Single();
+        var fio = signerBlock.Element("ФИОПодтв");
         // Comparison trims and ignores case. A missing attribute counts as empty, so an absent
         // Отчество matches only an empty or blank patronymic.
         bool Same(string attr, string value) => string.Equals((((string?)fio?.Attribute(attr)) ?? "").Trim(), value.Trim(), StringComparison.OrdinalIgnoreCase);
         if (signer.Surname.Length == 0 || signer.Name.Length == 0 || !Same("Фамилия", signer.Surname) || !Same("Имя", signer.Name) || !Same("Отчество", signer.Patronymic))
             throw new InvalidDataException("ФИО подписанта должно совпадать с подтверждением в УПД.");
-        var state = (string?)zglv.Attribute("СтатусСост");
+        var state = (string?)signerBlock.Attribute("СтатусСост");
         // A delegated signer accepts СтатусСост 01 or 02; a direct signer requires 01.
         if (delegated ? state is not ("01" or "02") : state != "01") throw new InvalidDataException("Для выбранного режима подписанта нужен согласованный СтатусСост УПД.");
         // Power-of-attorney details are required exactly when a delegated signer's status is 01,
         // and ФИЛица is forbidden otherwise (a direct signer has no power of attorney).
-        if (state == "01" && delegated) ValidateDelegation(zglv.Element("ФИЛица"));
-        else if (zglv.Elements("ФИЛица").Any()) throw new InvalidDataException("Полномочия ФИЛица указываются только при СтатусСост=01.");
+        if (state == "01" && delegated) ValidateDelegation(signerBlock.Element("ФИЛица"));
+        else if (signerBlock.Elements("ФИЛица").Any()) throw new InvalidDataException("Полномочия ФИЛица указываются только при СтатусСост=01.");
         return PrepareSenderRouting(connectedInn, senderId);
     }
 
@@ -219,40 +218,40 @@ public static class MarketplaceSubmissionGuard
         Directory.CreateDirectory(directory);
         // Hashing the key gives a fixed-length, filesystem-safe name; the same hex also names the
         // mutex.
-        var existing = Path.Combine(directory, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sourceKey))) + ".log");
+        var receiptPath = Path.Combine(directory, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sourceKey))) + ".log");
         // A session-local named mutex serializes Reserve for the same key across processes of this
         // user session.
-        using var ownership = new Mutex(false, @"Local\DorvaZo.Submission." + Path.GetFileNameWithoutExtension(existing));
+        using var ownership = new Mutex(false, @"Local\DorvaZo.Submission." + Path.GetFileNameWithoutExtension(receiptPath));
         // An abandoned mutex is still owned by this thread, so it is treated as acquired.
         bool acquired; try { acquired = ownership.WaitOne(TimeSpan.FromSeconds(10)); } catch (AbandonedMutexException) { acquired = true; }
         if (!acquired) throw new InvalidOperationException("Отправка этого УПД уже выполняется.");
         try
         {
-            string? cache = null;
+            string? previousLog = null;
             // An existing log blocks a repeat through CreateNew below, unless it records an
             // accepted send and the callback confirms. In that case the log is moved aside so a
             // new one can be created.
-            if (File.Exists(existing) && confirmAcceptedRepeat is not null)
+            if (File.Exists(receiptPath) && confirmAcceptedRepeat is not null)
             {
-                var old = File.ReadAllText(existing);
+                var old = File.ReadAllText(receiptPath);
                 if (old.Contains("Отправлено:", StringComparison.Ordinal))
                 {
                     if (!confirmAcceptedRepeat(old)) throw new OperationCanceledException("Повтор уже принятого УПД отменён.");
-                    cache = existing + ".old-" + Guid.NewGuid().ToString("N");
-                    File.Move(existing, cache);
+                    previousLog = receiptPath + ".old-" + Guid.NewGuid().ToString("N");
+                    File.Move(receiptPath, previousLog);
                 }
             }
             try
             {
                 // CreateNew makes reservation atomic: a second attempt for the same key fails
                 // while the first log exists.
-                using var stream = new FileStream(existing, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                using var stream = new FileStream(receiptPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 using var writer = new StreamWriter(stream);
                 writer.Write($"Попытка:{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}\nФайл:{fileName}\n");
-                if (cache is not null) writer.Write("Кеш идентификатора УКД из прошлой записи этого же исходного УПД: " + Path.GetFileName(cache));
+                if (previousLog is not null) writer.Write("Кеш идентификатора УКД из прошлой записи этого же исходного УПД: " + Path.GetFileName(previousLog));
             }
-            catch (IOException) when (File.Exists(existing)) { throw new InvalidOperationException("Отправка этого УПД уже выполняется."); }
-            return existing;
+            catch (IOException) when (File.Exists(receiptPath)) { throw new InvalidOperationException("Отправка этого УПД уже выполняется."); }
+            return receiptPath;
         }
         finally { ownership.ReleaseMutex(); }
     }

@@ -48,10 +48,9 @@ public static class SetCatalogValidation
                 ? !actual.ContainsKey(part.Gtin)
                 : actual.GetValueOrDefault(part.Gtin) != part.Quantity)
             {
-                var message = part.Quantity != 0
+                throw new InvalidOperationException(part.Quantity != 0
                     ? $"{part.Name}: {part.Gtin} требуется сверка {part.Quantity}, найдено {actual.GetValueOrDefault(part.Gtin)}."
-                    : $"{part.Name}: {part.Gtin} отсутствует в файле.";
-                throw new InvalidOperationException(message);
+                    : $"{part.Name}: {part.Gtin} отсутствует в файле.");
             }
         }
     }

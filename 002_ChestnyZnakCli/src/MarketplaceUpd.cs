@@ -162,12 +162,12 @@ public sealed class MarketplaceUpd
     {
         if (!string.Equals(SellerInn, connectedInn, StringComparison.Ordinal)) throw new InvalidDataException("ИНН продавца в УПД не совпадает с подключённым ЭДО-ящиком; отправка отменена.");
         if (!Regex.IsMatch(senderId, @"^[1-9]\d{9}$|^\d{12}$")) throw new InvalidDataException("Идентификатор отправителя ЭДО некорректен.");
-        var oldPrefix = $"ON_NSCHFDOPPROK_{SenderId}_{RecipientId}_";
-        var newPrefix = $"ON_NSCHFDOPPROK_{senderId}_{RecipientId}_";
-        // FileId already matched the constructor regex, whose first group may also be SCHFDOPPROV.
-        // The prefix is assumed to have the NSCHFDOPPROK layout: for the recipient part, 12
-        // characters are assumed. The tail after the prefix, the date and the 12-digit part, is
-        // kept unchanged.
+        // FileId already matched the constructor regex, whose first group may be NSCHFDOPPROK or
+        // SCHFDOPPROV; the prefix keeps the file's own type. The tail after the prefix, the date
+        // and the 12-digit part, is kept unchanged.
+        var fileType = FileId.Split('_')[1];
+        var oldPrefix = $"ON_{fileType}_{SenderId}_{RecipientId}_";
+        var newPrefix = $"ON_{fileType}_{senderId}_{RecipientId}_";
         var newFileId = newPrefix + FileId[oldPrefix.Length..];
         // When the sender id is unchanged the original bytes are returned byte for byte, as a copy
         // so callers cannot alter OriginalBytes.

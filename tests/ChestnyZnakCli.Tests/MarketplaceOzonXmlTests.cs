@@ -24,12 +24,12 @@ public class MarketplaceOzonXmlTests : IDisposable
         if (Directory.Exists(_folder)) Directory.Delete(_folder, recursive: true);
     }
 
-    private static byte[] Upd()
+    private static byte[] Upd(string fileType = "NSCHFDOPPROK")
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var xml = $"""
             <?xml version="1.0" encoding="windows-1251"?>
-            <Файл ИдФайл="ON_NSCHFDOPPROK_{FileSender}_{Recipient}_20240305_000000000042" ВерсФорм="5.03" ВерсПрог="МаркетПлейс 1.0">
+            <Файл ИдФайл="ON_{fileType}_{FileSender}_{Recipient}_20240305_000000000042" ВерсФорм="5.03" ВерсПрог="МаркетПлейс 1.0">
               <СвУчДокОбор ИдОтпр="{FileSender}" ИдПол="{Recipient}"/>
               <Документ КНД="1115131" Функция="СЧФДОП" ПоФактХЖ2="Документ об отгрузке товаров (выполнении работ), передаче имущественных прав (документ об оказании услуг)">
                 <СвСчФакт>
@@ -78,6 +78,11 @@ public class MarketplaceOzonXmlTests : IDisposable
         Assert.Equal([Code1, Code2], sent.Items.Select(x => x.Code));
         // The source document itself is left as it was read.
         Assert.Equal(FileSender, upd.SenderId);
+
+        // A file of the other accepted type keeps its type and its tail under the new sender.
+        var other = MarketplaceUpd.Parse(Upd("SCHFDOPPROV")).PrepareSenderRouting(SellerInn, connectedSender);
+        Assert.Equal($"ON_SCHFDOPPROV_{connectedSender}_{Recipient}_20240305_000000000042.xml", other.FileName);
+        Assert.Equal(other.FileName, MarketplaceUpd.Parse(other.Bytes).FileId + ".xml");
     }
 
     [Fact]

@@ -32,8 +32,9 @@ public static class WarehouseStore
     {
         lock (Gate)
         {
-            // Load takes the same lock again, which the Monitor allows on the same thread.
-            var state = Load(inn); change(state); var file = FileFor(inn);
+            // The file is read without Load's fallback: a file that exists but cannot be read fails
+            // the change instead of being replaced by an empty state.
+            var file = FileFor(inn); var state = File.Exists(file) ? JsonSerializer.Deserialize<WarehouseState>(File.ReadAllText(file, Encoding.UTF8)) ?? new() : new(); change(state);
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             var temp = file + ".tmp"; File.WriteAllText(temp, JsonSerializer.Serialize(state, Options), Encoding.UTF8); File.Move(temp, file, true);
         }

@@ -43,4 +43,17 @@ public class WarehouseStoreTests : DataFolderTest
         Assert.Equal((WarehouseReport.Error, "Коды не нанесены", false), (stored.Status, stored.StatusText, stored.Archived));
         Assert.Equal(["suz-1"], stored.ReportIds);
     }
+
+    [Fact]
+    public void A_store_file_that_cannot_be_read_is_not_overwritten_by_a_change()
+    {
+        WarehouseStore.AddPrinted(Inn, Group, Method, new DateTime(2026, 3, 2), ["code-1"]);
+        var file = Assert.Single(Directory.GetFiles(DataHome, "*.json", SearchOption.AllDirectories));
+        var text = File.ReadAllText(file);
+        File.WriteAllText(file, text[..(text.Length / 2)]);
+
+        Assert.ThrowsAny<System.Text.Json.JsonException>(() => WarehouseStore.AddPrinted(Inn, Group, Method, new DateTime(2026, 3, 3), ["code-2"]));
+
+        Assert.Equal(text[..(text.Length / 2)], File.ReadAllText(file));
+    }
 }

@@ -93,7 +93,7 @@ public static class LabelCatalogData
                 && (a.AttrId == 13914
                     || string.Equals(a.AttrName?.Trim(), CatalogAttributeNames.Article, StringComparison.OrdinalIgnoreCase)))?.AttrValue ?? "";
         if (article.Length > 0) item.Article = article;
-        var size = FieldByName("Стоим");
+        var size = FieldByName("Размер");
         if (size.Length > 0) item.Size = size;
 
         string FieldByName(params string[] names)

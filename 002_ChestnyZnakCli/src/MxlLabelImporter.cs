@@ -99,8 +99,9 @@ public static class MxlLabelImporter
                 { StaticText = text };
             settings.Elements.Add(element);
         }
-        // The marking code barcode goes to the top left at a sensible printable size.
-        var barcodeSide = Math.Clamp(Math.Min(widthMm, heightMm) * 0.55, 10, Math.Min(widthMm, heightMm) - 2);
+        // The marking code barcode goes to the top left at a sensible printable size: at least
+        // 10 mm, but never more than the label's smaller side less 2 mm.
+        var barcodeSide = Math.Min(Math.Max(Math.Min(widthMm, heightMm) * 0.55, 10), Math.Min(widthMm, heightMm) - 2);
         // Inserted first in the list. The field positions above were computed without it.
         settings.Elements.Insert(0, new LabelElementSetting(LabelElementKind.Dm, "Код Честного знака", true, "Field", pageLeft, 2, barcodeSide, barcodeSide, 0));
         // Runs on the finished layout, so whatever it throws reaches the caller of Import.

@@ -120,6 +120,32 @@ public sealed class LabelTemplateTests : IDisposable
     }
 
     [Fact]
+    public async Task An_mxl_print_form_for_a_label_of_the_smallest_side_keeps_its_code_inside()
+    {
+        var path = WriteMxl("Этикетка 10 мм");
+
+        var result = await LabelTemplateImporter.ImportAsync(path, CancellationToken.None, () => (10, 10));
+
+        var code = result.Layout.Elements[0];
+        Assert.Equal(LabelElementKind.Dm, code.Key);
+        Assert.Equal((8d, 8d), (code.WidthMm, code.HeightMm));
+    }
+
+    [Fact]
+    public void A_catalog_card_gives_the_label_its_size_and_not_its_cost()
+    {
+        var item = new LabelCodeItem { Size = "старый" };
+        var card = new ProductCardInfo
+        {
+            GoodAttrs = [new() { AttrId = 1, AttrName = "Стоимость", AttrValue = "1500" }, new() { AttrId = 35, AttrName = "Размер", AttrValue = "42" }],
+        };
+
+        LabelCatalogData.Apply(item, card);
+
+        Assert.Equal("42", item.Size);
+    }
+
+    [Fact]
     public async Task A_file_without_the_mxl_signature_is_refused()
     {
         var path = WriteMxl("Чужой файл", signature: "{MOXCEL}");

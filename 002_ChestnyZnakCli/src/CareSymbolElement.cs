@@ -157,9 +157,9 @@ public sealed class CareSymbolElement(string code) : FrameworkElement
     }
 
     /// <summary>
-    /// The shape is drawn as two half arcs of radius 0.44 forming a full circle.
+    /// The frame is a closed square of side 0.88 around the cell's centre.
     /// </summary>
-    private static void Square(Frame a) => Geometry("M0.06 0.5A0.44 0.44 0 1 0 0.94 0.5A0.44 0.44 0 1 0 0.06 0.5", a);
+    private static void Square(Frame a) => Geometry("M0.06 0.06H0.94V0.94H0.06Z", a);
     private static void Iron(Frame a) => Geometry("M0.12 0.38H0.88V0.62A0.26 0.26 0 0 1 0.62 0.88H0.38A0.26 0.26 0 0 1 0.12 0.62Z", a);
     private static void Circle(Frame a) => a.dc.DrawEllipse(null, a.pen, Point(0.5, 0.5, a), a.s * 0.4, a.s * 0.4);
 

@@ -752,7 +752,7 @@ public sealed class LabelDesignerWindow : Window
                     Content = new Image { Source = bitmap, Stretch = Stretch.Uniform }
                 };
                 string localData = data, localName = System.IO.Path.GetFileNameWithoutExtension(file);
-                thumb.Click += (_, _) => AddImageElement(localData, localName);
+                thumb.Click += (_, _) => Safe(() => AddImageElement(localData, localName));
                 _imageGallery.Children.Add(thumb);
             }
             catch { }
@@ -981,7 +981,7 @@ public sealed class LabelDesignerWindow : Window
             move.ContextMenu = BuildObjectMenu();
             move.PreviewMouseRightButtonDown += (_, _) =>
             {
-                if (!_objects.SelectedItems.Contains(element)) _objects.SelectedItems.Clear();
+                if (!_objects.SelectedItems.Contains(element)) { _building = true; _objects.SelectedItems.Clear(); _building = false; }
                 _selected = element;
             };
             // Only the selected element gets its eight resize handles.
@@ -1175,7 +1175,7 @@ public sealed class LabelDesignerWindow : Window
         var startRects = new Dictionary<LabelElementSetting, Rect>();
         thumb.DragStarted += (_, _) =>
         {
-            if (!_objects.SelectedItems.Contains(element)) _objects.SelectedItems.Clear();
+            if (!_objects.SelectedItems.Contains(element)) { _building = true; _objects.SelectedItems.Clear(); _building = false; }
             _selected = element;
             moved = false;
             start = _canvas is null ? default : Mouse.GetPosition(_canvas);

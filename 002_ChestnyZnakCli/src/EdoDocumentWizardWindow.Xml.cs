@@ -120,8 +120,8 @@ public partial class EdoDocumentWizardWindow : UserControl
                 SignerPositionTextBox.Text));
         var document = new XElement("Документ",
             new XAttribute("ВерсИнфПр", "1.00"),
-            new XAttribute("КНД", functionId),
-            new XAttribute("Функция", documentName),
+            new XAttribute("КНД", "1115131"),
+            new XAttribute("Функция", functionId),
             new XAttribute("ПоФактХЖ", documentName),
             new XAttribute("ДатаИнфПр", dateNow),
             new XAttribute("ВремИнфПр", timeNow),

@@ -133,7 +133,7 @@ public sealed class AtkWorkspace : PackagingEditor
         CreatedDocumentResult created;
         try
         {
-            created = await _client.CreateDocumentAsync(_group, Operation, "LP_INTRODUCE_GOODS", doc, signature);
+            created = await _client.CreateDocumentAsync(_group, Operation switch { "ВЫВОД_ИЗ_ОБОРОТА" => "ATK_AGGREGATION", "ИСП_ИНОГО_ВЛАДЕЛЬЦА" => "ATK_TRANSFORMATION", _ => "ATK_DISAGGREGATION" }, DocumentFormats.Json, doc, signature);
         }
         catch (DocumentRejectedBeforeCreation exception)
         {

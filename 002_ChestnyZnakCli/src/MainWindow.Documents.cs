@@ -327,11 +327,11 @@ public partial class MainWindow : Window
                 throw new InvalidOperationException(L.T("Val_UploadReady_FileTooBig"));
             }
             var extension = info.Extension.ToLowerInvariant();
-            // The file extension alone decides the declared format, and a .pdf file is sent with
+            // The file extension alone decides the declared format, and a .json file is sent with
             // the Json format value. Any other extension is refused.
             var format = extension switch
             {
-                ".pdf" => DocumentFormats.Json,
+                ".json" => DocumentFormats.Json,
                 ".xml" => DocumentFormats.Xml,
                 ".bpm2" => DocumentFormats.Bpm2,
                 _ => throw new InvalidOperationException(L.T("Val_UploadReady_BadExtension"))

@@ -227,8 +227,9 @@ public partial class SuzOrderWindow : UserControl
             if (createdIds.Count > 0 && submission is not null)
             {
                 // Every order in one request is created with the same _productGroup, so the first
-                // created order is enough to give the group.
-                _orderGroups[submission.Id] = _orderGroups[createdIds[0]];
+                // created order gives the group, or _productGroup itself when a failure came before
+                // that order's group was stored.
+                _orderGroups[submission.Id] = _orderGroups.GetValueOrDefault(createdIds[0], _productGroup);
                 AddCreatedOrderCard(submission.Id);
                 StatusText.Text = CreateStatusText.Text =
                     SuzOrderTexts.SplitCreatedPrefix + createdIds.Count + SuzOrderTexts.SentenceSeparator + submission.PartCount + SuzOrderTexts.SplitCreatedSuffix;

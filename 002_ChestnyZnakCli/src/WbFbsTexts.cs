@@ -123,9 +123,9 @@ public static partial class L
         // A ready document sent from a file; the confirmation is Fmt1 + file + Fmt2 + type + Fmt3.
         ["Val_UploadReady_Connect"] = "Чтобы отправить документ, подключитесь к организации и выберите товарную группу.",
         ["Val_UploadReady_PickType"] = "Выберите тип документа.",
-        ["Val_UploadReady_Filter"] = "Документы (*.xml;*.pdf;*.bpm2)|*.xml;*.pdf;*.bpm2|Все файлы (*.*)|*.*",
+        ["Val_UploadReady_Filter"] = "Документы (*.xml;*.json;*.bpm2)|*.xml;*.json;*.bpm2|Все файлы (*.*)|*.*",
         ["Val_UploadReady_FileTooBig"] = "Файл пустой или больше 20 МБ.",
-        ["Val_UploadReady_BadExtension"] = "Отправить можно файл .xml, .pdf или .bpm2.",
+        ["Val_UploadReady_BadExtension"] = "Отправить можно файл .xml, .json или .bpm2.",
         ["Val_UploadReady_SignedNeedsXml"] = "Для документа этого типа нужен файл .xml.",
         ["Val_UploadReady_SigNeedsBpm2"] = "Для документа этого типа нужен файл .bpm2.",
         ["Val_UploadReady_ConfirmFmt1"] = "Подписать и отправить файл «",
